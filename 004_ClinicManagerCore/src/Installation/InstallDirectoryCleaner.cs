@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace ClinicManager.Core.Installation;
+
+/// <summary>
+/// Clears an install folder while keeping the clinic's data: database files, settings,
+/// license and mode markers, and the backup folders survive; everything else is removed.
+/// </summary>
+public static class InstallDirectoryCleaner
+{
+    /// <summary>
+    /// Database-related files that must never be deleted directly from the install root.
+    /// </summary>
+    public static readonly HashSet<string> PreservedExtensions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ".db", ".db-wal", ".db-shm", ".bak"
+    };
+
+    /// <summary>
+    /// Files that must survive the update: UI settings, license and mode markers.
+    /// Losing any of these would reset the app to a first-run state.
+    /// </summary>
+    public static readonly HashSet<string> PreservedFiles = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "settings.json",
+        "license.dat",
+        "mode.txt"
+    };
+
+    /// <summary>
+    /// Backup folders under the install root that are kept.
+    /// </summary>
+    public static readonly HashSet<string> PreservedDirectories = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "PreUpdateBackup",
+        "Backups"
+    };
+
+    /// <summary>
+    /// This method never throws. Every filesystem error is swallowed, so a locked or missing entry
+    /// leaves it in place while the rest is still removed.
+    /// </summary>
+    public static void CleanPreservingData(string installPath)
+    {
+        // A null, empty or missing path is a no-op, so calling this on a fresh machine does
+        // nothing.
+        if (string.IsNullOrEmpty(installPath) || !Directory.Exists(installPath)) return;
+
+        // Install root: delete every file that is not explicitly preserved.
+        try
+        {
+            foreach (var file in Directory.EnumerateFiles(installPath))
+            {
+                var name = Path.GetFileName(file);
+                var ext = Path.GetExtension(file);
+
+                // Name and extension checks are case-insensitive because the sets use
+                // OrdinalIgnoreCase. For example, "Clinic.DB" and "Settings.JSON" both survive.
+                if (PreservedFiles.Contains(name)) continue;
+                if (PreservedExtensions.Contains(ext)) continue;
+                if (name.EndsWith(".db", StringComparison.OrdinalIgnoreCase)) continue;
+
+                // Each delete is wrapped separately so that a single file held open does not stop
+                // the loop over the remaining files.
+                try { File.Delete(file); } catch { }
+            }
+        }
+        catch
+        {
+        }
+
+        // Directories: keep only the backup folders.
+        try
+        {
+            // Only top-level folders are matched against the preserved names. A folder named
+            // "Backups" nested deeper is removed along with its parent.
+            foreach (var dir in Directory.EnumerateDirectories(installPath))
+            {
+                var name = Path.GetFileName(dir);
+                if (PreservedDirectories.Contains(name)) continue;
+                try { Directory.Delete(dir, true); } catch { }
+            }
+        }
+        catch
+        {
+        }
+
+        // Drop the root itself only when nothing is left in it.
+        try
+        {
+            // The root itself is removed only when the file and folder passes left nothing behind.
+            // Any preserved item keeps the folder.
+            if (!Directory.EnumerateFileSystemEntries(installPath).Any())
+                Directory.Delete(installPath);
+        }
+        catch
+        {
+        }
+    }
+}
