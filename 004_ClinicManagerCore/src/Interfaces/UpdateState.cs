@@ -18,13 +18,6 @@ namespace ClinicManager.Core.Interfaces
 
 namespace ClinicManager.Core.Updates
 {
-    public enum InstallationAction
-    {
-        FreshInstall,
-        Update,
-        Reinstall
-    }
-
     // Outcome of the startup recovery evaluation for a failed or interrupted update.
     public enum UpdateRecoveryAction
     {
