@@ -337,19 +337,20 @@ namespace ClinicManager.Core.Interfaces
         /// <summary>
         /// Ok is 0, so a default-initialised PosDiagnosis reads as Ok.
         /// </summary>
-        Ok, NotConfigured, PortUnavailable, NoResponse, UnrecognizedProtocol
+        Ok, NotConfigured, Unreachable, Silent, ProtocolMismatch
     }
 
     public enum PosTransactionStatus
     {
         Pending,
         Processing,
-        Success,
-        Failed,
+        Approved,
+        Declined,
+        Error,
         Cancelled,
         Timeout,
         /// <summary>
-        /// Unconfirmed is distinct from Failed and Success: the outcome of the transaction is not
+        /// Unconfirmed is distinct from Approved, Declined and Error: the outcome of the transaction is not
         /// known from this value alone.
         /// </summary>
         Unconfirmed
