@@ -20,7 +20,7 @@ public static class HelpContent
         // passed on. A builder called with an unnormalized role would skip this step.
         var usage = RoleAccess.NormalizeRole(role);
 
-        // Every HelpPageKey needs its own arm here. A key without one, HelpPageKey.None included,
+        // Every HelpPageKey needs its own arm here. A key without one, HelpPageKey.Fallback included,
         // gets the general Fallback article instead of an error, and AllPages would still list it.
         // FinanceFaq is the only page whose article is built outside this class.
         return page switch
@@ -1007,6 +1007,6 @@ public static class HelpContent
 
     /// <summary>همه صفحه‌هایی که راهنمای خودشان را دارند.</summary>
     public static IReadOnlyList<HelpPageKey> AllPages { get; } =
-        [.. Enum.GetValues<HelpPageKey>().Where(k => k != HelpPageKey.None)];
+        [.. Enum.GetValues<HelpPageKey>().Where(k => k != HelpPageKey.Fallback)];
 }
 }
