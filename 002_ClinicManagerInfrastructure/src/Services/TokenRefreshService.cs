@@ -106,7 +106,7 @@ namespace ClinicManager.Infrastructure.Services
                         // A stale success is discarded without clearing credentials.
                         if (!ClinicManager.Core.Security.CredentialSession.CommitRefresh(
                                 _credentialStorage, generation,
-                                sentRefreshToken: refreshToken,
+                                refreshUsed: refreshToken,
                                 accessToken: result.AccessToken,
                                 refreshToken: result.RefreshToken)) return false;
                         return ClinicManager.Core.Security.CredentialSession.IfCurrent(
