@@ -322,7 +322,7 @@ namespace ClinicManager.Api
         }
 
     public async Task<List<HeldStatusItem>> GetHeldStatusAsync(
-        IReadOnlyCollection<(string EntityType, Guid EntityId)> items)
+        IReadOnlyCollection<(string EntityType, Guid LocalId)> items)
     {
         // An empty list returns at once without a server call or auth header.
         if (items.Count == 0)
@@ -333,7 +333,7 @@ namespace ClinicManager.Api
         SetAuthHeader();
         var request = new
         {
-            items = items.Select(i => new { entity_type = i.EntityType, entity_id = i.EntityId })
+            items = items.Select(i => new { entity_type = i.EntityType, entity_id = i.LocalId })
                 .ToList()
         };
         // This goes through BuildSyncRequest, so a large item list is gzipped and carries the
@@ -468,7 +468,7 @@ namespace ClinicManager.Api
     /// for items this device is holding (issue #247).
     /// </summary>
     public async Task<List<EntityChange>> GetSettledConflictsAsync(
-        IReadOnlyCollection<(string EntityType, Guid EntityId)> items)
+        IReadOnlyCollection<(string EntityType, Guid LocalId)> items)
     {
         // An empty list returns without calling the server.
         if (items.Count == 0)
@@ -481,7 +481,7 @@ namespace ClinicManager.Api
             "sync/conflicts/settled",
             new
             {
-                items = items.Select(i => new { entity_type = i.EntityType, entity_id = i.EntityId }).ToList()
+                items = items.Select(i => new { entity_type = i.EntityType, entity_id = i.LocalId }).ToList()
             },
             _jsonOptions);
 

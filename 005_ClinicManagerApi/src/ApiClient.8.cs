@@ -33,13 +33,15 @@ namespace ClinicManager.Api
             public List<EntityChange> Changes { get; set; } = new();
         }
 
-        public async Task<List<SmsHistory>> GetSmsHistoryAsync()
+        public async Task<List<SmsHistory>> GetSmsHistoryAsync(DateTime? startDate = null, DateTime? endDate = null)
         {
             // Refreshes the Authorization header before each call so a token renewed since the
             // last request is used.
             SetAuthHeader();
-            // Fixed to the first 100 entries with no skip; use GetSmsLogsAsync to page further.
-            var response = await _httpClient.GetAsync("sms/logs?limit=100");
+            // Fixed to the first 100 entries of the range with no skip; use GetSmsLogsPagedAsync to page further.
+            var response = await _httpClient.GetAsync("sms/logs?limit=100"
+                + (startDate.HasValue ? "&start_date=" + ClinicManager.Core.Helpers.WireDate.ToWireDate(startDate.Value) : "")
+                + (endDate.HasValue ? "&end_date=" + ClinicManager.Core.Helpers.WireDate.ToWireDate(endDate.Value) : ""));
             // Any non-success status returns an empty list instead of throwing, so callers cannot
             // tell "no messages" from a failed request.
             if (!response.IsSuccessStatusCode)
@@ -58,7 +60,7 @@ namespace ClinicManager.Api
             }).ToList() ?? new List<SmsHistory>();
         }
 
-        public async Task<List<SmsHistory>> GetSmsLogsAsync(int skip, int limit, string? status)
+        public async Task<List<SmsHistory>> GetSmsLogsPagedAsync(int skip, int limit, string? status)
         {
             SetAuthHeader();
             // skip and limit are passed through unchecked; with skip 200 and limit 50 the server

@@ -146,6 +146,39 @@ public partial class ApiClient : IClinicAssistantApiClient, IApiClient, IDisposa
             "clinic-assistant/files/" + Uri.EscapeDataString(fileRef), null, ct).ConfigureAwait(false);
     }
 
+    public async Task<AssistantDownloadedFile?> DownloadAssistantFileAsync(string fileRef, CancellationToken ct = default)
+    {
+        if (string.IsNullOrWhiteSpace(fileRef))
+            throw new ArgumentException("شناسه فایل خالی است.", nameof(fileRef));
+        try
+        {
+            using var request = CreateAssistantRequest(HttpMethod.Get,
+                "clinic-assistant/files/" + Uri.EscapeDataString(fileRef) + "/download");
+            using var response = await _httpClient.SendAsync(request, ct).ConfigureAwait(false);
+            CheckAssistantSession(request, ct);
+            if (!response.IsSuccessStatusCode)
+            {
+                var error = await BuildAssistantExceptionAsync(response, ct).ConfigureAwait(false);
+                CheckAssistantSession(request, ct);
+                throw error;
+            }
+            var bytes = await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
+            CheckAssistantSession(request, ct);
+            var disposition = response.Content.Headers.ContentDisposition;
+            return new AssistantDownloadedFile
+            {
+                FileName = (disposition?.FileNameStar ?? disposition?.FileName)?.Trim('"') ?? fileRef,
+                Bytes = bytes
+            };
+        }
+        catch (AssistantApiException) { throw; }
+        catch (Exception ex) when (ex is HttpRequestException ||
+                                   (ex is OperationCanceledException && !ct.IsCancellationRequested))
+        {
+            throw new AssistantApiException("ارتباط با سرور برای دریافت فایل برقرار نشد.", null, true, ex);
+        }
+    }
+
     public async Task<AssistantCardDto?> DecideAssistantCardAsync(string cardRef,
         AssistantCardDecisionRequest request, CancellationToken ct = default)
     {
