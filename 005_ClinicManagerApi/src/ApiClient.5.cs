@@ -1,4 +1,3 @@
-using ClinicManager.Api.Contracts;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;

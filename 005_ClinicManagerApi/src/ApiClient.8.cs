@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
-using ClinicManager.Api.Models;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
 using ClinicManager.Core.Sync;

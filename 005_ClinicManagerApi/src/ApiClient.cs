@@ -1,4 +1,3 @@
-using ClinicManager.Api.Models;
 using ClinicManager.Api.Resilience;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;

@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using ClinicManager.Api.ViewModels;
 using ClinicManager.Core.Helpers;
 using ClinicManager.Core.Models;
 
