@@ -81,7 +81,7 @@ public sealed class AdoptionCaseService : IAdoptionCaseService
                 {
                     // The sync operation is queued on the same context, so it is committed by the
                     // same SaveChangesAsync as the case itself.
-                    await _offlineFirst.QueueOperationOnlyAsync(db, adoptionCase, OperationType.Add);
+                    await _offlineFirst.QueueOperationOnlyAsync(db, adoptionCase, OperationType.Create);
                 }
             }
             else

@@ -25,7 +25,7 @@ internal static class BookingCorrections
             if (row is null) throw new InvalidOperationException("پرداخت یافت نشد.");
             // Refuses edits while a relink of this receipt is still queued and not in conflict.
             // Editing now would change a row whose move the server has not yet confirmed.
-            if (await db.PendingOperations.AnyAsync(op => op.LocalId == row.LocalId && op.Status != SyncOperationStatus.Conflict && op.OperationTypeName == "RelinkPayment")) throw new InvalidOperationException("انتقال این دریافت در انتظار تأیید سرور است؛ وضعیت همگام‌سازی را بررسی کنید.");
+            if (await db.PendingOperations.AnyAsync(op => op.LocalId == row.LocalId && op.Status != OperationStatus.Conflict && op.OperationTypeName == "RelinkPayment")) throw new InvalidOperationException("انتقال این دریافت در انتظار تأیید سرور است؛ وضعیت همگام‌سازی را بررسی کنید.");
             var managerApproved = actor is not null && RoleAccess.IsManagerRole(actor.Role);
             // Non-managers cannot edit a receipt dated in a closed period or move it into one.
             // Managers bypass both checks.

@@ -183,7 +183,7 @@ public class CampaignLeadService : ICampaignLeadService
                     Version = 1
                 };
                 db.WorkshopParticipants.Add(existing);
-                await _offlineFirst.QueueOperationOnlyAsync(db, existing, OperationType.INSERT);
+                await _offlineFirst.QueueOperationOnlyAsync(db, existing, OperationType.Create);
                 // Saved here, before the lead points at it, because a new participant has no Id
                 // until SaveChanges; the transaction keeps both writes together or neither.
                 await db.SaveChangesAsync();
@@ -236,7 +236,7 @@ public class CampaignLeadService : ICampaignLeadService
                     Version = 1
                 };
                 db.Clients.Add(found);
-                await _offlineFirst.QueueOperationOnlyAsync(db, found, OperationType.INSERT);
+                await _offlineFirst.QueueOperationOnlyAsync(db, found, OperationType.Create);
                 // Saved inside the transaction so the generated Id exists for the link, while a
                 // failure before commit removes the client as well.
                 await db.SaveChangesAsync(); // need the id for the lead link
@@ -363,7 +363,7 @@ public class CampaignLeadService : ICampaignLeadService
         // Each queued change raises Version by one, so a lead saved twice offline carries two
         // increments.
         lead.Version++;
-        await _offlineFirst.QueueOperationOnlyAsync(db, lead, OperationType.UPDATE);
+        await _offlineFirst.QueueOperationOnlyAsync(db, lead, OperationType.Update);
     }
 
     private static string? FirstNonBlank(params string?[] values) =>

@@ -116,7 +116,7 @@ public class CancellationPolicyService : ICancellationPolicyService
             await ClearDefaultFlagAsync();
         }
 
-        await _offlineFirst.SaveAndQueueAsync(policy, OperationType.Insert);
+        await _offlineFirst.SaveAndQueueAsync(policy, OperationType.Create);
         return policy;
     }
 
@@ -257,7 +257,7 @@ public class CancellationPolicyService : ICancellationPolicyService
                 Version = 1
             };
 
-            await _offlineFirst.SaveAndQueueAsync(defaultPolicy, OperationType.Insert);
+            await _offlineFirst.SaveAndQueueAsync(defaultPolicy, OperationType.Create);
         }
     }
 

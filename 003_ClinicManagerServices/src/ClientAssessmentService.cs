@@ -56,7 +56,7 @@ public class ClientAssessmentService : IClientAssessmentService
             assessment.ClinicId = await db.Clinics.Select(c => c.Id).FirstOrDefaultAsync();
         }
 
-        return await _offlineFirst.SaveAndQueueAsync(assessment, OperationType.Insert);
+        return await _offlineFirst.SaveAndQueueAsync(assessment, OperationType.Create);
     }
 
     public async Task DeleteAsync(ClientAssessment assessment)

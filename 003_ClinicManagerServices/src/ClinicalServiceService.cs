@@ -85,7 +85,7 @@ public class ClinicalServiceService : IClinicalServiceService
                 // Each edit raises the version by one so the sync side can tell which copy is
                 // newer.
                 entity.Version++;
-                operation = OperationType.Updated;
+                operation = OperationType.Update;
             }
             else
             {
@@ -97,7 +97,7 @@ public class ClinicalServiceService : IClinicalServiceService
                     Version = 1
                 };
                 db.ClinicServices.Add(entity);
-                operation = OperationType.Created;
+                operation = OperationType.Create;
             }
             entity.Name = clean.Name;
             entity.ServiceCode = clean.ServiceCode;
@@ -142,7 +142,7 @@ public class ClinicalServiceService : IClinicalServiceService
             entity.SyncStatus = SyncStatus.Pending;
             entity.Version++;
 
-            await _offlineFirst.QueueOperationOnlyAsync(db, entity, OperationType.Updated);
+            await _offlineFirst.QueueOperationOnlyAsync(db, entity, OperationType.Update);
             await db.SaveChangesAsync();
             return entity;
         });

@@ -305,7 +305,7 @@ public sealed class PackagePlanService
             else plan.SeedKey = null;
             plan.ClinicId = clinicId;
             await _sync.SaveAndQueueAsync(plan,
-                plan.Id == 0 ? OperationType.Insert : OperationType.Update);
+                plan.Id == 0 ? OperationType.Create : OperationType.Update);
         });
         return plan;
     }
@@ -479,7 +479,7 @@ public sealed class PackagePlanService
                 Notes = request.Notes
             };
             result = package;
-            var writes = new List<SyncWrite> { new(package, OperationType.Insert) };
+            var writes = new List<SyncWrite> { new(package, OperationType.Create) };
             foreach (var row in quote.Rows)
             {
                 var appointment = row.Appointment;
@@ -504,8 +504,8 @@ public sealed class PackagePlanService
                 // ClinicSharePercent is always set by QuoteInsideAsync, either from the service or
                 // the fallbacks, so the null-forgiving access here relies on that quote.
                 payment.CalculateSplitShares(appointment.ClinicSharePercent!.Value, null, null, null);
-                writes.Add(new(appointment, OperationType.Insert));
-                writes.Add(new(payment, OperationType.Insert));
+                writes.Add(new(appointment, OperationType.Create));
+                writes.Add(new(payment, OperationType.Create));
             }
             // Package, appointments and payments go out as one batch, so the sync queue sees the
             // whole sale or none of it.

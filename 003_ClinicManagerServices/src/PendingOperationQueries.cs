@@ -1,3 +1,4 @@
+using ClinicManager.Core.Sync;
 using ClinicManager.Data;
 
 namespace ClinicManager.Services;
@@ -15,7 +16,7 @@ public static class PendingOperationQueries
     /// left.
     /// </summary>
     public static IQueryable<PendingOperation> StillOnTheirWay(this IQueryable<PendingOperation> operations)
-        => operations.Where(p => p.Status == PendingOperation.Statuses.Pending
-                                 || p.Status == PendingOperation.Statuses.InProgress
-                                 || (p.Status == PendingOperation.Statuses.Failed && p.RetryCount < p.MaxRetries));
+        => operations.Where(p => p.Status == OperationStatus.Pending
+                                 || p.Status == OperationStatus.Processing
+                                 || (p.Status == OperationStatus.Failed && p.RetryCount < p.MaxRetries));
 }

@@ -118,7 +118,7 @@ namespace ClinicManager.Services
             room.CreatedAt = ClinicClock.Now;
             room.UpdatedAt = ClinicClock.Now;
             room.Version = 1;
-            var saved = await _offlineFirst.SaveAndQueueAsync(room, OperationType.Create, markSynced: false);
+            var saved = await _offlineFirst.SaveAndQueueAsync(room, OperationType.Create, nudge: false);
             _offlineFirst.NudgePush("ثبت اتاق");
             return saved;
         }

@@ -55,7 +55,7 @@ public class SessionNoteService : ISessionNoteService
         if (note.Id > 0)
         {
             note.UpdatedAt = ClinicClock.Now;
-            return await _offlineFirst.SaveAndQueueAsync(note, OperationType.UPDATE);
+            return await _offlineFirst.SaveAndQueueAsync(note, OperationType.Update);
         }
 
         // ثبت جدید: با LocalId هم‌نسبت می‌شود و برای همگام‌سازی در صف قرار می‌گیرد.
@@ -66,6 +66,6 @@ public class SessionNoteService : ISessionNoteService
         note.CreatedAt = note.CreatedAt == default ? ClinicClock.Now : note.CreatedAt;
         note.UpdatedAt = ClinicClock.Now;
         note.Version = note.Version == 0 ? 1 : note.Version;
-        return await _offlineFirst.SaveAndQueueAsync(note, OperationType.CREATE);
+        return await _offlineFirst.SaveAndQueueAsync(note, OperationType.Create);
     }
 }

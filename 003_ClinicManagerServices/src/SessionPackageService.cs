@@ -142,7 +142,7 @@ public partial class SessionPackageService : ISessionPackageService
         package.Status = "active";
         package.CalculatePrices();
 
-        return await _offlineFirst.SaveAndQueueAsync(package, OperationType.Insert);
+        return await _offlineFirst.SaveAndQueueAsync(package, OperationType.Create);
     }
 
     public async Task<SessionPackage> UpdateAsync(SessionPackage package)
@@ -257,7 +257,7 @@ public partial class SessionPackageService : ISessionPackageService
 
         // Keeps an existing SessionPackageId on the payment and only fills it when empty.
         payment.SessionPackageId ??= packageId;
-        var savedPayment = await _offlineFirst.SaveAndQueueAsync(payment, OperationType.Insert);
+        var savedPayment = await _offlineFirst.SaveAndQueueAsync(payment, OperationType.Create);
 
         var packagePayment = new SessionPackagePayment
         {
@@ -272,7 +272,7 @@ public partial class SessionPackageService : ISessionPackageService
             Version = 1,
         };
 
-        await _offlineFirst.SaveAndQueueAsync(packagePayment, OperationType.Insert);
+        await _offlineFirst.SaveAndQueueAsync(packagePayment, OperationType.Create);
 
         package.PaidAmount += payment.FinalAmount;
         if (paymentType == "deposit")

@@ -2,6 +2,7 @@ using ClinicManager.Api;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Helpers;
 using ClinicManager.Core.Models;
+using ClinicManager.Core.Sync;
 using ClinicManager.Core.Time;
 using ClinicManager.Data;
 using Microsoft.EntityFrameworkCore;
@@ -31,7 +32,7 @@ public sealed class TherapistMonthlyService
         await _offline.ProcessQueueAsync();
         // Any unfinished financial operation blocks online work, because the server figures would
         // otherwise omit changes made on this device.
-        var hasPendingFinancial = await _offline.RunDbGuardedAsync(async () => { await using var db = _factory.CreateDbContext(); return await db.PendingOperations.AnyAsync(p => p.Status != PendingOperationStatus.Completed && FinancialEntities.Contains(p.EntityType)); });
+        var hasPendingFinancial = await _offline.RunDbGuardedAsync(async () => { await using var db = _factory.CreateDbContext(); return await db.PendingOperations.AnyAsync(p => p.Status != OperationStatus.Completed && FinancialEntities.Contains(p.EntityType)); });
         if (hasPendingFinancial)
             throw new InvalidOperationException("تغییرات مالی دستگاه هنوز همگام نشده‌اند؛ ابتدا خطای همگام‌سازی را رفع کنید.");
     }
@@ -42,7 +43,7 @@ public sealed class TherapistMonthlyService
         return await _offline.RunDbGuardedAsync(async () => { await using var db = _factory.CreateDbContext();
             // Only queued creates of work or payment records count, since these can add earnings
             // the local adjustments do not yet reflect.
-            var pending = await PendingOperationQueries.StillOnTheirWay(db.PendingOperations).AnyAsync(p => p.OperationType == PendingOperationType.Create && (p.EntityType == "Session" || p.EntityType == "Appointment" || p.EntityType == "Payment" || p.EntityType == "SessionExtraCharge"));
+            var pending = await PendingOperationQueries.StillOnTheirWay(db.PendingOperations).AnyAsync(p => p.OperationType == OperationType.Create && (p.EntityType == "Session" || p.EntityType == "Appointment" || p.EntityType == "Payment" || p.EntityType == "SessionExtraCharge"));
             // Adjustments are matched on either the earning month or the settlement month, so an
             // item shifted between months appears in both.
             var adjustments = await db.TherapistShareAdjustments.AsNoTracking().Where(x => !x.IsDeleted && (x.EarningMonth == month || x.SettlementMonth == month)).OrderBy(x => x.Id).ToListAsync();
@@ -54,7 +55,7 @@ public sealed class TherapistMonthlyService
         if (fromDate.HasValue || toDate.HasValue) { var codeIssue = ReportRange.Validate(fromDate, toDate); if (codeIssue != null) throw new ArgumentException(codeIssue); }
         if (!localOnly && _offline.IsOnline)
             try { await _offline.ProcessQueueAsync();
-                var hasPendingFinancial = await _offline.RunDbGuardedAsync(async () => { await using var db = _factory.CreateDbContext(); return await db.PendingOperations.AnyAsync(p => p.Status != PendingOperationStatus.Completed && FinancialEntities.Contains(p.EntityType)); });
+                var hasPendingFinancial = await _offline.RunDbGuardedAsync(async () => { await using var db = _factory.CreateDbContext(); return await db.PendingOperations.AnyAsync(p => p.Status != OperationStatus.Completed && FinancialEntities.Contains(p.EntityType)); });
                 // The online report is used only when nothing financial is still queued; otherwise
                 // execution falls through to the local mirror, which includes the device's
                 // unsynced changes.
@@ -68,11 +69,11 @@ public sealed class TherapistMonthlyService
             // An unknown therapist id throws rather than returning an unfiltered report for every
             // therapist.
             var therapistId = therapistLocalId.HasValue ? db.Therapists.Where(t => t.LocalId == therapistLocalId.Value).Select(t => (int?)t.Id).SingleOrDefault() ?? throw new KeyNotFoundException("درمانگر در داده محلی دستگاه یافت نشد.") : (int?)null;
-            var unresolved = db.PendingOperations.Where(p => p.Status != PendingOperationStatus.Completed && FinancialEntities.Contains(p.EntityType));
+            var unresolved = db.PendingOperations.Where(p => p.Status != OperationStatus.Completed && FinancialEntities.Contains(p.EntityType));
             var pending = await PendingOperationQueries.StillOnTheirWay(unresolved).AnyAsync();
             // Blocked covers operations that will not sync on their own: dead-lettered,
             // conflicting, expired auth, or failed with retries used up.
-            var blocked = await unresolved.AnyAsync(p => p.Status == PendingOperationStatus.DeadLetter || p.Status == PendingOperationStatus.Conflict || p.Status == PendingOperationStatus.AuthExpired || (p.Status == PendingOperationStatus.Failed && p.RetryCount >= p.MaxRetries));
+            var blocked = await unresolved.AnyAsync(p => p.Status == OperationStatus.DeadLetter || p.Status == OperationStatus.Conflict || p.Status == OperationStatus.AuthExpired || (p.Status == OperationStatus.Failed && p.RetryCount >= p.MaxRetries));
             // Blocked takes priority over pending, so a report with both kinds of operation is
             // marked "blocked".
             var report = LocalShareReportService.Build(db, start, end, activeMonth, therapistId); report.DataSource = "local"; report.Confirmation = blocked ? "blocked" : pending ? "pending" : "cached"; return new LocalShareReportService.ReportLoadResult(report, true, pending); });

@@ -356,7 +356,7 @@ public class HeldChangesService : IHeldChangesService
         // Newest first: if several KeptLocal operations share a type and local id, only the most
         // recent is listed, because the set below rejects later ones.
         var pending = await db.PendingOperations
-            .Where(p => p.Status == PendingOperationStatus.KeptLocal)
+            .Where(p => p.Status == OperationStatus.KeptLocal)
             .OrderByDescending(p => p.CreatedAt)
             .ToListAsync(ct);
         foreach (var op in pending)
