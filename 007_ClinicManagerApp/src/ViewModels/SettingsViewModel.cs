@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ClinicManager.App.Attributes;
 using ClinicManager.App.Services;
 using ClinicManager.Core.Helpers;
 using ClinicManager.Data;
@@ -10,7 +9,7 @@ using ClinicManager.Services.Licensing;
 using Microsoft.EntityFrameworkCore;
 using CoreIntf = ClinicManager.Core.Interfaces;
 using CoreSync = ClinicManager.Core.Sync;
-using Dialogs = ClinicManager.App.Helpers.DialogService;
+using Dialogs = ClinicManager.App.Services.DialogService;
 using ClinicManager.Core.Models;
 using Microsoft.Extensions.DependencyInjection;
 using HandyControl.Controls;

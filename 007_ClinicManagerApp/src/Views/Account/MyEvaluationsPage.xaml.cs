@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using ClinicManager.App.Dialogs;
 using ClinicManager.App.Helpers;
 using ClinicManager.App.Services;
 using ClinicManager.Core.Helpers;

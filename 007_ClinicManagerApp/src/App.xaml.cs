@@ -1,0 +1,45 @@
+using ClinicManager.App.Logging;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using System.Windows;
+
+namespace ClinicManager.App;
+
+/// <summary>
+/// Start of the clinic app: single instance, logging, clinic workspace switch, database, theme,
+/// licence gate, first setup, then LoginWindow (which opens MainWindow). The licence gate lets
+/// nothing through without a valid licence: every way out of it that is not a valid licence ends
+/// the program.
+/// </summary>
+public partial class App : Application
+{
+    /// <summary>The running App; callers write App.Current.GetService&lt;T&gt;().</summary>
+    public static new App Current => (App)Application.Current;
+
+    /// <summary>The application's service container; null until the start sequence built it.</summary>
+    public IServiceProvider? Services { get; private set; }
+
+    /// <summary>Resolves a registered service; an unregistered type throws.</summary>
+    public T GetService<T>() where T : class => Services!.GetRequiredService<T>();
+
+    /// <summary>
+    /// One container for the whole app. The real class is registered for every type the app
+    /// resolves.
+    /// </summary>
+    private static IServiceProvider ConfigureServices(FileLoggerProvider fileLogger)
+    {
+        var services = new ServiceCollection();
+        services.AddLogging(builder => builder.AddProvider(fileLogger));
+        RegisterServices(services);
+        return services.BuildServiceProvider();
+    }
+
+    /// <summary>
+    /// SERVICE REGISTRATION — to be written once Services compile: ClinicDbContext factory,
+    /// Api client, Infrastructure (credentials, tokens, session timeout), Services and the App's
+    /// own view models, each under the type its callers resolve.
+    /// </summary>
+    private static void RegisterServices(IServiceCollection services)
+    {
+    }
+}
