@@ -258,7 +258,7 @@ public class Payment : ISyncable
         var (clinic, therapist) = DiscountIncidence.Receipt(
             FinalAmount, clinicSharePercent, DiscountBearer, DiscountBasisGross ?? Amount,
             DiscountBasisValue ?? DiscountAmount ?? 0m,
-            isServicePayment: ServiceId != null);
+            clinicService: ServiceId != null);
         ClinicAmount = clinic;
         TherapistAmount = therapist;
     }

@@ -9,7 +9,7 @@ public static class SessionCostExtensions
     /// The session's own fee wins when it is positive. Otherwise the appointment fee minus its
     /// discount is used. A package can only lower the base, never raise it.
     /// </summary>
-    public static decimal EffectiveCost(this Session? session, Appointment? appointment, SessionPackage? package = null)
+    public static decimal EffectiveCost(this Session? session, Appointment? appointment = null, SessionPackage? package = null)
     {
         // The floor stops a discount from going below zero. For example, fee 500,000 with discount
         // 600,000 gives 0, not -100,000.

@@ -17,7 +17,7 @@ namespace ClinicManager.Core.Models
         public int Id { get; set; }
         public string Title { get; set; } = string.Empty;
         public string? Description { get; set; }
-        public WorkshopType WorkshopType { get; set; } = WorkshopType.Group;
+        public WorkshopType WorkshopType { get; set; } = WorkshopType.General;
         public string? TargetAudience { get; set; }
         public int? MinAge { get; set; }
         public int? MaxAge { get; set; }
@@ -96,10 +96,10 @@ namespace ClinicManager.Core.Models
         public ICollection<WorkshopParticipant> Participants { get; set; } = new List<WorkshopParticipant>();
 
         /// <summary>
-        /// Any type other than Group, including values added later, displays as the specialised
+        /// Any type other than General, including values added later, displays as the specialised
         /// label.
         /// </summary>
-        public string TypeDisplay => WorkshopType == WorkshopType.Group ? "عمومی" : "تخصصی";
+        public string TypeDisplay => WorkshopType == WorkshopType.General ? "عمومی" : "تخصصی";
 
         /// <summary>حالت برگزاری برای نمایش در جدول/چاپ.</summary>
         public string ModeDisplay => ClinicOptions.WorkshopModeDisplay(Mode);
