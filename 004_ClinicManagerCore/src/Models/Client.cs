@@ -52,9 +52,6 @@ public class Client : ISyncable
     public bool IsDeleted { get; set; }
 
     public Therapist? Therapist { get; set; }
-    public ICollection<Appointment> Appointments { get; set; } = new List<Appointment>();
-    public ICollection<Session> Sessions { get; set; } = new List<Session>();
-    public ICollection<Payment> Payments { get; set; } = new List<Payment>();
 
     public string FullName => $"{FirstName} {LastName}".Trim();
 

@@ -35,5 +35,4 @@ public class ClientAssessment : ISyncable
     public SyncStatus SyncStatus { get; set; } = SyncStatus.Pending;
     public int Version { get; set; } = 1;
 
-    public Client? Client { get; set; }
 }

@@ -12,7 +12,6 @@ public class Holiday : ISyncable
 {
     public int Id { get; set; }
     public int ClinicId { get; set; }
-    public string Name { get; set; } = string.Empty;
     public DateTime Date { get; set; }
     /// <summary>Null means the holiday covers only <see cref="Date"/>.</summary>
     public DateTime? EndDate { get; set; }
@@ -27,5 +26,4 @@ public class Holiday : ISyncable
     public DateTime CreatedAt { get; set; } = ClinicClock.Now;
     public DateTime UpdatedAt { get; set; } = ClinicClock.Now;
 
-    public Clinic? Clinic { get; set; }
 }

@@ -28,5 +28,4 @@ public class WorkingDay : ISyncable
     public DateTime CreatedAt { get; set; } = ClinicClock.Now;
     public DateTime UpdatedAt { get; set; } = ClinicClock.Now;
 
-    public Clinic? Clinic { get; set; }
 }
