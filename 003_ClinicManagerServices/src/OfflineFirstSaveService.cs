@@ -51,6 +51,7 @@ public sealed class OfflineFirstSaveService : IOfflineFirstService
     private int _clinicId;
     private bool _isOnline;
     private int _discountRepairs;
+    private int _nudgeAfterCommit;
     private Cursor _cursor = new();
     private int _pending, _unsynced, _failed, _rejected, _conflicts, _held;
 
@@ -120,11 +121,13 @@ public sealed class OfflineFirstSaveService : IOfflineFirstService
 
     public Task RunDbGuardedAsync(Func<Task> action) => _gate.RunAsync(action);
 
-    public Task RunInTransactionAsync(Func<Task> action)
+    // A nested call joins the transaction already open in this flow.
+    public Task RunInTransactionAsync(Func<Task> action) =>
+        LocalTransactionScope.Current is not null ? action() : RunOutermostTransactionAsync(action);
+
+    private async Task RunOutermostTransactionAsync(Func<Task> action)
     {
-        // A nested call joins the transaction already open in this flow.
-        if (LocalTransactionScope.Current is not null) return action();
-        return RunDbGuardedAsync(async () =>
+        await RunDbGuardedAsync(async () =>
         {
             await using var db = _factory.CreateDbContext();
             await db.Database.OpenConnectionAsync();
@@ -133,6 +136,10 @@ public sealed class OfflineFirstSaveService : IOfflineFirstService
                 await action();
             await tx.CommitAsync();
         });
+        // Counters and pushes wait for the commit, since other connections cannot see the rows
+        // before it.
+        await RefreshCountsAsync();
+        if (Interlocked.Exchange(ref _nudgeAfterCommit, 0) == 1) NudgePush("commit");
     }
 
     public async Task<T> SaveAndQueueAsync<T>(T entity, OperationType operation, bool nudge = true) where T : class, ISyncable
@@ -143,7 +150,6 @@ public sealed class OfflineFirstSaveService : IOfflineFirstService
             await StageAsync(db, entity, operation);
             await db.SaveChangesAsync();
         });
-        await RefreshCountsAsync();
         if (nudge) NudgePush(typeof(T).Name);
         return entity;
     }
@@ -172,7 +178,6 @@ public sealed class OfflineFirstSaveService : IOfflineFirstService
             }
             await db.SaveChangesAsync();
         });
-        await RefreshCountsAsync();
         if (nudge) NudgePush("batch");
     }
 
@@ -264,7 +269,8 @@ public sealed class OfflineFirstSaveService : IOfflineFirstService
 
     public void NudgePush(string reason)
     {
-        if (_isOnline) BackgroundSync.FireAndForget(ProcessQueueAsync, _logger, reason);
+        if (LocalTransactionScope.Current is not null) Interlocked.Exchange(ref _nudgeAfterCommit, 1);
+        else if (_isOnline) BackgroundSync.FireAndForget(ProcessQueueAsync, _logger, reason);
     }
 
     public async Task ProcessQueueAsync()
@@ -749,6 +755,7 @@ public sealed class OfflineFirstSaveService : IOfflineFirstService
 
     private async Task RefreshCountsAsync()
     {
+        if (LocalTransactionScope.Current is not null) return;
         try
         {
             await using var db = _factory.CreateDbContext();
