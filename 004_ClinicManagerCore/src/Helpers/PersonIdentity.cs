@@ -16,15 +16,9 @@ public static class PersonIdentity
         CommonValidators.NormalizePhone(JalaliDate.ToEnglishDigits(phone));
 
     /// <summary>
-    /// First and last name joined, with Arabic ي/ك written as Persian ی/ک, zero-width non-joiners
-    /// as spaces, runs of spaces collapsed and the case folded, so spellings that differ only in
-    /// these compare equal.
+    /// First and last name joined and written as <see cref="PersianText.NormalizeKey"/> does, with
+    /// the case folded, so spellings that differ only in letter forms or spacing compare equal.
     /// </summary>
-    public static string NameKey(string? firstName, string? lastName)
-    {
-        var text = $"{firstName} {lastName}"
-            .Replace('ي', 'ی').Replace('ك', 'ک').Replace('\u200C', ' ');
-        return string.Join(' ', text.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-            .ToLowerInvariant();
-    }
+    public static string NameKey(string? firstName, string? lastName) =>
+        PersianText.NormalizeKey($"{firstName} {lastName}").ToLowerInvariant();
 }
