@@ -47,4 +47,24 @@ public class CalendarAndSectionsTests
         Assert.Equal("[\"clients\",\"sessions\"]", ClinicSections.Serialize(new[] { "sessions", "clients" }));
         Assert.Equal(new[] { "Dashboard", "MyAccount", "Clients" }, ClinicSections.MenusFor(new[] { "clients", "sessions" }).Take(3));
     }
+
+    [Fact]
+    public void Settlement_months_and_report_ranges_follow_jalali_months()
+    {
+        var bounds = MonthlySettlementAllocation.Bounds("1403-12");
+        Assert.Equal(JalaliDate.FromParts(1403, 12, 1), bounds.Start);
+        Assert.Equal(JalaliDate.FromParts(1404, 1, 1), bounds.EndExclusive);
+        Assert.Equal(JalaliDate.FromParts(1403, 12, 30), bounds.EndEastern);
+        Assert.Equal("1403-12", MonthlySettlementAllocation.MonthKey(bounds.EndEastern));
+        Assert.Throws<ArgumentException>(() => MonthlySettlementAllocation.Bounds("1403-13"));
+        Assert.Throws<ArgumentException>(() => MonthlySettlementAllocation.Bounds("1403/01"));
+
+        var (from, to) = ReportRange.Preset("last_month", JalaliDate.FromParts(1404, 1, 15));
+        Assert.Equal((bounds.StartEastern, bounds.EndEastern), (from, to));
+        Assert.Null(ReportRange.Validate(from, to));
+        Assert.NotNull(ReportRange.Validate(to, from));
+        Assert.NotNull(ReportRange.Validate(from, null));
+        Assert.Equal("۴٫۵", PersianNumber.Trimmed(4.50m, 2));
+        Assert.Equal(1_200_000m, SessionFeeCalculator.ComputeFee(900_000m, 60, 45));
+    }
 }
