@@ -52,7 +52,7 @@ namespace ClinicManager.Data
                 "ClinicManager");
             set => _rootOverride = value;
         }
-        private static string LiveDb => Path.Combine(Root, "clinic.db");
+        internal static string LiveDb => Path.Combine(Root, "clinic.db");
         private static string ActiveMarker => Path.Combine(Root, "active_clinic.txt");
         private static string PendingMarker => Path.Combine(Root, "switch_to_clinic.txt");
 

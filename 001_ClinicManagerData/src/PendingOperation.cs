@@ -48,6 +48,14 @@ namespace ClinicManager.Data
         /// <summary>Current status of the operation</summary>
         public OperationStatus Status { get; set; } = OperationStatus.Pending;
 
+        /// <summary>The status values under the names the outbox queries use.</summary>
+        public static class Statuses
+        {
+            public const OperationStatus Pending = OperationStatus.Pending;
+            public const OperationStatus InProgress = OperationStatus.Processing;
+            public const OperationStatus Failed = OperationStatus.Failed;
+        }
+
         /// <summary>Priority for sync order (lower = higher priority)</summary>
         public int Priority { get; set; } = 0;
 
@@ -93,7 +101,8 @@ namespace ClinicManager.Data
         }
 
         /// <summary>True if this operation can be retried.</summary>
-        public bool CanRetry => RetryCount < MaxRetries && Status != OperationStatus.GaveUp;
+        // Interim: Core's OperationStatus has no GaveUp yet; Rejected (never retried) stands in.
+        public bool CanRetry => RetryCount < MaxRetries && Status != OperationStatus.Rejected;
 
         /// <summary>Exponential backoff delay for retry (in seconds).</summary>
         public TimeSpan GetNextRetryDelay()

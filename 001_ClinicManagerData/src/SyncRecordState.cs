@@ -1,4 +1,3 @@
-using ClinicManager.Core.Entities;
 using ClinicManager.Core.Sync;
 
 namespace ClinicManager.Data;

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -7,6 +8,8 @@ namespace ClinicManager.Data.Migrations;
 /// <summary>
 /// Adds a nullable ClinicId to Users, so rows already present stay valid with no value filled in.
 /// </summary>
+[DbContext(typeof(ClinicDbContext))]
+[Migration("20260301090000_AddClinicIdToUsers")]
 public class AddClinicIdToUsers : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)

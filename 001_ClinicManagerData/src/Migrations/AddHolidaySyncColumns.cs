@@ -1,4 +1,5 @@
 using System;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -8,6 +9,8 @@ namespace ClinicManager.Data.Migrations;
 /// <summary>
 /// AddHolidaySyncColumns
 /// </summary>
+[DbContext(typeof(ClinicDbContext))]
+[Migration("20260301090300_AddHolidaySyncColumns")]
 public class AddHolidaySyncColumns : Migration
 {
     /// <inheritdoc />

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -7,6 +8,8 @@ namespace ClinicManager.Data.Migrations;
 /// <summary>
 /// AddPaymentRefundedAmount
 /// </summary>
+[DbContext(typeof(ClinicDbContext))]
+[Migration("20260301090200_AddPaymentRefundedAmount")]
 public class AddPaymentRefundedAmount : Migration
 {
     /// <inheritdoc />
