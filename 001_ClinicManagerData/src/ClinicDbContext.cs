@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using ClinicManager.Core.Models;
 using ClinicManager.Core.Sync;
 using Microsoft.EntityFrameworkCore;
@@ -86,6 +87,17 @@ public class ClinicDbContext : DbContext
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         base.OnModelCreating(modelBuilder);
+
+        // Text a new row leaves unset (null) is stored as NULL, as the migrations and the raw
+        // schema scripts declare such columns; text that starts with a value is required.
+        foreach (var entity in modelBuilder.Model.GetEntityTypes())
+        {
+            var blank = entity.ClrType.GetConstructor(Type.EmptyTypes) is null ? null : Activator.CreateInstance(entity.ClrType);
+            foreach (var property in entity.GetProperties())
+                if (!property.ClrType.IsValueType && property.PropertyInfo is { } info && !property.IsKey()
+                    && !info.IsDefined(typeof(RequiredAttribute), true) && (blank is null || info.GetValue(blank) is null))
+                    property.IsNullable = true;
+        }
 
         // Every synced row is found by its LocalId, which is unique per table, as in the raw
         // schema scripts.
