@@ -59,4 +59,43 @@ public class ClinicDatabaseTests
             Directory.Delete(root, recursive: true);
         }
     }
+
+    [Fact]
+    public void SwitchingClinicsParksTheLiveDatabaseAndRestoresItOnTheWayBack()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "clinic-ws-" + Guid.NewGuid().ToString("N"));
+        ClinicWorkspace.Root = root;
+        try
+        {
+            ClinicDatabase.OpenWorkspace();
+            using (var db = Open())
+            {
+                db.Users.Add(new User { Username = "owner", ClinicId = 1 });
+                db.Clients.Add(new Client { FirstName = "مراجع", Phone = "09120000001" });
+                db.SaveChanges();
+            }
+            SqliteConnection.ClearAllPools();
+            Assert.True(ClinicWorkspace.NeedsSwitch(2));
+
+            // Each start after a request: clinic 2 gets a fresh file, then clinic 1 gets its own back.
+            ClinicWorkspace.RequestSwitch(2);
+            var toSecond = ClinicDatabase.OpenWorkspace();
+            Assert.Equal((true, (int?)1, 2, false), (toSecond!.Switched, toSecond.From, toSecond.To, toSecond.RestoredExisting));
+            Assert.True(File.Exists(ClinicWorkspace.ParkedDatabasePath("1")));
+            using (var db = Open()) Assert.Empty(db.Clients);
+            SqliteConnection.ClearAllPools();
+
+            ClinicWorkspace.RequestSwitch(1);
+            var back = ClinicDatabase.OpenWorkspace();
+            Assert.True(back!.RestoredExisting);
+            Assert.Equal(1, ClinicWorkspace.ActiveClinicId);
+            using (var db = Open()) Assert.Equal("مراجع", db.Clients.Single().FirstName);
+        }
+        finally
+        {
+            ClinicWorkspace.Root = null;
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(root, recursive: true);
+        }
+    }
 }
