@@ -1,0 +1,101 @@
+using ClinicManager.Core.Models;
+using ClinicManager.Data;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+
+namespace ClinicManager.Tests.Data;
+
+public class ClinicDatabaseTests
+{
+    private static ClinicDbContext Open()
+    {
+        var options = new DbContextOptionsBuilder<ClinicDbContext>();
+        ClinicDatabase.Configure(options);
+        return new ClinicDbContext(options.Options);
+    }
+
+    [Fact]
+    public void StartCreatesTheWorkspaceDatabaseStoresRowsAndOpensItAgain()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "clinic-ws-" + Guid.NewGuid().ToString("N"));
+        ClinicWorkspace.Root = root;
+        try
+        {
+            Assert.Null(ClinicDatabase.OpenWorkspace());
+            Assert.True(File.Exists(ClinicDbContext.GetDatabasePath()));
+
+            using (var db = Open())
+            {
+                var clinic = new Clinic { Name = "کلینیک آزمون" };
+                var client = new Client { FirstName = "سارا", LastName = "احمدی", Phone = "09120000000" };
+                db.Clinics.Add(clinic);
+                db.Clients.Add(client);
+                db.SaveChanges();
+                db.Appointments.Add(new Appointment
+                {
+                    ClientId = client.Id, TherapistId = 1, AppointmentDate = new DateTime(2026, 12, 14),
+                    StartTime = TimeSpan.FromHours(10), EndTime = TimeSpan.FromHours(10.75), Status = "scheduled"
+                });
+                db.SaveChanges();
+            }
+
+            // A second start on the same file applies nothing new and finds the rows.
+            Assert.Null(ClinicDatabase.OpenWorkspace());
+            using (var db = Open())
+            {
+                Assert.Equal("کلینیک آزمون", db.Clinics.Single().Name);
+                var client = db.Clients.Single();
+                Assert.Equal("سارا احمدی", client.FullName);
+                var appointment = db.Appointments.Single();
+                Assert.Equal(client.Id, appointment.ClientId);
+                Assert.Equal(TimeSpan.FromHours(10), appointment.StartTime);
+                Assert.Equal(30m, db.Clinics.Single().DefaultClinicSharePercent);
+            }
+        }
+        finally
+        {
+            ClinicWorkspace.Root = null;
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void SwitchingClinicsParksTheLiveDatabaseAndRestoresItOnTheWayBack()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "clinic-ws-" + Guid.NewGuid().ToString("N"));
+        ClinicWorkspace.Root = root;
+        try
+        {
+            ClinicDatabase.OpenWorkspace();
+            using (var db = Open())
+            {
+                db.Users.Add(new User { Username = "owner", ClinicId = 1 });
+                db.Clients.Add(new Client { FirstName = "مراجع", Phone = "09120000001" });
+                db.SaveChanges();
+            }
+            SqliteConnection.ClearAllPools();
+            Assert.True(ClinicWorkspace.NeedsSwitch(2));
+
+            // Each start after a request: clinic 2 gets a fresh file, then clinic 1 gets its own back.
+            ClinicWorkspace.RequestSwitch(2);
+            var toSecond = ClinicDatabase.OpenWorkspace();
+            Assert.Equal((true, (int?)1, 2, false), (toSecond!.Switched, toSecond.From, toSecond.To, toSecond.RestoredExisting));
+            Assert.True(File.Exists(ClinicWorkspace.ParkedDatabasePath("1")));
+            using (var db = Open()) Assert.Empty(db.Clients);
+            SqliteConnection.ClearAllPools();
+
+            ClinicWorkspace.RequestSwitch(1);
+            var back = ClinicDatabase.OpenWorkspace();
+            Assert.True(back!.RestoredExisting);
+            Assert.Equal(1, ClinicWorkspace.ActiveClinicId);
+            using (var db = Open()) Assert.Equal("مراجع", db.Clients.Single().FirstName);
+        }
+        finally
+        {
+            ClinicWorkspace.Root = null;
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(root, recursive: true);
+        }
+    }
+}
