@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
-using ClinicManager.Core.Services;
 using ClinicManager.Core.Security;
 using ClinicManager.Api.Resilience;
 using Microsoft.Extensions.Logging.Abstractions;

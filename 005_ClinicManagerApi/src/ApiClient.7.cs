@@ -3,10 +3,8 @@ using System.Net.Http.Json;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using ClinicManager.Core;
-using ClinicManager.Core.Data;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
-using ClinicManager.Core.Resilience;
 
 namespace ClinicManager.Api;
 

@@ -1,12 +1,8 @@
 using ClinicManager.Api.Resilience;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
-using ClinicManager.Core.Models.DesktopSync;
-using ClinicManager.Core.Models.DesktopSync.Envelope;
-using ClinicManager.Core.Models.Dtos;
 using ClinicManager.Core.Money;
 using ClinicManager.Core.Security;
-using ClinicManager.Core.Services.DesktopSync.Envelope;
 using Microsoft.Extensions.Logging;
 using System.Buffers;
 using System.Diagnostics;
