@@ -20,13 +20,11 @@ namespace ClinicManager.Api
     public class ConflictResolutionRequest
     {
         public string Resolution { get; set; } = string.Empty;
-        public string? Notes { get; set; }
     }
 
     public class ConflictResolutionResponse
     {
         public bool Success { get; set; }
-        public string? Message { get; set; }
     }
 
     public class BackupListResponse

@@ -18,8 +18,6 @@ namespace ClinicManager.Api.Resilience
         private readonly ILogger? _logger;
         private readonly ResiliencePipeline<HttpResponseMessage> _pipeline;
         private readonly CircuitBreakerStateProvider _circuitState = new();
-        private long _retries;
-        private long _timeouts;
 
         public event EventHandler<RetryEventArgs>? OnRetry;
         public event EventHandler<CircuitBreakerEventArgs>? OnCircuitStateChanged;
@@ -46,7 +44,6 @@ namespace ClinicManager.Api.Resilience
                         _options.RetryMaxDelaySeconds))),
                     OnRetry = args =>
                     {
-                        Interlocked.Increment(ref _retries);
                         var e = new RetryEventArgs(args.AttemptNumber + 1, args.RetryDelay,
                             args.Outcome.Exception, args.Outcome.Result?.StatusCode);
                         if (_options.EnableLogging)
@@ -74,7 +71,6 @@ namespace ClinicManager.Api.Resilience
                     Timeout = TimeSpan.FromSeconds(_options.TimeoutSeconds),
                     OnTimeout = args =>
                     {
-                        Interlocked.Increment(ref _timeouts);
                         if (_options.EnableLogging)
                             _logger?.LogWarning("API call timed out after {Timeout}s", args.Timeout.TotalSeconds);
                         OnTimeout?.Invoke(this, new TimeoutEventArgs(args.Timeout));
@@ -121,9 +117,7 @@ namespace ClinicManager.Api.Resilience
                 Polly.CircuitBreaker.CircuitState.Open or Polly.CircuitBreaker.CircuitState.Isolated => CircuitState.Open,
                 Polly.CircuitBreaker.CircuitState.HalfOpen => CircuitState.HalfOpen,
                 _ => CircuitState.Closed
-            },
-            TotalRetries = Interlocked.Read(ref _retries),
-            TotalTimeouts = Interlocked.Read(ref _timeouts)
+            }
         };
     }
 
@@ -131,9 +125,6 @@ namespace ClinicManager.Api.Resilience
     public class ResilienceStatus
     {
         public CircuitState CircuitState { get; init; }
-        public long TotalRetries { get; init; }
-        public long TotalTimeouts { get; init; }
-        public bool IsAvailable => CircuitState != CircuitState.Open;
     }
 
     public class RetryEventArgs : EventArgs
