@@ -200,7 +200,7 @@ namespace ClinicManager.Services
                 if (appointment.LocalId == Guid.Empty) appointment.LocalId = Guid.NewGuid();
                 // New rows are marked pending so the sync queue pushes them; Version starts at 1
                 // for a freshly created booking.
-                appointment.SyncStatus = SyncStatus.PendingUpdate;
+                appointment.SyncStatus = SyncStatus.Pending;
                 appointment.CreatedAt = ClinicClock.Now; appointment.UpdatedAt = ClinicClock.Now;
                 appointment.Version = 1;
 
@@ -224,7 +224,7 @@ namespace ClinicManager.Services
 
             // Unlike CreateAsync, LocalId is always replaced here, so a reused object gets a fresh
             // identity and is queued as a separate booking.
-            appointment.LocalId = Guid.NewGuid(); appointment.SyncStatus = SyncStatus.PendingUpdate;
+            appointment.LocalId = Guid.NewGuid(); appointment.SyncStatus = SyncStatus.Pending;
             appointment.CreatedAt = ClinicClock.Now; appointment.UpdatedAt = ClinicClock.Now;
             appointment.Version = 1;
 

@@ -236,7 +236,7 @@ internal static class BookingCorrections
         if (operation == OperationType.Delete) row.IsDeleted = true;
         row.Version++;
         row.UpdatedAt = ClinicClock.Now;
-        row.SyncStatus = SyncStatus.PendingSync;
+        row.SyncStatus = SyncStatus.Pending;
         // Rows without a LocalId get one so the queued operation can be matched on sync.
         if (row.LocalId == Guid.Empty) row.LocalId = Guid.NewGuid();
         if (enqueue)

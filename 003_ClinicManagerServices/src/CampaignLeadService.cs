@@ -179,7 +179,7 @@ public class CampaignLeadService : ICampaignLeadService
                     CreatedAt = ClinicClock.Now,
                     UpdatedAt = ClinicClock.Now,
                     LocalId = Guid.NewGuid(),
-                    SyncStatus = SyncStatus.Modified,
+                    SyncStatus = SyncStatus.Pending,
                     Version = 1
                 };
                 db.WorkshopParticipants.Add(existing);
@@ -232,7 +232,7 @@ public class CampaignLeadService : ICampaignLeadService
                     CreatedAt = ClinicClock.Now,
                     UpdatedAt = ClinicClock.Now,
                     LocalId = Guid.NewGuid(),
-                    SyncStatus = SyncStatus.Modified,
+                    SyncStatus = SyncStatus.Pending,
                     Version = 1
                 };
                 db.Clients.Add(found);
@@ -359,7 +359,7 @@ public class CampaignLeadService : ICampaignLeadService
     private async Task QueueLeadUpdateAsync(ClinicDbContext db, LandingLead lead)
     {
         lead.UpdatedAt = ClinicClock.Now;
-        lead.SyncStatus = SyncStatus.Modified;
+        lead.SyncStatus = SyncStatus.Pending;
         // Each queued change raises Version by one, so a lead saved twice offline carries two
         // increments.
         lead.Version++;

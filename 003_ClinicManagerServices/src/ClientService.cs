@@ -215,7 +215,7 @@ public class ClientService : IClientService
         // Every create gets a new LocalId and starts at Version 1 as PendingUpload. Any LocalId or
         // Version the caller set is discarded.
         client.LocalId = Guid.NewGuid();
-        client.SyncStatus = SyncStatus.PendingUpload;
+        client.SyncStatus = SyncStatus.Pending;
         client.CreatedAt = ClinicClock.Now;
         client.UpdatedAt = ClinicClock.Now;
         client.Version = 1;

@@ -66,7 +66,7 @@ public partial class ClinicExpenseService : IClinicExpenseService
         // A LocalId supplied by the caller is kept, so saving the same expense again reuses its
         // sync identity instead of making a second one.
         expense.LocalId = expense.LocalId == Guid.Empty ? Guid.NewGuid() : expense.LocalId;
-        expense.SyncStatus = SyncStatus.PendingCreate;
+        expense.SyncStatus = SyncStatus.Pending;
         expense.CreatedAt = ClinicClock.Now;
         expense.UpdatedAt = ClinicClock.Now;
         expense.Version = 1;

@@ -108,7 +108,7 @@ public class RefundService : IRefundService
             RequestedAt = ClinicClock.Now,
             PaidAt = ClinicClock.Now,
             LocalId = Guid.NewGuid(),
-            SyncStatus = SyncStatus.Modified,
+            SyncStatus = SyncStatus.Pending,
             CreatedAt = ClinicClock.Now,
             UpdatedAt = ClinicClock.Now,
             Version = 1
@@ -137,7 +137,7 @@ public class RefundService : IRefundService
             RequestedAt = ClinicClock.Now,
             PaidAt = ClinicClock.Now,
             LocalId = Guid.NewGuid(),
-            SyncStatus = SyncStatus.Modified,
+            SyncStatus = SyncStatus.Pending,
             CreatedAt = ClinicClock.Now,
             UpdatedAt = ClinicClock.Now,
             Version = 1
@@ -149,7 +149,7 @@ public class RefundService : IRefundService
     public async Task<Refund> CreateManualAsync(Refund refund)
     {
         refund.LocalId = Guid.NewGuid();
-        refund.SyncStatus = SyncStatus.Modified;
+        refund.SyncStatus = SyncStatus.Pending;
         refund.RequestedAt = ClinicClock.Now;
 
         if (string.IsNullOrWhiteSpace(refund.Status))
@@ -439,7 +439,7 @@ public class RefundService : IRefundService
         // still the default.
         if (payment.LocalId == default)
             payment.LocalId = Guid.NewGuid();
-        payment.SyncStatus = SyncStatus.Modified;
+        payment.SyncStatus = SyncStatus.Pending;
         payment.Version++;
 
         // The sync operation is queued on the same context and saved in the same SaveChangesAsync

@@ -114,7 +114,7 @@ namespace ClinicManager.Services
             }
 
             room.LocalId = Guid.NewGuid();
-            room.SyncStatus = SyncStatus.PendingCreate;
+            room.SyncStatus = SyncStatus.Pending;
             room.CreatedAt = ClinicClock.Now;
             room.UpdatedAt = ClinicClock.Now;
             room.Version = 1;

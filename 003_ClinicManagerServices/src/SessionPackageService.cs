@@ -135,7 +135,7 @@ public partial class SessionPackageService : ISessionPackageService
     public async Task<SessionPackage> CreateAsync(SessionPackage package)
     {
         package.LocalId = Guid.NewGuid();
-        package.SyncStatus = SyncStatus.PendingCreate;
+        package.SyncStatus = SyncStatus.Pending;
         package.CreatedAt = ClinicClock.Now;
         package.UpdatedAt = ClinicClock.Now;
         package.Version = 1;
@@ -266,7 +266,7 @@ public partial class SessionPackageService : ISessionPackageService
             PaymentType = paymentType,
             Amount = savedPayment.FinalAmount,
             LocalId = Guid.NewGuid(),
-            SyncStatus = SyncStatus.PendingCreate,
+            SyncStatus = SyncStatus.Pending,
             CreatedAt = ClinicClock.Now,
             UpdatedAt = ClinicClock.Now,
             Version = 1,

@@ -222,7 +222,7 @@ public class SessionService : ISessionService
 
         await ValidateDiscountBearerAsync(session);
         session.LocalId = Guid.NewGuid();
-        session.SyncStatus = SyncStatus.PendingCreate;
+        session.SyncStatus = SyncStatus.Pending;
         session.CreatedAt = ClinicClock.Now;
         session.UpdatedAt = ClinicClock.Now;
         session.Version = 1;
@@ -637,7 +637,7 @@ public class SessionService : ISessionService
         }
 
         if (existing != null) { settings.Id = existing.Id; settings.LocalId = existing.LocalId; settings.Version = existing.Version; }
-        else { settings.LocalId = Guid.NewGuid(); settings.SyncStatus = SyncStatus.PendingCreate; settings.Version = 1; }
+        else { settings.LocalId = Guid.NewGuid(); settings.SyncStatus = SyncStatus.Pending; settings.Version = 1; }
 
         settings.UpdatedAt = ClinicClock.Now;
         var saved = await _offlineFirst.SaveAndQueueAsync(settings, existing == null ? OperationType.Create : OperationType.Update);

@@ -102,7 +102,7 @@ public class SmsService : ISmsService
             if (appt.LocalId == Guid.Empty) appt.LocalId = Guid.NewGuid();
             // Marking as Update and bumping Version lets sync treat this change as newer than any
             // copy the backend already holds.
-            appt.SyncStatus = SyncStatus.Update;
+            appt.SyncStatus = SyncStatus.Pending;
             appt.Version += 1;
             // The operation is queued on the same context before SaveChanges, so the flag change
             // and its sync entry are saved together. Without an offline-first service, only the

@@ -62,7 +62,7 @@ public class WorkshopService : IWorkshopService
         category.CreatedAt = ClinicClock.Now;
         category.UpdatedAt = ClinicClock.Now;
         category.LocalId = Guid.NewGuid();
-        category.SyncStatus = SyncStatus.PendingUpload;
+        category.SyncStatus = SyncStatus.Pending;
         category.Version = 1;
 
         // The entity and its queued sync operation are added to the same context and saved in one
@@ -101,7 +101,7 @@ public class WorkshopService : IWorkshopService
             existing.IsActive = category.IsActive;
             existing.SortOrder = category.SortOrder;
             existing.UpdatedAt = ClinicClock.Now;
-            existing.SyncStatus = SyncStatus.PendingUpload;
+            existing.SyncStatus = SyncStatus.Pending;
             existing.Version++;
 
             if (_offlineFirst is not null)
@@ -129,7 +129,7 @@ public class WorkshopService : IWorkshopService
             // Categories are soft-deleted with no check for workshops that still reference them.
             category.IsDeleted = true;
             category.UpdatedAt = ClinicClock.Now;
-            category.SyncStatus = SyncStatus.PendingUpload;
+            category.SyncStatus = SyncStatus.Pending;
             category.Version++;
 
             if (_offlineFirst is not null)
@@ -282,7 +282,7 @@ public class WorkshopService : IWorkshopService
         workshop.CreatedAt = ClinicClock.Now;
         workshop.UpdatedAt = ClinicClock.Now;
         workshop.LocalId = Guid.NewGuid();
-        workshop.SyncStatus = SyncStatus.PendingUpload;
+        workshop.SyncStatus = SyncStatus.Pending;
         workshop.Version = 1;
 
         await _writeGate.RunAsync(async () =>
@@ -370,7 +370,7 @@ public class WorkshopService : IWorkshopService
             existing.Materials = workshop.Materials;
             existing.ImageUrl = workshop.ImageUrl;
             existing.UpdatedAt = ClinicClock.Now;
-            existing.SyncStatus = SyncStatus.PendingUpload;
+            existing.SyncStatus = SyncStatus.Pending;
             existing.Version++;
 
             if (_offlineFirst is not null)
@@ -408,7 +408,7 @@ public class WorkshopService : IWorkshopService
 
             workshop.IsDeleted = true;
             workshop.UpdatedAt = ClinicClock.Now;
-            workshop.SyncStatus = SyncStatus.PendingUpload;
+            workshop.SyncStatus = SyncStatus.Pending;
             workshop.Version++;
 
             if (_offlineFirst is not null)
@@ -474,7 +474,7 @@ public class WorkshopService : IWorkshopService
         session.CreatedAt = ClinicClock.Now;
         session.UpdatedAt = ClinicClock.Now;
         session.LocalId = Guid.NewGuid();
-        session.SyncStatus = SyncStatus.PendingUpload;
+        session.SyncStatus = SyncStatus.Pending;
         session.Version = 1;
 
         await _writeGate.RunAsync(async () =>
@@ -511,7 +511,7 @@ public class WorkshopService : IWorkshopService
             existing.Status = session.Status;
             existing.Notes = session.Notes;
             existing.UpdatedAt = ClinicClock.Now;
-            existing.SyncStatus = SyncStatus.PendingUpload;
+            existing.SyncStatus = SyncStatus.Pending;
             existing.Version++;
 
             if (_offlineFirst is not null)
@@ -537,7 +537,7 @@ public class WorkshopService : IWorkshopService
 
             session.IsDeleted = true;
             session.UpdatedAt = ClinicClock.Now;
-            session.SyncStatus = SyncStatus.PendingUpload;
+            session.SyncStatus = SyncStatus.Pending;
             session.Version++;
 
             if (_offlineFirst is not null)
@@ -601,7 +601,7 @@ public class WorkshopService : IWorkshopService
                         CreatedAt = ClinicClock.Now,
                         UpdatedAt = ClinicClock.Now,
                         LocalId = Guid.NewGuid(),
-                        SyncStatus = SyncStatus.PendingUpload,
+                        SyncStatus = SyncStatus.Pending,
                         Version = 1
                     };
 
@@ -732,7 +732,7 @@ public class WorkshopService : IWorkshopService
             participant.CreatedAt = ClinicClock.Now;
             participant.UpdatedAt = ClinicClock.Now;
             participant.LocalId = Guid.NewGuid();
-            participant.SyncStatus = SyncStatus.PendingUpload;
+            participant.SyncStatus = SyncStatus.Pending;
             participant.Version = 1;
 
             db.WorkshopParticipants.Add(participant);
@@ -798,7 +798,7 @@ public class WorkshopService : IWorkshopService
             existing.RegistrationDate = participant.RegistrationDate;
             existing.Notes = participant.Notes;
             existing.UpdatedAt = ClinicClock.Now;
-            existing.SyncStatus = SyncStatus.PendingUpload;
+            existing.SyncStatus = SyncStatus.Pending;
             existing.Version++;
 
             if (_offlineFirst is not null)
@@ -832,7 +832,7 @@ public class WorkshopService : IWorkshopService
 
             participant.IsDeleted = true;
             participant.UpdatedAt = ClinicClock.Now;
-            participant.SyncStatus = SyncStatus.PendingUpload;
+            participant.SyncStatus = SyncStatus.Pending;
             participant.Version++;
 
             if (_offlineFirst is not null)
@@ -869,7 +869,7 @@ public class WorkshopService : IWorkshopService
             participant.PaymentStatus = status;
             participant.AmountPaid = amountPaid;
             participant.UpdatedAt = ClinicClock.Now;
-            participant.SyncStatus = SyncStatus.PendingUpload;
+            participant.SyncStatus = SyncStatus.Pending;
             participant.Version++;
 
             if (_offlineFirst is not null)
@@ -916,7 +916,7 @@ public class WorkshopService : IWorkshopService
             participant.CertificateStatus = CertificateStatus.Issued;
             participant.CertificateDate = ClinicClock.Now;
             participant.UpdatedAt = ClinicClock.Now;
-            participant.SyncStatus = SyncStatus.PendingUpload;
+            participant.SyncStatus = SyncStatus.Pending;
             participant.Version++;
 
             if (_offlineFirst is not null)
@@ -965,7 +965,7 @@ public class WorkshopService : IWorkshopService
             p.CertificateNumber = trimmed;
             p.CertificateDate = certificateDate;
             p.UpdatedAt = ClinicClock.Now;
-            p.SyncStatus = SyncStatus.PendingUpload;
+            p.SyncStatus = SyncStatus.Pending;
             p.Version++;
 
             if (_offlineFirst is not null)
@@ -992,7 +992,7 @@ public class WorkshopService : IWorkshopService
             // number. Revocation is allowed from any status.
             participant.CertificateStatus = CertificateStatus.Revoked;
             participant.UpdatedAt = ClinicClock.Now;
-            participant.SyncStatus = SyncStatus.PendingUpload;
+            participant.SyncStatus = SyncStatus.Pending;
             participant.Version++;
 
             if (_offlineFirst is not null)
@@ -1085,7 +1085,7 @@ public class WorkshopService : IWorkshopService
                 existing.CheckOutTime = attendance.CheckOutTime;
                 existing.Notes = attendance.Notes;
                 existing.UpdatedAt = ClinicClock.Now;
-                existing.SyncStatus = SyncStatus.PendingUpload;
+                existing.SyncStatus = SyncStatus.Pending;
                 existing.Version++;
 
                 if (_offlineFirst is not null)
@@ -1097,7 +1097,7 @@ public class WorkshopService : IWorkshopService
             attendance.CreatedAt = ClinicClock.Now;
             attendance.UpdatedAt = ClinicClock.Now;
             attendance.LocalId = Guid.NewGuid();
-            attendance.SyncStatus = SyncStatus.PendingUpload;
+            attendance.SyncStatus = SyncStatus.Pending;
             attendance.Version = 1;
 
             db.WorkshopAttendances.Add(attendance);
