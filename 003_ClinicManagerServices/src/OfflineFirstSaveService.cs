@@ -449,12 +449,15 @@ public sealed class OfflineFirstSaveService : IOfflineFirstService
             }
             await db.SaveChangesAsync();
 
-            // A row counts as synced once no other change of it is left in the queue.
+            // A row counts as synced once no other change of it is left in the queue. A row the
+            // server has never sent back still carries its local id; it stays pending until the
+            // pull brings the server's id for it.
             foreach (var op in completed)
             {
                 if (await db.Set<PendingOperation>().AnyAsync(p => p.LocalId == op.LocalId && p.Status != OperationStatus.Completed))
                     continue;
-                if (EntityTypeFor(db, op.EntityType) is { } type && await FindAsync(db, type.ClrType, op.LocalId, null, track: true) is { } row)
+                if (EntityTypeFor(db, op.EntityType) is { } type
+                    && await FindAsync(db, type.ClrType, op.LocalId, null, track: true) is { LastSyncedAt: not null } row)
                 {
                     row.SyncStatus = SyncStatus.Synced;
                     row.LastSyncedAt = now;
