@@ -54,13 +54,13 @@ public sealed class TolerantEnumConverter : JsonConverterFactory
                 && (string.Equals(name, "waitlist", StringComparison.OrdinalIgnoreCase)
                     || string.Equals(name, "waitlisted", StringComparison.OrdinalIgnoreCase)))
             {
-                return (T)(object)ParticipantStatus.Waitlisted;
+                return (T)(object)ParticipantStatus.Waitlist;
             }
             if (typeof(T) == typeof(CertificateStatus)
                 && (string.Equals(name, "not_eligible", StringComparison.OrdinalIgnoreCase)
                     || string.Equals(name, "not_issued", StringComparison.OrdinalIgnoreCase)))
             {
-                return (T)(object)CertificateStatus.NotEligible;
+                return (T)(object)CertificateStatus.NotIssued;
             }
             if (typeof(T) == typeof(CertificateStatus)
                 && string.Equals(name, "delivered", StringComparison.OrdinalIgnoreCase))
@@ -71,7 +71,7 @@ public sealed class TolerantEnumConverter : JsonConverterFactory
             {
                 if (string.Equals(name, "open", StringComparison.OrdinalIgnoreCase))
                 {
-                    return (T)(object)WorkshopStatus.RegistrationOpen;
+                    return (T)(object)WorkshopStatus.Published;
                 }
                 if (string.Equals(name, "in_progress", StringComparison.OrdinalIgnoreCase))
                 {
@@ -79,7 +79,7 @@ public sealed class TolerantEnumConverter : JsonConverterFactory
                 }
                 if (string.Equals(name, "planned", StringComparison.OrdinalIgnoreCase))
                 {
-                    return (T)(object)WorkshopStatus.Planning;
+                    return (T)(object)WorkshopStatus.Draft;
                 }
             }
 
