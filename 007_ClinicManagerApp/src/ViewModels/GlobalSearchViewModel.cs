@@ -377,17 +377,6 @@ namespace ClinicManager.App.ViewModels
     }
 
     /// <summary>
-    /// Type of search result
-    /// </summary>
-    public enum SearchResultType
-    {
-        Header,
-        Client,
-        Appointment,
-        Session
-    }
-
-    /// <summary>
     /// Extension method for collection search
     /// </summary>
     public static class ObservableCollectionExtensions
