@@ -13,6 +13,7 @@ using ClinicManager.App.Views.Shared;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Data;
 using ClinicManager.Infrastructure.Services;
+using ClinicManager.Services.Pos;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -225,9 +226,9 @@ public partial class App
     }
 
     /// <summary>
-    /// Work that runs for the whole session: licence refresh and expiry lock, token refresh and
-    /// the inactivity timeout. Sync, notifications and session-expiry recovery are started by
-    /// MainWindow itself.
+    /// Work that runs for the whole session: licence refresh and expiry lock, token refresh, the
+    /// inactivity timeout and the card reader. Sync, notifications and session-expiry recovery
+    /// are started by MainWindow itself.
     /// </summary>
     private void StartBackgroundWork()
     {
@@ -251,6 +252,25 @@ public partial class App
         EventManager.RegisterClassHandler(typeof(Window), UIElement.PreviewMouseDownEvent,
             new MouseButtonEventHandler((_, _) => RegisterUserActivity()));
         _sessionTimeout.Start();
+
+        _ = StartPosAsync();
+    }
+
+    /// <summary>
+    /// Connects the card reader from the saved settings; without one, or when it cannot be
+    /// reached, the program runs without it.
+    /// </summary>
+    private async Task StartPosAsync()
+    {
+        try
+        {
+            var settings = await GetService<ISettingsService>().LoadAsync();
+            await PosBootstrapper.ConfigureAndMaybeStartAsync(GetService<IPosService>(), settings, _logger);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "POS start skipped");
+        }
     }
 
     /// <summary>A timeout stops the service; the next activity (at sign-in) starts it again.</summary>
