@@ -150,7 +150,7 @@ public partial class ClinicSetupView : Window
 
             // The clinic record is saved first; a failure here stops before any working days are
             // written.
-            var result = await _clinicService.SaveClinicAsync(clinic, establishHome: true);
+            var result = await _clinicService.SaveClinicAsync(clinic, queueForSync: true);
 
             if (!result.Success)
             {
