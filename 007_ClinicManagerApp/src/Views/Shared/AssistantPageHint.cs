@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Windows;
-using ClinicManager.Core.Entities;
 using ClinicManager.Core.Help;
 using ClinicManager.Core.Sync;
 
