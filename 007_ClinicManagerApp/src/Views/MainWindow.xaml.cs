@@ -21,7 +21,6 @@ using ClinicManager.App.Helpers;
 using ClinicManager.App.Services;
 using ClinicManager.Api;
 using ClinicManager.Core.Help;
-using ClinicManager.Core.Services;
 using ClinicManager.Core.Enums;
 
 namespace ClinicManager.App.Views
