@@ -68,8 +68,9 @@ public partial class App
 
         try
         {
-            // Must run before anything opens the database: it moves database files.
-            var switchOutcome = ClinicWorkspace.ApplyPendingSwitch();
+            // A pending clinic switch moves database files, so it runs before anything opens the
+            // database; then the live database is created or migrated and repaired.
+            var switchOutcome = ClinicDatabase.OpenWorkspace();
             if (switchOutcome is not null)
                 _logger.LogInformation("Clinic workspace switched from {From} to {To} (restored: {Restored})",
                     switchOutcome.From, switchOutcome.To, switchOutcome.RestoredExisting);
@@ -78,8 +79,6 @@ public partial class App
 
             if (switchOutcome is not null)
                 ClinicSwitchService.CompleteSwitch(GetService<ICredentialStorage>(), switchOutcome);
-
-            PrepareDatabase();
 
             ThemeManager.LoadSavedTheme();
 
@@ -100,14 +99,6 @@ public partial class App
             MessageDialog.ShowError(UserFacingError.Safe(ex, "برنامه باز نشد. جزئیات در پوشه گزارش‌ها ثبت شد."), "خطا در شروع برنامه");
             Shutdown(1);
         }
-    }
-
-    /// <summary>
-    /// DATABASE — creates, migrates and repairs the local database through the Data part's start
-    /// entry point (being written in 001); called here once it exists.
-    /// </summary>
-    private void PrepareDatabase()
-    {
     }
 
     /// <summary>

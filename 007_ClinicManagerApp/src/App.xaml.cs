@@ -6,7 +6,7 @@ using System.Windows;
 namespace ClinicManager.App;
 
 /// <summary>
-/// Start of the clinic app: single instance, logging, clinic workspace switch, database, theme,
+/// Start of the clinic app: single instance, logging, clinic workspace switch and database, theme,
 /// licence gate, first setup, then LoginWindow (which opens MainWindow). The licence gate lets
 /// nothing through without a valid licence: every way out of it that is not a valid licence ends
 /// the program.
