@@ -362,13 +362,13 @@ namespace ClinicManager.App.ViewModels
         {
             return error switch
             {
-                LicenseActivationError.InvalidKey => "کلید لایسنس نامعتبر است",
-                LicenseActivationError.Expired => "لایسنس منقضی شده است",
-                LicenseActivationError.AlreadyUsed => "این لایسنس قبلاً استفاده شده است",
+                LicenseActivationError.InvalidLicenseKey => "کلید لایسنس نامعتبر است",
+                LicenseActivationError.LicenseExpired => "لایسنس منقضی شده است",
+                LicenseActivationError.LicenseAlreadyUsed => "این لایسنس قبلاً استفاده شده است",
                 LicenseActivationError.HardwareMismatch => "سخت‌افزار سیستم مطابقت ندارد",
-                LicenseActivationError.ServerConnectionFailed => "خطا در اتصال به سرور",
+                LicenseActivationError.NetworkError => "خطا در اتصال به سرور",
                 LicenseActivationError.ServerError => "خطا در سرور",
-                LicenseActivationError.FileCorrupted => "فایل لایسنس نامعتبر است",
+                LicenseActivationError.InvalidFile => "فایل لایسنس نامعتبر است",
                 LicenseActivationError.FileNotFound => "فایل لایسنس یافت نشد",
                 _ => "خطای ناشناخته"
             };
