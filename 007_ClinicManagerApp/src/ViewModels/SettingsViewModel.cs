@@ -4,8 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using ClinicManager.App.Services;
 using ClinicManager.Core.Helpers;
 using ClinicManager.Data;
-using ClinicManager.Services.Business;
-using ClinicManager.Services.Licensing;
 using Microsoft.EntityFrameworkCore;
 using CoreIntf = ClinicManager.Core.Interfaces;
 using CoreSync = ClinicManager.Core.Sync;

@@ -1,4 +1,3 @@
-using ClinicManager.App.ViewModels.Appointments;
 using ClinicManager.Core.Enums;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,5 +1,4 @@
 using ClinicManager.App.Helpers;
-using ClinicManager.Core.Constants;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Time;
 using System.Windows;
