@@ -7,6 +7,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using ClinicManager.App.Controls;
 using ClinicManager.App.Helpers;
+using ClinicManager.Core.Helpers;
 using ClinicManager.App.Services;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;

@@ -81,8 +81,8 @@ namespace ClinicManager.App.Views.Appointments
             // reload and before the grids are built, or appointments outside the old window are
             // dropped by the hour-offset checks.
             var range = CalendarLayout.HourWindow(appointments);
-            _gridStartHour = range.gridStart;
-            _gridEndHour = range.gridEnd;
+            _gridStartHour = range.Start;
+            _gridEndHour = range.End;
         }
 
         /// <summary>Translates placements onto the grid through the shared layout helper.</summary>
@@ -418,16 +418,16 @@ namespace ClinicManager.App.Views.Appointments
                 string text;
                 // When the week stays in one Shamsi month, the month and year are printed once;
                 // when it crosses a month, both month names are printed and the year is left out.
-                if (startPersian.month == endPersian.month)
+                if (startPersian.Month == endPersian.Month)
                 {
-                    var monthName = PersianCalendarHelper.GetPersianMonthName(startPersian.month);
-                    text = $"{ToPersianDigits(startPersian.day)} تا {ToPersianDigits(endPersian.day)} {monthName} {ToPersianDigits(startPersian.year)}";
+                    var monthName = PersianCalendarHelper.GetPersianMonthName(startPersian.Month);
+                    text = $"{ToPersianDigits(startPersian.Day)} تا {ToPersianDigits(endPersian.Day)} {monthName} {ToPersianDigits(startPersian.Year)}";
                 }
                 else
                 {
-                    var startMonthName = PersianCalendarHelper.GetPersianMonthName(startPersian.month);
-                    var endMonthName = PersianCalendarHelper.GetPersianMonthName(endPersian.month);
-                    text = $"{ToPersianDigits(startPersian.day)} {startMonthName} تا {ToPersianDigits(endPersian.day)} {endMonthName}";
+                    var startMonthName = PersianCalendarHelper.GetPersianMonthName(startPersian.Month);
+                    var endMonthName = PersianCalendarHelper.GetPersianMonthName(endPersian.Month);
+                    text = $"{ToPersianDigits(startPersian.Day)} {startMonthName} تا {ToPersianDigits(endPersian.Day)} {endMonthName}";
                 }
 
                 CurrentPeriodText.Text = text;
@@ -435,12 +435,12 @@ namespace ClinicManager.App.Views.Appointments
             else
             {
                 var persianDate = PersianCalendarHelper.ToPersianDate(_selectedDate);
-                var monthName = PersianCalendarHelper.GetPersianMonthName(persianDate.month);
+                var monthName = PersianCalendarHelper.GetPersianMonthName(persianDate.Month);
                 // GetPersianDayName maps DayOfWeek directly, so the day name does not depend on
                 // the Saturday week offset.
                 var dayName = GetPersianDayName(_selectedDate.DayOfWeek);
 
-                CurrentPeriodText.Text = $"{dayName} {ToPersianDigits(persianDate.day)} {monthName} {ToPersianDigits(persianDate.year)}";
+                CurrentPeriodText.Text = $"{dayName} {ToPersianDigits(persianDate.Day)} {monthName} {ToPersianDigits(persianDate.Year)}";
             }
         }
 
@@ -1628,10 +1628,10 @@ namespace ClinicManager.App.Views.Appointments
                 clientService,
                 roomService,
                 clinicService,
-                defaultDate: info.Date,
-                defaultStartTime: ResolveCellStartTime(info),
-                defaultRoomId: info.RoomId,
-                defaultTherapistId: info.TherapistId,
+                prefilledDate: info.Date,
+                prefilledTime: ResolveCellStartTime(info),
+                prefilledRoomId: info.RoomId,
+                prefilledTherapistId: info.TherapistId,
                 lockedTherapistId: lockedTherapistId);
             dialog.Owner = Window.GetWindow(this);
 

@@ -8,6 +8,7 @@ using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Scheduling;
 using Microsoft.EntityFrameworkCore;
 using ClinicManager.App.Helpers;
+using ClinicManager.Core.Helpers;
 using ClinicManager.App.Infrastructure;
 
 namespace ClinicManager.App.Views.Appointments
@@ -1432,6 +1433,34 @@ namespace ClinicManager.App.Views.Appointments
                 ShowError("خطا: " + Infrastructure.UserFacingError.Safe(ex));
                 SetLoading(false);
             }
+        }
+
+        /// <summary>
+        /// The booking the form describes: client, therapist, room, service or therapy service,
+        /// day, start and chosen length, the base fee worked out for that length, notes and the
+        /// commission origin. Only the ids are set; the service stamps status, identity and times.
+        /// </summary>
+        private Appointment BuildAppointmentFromForm(int duration, decimal baseFee, int effectiveSessionMinutes)
+        {
+            var isServiceSelected = TypeServiceRadio?.IsChecked == true && _selectedService != null;
+            var start = _selectedTime!.Value;
+            return new Appointment
+            {
+                ClientId = _selectedClient!.Id,
+                TherapistId = _selectedTherapist?.Id ?? 0,
+                RoomId = _selectedRoom?.Id,
+                ServiceId = isServiceSelected ? _selectedService!.Id : null,
+                AppointmentDate = _selectedDate!.Value.Date,
+                StartTime = start,
+                EndTime = start.Add(TimeSpan.FromMinutes(duration)),
+                DurationMinutes = duration,
+                CustomFee = baseFee,
+                // A device booking carries no therapist service contract.
+                TherapyServiceContract = isServiceSelected ? null : _selectedTherapyService?.ToContract(),
+                RegisteredBy = CommissionOriginCombo.SelectedIndex == 1 ? "therapist" : "clinic",
+                Notes = string.IsNullOrWhiteSpace(NotesTextBox.Text) ? null : NotesTextBox.Text.Trim(),
+                Status = "scheduled"
+            };
         }
 
         private async Task RecoverPosCollectionAsync(ClinicManager.Services.AppointmentPosCollectionService collections, ClinicManager.Services.AppointmentPosReview previous)

@@ -117,7 +117,7 @@ public partial class AdoptionCaseDialog : Window
         {
             Title = "گزارش پرونده فرزندخواندگی",
             Body = body,
-            LetterType = LetterType.LegalReport,
+            LetterType = LetterType.Legal,
             Priority = LetterPriority.Urgent,
             RecipientName = _case.ReferringOrganization ?? "مرجع ذی\u200Cصلاح",
             SenderName = clinic?.Name ?? "کلینیک",

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using ClinicManager.App.Helpers;
+using ClinicManager.Core.Helpers;
 using ClinicManager.App.Infrastructure;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;

@@ -22,7 +22,7 @@ namespace ClinicManager.App.Views.Payments
             InitializeComponent();
             _paymentService = paymentService;
 
-            _ = new Shared.AssistantPageHint(
+            new Shared.AssistantPageHint(
                     ClinicManager.Core.Help.HelpPageKey.PaymentEdit,
                     "ویرایش پرداخت", "payments",
                     Shared.AssistantPageHint.ConfirmedServerId(payment))

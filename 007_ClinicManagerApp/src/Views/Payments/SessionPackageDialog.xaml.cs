@@ -4,6 +4,7 @@ using System.Windows.Input;
 using MessageHelper = ClinicManager.App.Services.ToastService;
 using ClinicManager.App.Controls;
 using ClinicManager.App.Helpers;
+using ClinicManager.Core.Helpers;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
 using ClinicManager.Core.Time;
