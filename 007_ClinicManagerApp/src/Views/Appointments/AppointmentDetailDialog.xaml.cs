@@ -230,7 +230,7 @@ namespace ClinicManager.App.Views.Appointments
                 {
                     var sessionStart = _appointment.AppointmentDate.Date.Add(_appointment.StartTime);
                     var access = Core.Helpers.SessionConfidentiality.Evaluate(sessionStart, existing?.FinalizedAt, Core.Time.ClinicClock.Now);
-                    if (access != Core.Helpers.SessionConfidentiality.AccessResult.Allowed)
+                    if (access != Core.Helpers.SessionConfidentiality.AccessResult.Editable)
                     {
                         ToastService.Info(Core.Helpers.SessionConfidentiality.PersianReason(access, sessionStart));
                         return;

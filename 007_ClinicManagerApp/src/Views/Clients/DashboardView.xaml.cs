@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using ClinicManager.App.ViewModels;
 
 namespace ClinicManager.App.Views.Clients
@@ -18,7 +19,14 @@ namespace ClinicManager.App.Views.Clients
             InitializeComponent();
             _viewModel = App.Current.GetService<DashboardViewModel>();
             DataContext = _viewModel;
-            Loaded += async (_, _) => await _viewModel.LoadDataCommand.ExecuteAsync(null);
+            Loaded += async (_, _) =>
+            {
+                await _viewModel.LoadDataCommand.ExecuteAsync(null);
+                // The revenue texts are computed from the revenue figures and raise no change of
+                // their own, so they are read again once the figures are loaded.
+                foreach (var text in new[] { TodayRevenueText, WeekRevenueText, MonthRevenueText })
+                    BindingOperations.GetBindingExpression(text, TextBlock.TextProperty)?.UpdateTarget();
+            };
         }
 
         /// <summary>
