@@ -15,8 +15,8 @@ public class ClinicDbContext : DbContext
     public ClinicDbContext(DbContextOptions<ClinicDbContext> options) : base(options) { }
 
     /// <summary>
-    /// Set by the start when the local store runs without a licence record; the trial banner reads
-    /// it only when the licence service has no licence at all.
+    /// Trial flag of the local store; the trial banner reads it only when the licence service
+    /// reports no licence at all.
     /// </summary>
     public static bool IsTrialMode { get; set; }
 
