@@ -5,7 +5,6 @@ using System.Text.Json.Serialization;
 using ClinicManager.Api;
 using ClinicManager.Core.Exceptions;
 using ClinicManager.Core.Interfaces;
-using ClinicManager.Core.Models;
 using ClinicManager.Core.Security;
 using ClinicManager.Core.Sync;
 using ClinicManager.Core.Time;
@@ -25,7 +24,7 @@ namespace ClinicManager.Services;
 /// the server's answer (applied, refused, held, in conflict, failed). Server changes are pulled
 /// page by page and applied, except where a local change to the same row is still on its way.
 /// </summary>
-public sealed class OfflineFirstSaveService : IOfflineFirstService
+public sealed partial class OfflineFirstSaveService : IOfflineFirstService
 {
     private const int BatchSize = 100;
     private const string PullApplyFailed = "PULL_APPLY_FAILED";
@@ -163,7 +162,9 @@ public sealed class OfflineFirstSaveService : IOfflineFirstService
             // Discounts and receipt shares are validated and completed for the whole batch first,
             // so one invalid row refuses all of it.
             var staged = new HashSet<ISyncable>(ReferenceEqualityComparer.Instance);
-            foreach (var write in await DiscountReceiptContext.PrepareWritesAsync(db, input))
+            Task<List<SyncWrite>>? prepared = null;
+            PrepareReceipts(db, input, ref prepared);
+            foreach (var write in prepared is null ? input : await prepared)
             {
                 if (!staged.Add(write.Entity)) continue;
                 await StageAsync(db, write.Entity, write.Operation);
@@ -618,36 +619,17 @@ public sealed class OfflineFirstSaveService : IOfflineFirstService
         row.Version = change.Version;
         row.SyncStatus = SyncStatus.Synced;
         row.LastSyncedAt = ClinicClock.Now;
-        switch (row)
-        {
-            case Payment p:
-                p.DiscountBearer = DiscountReceiptContext.ReadBearer(change.Data, p.DiscountBearer);
-                DiscountReceiptContext.AcceptServerReceipt(p, change.Data);
-                break;
-            case Appointment a:
-                a.DiscountBearer = DiscountReceiptContext.ReadBearer(change.Data, a.DiscountBearer);
-                break;
-            case Session s:
-                s.DiscountBearer = DiscountReceiptContext.ReadBearer(change.Data, s.DiscountBearer);
-                // A linked session that never took its appointment's discount is repaired here and
-                // the repair goes back to the server.
-                if (!s.IsDeleted && s.AppointmentId is int aid
-                    && await db.Appointments.AsNoTracking().FirstOrDefaultAsync(x => x.Id == aid) is { } parent)
-                {
-                    var before = s.DiscountAmount;
-                    await DiscountReceiptContext.InheritSessionAsync(db, s, parent);
-                    if (s.DiscountAmount != before)
-                    {
-                        s.Version++;
-                        s.SyncStatus = SyncStatus.Pending;
-                        await QueueOperationOnlyAsync(db, s, OperationType.Update);
-                        Interlocked.Increment(ref _discountRepairs);
-                    }
-                }
-                break;
-        }
+        Task? receipts = null;
+        ApplyServerReceipt(db, row, change, ref receipts);
+        if (receipts is not null) await receipts;
         return true;
     }
+
+    /// <summary>Completes and validates a batch's discounts and receipt shares (OfflineFirstSaveService.Receipts.cs).</summary>
+    partial void PrepareReceipts(ClinicDbContext db, List<SyncWrite> input, ref Task<List<SyncWrite>>? prepared);
+
+    /// <summary>Checks a pulled receipt's discount fields and repairs linked session discounts (OfflineFirstSaveService.Receipts.cs).</summary>
+    partial void ApplyServerReceipt(ClinicDbContext db, ISyncable row, EntityChange change, ref Task? done);
 
     // ── recovery, held rows, conflicts and refusals ───────────────────
 
