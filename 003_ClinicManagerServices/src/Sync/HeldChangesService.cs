@@ -4,6 +4,7 @@ using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
 using ClinicManager.Core.Sync;
 using ClinicManager.Data;
+using ClinicManager.Services.Sync.Records;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
