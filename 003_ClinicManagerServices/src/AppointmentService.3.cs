@@ -36,7 +36,7 @@ public partial class AppointmentService : IAppointmentService
 
         await _offlineFirst.SaveAndQueueBatchAsync(writes);
         _offlineFirst.NudgePush("لغو نوبت");
-        _eventAggregator?.Publish(new ClinicManager.Core.Events.DataChangedEvent(ClinicManager.Core.Events.DataEntityType.Appointment, ClinicManager.Core.Events.DataChangeType.Cancelled, id));
+        _eventAggregator?.Publish(new ClinicManager.Core.Events.DataChangedEvent(ClinicManager.Core.Events.DataEntityType.Appointment, ClinicManager.Core.Events.DataChangeType.Updated, id));
         return true;
     }
 

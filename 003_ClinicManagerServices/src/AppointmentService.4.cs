@@ -23,7 +23,7 @@ public partial class AppointmentService : IAppointmentService
     /// zero value — permanently, because SessionPayment must then be treated
     /// as immutable.
     /// </summary>
-    public async Task<bool> UpdateSessionStatusAsync(int sessionId, string status, string? notes = null, string? reason = null)
+    public async Task<bool> ChangeSessionStatusAsync(int sessionId, string status, string? notes = null, string? reason = null)
     {
         RoleGuard.Require(_currentUser, RoleAccess.CanCreateSession, "تغییر وضعیت جلسه");
         if (notes != null)

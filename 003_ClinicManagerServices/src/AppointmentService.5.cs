@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using Microsoft.Extensions.Logging;
 using ClinicManager.Api;
-using ClinicManager.Api.Dto;
 using ClinicManager.Core.Enums;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
@@ -63,10 +62,10 @@ namespace ClinicManager.Services
                 // The leading 0 is passed with GUID references; the int ids are not sent.
                 var result = await _apiClient.CheckAppointmentConflictAsync(
                     0, date, startTime, endTime,
-                    therapistId: therapistGuid,
-                    clientId: clientGuid,
-                    roomId: roomGuid,
-                    excludeAppointmentId: excludeGuid,
+                    therapistLocalId: therapistGuid,
+                    clientLocalId: clientGuid,
+                    roomLocalId: roomGuid,
+                    excludeLocalId: excludeGuid,
                     cancellationToken: checkCts.Token);
                 // A conflict with no usable detail falls back to a fixed message, so the caller
                 // always gets non-empty text.

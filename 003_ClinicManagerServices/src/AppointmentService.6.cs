@@ -1,7 +1,6 @@
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
 using ClinicManager.Data;
-using ClinicManager.Api.Constants;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -15,6 +14,29 @@ public partial class AppointmentService : IAppointmentService
         Therapist = 1,
         Room = 2,
         Client = 3,
+    }
+
+    /// <summary>Slots that only touch, such as 10:00–10:30 and 10:30–11:00, do not overlap.</summary>
+    private static bool TimesOverlap(TimeSpan start, TimeSpan end, TimeSpan otherStart, TimeSpan otherEnd) =>
+        start < otherEnd && otherStart < end;
+
+    private static string FormatTimeRange(TimeSpan start, TimeSpan end) =>
+        ClinicManager.Core.Helpers.PersianNumber.Convert($"{start:hh\\:mm} تا {end:hh\\:mm}");
+
+    /// <summary>
+    /// Names the booking that holds the slot, in the same words as the session clashes below;
+    /// therapist callers are not shown the other client's name.
+    /// </summary>
+    private static string BuildConflictMessage(ConflictKind kind, Appointment existing, bool isTherapistCaller)
+    {
+        var range = FormatTimeRange(existing.StartTime, existing.EndTime);
+        var clientName = isTherapistCaller ? null : existing.Client?.FullName;
+        return kind switch
+        {
+            ConflictKind.Therapist => $"درمانگر در بازه {range}{(string.IsNullOrWhiteSpace(clientName) ? "" : $" برای «{clientName}»")} نوبت ثبت\u200Cشده دیگری دارد.",
+            ConflictKind.Client => $"مراجع در بازه {range}{(string.IsNullOrWhiteSpace(existing.Therapist?.FullName) ? "" : $" با «{existing.Therapist!.FullName}»")} نوبت ثبت\u200Cشده دیگری دارد.",
+            _ => $"اتاق{(string.IsNullOrWhiteSpace(existing.Room?.Name) ? "" : $" «{existing.Room!.Name}»")} در بازه {range} نوبت ثبت\u200Cشده دیگری دارد.",
+        };
     }
 
     /// <summary>

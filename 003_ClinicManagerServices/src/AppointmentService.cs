@@ -8,7 +8,6 @@ using ClinicManager.Api;
 using Microsoft.EntityFrameworkCore;
 using ClinicManager.Core;
 using Microsoft.Extensions.Logging;
-using ClinicManager.Core.Audit;
 using ClinicManager.Core.Events;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
@@ -29,7 +28,8 @@ namespace ClinicManager.Services
         private readonly ILogger<AppointmentService>? _logger;
         private readonly ICurrentUserContext? _currentUser;
         private readonly IDbWriteGate? _writeGate;
-       
+        // Shared by every instance: two creates for the same slot must not both pass the check.
+        private static readonly SemaphoreSlim _appointmentLock = new(1, 1);
         private readonly IPaymentService? _paymentService;
 
         public Task<bool> DeleteAsync(int id, bool voidLinkedMoney = false)
@@ -178,7 +178,7 @@ namespace ClinicManager.Services
             // The server check runs before taking the lock, so a slow network round trip never
             // holds up other local creates; only the local check and the save need to be atomic
             // together.
-            var serverBusy = await CheckServerConflictDetailAsync(appointment.TherapistId, appointment.RoomId, appointment.ClientId, appointment.AppointmentDate, appointment.StartTime, appointment.EndTime);
+            var serverBusy = await CheckServerConflictAsync(appointment.TherapistId, appointment.ClientId, appointment.RoomId, null, appointment.AppointmentDate, appointment.StartTime, appointment.EndTime, CancellationToken.None);
             if (!string.IsNullOrWhiteSpace(serverBusy))
                 throw new InvalidOperationException(serverBusy);
 
@@ -190,7 +190,7 @@ namespace ClinicManager.Services
             {
                 // Passing null excludes no booking, since a new booking has no id of its own yet
                 // to skip.
-                var (kind, busy) = await CheckTimeSlotConflictDetailedAsync(appointment.TherapistId, appointment.RoomId, appointment.ClientId, appointment.AppointmentDate, appointment.StartTime, appointment.EndTime, null);
+                var (kind, busy) = await CheckConflictDetailsAsync(appointment.TherapistId, appointment.AppointmentDate, appointment.StartTime, appointment.EndTime, appointment.ClientId, appointment.RoomId, null);
                 // A detailed message from the check wins; otherwise the kind is mapped to the
                 // shared wording so local and server clashes read the same.
                 if (kind != ConflictKind.None) throw new InvalidOperationException(busy ?? ConflictMessage(kind));
@@ -208,7 +208,7 @@ namespace ClinicManager.Services
                 _logger?.LogInformation("Appointment created: ClientId={ClientId}, TherapistId={TherapistId}, Date={Date}, Time={Time}", appointment.ClientId, appointment.TherapistId, appointment.AppointmentDate, appointment.StartTime);
                 // Pushes right away rather than waiting for the next sync cycle.
                 _offlineFirst.NudgePush("ثبت نوبت");
-                _eventAggregator?.Publish(new DataChangedEvent(DataEntityType.Appointments, DataChangeType.Created, saved.Id));
+                _eventAggregator?.Publish(new DataChangedEvent(DataEntityType.Appointment, DataChangeType.Created, saved.Id));
                 return saved;
             }
             finally { _appointmentLock.Release(); }
@@ -232,8 +232,27 @@ namespace ClinicManager.Services
             // booking, so it also skips NudgePush and waits for the normal sync cycle.
             var saved = await _offlineFirst!.SaveAndQueueAsync(appointment, OperationType.Create);
             _logger?.LogInformation("Appointment force-created (no conflict check): ClientId={ClientId}, Date={Date}, PackageId={PkgId}", appointment.ClientId, appointment.AppointmentDate, appointment.SessionPackageId);
-            _eventAggregator?.Publish(new DataChangedEvent(DataEntityType.Appointments, DataChangeType.Created, saved.Id));
+            _eventAggregator?.Publish(new DataChangedEvent(DataEntityType.Appointment, DataChangeType.Created, saved.Id));
             return saved;
+        }
+
+        /// <summary>Books the appointment, then records its payment against it.</summary>
+        public async Task<AppointmentWithPaymentResult> CreateWithPaymentAsync(Appointment appointment, Payment payment)
+        {
+            try
+            {
+                var saved = await CreateAsync(appointment);
+                payment.AppointmentId = saved.Id;
+                payment.ClientId = saved.ClientId;
+                payment.TherapistId ??= saved.TherapistId;
+                var paid = await (_paymentService ?? throw new InvalidOperationException("سرویس پرداخت در دسترس نیست."))
+                    .CreateAsync(payment);
+                return new AppointmentWithPaymentResult { Success = true, Appointment = saved, Payment = paid };
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
+            {
+                return new AppointmentWithPaymentResult { Success = false, Appointment = appointment, Error = ex.Message };
+            }
         }
 
         /// <summary>Maps a conflict kind to the same Farsi messages as the local check.</summary>
@@ -249,7 +268,7 @@ namespace ClinicManager.Services
             DateTime date, TimeSpan startTime, TimeSpan endTime, int? excludeAppointmentId = null,
             bool checkServerWhenOnline = true, CancellationToken cancellationToken = default)
         {
-            var (localKind, localBusy) = await CheckTimeSlotConflictDetailedAsync(therapistId, roomId, clientId, date, startTime, endTime, excludeAppointmentId);
+            var (localKind, localBusy) = await CheckConflictDetailsAsync(therapistId, date, startTime, endTime, clientId, roomId, null, excludeAppointmentId);
             // A local clash short-circuits the check, so the server is consulted only when the
             // local data finds none.
             if (localKind != ConflictKind.None) return localBusy ?? ConflictMessage(localKind);
@@ -257,9 +276,9 @@ namespace ClinicManager.Services
             // Callers that only need the offline answer can turn the server check off.
             if (checkServerWhenOnline)
             {
-                var serverBusy = await CheckServerConflictDetailAsync(
-                    therapistId, roomId, clientId, date, startTime, endTime,
-                    excludeAppointmentId, cancellationToken);
+                var serverBusy = await CheckServerConflictAsync(
+                    therapistId, clientId, roomId, excludeAppointmentId, date, startTime, endTime,
+                    cancellationToken);
                 if (!string.IsNullOrWhiteSpace(serverBusy)) return serverBusy;
             }
 

@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using ClinicManager.Core.Helpers;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
-using ClinicManager.Core.Models.Enums;
 using ClinicManager.Core.Time;
 using ClinicManager.Core.Events;
 using ClinicManager.Core.Sync;
@@ -354,6 +353,10 @@ public partial class PaymentService : IPaymentService
             await db.SaveChangesAsync();
         });
     }
+
+    /// <summary>The month's report carries no figures of its own yet; the daily report holds the takings.</summary>
+    public Task<MonthlyFinancialReport> GetMonthlyReportAsync(int year, int month) =>
+        Task.FromResult(new MonthlyFinancialReport());
 
     /// <summary>گزارش مالی روزانه</summary>
     public async Task<DailyFinancialReport> GetDailyReportAsync(DateTime date)

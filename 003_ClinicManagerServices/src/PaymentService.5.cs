@@ -1,6 +1,5 @@
 using ClinicManager.Core.Models;
 using ClinicManager.Core.Interfaces;
-using ClinicManager.Api.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace ClinicManager.Services;

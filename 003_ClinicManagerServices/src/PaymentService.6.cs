@@ -19,7 +19,7 @@ public partial class PaymentService : IPaymentService
     /// Returns 0 both when the session is missing or deleted and when it has no open debt, so
     /// callers cannot tell these cases apart.
     /// </summary>
-    public async Task<decimal> GetSessionDebtAsync(int sessionId)
+    public async Task<decimal> GetSessionRemainingAsync(int sessionId)
     {
         using var db = _dbFactory.CreateDbContext();
         var s = await db.Sessions.FirstOrDefaultAsync(x => x.Id == sessionId && !x.IsDeleted);

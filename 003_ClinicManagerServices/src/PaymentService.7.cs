@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using System.Security.Cryptography;
 using System.Linq.Expressions;
 using ClinicManager.Api;
-using ClinicManager.Services.Services.ClinicSync.ShareReports;
 
 namespace ClinicManager.Services;
 

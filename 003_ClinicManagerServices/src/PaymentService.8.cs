@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ClinicManager.Core.Cloud;
 using ClinicManager.Core.Events;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
