@@ -41,7 +41,7 @@ namespace ClinicManager.Services
             // voidLinkedMoney is passed through unchanged; by default linked money records are
             // left as they are.
             return BookingCorrections.DeleteBooking(_dbFactory, _offlineFirst, _writeGate, id,
-                autoFinalize: true, voidLinkedMoney: voidLinkedMoney);
+                appointment: true, voidMoney: voidLinkedMoney);
         }
         public AppointmentService(
 		IApiClient apiClient, IDbContextFactory<ClinicDbContext> dbFactory, IOfflineFirstService? offlineFirst, IDbWriteGate? writeGate, IEventAggregator? eventAggregator = null, ILogger<AppointmentService>? logger = null, ICurrentUserContext? currentUser = null, IPaymentService? paymentService = null)

@@ -276,8 +276,8 @@ public partial class PaymentService : IPaymentService
         int? secondTherapistId = null,
         decimal? primaryTherapistPercent = null,
         decimal? secondTherapistPercent = null)
-        => CalculateCommissionCoreAsync(payment, therapistId, secondTherapistId,
-            primaryTherapistPercent, secondTherapistPercent, registeredBy: null);
+        => SetPaymentCalculationsAsync(therapistId, payment, null, secondTherapistId,
+            primaryTherapistPercent, secondTherapistPercent);
 
     /// <summary>
     /// Same computation with the origin the payment was registered by.
@@ -289,8 +289,22 @@ public partial class PaymentService : IPaymentService
         int? secondTherapistId = null,
         decimal? primaryTherapistPercent = null,
         decimal? secondTherapistPercent = null)
-        => CalculateCommissionCoreAsync(payment, therapistId, secondTherapistId,
-            primaryTherapistPercent, secondTherapistPercent, registeredBy);
+        => SetPaymentCalculationsAsync(therapistId, payment, registeredBy, secondTherapistId,
+            primaryTherapistPercent, secondTherapistPercent);
+
+    /// <summary>
+    /// Who registered the work a payment pays for: its session's origin, else its appointment's,
+    /// else the clinic.
+    /// </summary>
+    private static async Task<string> RegisteredByForAsync(ClinicDbContext db, int? sessionId, int? appointmentId)
+    {
+        var origin = sessionId is int sid
+            ? await db.Sessions.AsNoTracking().Where(s => s.Id == sid).Select(s => s.RegisteredBy).FirstOrDefaultAsync()
+            : null;
+        if (origin is null && appointmentId is int aid)
+            origin = await db.Appointments.AsNoTracking().Where(a => a.Id == aid).Select(a => a.RegisteredBy).FirstOrDefaultAsync();
+        return origin ?? "clinic";
+    }
 
     private InvalidOperationException CommissionRateUnavailable(Therapist therapist)
     {

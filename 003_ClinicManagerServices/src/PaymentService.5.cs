@@ -1,12 +1,13 @@
 using ClinicManager.Core.Models;
 using ClinicManager.Core.Interfaces;
+using ClinicManager.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace ClinicManager.Services;
 
 public partial class PaymentService : IPaymentService
 {
-    public async Task<Dictionary<int, ClientDebt>> GetAllDebtsAsync(IEnumerable<int>? clientIds = null)
+    private static async Task<Dictionary<int, ClientDebt>> ComputeClientDebtsAsync(ClinicDbContext db, IEnumerable<int>? clientIds = null)
     {
         var sessionsQ = db.Sessions.Include(s => s.ExtraCharges)
             .Where(s => !s.IsDeleted && s.Status == "completed");

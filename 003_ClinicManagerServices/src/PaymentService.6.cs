@@ -30,6 +30,18 @@ public partial class PaymentService : IPaymentService
             : 0;
     }
 
+    /// <summary>Checks shared with the POS collection path before a payment is stored.</summary>
+    internal static void ValidatePayment(Payment payment)
+    {
+        var errors = new List<string>();
+        if (payment.ClientId <= 0) errors.Add("مراجع پرداخت مشخص نیست.");
+        if (payment.Amount <= 0) errors.Add("مبلغ پرداخت باید بیشتر از صفر باشد.");
+        if (payment.DiscountAmount is < 0 || payment.DiscountAmount > payment.Amount)
+            errors.Add("تخفیف باید بین صفر و مبلغ پرداخت باشد.");
+        if (string.IsNullOrWhiteSpace(payment.PaymentMethod)) errors.Add("روش پرداخت مشخص نیست.");
+        if (errors.Count > 0) throw new ArgumentException(string.Join("\n", errors));
+    }
+
     public async Task<Payment> CreatePaymentAsync(Payment payment, Guid? capturedReceiptId = null)
     {
         // Test payments are refused here whether flagged by type or by a linked charge, so neither
@@ -96,7 +108,7 @@ public partial class PaymentService : IPaymentService
                 payment.SecondTherapistId, payment.TherapistSharePercent, cSharePct);
         }
         // Saving comes before the audit and nudge, so both can use the stored id.
-        var saved = await _offlineFirst.SaveAndQueueAsync(payment);
+        var saved = await _offlineFirst.SaveAndQueueAsync(payment, OperationType.Create);
         await LogActionAsync(saved.Id, "created", null, JsonSerializer.Serialize(saved, _jsonOptions), payment.CreatedById, "سیستم");
         _offlineFirst.NudgePush("ثبت پرداخت");
         ClinicDataEvents.NotifyPaymentsChanged();

@@ -56,7 +56,7 @@ public partial class PaymentService : IPaymentService
         return serviceDef?.RateFor(origin)
             ?? (therapist == null ? null
                 : await ResolveClinicPercentAsync(db, therapist, origin, rateDate))
-            ?? AppSettings.DefaultCommissionPercent;
+            ?? ClinicManager.Core.Configuration.AppSettings.DefaultCommissionPercent;
     }
     public async Task<TherapistFinancialSummary> GetTherapistFinancialSummaryAsync(
         int therapistId, DateTime from, DateTime to)
@@ -99,7 +99,7 @@ public partial class PaymentService : IPaymentService
                 s.PaidAt.HasValue && s.Status != "cancelled").ToListAsync();
             // Only paid, non-cancelled, non-deleted settlements count; an empty set sums to 0, not
             // null.
-            paidToTherapist = settlements.Sum(s => s.Amount);
+            paidToTherapist = settlements.Sum(s => s.AmountPaid);
         }
 
         // درصد سهم کلینیک: قرارداد فعال درمانگر، سپس پیش‌فرض مرکز و در نبود
@@ -107,11 +107,11 @@ public partial class PaymentService : IPaymentService
         decimal? contractSharePercent = ActiveClinicSharePercent(therapist);
         var clinicDefaultPercent = await db.Clinics
                 .Where(c => !c.IsDeleted)
-                .Select(c => c.DefaultClinicSharePercent)
+                .Select(c => (decimal?)c.DefaultClinicSharePercent)
                 .FirstOrDefaultAsync();
         var contractPercent = contractSharePercent
             ?? clinicDefaultPercent
-            ?? AppSettings.DefaultCommissionPercent;
+            ?? ClinicManager.Core.Configuration.AppSettings.DefaultCommissionPercent;
 
         var clinicSum = totals?.ClinicShare ?? 0m;
         var therapistSum = totals?.TherapistShare ?? 0m;
@@ -131,14 +131,7 @@ public partial class PaymentService : IPaymentService
             UnpaidBalance = paidToTherapist is null ? null
                 : therapistSum + (totals?.JournalAdjustmentTotal ?? 0m) - paidToTherapist.Value,
             ClinicSharePercentIsFallback = contractSharePercent is null && clinicDefaultPercent is null,
-            ByPaymentMethod = paymentReceipts
-                .GroupBy(p => p.PaymentMethod)
-                .Select(g => new PaymentMethodSummary
-                {
-                    PaymentMethod = g.Key,
-                    TotalAmount = g.Sum(p => p.Total),
-                    Count = g.Count()
-                }).ToList()
+            ByPaymentMethod = BuildPaymentMethodSummaries(paymentReceipts, therapistId)
         };
     }
 }

@@ -21,17 +21,10 @@ namespace ClinicManager.Services
             // shows the payment as it was unverified.
             var beforeJson = JsonSerializer.Serialize(payment, _jsonOptions);
 
-            // Only the verification fields are sent to the cloud record. If this write throws, the
-            // local object stays unchanged and no audit entry or change event is produced.
-            await _writeGate.RunAsync(() =>
-                CloudCopilot.UpdatePaymentRecordAsync(new Payment
-                {
-                    Id = paymentId,
-                    IsVerified = true,
-                    IsPending = false,
-                    VerifiedByUserId = verifiedByUserId,
-                    VerifiedAt = ClinicClock.Now
-                }));
+            // Only the verification fields are changed and queued for the cloud record. If this
+            // write throws, the local object stays unchanged and no audit entry or change event is
+            // produced.
+            await _writeGate.RunAsync(() => MarkPaymentVerifiedAsync(paymentId, verifiedByUserId));
             _offlineFirst?.NudgePush("تایید پرداخت");
 
             // The loaded entity is changed only after the cloud write succeeds, so the after

@@ -1,6 +1,8 @@
 using ClinicManager.Api;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
+using ClinicManager.Core.Sync;
+using ClinicManager.Core.Time;
 using ClinicManager.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -15,6 +17,9 @@ public partial class PaymentService : IPaymentService
     private readonly IDbWriteGate _writeGate;
     private readonly ILogger<PaymentService>? _logger;
     private readonly ICurrentUserContext? _currentUser;
+    // Audit snapshots: linked rows point back at the payment, so cycles are cut.
+    private static readonly System.Text.Json.JsonSerializerOptions _jsonOptions =
+        new() { ReferenceHandler = System.Text.Json.Serialization.ReferenceHandler.IgnoreCycles };
 
     public PaymentService(IApiClient apiClient, IDbContextFactory<ClinicDbContext> dbFactory, IOfflineFirstService offlineFirst, IDbWriteGate writeGate, ILogger<PaymentService>? logger = null, ICurrentUserContext? currentUser = null)
     {
@@ -74,8 +79,31 @@ public partial class PaymentService : IPaymentService
         return local;
     }
 
+    /// <summary>Stores a server copy locally; a row with local changes still waiting is left as it is.</summary>
+    private Task CachePaymentAsync(Payment payment) =>
+        _writeGate.RunAsync(async () =>
+        {
+            using var db = _dbFactory.CreateDbContext();
+            var existing = await db.Payments.FirstOrDefaultAsync(p => p.Id == payment.Id);
+            if (existing is null)
+            {
+                if (payment.LocalId == Guid.Empty) payment.LocalId = Guid.NewGuid();
+                payment.SyncStatus = SyncStatus.Synced;
+                payment.LastSyncedAt = ClinicClock.Now;
+                db.Payments.Add(payment);
+            }
+            else if (existing.SyncStatus == SyncStatus.Synced)
+            {
+                var localId = existing.LocalId;
+                db.Entry(existing).CurrentValues.SetValues(payment);
+                existing.LocalId = localId;
+                existing.LastSyncedAt = ClinicClock.Now;
+            }
+            await db.SaveChangesAsync();
+        });
+
     public Task<Payment> CreateAsync(Payment payment)
-        => CreateAsync(payment, null);
+        => CreatePaymentAsync(payment, null);
 
     /// <summary>
     /// Idempotent posting of a POS receipt's payment, keyed by the receipt id
@@ -94,7 +122,7 @@ public partial class PaymentService : IPaymentService
         // The existing row is returned as stored; fields on the incoming payment are ignored on a
         // replay. Two concurrent calls with the same receipt id can both miss here before either
         // insert lands.
-        return existing ?? await CreateAsync(payment, receiptId);
+        return existing ?? await CreatePaymentAsync(payment, receiptId);
     }
 
     public async Task<Payment> UpdateAsync(Payment payment)
