@@ -15,8 +15,9 @@ using System.Text.Json;
 namespace ClinicManager.Services;
 
 // A second copy of members AppointmentService already builds elsewhere: the server pre-check
-// (AppointmentService.5.cs), the local slot check (AppointmentService.6.cs) and the session status
-// change (AppointmentService.4.cs). Kept in the repository, left out of the build.
+// (AppointmentService.5.cs), the local slot check (AppointmentService.6.cs), the session status
+// change (AppointmentService.4.cs), and a form of the linked writes its callers do not call
+// (AppointmentService.2.cs builds the one they call). Kept in the repository, left out of the build.
 public partial class AppointmentService : IAppointmentService
 {
     /// <summary>
@@ -348,5 +349,234 @@ public partial class AppointmentService : IAppointmentService
 
         await db.SaveChangesAsync();
         return true;
+    }
+
+    private async Task<List<SyncWrite>> BuildLinkedWritesAsync(Appointment before, Appointment after)
+    {
+        using var db = _dbFactory.CreateDbContext();
+        var writes = new List<SyncWrite>();
+
+        // Linked sessions are matched by the booking's earlier field values, including its status,
+        // because there is no direct key from the booking to its sessions. Sessions with a device
+        // code and external sessions never match.
+        var beforeSessionStatus = CanonicalSessionStatus(before.Status);
+        var sessionsToRetire = db.Sessions.AsNoTracking()
+            .Where(s => !s.IsDeleted && s.AppointmentDate == before.AppointmentDate
+                && s.StartTime == before.StartTime && !s.IsExternal
+                && s.ClientId == before.ClientId && s.TherapistId == before.TherapistId
+                && s.RoomId == before.RoomId && s.ServiceId == before.ServiceId
+                && s.TherapyServiceContract == before.TherapyServiceContract
+                && s.DeviceCode == null && s.Status == beforeSessionStatus)
+            .ToList();
+
+        var shouldReactivate = CanReactivateExistingSessions(before, after);
+        var canonicalAfterStatus = CanonicalSessionStatus(after.Status);
+        var blocksTiming = CompletedTimingFields.Blocks(after.Status, (
+            before.ClientId != after.ClientId,
+            before.TherapistId != after.TherapistId,
+            before.RoomId != after.RoomId,
+            before.AppointmentDate.Date != after.AppointmentDate.Date,
+            before.StartTime != after.StartTime,
+            before.EndTime != after.EndTime,
+            before.ServiceId != after.ServiceId,
+            before.TherapyServiceContract != after.TherapyServiceContract,
+            beforeSessionStatus != canonicalAfterStatus));
+        // Sessions are retired only when the edit does not reactivate them and is not a blocked
+        // timing change on a completed booking.
+        if (sessionsToRetire.Count > 0 && !shouldReactivate && !blocksTiming)
+        {
+            // Sessions that have payments or adjustments are kept; the others are soft-deleted.
+            var payments = db.Payments.AsNoTracking()
+                .Where(p => !p.IsDeleted && sessionsToRetire.Select(s => s.Id).Contains(p.SessionId!.Value))
+                .Select(p => p.SessionId!.Value).Distinct().ToHashSet();
+            var adjustments = db.PaymentAdjustments.AsNoTracking()
+                .Where(a => !a.IsDeleted && sessionsToRetire.Select(s => s.Id).Contains(a.SessionId!.Value))
+                .Select(a => a.SessionId!.Value).Distinct().ToHashSet();
+
+            var kept = new List<Session>();
+            var deleted = new List<Session>();
+            foreach (var s in sessionsToRetire)
+            {
+                if (payments.Contains(s.Id) || adjustments.Contains(s.Id)) kept.Add(s);
+                else deleted.Add(s);
+            }
+
+            if (kept.Count > 0)
+            {
+                var settlements = db.TherapistSettlements.AsNoTracking()
+                    .Where(s => !s.IsCancelled).ToList();
+                var originalDates = kept.ToDictionary(s => s.Id, s => s.AppointmentDate);
+                var payoutIds = db.PaymentShares.AsNoTracking()
+                    .Where(ps => !ps.IsDeleted && ps.SettlementId != null
+                        && kept.Select(k => k.PaymentId).Contains(ps.PaymentId!.Value))
+                    .Select(ps => ps.SettlementId!.Value).Distinct().ToHashSet();
+                var keptPayments = db.Payments.AsNoTracking()
+                    .Where(p => !p.IsDeleted && kept.Select(k => k.PaymentId).Contains(p.Id))
+                    .ToList();
+                // A kept session whose payment share falls in a posted settlement blocks the whole
+                // edit, because changing it would no longer match that settlement.
+                if (settlements.Any(s => payoutIds.Contains(s.Id)
+                    && keptPayments.Any(p => IsPostedShareLocked(s, p, originalDates, p.PackageEarnedDate))))
+                    throw new InvalidOperationException("یکی از جلسه‌ها سهمش در تسویه ثبت‌شده ماهانه آمده است؛ اصلاح زمان یا حذف آن با تسویه تعدیل‌نشده ناسازگار است. مطابق CL-006/CL-044 آن تسویه را لغو و دوباره تخصیص دهید.");
+            }
+
+            if (deleted.Count > 0)
+            {
+                foreach (var s in deleted)
+                {
+                    // Soft-deleting a session that belongs to a package also gives back one unit
+                    // of package usage.
+                    s.IsDeleted = true;
+                    if (s.SessionPackageId.HasValue)
+                        writes.AddRange(await BuildPackageReversalWritesAsync(s));
+                }
+            }
+        }
+
+        if (sessionsToRetire.Count > 0)
+        {
+            // The sessions are loaded again with tracking so that the changes to them are saved by
+            // SaveChangesAsync below.
+            var sessions = await db.Sessions.Where(s => sessionsToRetire.Select(x => x.Id).Contains(s.Id)).ToListAsync();
+            foreach (var active in sessions)
+            {
+                var completedTimingOnly = shouldReactivate
+                    && CompletedTimingFields.TimingOnlyChange(active, after, before.Status, after.Status);
+                if (completedTimingOnly)
+                    active.Notes = after.Notes;
+
+                active.UpdatedAt = ClinicClock.Now;
+                // Deleting the booking always deletes its sessions. Reactivation restores them. A
+                // blocked timing change throws. In every other case the session is retired.
+                if (after.IsDeleted)
+                    active.IsDeleted = true;
+                else if (shouldReactivate)
+                    active.IsDeleted = false;
+                else if (blocksTiming)
+                    throw new InvalidOperationException("جلسه این نوبت قبلاً تسویه شده و در پرداخت/سهمِ بدهکار تثبیت گردیده. برای تغییر زمان یا خدمت اول پرداخت و تسویه را تعدیل کنید و بعد ویرایش بازه را پشت سر بگذارید.");
+                else
+                    active.IsDeleted = true;
+                // Status is copied only when a session is reactivated and the change is more than
+                // a timing-only edit.
+                if (!(after.IsDeleted || !shouldReactivate || completedTimingOnly))
+                    active.Status = CanonicalSessionStatus(after.Status);
+
+                // Deleting a booking does not remove its payment. It adds a negative reversal
+                // dated today, referenced as "REV:" followed by the payment id.
+                if (after.IsDeleted && active.PaymentId is { } paymentId)
+                {
+                    var payment = await db.Payments.AsNoTracking().FirstOrDefaultAsync(p => p.Id == paymentId && !p.IsDeleted);
+                    if (payment is not null)
+                    {
+                        var reversal = new Payment
+                        {
+                            Amount = -payment.Amount,
+                            PaymentDate = ClinicClock.Now.Date,
+                            Method = payment.Method,
+                            Type = payment.Type,
+                            ReferenceNumber = $"REV:{payment.Id}",
+                            Notes = "تعدیل پرداخت به‌دلیل ویرایش/حذف نوبت",
+                            ClientId = payment.ClientId,
+                            TherapistId = payment.TherapistId,
+                            SessionId = payment.SessionId,
+                            InvoiceId = payment.InvoiceId
+                        };
+                        var settlements = await db.TherapistSettlements.AsNoTracking()
+                            .Where(s => !s.IsCancelled && s.TherapistId == after.TherapistId
+                                && s.PeriodStart.Date <= reversal.PaymentDate.Date
+                                && s.PeriodEnd.Date >= reversal.PaymentDate.Date)
+                            .ToListAsync();
+                        // Only settlements for this therapist whose period covers today are
+                        // checked. A locked share stops the reversal.
+                        if (settlements.Any(s => IsPostedShareLocked(s, payment,
+                            new Dictionary<int, DateTime> { [active.Id] = active.AppointmentDate },
+                            payment.PackageEarnedDate)))
+                            throw new InvalidOperationException("این نوبت سهم تسویه‌شدهٔ پرداختِ خود را دارد؛ حذف مجازی آن با تسویه تعدیل‌نشده ناسازگار است. مطابق CL-006/CL-044 آن تسویه را لغو و دوباره تخصیص دهید.");
+                        db.Payments.Add(reversal);
+                        writes.Add(new SyncWrite(reversal, OperationType.Upsert));
+                    }
+                }
+                writes.Add(new SyncWrite(active, active.IsDeleted ? OperationType.Delete : OperationType.Upsert));
+            }
+        }
+
+        // A session and its payment are created automatically only for a saved, completed,
+        // non-deleted booking that has a room and a client with valid initial data, and only when
+        // no linked session already exists.
+        var shouldCreateSession = after.Id > 0 && !after.IsDeleted
+            && after.RoomId is > 0
+            && after.Client?.HasValidInitialData == true
+            && string.Equals(after.Status, AppointmentStatus.Completed, StringComparison.OrdinalIgnoreCase)
+            && NoActiveLinkedSessionExists(after);
+        if (shouldCreateSession)
+        {
+            // A device service uses its base price. Otherwise the amount is the contract fee, then
+            // the custom fee, then zero, rounded up to the thousand; for example, 125,400 becomes
+            // 126,000.
+            var paymentAmount = 0m;
+            if (after.ServiceId is { } svcId)
+            {
+                var svc = await db.TherapyServices.FirstOrDefaultAsync(s => s.Id == svcId);
+                if (svc != null) paymentAmount = svc.BasePrice;
+            }
+            else
+                paymentAmount = MoneyMath.CeilToThousand(TherapyServiceDefinition.ReadContract(after.TherapyServiceContract)?.SessionFee
+                    ?? after.CustomFee ?? 0m);
+
+            var session = new Session
+            {
+                ClientId = after.ClientId,
+                TherapistId = after.TherapistId,
+                RoomId = after.RoomId,
+                ServiceId = after.ServiceId,
+                AppointmentDate = after.AppointmentDate,
+                StartTime = after.StartTime,
+                EndTime = after.EndTime,
+                Status = CanonicalSessionStatus(after.Status),
+                PaymentAmount = paymentAmount,
+                CommissionPercent = string.IsNullOrWhiteSpace(after.TherapyServiceContract)
+                    ? TherapyServiceDefinition.ContractualShare(after.Therapist, serviceId: after.ServiceId)
+                    : TherapyServiceDefinition.ContractualShare(after.Therapist, serviceId: after.ServiceId,
+                        selfBookedChoice: after.RegisteredBy),
+                TherapyServiceContract = after.TherapyServiceContract,
+                Notes = after.Notes,
+                AppointmentId = after.Id,
+                SessionType = after.Therapist?.UsualSessionTypes == true ? SessionModeCode.InPerson : null
+            };
+
+            // The package id and position come from RegisteredBy and are shared by the session and
+            // its payment.
+            var purch = ClinicManager.Core.Helpers.SessionPurchaseResolver.Resolve(after.RegisteredBy);
+            session.SessionPackageId = purch.SessionPackageId;
+            session.PackageSeq = purch.PackageSeq;
+
+            db.Sessions.Add(session);
+            writes.Add(new SyncWrite(session, OperationType.Upsert));
+
+            var paymentFactory = new PaymentCreationFactory(db);
+            var paymentResult = paymentFactory.Build(new PaymentCreationFactory.Command(
+                ClientId: after.ClientId, TherapistId: after.TherapistId, Amount: paymentAmount,
+                PaymentDate: after.Date, PaymentReceivedAt: after.StartTime,
+                Method: PaymentMethods.Cash, Type: PaymentTypes.SessionPayment,
+                ReceiptNumber: null,
+                ReceiptNumberProvided: false, AllowAmountCorrectionOutsideDiscount: false,
+                InterSessionInstallment: null, Notes: $"[AppointmentService_پرداخت_از_نوبت] پرداخت ثبت‌شده با بستن جلسه از نوبت #{after.Id}",
+                ServiceId: after.ServiceId, TherapyServiceContract: after.TherapyServiceContract,
+                Session: session, SessionPackageId: purch.SessionPackageId, PackageSeq: purch.PackageSeq,
+                SessionCountInPackage: purch.SessionCountInPackage, DiscountAmount: 0m));
+            Payment payment = paymentResult.Payment;
+            session.Payment = payment;
+            db.Payments.Add(payment);
+            // The client's revision is increased by one, so the payment syncs against a newer
+            // client record. A missing client counts as revision 0.
+            int paymentClientRevision = (db.Clients.FirstOrDefault(c => c.Id == payment.ClientId)?.Revision ?? 0) + 1;
+            writes.Add(new SyncWrite(payment.AttachClientRevision(paymentClientRevision), OperationType.Upsert));
+        }
+
+        // One SaveChangesAsync commits all tracked session, payment and usage changes together.
+        if (writes.Count > 0 || sessionsToRetire.Count > 0 || shouldCreateSession)
+            await db.SaveChangesAsync();
+
+        return writes;
     }
 }
