@@ -19,7 +19,7 @@ public partial class PaymentService : IPaymentService
     /// Returns 0 both when the session is missing or deleted and when it has no open debt, so
     /// callers cannot tell these cases apart.
     /// </summary>
-    public async Task<decimal> GetSessionDebtAsync(int sessionId)
+    public async Task<decimal> GetSessionRemainingAsync(int sessionId)
     {
         using var db = _dbFactory.CreateDbContext();
         var s = await db.Sessions.FirstOrDefaultAsync(x => x.Id == sessionId && !x.IsDeleted);
@@ -28,6 +28,18 @@ public partial class PaymentService : IPaymentService
         return d.TryGetValue(s.ClientId, out var cd)
             ? cd.Debts.FirstOrDefault(x => x.SessionId == sessionId)?.Remaining ?? 0
             : 0;
+    }
+
+    /// <summary>Checks shared with the POS collection path before a payment is stored.</summary>
+    internal static void ValidatePayment(Payment payment)
+    {
+        var errors = new List<string>();
+        if (payment.ClientId <= 0) errors.Add("مراجع پرداخت مشخص نیست.");
+        if (payment.Amount <= 0) errors.Add("مبلغ پرداخت باید بیشتر از صفر باشد.");
+        if (payment.DiscountAmount is < 0 || payment.DiscountAmount > payment.Amount)
+            errors.Add("تخفیف باید بین صفر و مبلغ پرداخت باشد.");
+        if (string.IsNullOrWhiteSpace(payment.PaymentMethod)) errors.Add("روش پرداخت مشخص نیست.");
+        if (errors.Count > 0) throw new ArgumentException(string.Join("\n", errors));
     }
 
     public async Task<Payment> CreatePaymentAsync(Payment payment, Guid? capturedReceiptId = null)
@@ -96,7 +108,7 @@ public partial class PaymentService : IPaymentService
                 payment.SecondTherapistId, payment.TherapistSharePercent, cSharePct);
         }
         // Saving comes before the audit and nudge, so both can use the stored id.
-        var saved = await _offlineFirst.SaveAndQueueAsync(payment);
+        var saved = await _offlineFirst.SaveAndQueueAsync(payment, OperationType.Create);
         await LogActionAsync(saved.Id, "created", null, JsonSerializer.Serialize(saved, _jsonOptions), payment.CreatedById, "سیستم");
         _offlineFirst.NudgePush("ثبت پرداخت");
         ClinicDataEvents.NotifyPaymentsChanged();
