@@ -330,9 +330,9 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         {
             UpdateState.ReadyToInstall => $"نسخه {LatestVersion} آماده نصب است (نصب با ۱ کلیک)",
             UpdateState.Downloading => "در حال دریافت نسخه جدید…",
-            UpdateState.CheckingService => "در حال بررسی فایل به‌روزرسانی…",
-            UpdateState.InstallingChecked => "در حال آماده‌سازی و راه‌اندازی نصب…",
-            UpdateState.DownloadFailed when HasUpdate => "دریافت نسخه جدید ناموفق بود؛ تلاش دوباره",
+            UpdateState.Verifying => "در حال بررسی فایل به‌روزرسانی…",
+            UpdateState.Installing => "در حال آماده‌سازی و راه‌اندازی نصب…",
+            UpdateState.Failed when HasUpdate => "دریافت نسخه جدید ناموفق بود؛ تلاش دوباره",
             _ => HasUpdate ? $"نسخه جدید {LatestVersion} موجود است" : string.Empty
         };
         // UpdateBadgeText is computed from HasUpdate and LatestVersion and has no change
@@ -413,10 +413,10 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         if (_isInstallingUpdate) return;
 
         // A second request while a download, check or install is already running must not start
-        // another one. DownloadFailed is deliberately NOT busy, so "تلاش دوباره" (which routes here)
+        // another one. Failed is deliberately NOT busy, so "تلاش دوباره" (which routes here)
         // restarts the download.
-        if (_updateService.State is UpdateState.Downloading or UpdateState.CheckingService
-            or UpdateState.InstallingChecked) return;
+        if (_updateService.State is UpdateState.Downloading or UpdateState.Verifying
+            or UpdateState.Installing) return;
 
         _isInstallingUpdate = true;
         // Captured before any change so that failure paths can restore the header exactly as the

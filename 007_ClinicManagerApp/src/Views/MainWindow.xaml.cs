@@ -807,20 +807,20 @@ namespace ClinicManager.App.Views
             // Levels not listed here also show amber.
             var mapped = view.Level switch
             {
-                SyncHealthLevel.Available => successColor,
+                SyncHealthLevel.Synced => successColor,
                 SyncHealthLevel.Offline => offlineColor,
-                SyncHealthLevel.NeedsAttention => view.LastSyncIsStale ? errorColor : warningColor,
+                SyncHealthLevel.Attention => view.IsStale ? errorColor : warningColor,
                 _ => warningColor,
             };
 
             SyncStatusIndicator.Background = new SolidColorBrush(mapped);
-            SyncStatusText.Text = view.StatusText;
-            SyncStatusIndicator.ToolTip = view.Tooltip;
-            SyncStatusText.ToolTip = view.Tooltip;
-            UpdateTopBadge(mapped, view.BadgeText, view.Tooltip);
+            SyncStatusText.Text = view.FullText;
+            SyncStatusIndicator.ToolTip = view.Detail;
+            SyncStatusText.ToolTip = view.Detail;
+            UpdateTopBadge(mapped, view.CompactText, view.Detail);
 
-            LastSyncTime.Text = view.LastSyncText;
-            if (view.LastSyncIsStale)
+            LastSyncTime.Text = view.LastSyncAt;
+            if (view.IsStale)
             {
                 LastSyncTime.Foreground = new SolidColorBrush(errorColor);
             }

@@ -74,7 +74,7 @@ namespace ClinicManager.App.Views.Appointments
 
             InitializeComponent();
             new ClinicManager.App.Views.Shared.AssistantPageHint(
-                    Core.Help.HelpPageKey.Appointments, "جزئیات نوبت", "appointments",
+                    Core.Help.HelpPageKey.Calendar, "جزئیات نوبت", "appointments",
                     ClinicManager.App.Views.Shared.AssistantPageHint.ConfirmedServerId(appointment))
                 .Track(this);
 

@@ -58,7 +58,7 @@ public partial class PaymentDialog : Window
         _paymentService = paymentService;
         _posService = posService;
         _appointment = appointment;
-        new ClinicManager.App.Views.Shared.AssistantPageHint(ClinicManager.Core.Help.HelpPageKey.PaymentRegistration, "ثبت پرداخت", "payments", null).Track(this);
+        new ClinicManager.App.Views.Shared.AssistantPageHint(ClinicManager.Core.Help.HelpPageKey.Debtors, "ثبت پرداخت", "payments", null).Track(this);
         _sessionFee = sessionFee;
         _therapistService = therapistService;
         _authService = authService;

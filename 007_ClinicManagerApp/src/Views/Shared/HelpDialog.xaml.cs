@@ -24,11 +24,9 @@ public partial class HelpDialog : Window
     /// </summary>
     public static readonly IReadOnlySet<HelpPageKey> FinancePages = new HashSet<HelpPageKey>
     {
-        HelpPageKey.Billing,
-        HelpPageKey.Payments,
-        HelpPageKey.Expenses,
-        HelpPageKey.Insurance,
-        HelpPageKey.FinancialReports
+        HelpPageKey.Packages,
+        HelpPageKey.Debtors,
+        HelpPageKey.Financial
     };
 
     /// <summary>
@@ -62,7 +60,7 @@ public partial class HelpDialog : Window
     /// <summary>محتوای راهنمای صفحهٔ داده‌شده را نمایش می‌دهد.</summary>
     private void ShowPage(HelpPageKey page)
     {
-        // Set first so ShownPage follows every page switch, including the jump to FinanceSupport
+        // Set first so ShownPage follows every page switch, including the jump to FinanceFaq
         // from the finance button.
         ShownPage = page;
         var article = HelpContent.For(page, _role);
@@ -70,7 +68,7 @@ public partial class HelpDialog : Window
         ArticleTitle.Text = article.Title;
         // The finance Q&A page gets a fixed hint instead of the role label, since its content is
         // not tied to one screen.
-        RoleHint.Text = page == HelpPageKey.FinanceSupport
+        RoleHint.Text = page == HelpPageKey.FinanceFaq
             ? "جواب کوتاه، بعد مثال با عدد"
             : "راهنمای این صفحه برای " + UserRoleLabels.Display(_role);
         IntroText.Text = article.Intro;
@@ -86,23 +84,23 @@ public partial class HelpDialog : Window
             if (element is not null) BlocksHost.Children.Add(element);
         }
 
-        // Evaluated per page, so the button collapses once FinanceSupport is shown, because
-        // FinanceSupport is not in FinancePages.
+        // Evaluated per page, so the button collapses once FinanceFaq is shown, because
+        // FinanceFaq is not in FinancePages.
         FinanceFaqButton.Visibility = OffersFinanceFaq(page, _role) ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void FinanceFaq_Click(object sender, RoutedEventArgs e)
-        => ShowPage(HelpPageKey.FinanceSupport);
+        => ShowPage(HelpPageKey.FinanceFaq);
 
     /// <summary>
-    /// Note and Warning share one Callout layout and differ only in label, brush keys and icon key.
+    /// Tip and Warning share one Callout layout and differ only in label, brush keys and icon key.
     /// </summary>
     private UIElement? Render(HelpBlock block) => block.Kind switch
     {
         HelpBlockKind.Paragraph => Paragraph(block.Text),
         HelpBlockKind.Steps => Steps(block.Items),
         HelpBlockKind.Feature => FeatureCard(block.Icon, block.Title, block.Text),
-        HelpBlockKind.Note => Callout(block.Text, "نکته", "SuccessLightBrush", "SuccessTextBrush", "IconInfo"),
+        HelpBlockKind.Tip => Callout(block.Text, "نکته", "SuccessLightBrush", "SuccessTextBrush", "IconInfo"),
         HelpBlockKind.Warning => Callout(block.Text, "مراقب باشید", "WarningLightBrush", "WarningTextBrush", "IconWarning"),
         HelpBlockKind.Faq => Faq(block.Title, block.Text, block.Example),
         HelpBlockKind.Heading => Heading(block.Text),
