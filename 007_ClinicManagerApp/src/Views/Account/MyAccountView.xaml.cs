@@ -211,7 +211,7 @@ namespace ClinicManager.App.Views.Account
             // default.
             var durationMinutes = SessionDurations.Resolve(
                 _therapist.DefaultSessionDurationMinutes,
-                AppSettings.DefaultSessionDurationMinutes);
+                ClinicManager.Core.Configuration.AppSettings.DefaultSessionDurationMinutes);
             ProfileSessionTerms.Text = PersianCalendarHelper.ToPersianDigits(durationMinutes) + " دقیقه · " +
                                        PersianCalendarHelper.ToPersianDigits(_therapist.DefaultSessionFee.ToString("N0")) + " تومان";
         }
@@ -473,7 +473,7 @@ namespace ClinicManager.App.Views.Account
                 MyEvaluationEmpty.Visibility = Visibility.Collapsed;
                 MyEvaluationRecords.ItemsSource = null;
                 MyEvaluationError.Text = EvaluationFailureMessage.Describe(ex,
-                    EvaluationFailureMessage.Surface.TherapistLoad);
+                    EvaluationFailureMessage.Surface.OwnEvaluations);
                 MyEvaluationError.Visibility = Visibility.Visible;
             }
         }
