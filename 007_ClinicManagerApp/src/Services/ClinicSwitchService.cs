@@ -109,7 +109,7 @@ public static class ClinicSwitchService
         {
             using var context = App.Current.GetService<IDbContextFactory<ClinicDbContext>>()
                 .CreateDbContext();
-            return context.PendingOperations.Count(o => o.Status != PendingOperationStatus.Completed);
+            return context.PendingOperations.Count(o => o.Status != ClinicManager.Core.Sync.OperationStatus.Completed);
         }
         catch
         {
