@@ -809,18 +809,18 @@ namespace ClinicManager.App.Views
             {
                 SyncHealthLevel.Synced => successColor,
                 SyncHealthLevel.Offline => offlineColor,
-                SyncHealthLevel.Attention => view.IsStale ? errorColor : warningColor,
+                SyncHealthLevel.Attention => view.LastSyncIsStale ? errorColor : warningColor,
                 _ => warningColor,
             };
 
             SyncStatusIndicator.Background = new SolidColorBrush(mapped);
-            SyncStatusText.Text = view.FullText;
-            SyncStatusIndicator.ToolTip = view.Detail;
-            SyncStatusText.ToolTip = view.Detail;
-            UpdateTopBadge(mapped, view.CompactText, view.Detail);
+            SyncStatusText.Text = view.StatusText;
+            SyncStatusIndicator.ToolTip = view.Tooltip;
+            SyncStatusText.ToolTip = view.Tooltip;
+            UpdateTopBadge(mapped, view.BadgeText, view.Tooltip);
 
-            LastSyncTime.Text = view.LastSyncAt;
-            if (view.IsStale)
+            LastSyncTime.Text = view.LastSyncText;
+            if (view.LastSyncIsStale)
             {
                 LastSyncTime.Foreground = new SolidColorBrush(errorColor);
             }
