@@ -428,11 +428,11 @@ public partial class SessionDetailDialog : Window
     {
         return mood switch
         {
-            "excellent" => "عالی",
+            "very_good" => "خیلی خوب",
             "good" => "خوب",
-            "moderate" => "متوسط",
-            "poor" => "ضعیف",
-            "critical" => "بحرانی",
+            "neutral" => "معمولی",
+            "bad" => "بد",
+            "very_bad" => "خیلی بد",
             _ => mood ?? "نامشخص"
         };
     }
