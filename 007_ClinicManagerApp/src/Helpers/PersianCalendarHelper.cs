@@ -18,7 +18,7 @@ public static class PersianCalendarHelper
     private static readonly string[] PersianDayNamesShort = { "ش", "ی", "د", "س", "چ", "پ", "ج" };
 
     // ── تبدیل تاریخ ──
-    public static (int Year, int Month, int Day) ToPersianDate(DateTime date) => JalaliDate.ToParts(date);
+    public static (int year, int month, int day) ToPersianDate(this DateTime date) => JalaliDate.ToParts(date);
 
     public static DateTime ToGregorianDate(int persianYear, int persianMonth, int persianDay)
         => JalaliDate.FromParts(persianYear, persianMonth, persianDay);
@@ -36,7 +36,7 @@ public static class PersianCalendarHelper
         => month is >= 1 and <= 12 ? PersianMonthNames[month - 1] : "";
 
     /// <summary>«1404-06» → «شهریور ۱۴۰۴».</summary>
-    public static string FormatMonthKey(string key)
+    public static string FormatMonthKey(this string key)
     {
         // Expects "year-month"; any other shape or a month outside 1..12 shows a dash, and the
         // year part is only converted to Persian digits, never checked.
@@ -48,7 +48,7 @@ public static class PersianCalendarHelper
         return $"{GetPersianMonthName(m)} {ToPersianDigits(parts[0])}";
     }
 
-    public static string GetPersianMonthName(DateTime date) => JalaliDate.MonthName(ToPersianDate(date).Month);
+    public static string GetPersianMonthName(DateTime date) => JalaliDate.MonthName(ToPersianDate(date).month);
 
     public static string GetPersianDayName(DateTime date)
     {
@@ -115,9 +115,9 @@ public static class PersianCalendarHelper
 
     public static string ToEnglishDigits(string input) => JalaliDate.ToEnglishDigits(input);
 
-    public static string FormatFullDate(DateTime date) => JalaliDate.Full(date);
+    public static string FormatFullDate(this DateTime date) => JalaliDate.Full(date);
 
-    public static string FormatShortDate(DateTime date) => JalaliDate.Short(date);
+    public static string FormatShortDate(this DateTime date) => JalaliDate.Short(date);
 
     public static string FormatMonthYear(DateTime date) => JalaliDate.MonthYear(date);
 

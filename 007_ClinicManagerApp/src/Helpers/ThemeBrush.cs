@@ -4,14 +4,14 @@ using System.Windows.Media;
 namespace ClinicManager.App.Helpers;
 
 /// <summary>
-/// Looks a brush or colour up in the current theme by key; when the key is missing (no
+/// Looks a solid brush or colour up in the current theme by key; when the key is missing (no
 /// Application, theme not loaded yet) the given RGB fallback (0xRRGGBB) is used instead.
 /// </summary>
 public static class ThemeBrush
 {
-    public static Brush Get(string key, uint fallbackRgb)
+    public static SolidColorBrush Get(string key, uint fallbackRgb)
     {
-        if (Application.Current?.TryFindResource(key) is Brush brush) return brush;
+        if (Application.Current?.TryFindResource(key) is SolidColorBrush brush) return brush;
         var fallback = new SolidColorBrush(FromRgb(fallbackRgb));
         fallback.Freeze();
         return fallback;
@@ -29,7 +29,7 @@ public static class ThemeBrush
     }
 
     /// <summary>The key's colour with the given alpha (0-255).</summary>
-    public static Brush GetWithAlpha(string key, uint fallbackRgb, byte alpha)
+    public static SolidColorBrush GetWithAlpha(string key, uint fallbackRgb, byte alpha)
     {
         var color = GetColor(key, fallbackRgb);
         var brush = new SolidColorBrush(Color.FromArgb(alpha, color.R, color.G, color.B));

@@ -22,9 +22,10 @@ internal static class UserFacingError
     /// <summary>
     /// Returns a message safe to show in the UI. Walks the inner-exception
     /// chain for classifiable faults; otherwise surfaces <paramref name="fallback"/>
-    /// unless the exception's own text is already Persian.
+    /// unless the exception's own text is already Persian. Callers that put their own context
+    /// before the result may leave the fallback out.
     /// </summary>
-    public static string Safe(Exception exception, string fallback)
+    public static string Safe(Exception exception, string fallback = "لطفاً دوباره تلاش کنید.")
     {
         // The first classifiable exception from the outermost inward wins; a database fault
         // wrapping a network error yields the fallback.

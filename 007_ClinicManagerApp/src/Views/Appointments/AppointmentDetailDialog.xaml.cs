@@ -10,6 +10,7 @@ using ClinicManager.App.Helpers;
 using ClinicManager.App.Services;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
+using ClinicManager.Core.Helpers;
 using ClinicManager.Services;
 
 namespace ClinicManager.App.Views.Appointments

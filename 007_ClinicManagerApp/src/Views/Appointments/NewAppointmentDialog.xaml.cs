@@ -9,6 +9,7 @@ using ClinicManager.Core.Scheduling;
 using Microsoft.EntityFrameworkCore;
 using ClinicManager.App.Helpers;
 using ClinicManager.App.Infrastructure;
+using ClinicManager.Core.Helpers;
 
 namespace ClinicManager.App.Views.Appointments
 {

@@ -5,6 +5,7 @@ using ClinicManager.App.Helpers;
 using ClinicManager.App.Infrastructure;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
+using ClinicManager.Core.Helpers;
 
 namespace ClinicManager.App.Views.Clients;
 

@@ -1,4 +1,4 @@
-using ClinicManager.App.Helpers;using ClinicManager.Core.Models;using ClinicManager.Core.Time;using System.Globalization;using System.Net;using System.Net.Http;using System.IO;using System.Text.RegularExpressions;
+using ClinicManager.App.Helpers;using ClinicManager.Core.Models;using ClinicManager.Core.Time;using System.Globalization;using System.Net;using System.Net.Http;using System.IO;using System.Text.RegularExpressions;using ClinicManager.Core.Helpers;
 namespace ClinicManager.App.Views.Clients;
 public static class PsychReportPresentation
 {

@@ -7,6 +7,7 @@ using ClinicManager.App.Helpers;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
 using ClinicManager.Core.Time;
+using ClinicManager.Core.Helpers;
 
 namespace ClinicManager.App.Views.Payments
 {
@@ -385,7 +386,7 @@ namespace ClinicManager.App.Views.Payments
                 if (selectedDays.Contains(currentDate.DayOfWeek))
                 {
                     var pDate = currentDate.ToPersianDate();
-                    string persianDateStr = $"{pDate.Year}/{pDate.Month:D2}/{pDate.Day:D2}";
+                    string persianDateStr = $"{pDate.year}/{pDate.month:D2}/{pDate.day:D2}";
                     
                     schedule.Add(new ScheduleItem
                     {
@@ -439,7 +440,7 @@ namespace ClinicManager.App.Views.Payments
         private static string FormatPersian(DateTime date)
         {
             var p = date.ToPersianDate();
-            return $"{p.Year}/{p.Month:D2}/{p.Day:D2}".ToPersianDigits();
+            return $"{p.year}/{p.month:D2}/{p.day:D2}".ToPersianDigits();
         }
 
         private void ScheduleMode_Changed(object sender, RoutedEventArgs e)
