@@ -7,10 +7,10 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using ClinicManager.App.Controls;
 using ClinicManager.App.Helpers;
-using ClinicManager.Core.Helpers;
 using ClinicManager.App.Services;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
+using ClinicManager.Core.Helpers;
 using ClinicManager.Services;
 
 namespace ClinicManager.App.Views.Appointments

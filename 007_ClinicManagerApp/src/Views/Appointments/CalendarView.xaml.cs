@@ -418,16 +418,16 @@ namespace ClinicManager.App.Views.Appointments
                 string text;
                 // When the week stays in one Shamsi month, the month and year are printed once;
                 // when it crosses a month, both month names are printed and the year is left out.
-                if (startPersian.Month == endPersian.Month)
+                if (startPersian.month == endPersian.month)
                 {
-                    var monthName = PersianCalendarHelper.GetPersianMonthName(startPersian.Month);
-                    text = $"{ToPersianDigits(startPersian.Day)} تا {ToPersianDigits(endPersian.Day)} {monthName} {ToPersianDigits(startPersian.Year)}";
+                    var monthName = PersianCalendarHelper.GetPersianMonthName(startPersian.month);
+                    text = $"{ToPersianDigits(startPersian.day)} تا {ToPersianDigits(endPersian.day)} {monthName} {ToPersianDigits(startPersian.year)}";
                 }
                 else
                 {
-                    var startMonthName = PersianCalendarHelper.GetPersianMonthName(startPersian.Month);
-                    var endMonthName = PersianCalendarHelper.GetPersianMonthName(endPersian.Month);
-                    text = $"{ToPersianDigits(startPersian.Day)} {startMonthName} تا {ToPersianDigits(endPersian.Day)} {endMonthName}";
+                    var startMonthName = PersianCalendarHelper.GetPersianMonthName(startPersian.month);
+                    var endMonthName = PersianCalendarHelper.GetPersianMonthName(endPersian.month);
+                    text = $"{ToPersianDigits(startPersian.day)} {startMonthName} تا {ToPersianDigits(endPersian.day)} {endMonthName}";
                 }
 
                 CurrentPeriodText.Text = text;
@@ -435,12 +435,12 @@ namespace ClinicManager.App.Views.Appointments
             else
             {
                 var persianDate = PersianCalendarHelper.ToPersianDate(_selectedDate);
-                var monthName = PersianCalendarHelper.GetPersianMonthName(persianDate.Month);
+                var monthName = PersianCalendarHelper.GetPersianMonthName(persianDate.month);
                 // GetPersianDayName maps DayOfWeek directly, so the day name does not depend on
                 // the Saturday week offset.
                 var dayName = GetPersianDayName(_selectedDate.DayOfWeek);
 
-                CurrentPeriodText.Text = $"{dayName} {ToPersianDigits(persianDate.Day)} {monthName} {ToPersianDigits(persianDate.Year)}";
+                CurrentPeriodText.Text = $"{dayName} {ToPersianDigits(persianDate.day)} {monthName} {ToPersianDigits(persianDate.year)}";
             }
         }
 

@@ -8,8 +8,8 @@ using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Scheduling;
 using Microsoft.EntityFrameworkCore;
 using ClinicManager.App.Helpers;
-using ClinicManager.Core.Helpers;
 using ClinicManager.App.Infrastructure;
+using ClinicManager.Core.Helpers;
 
 namespace ClinicManager.App.Views.Appointments
 {

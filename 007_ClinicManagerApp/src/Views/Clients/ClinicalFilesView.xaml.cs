@@ -2,10 +2,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using ClinicManager.App.Helpers;
-using ClinicManager.Core.Helpers;
 using ClinicManager.App.Infrastructure;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
+using ClinicManager.Core.Helpers;
 
 namespace ClinicManager.App.Views.Clients;
 
