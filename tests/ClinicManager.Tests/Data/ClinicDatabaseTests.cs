@@ -26,6 +26,26 @@ public class ClinicDatabaseTests
 
             using (var db = Open())
             {
+                // Every column the model maps stands in the created file (an entity member added
+                // after InitialCreate.Up was written shows here).
+                var connection = db.Database.GetDbConnection();
+                connection.Open();
+                var missing = new List<string>();
+                foreach (var entity in db.Model.GetEntityTypes())
+                {
+                    var table = entity.GetTableName()!;
+                    var columns = new HashSet<string>();
+                    using (var command = connection.CreateCommand())
+                    {
+                        command.CommandText = $"PRAGMA table_info(\"{table}\")";
+                        using var reader = command.ExecuteReader();
+                        while (reader.Read()) columns.Add(reader.GetString(1));
+                    }
+                    missing.AddRange(entity.GetProperties().Select(p => p.GetColumnName()).Where(c => !columns.Contains(c)).Select(c => table + "." + c));
+                }
+                Assert.Empty(missing);
+                connection.Close();
+
                 var clinic = new Clinic { Name = "کلینیک آزمون" };
                 var client = new Client { FirstName = "سارا", LastName = "احمدی", Phone = "09120000000" };
                 db.Clinics.Add(clinic);
