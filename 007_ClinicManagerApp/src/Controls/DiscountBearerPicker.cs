@@ -35,8 +35,8 @@ public sealed class DiscountBearerPicker : StackPanel
             _allowTherapist = value;
             var current = Value;
             // When the therapist may not bear the discount, that choice is removed from the list.
-            _choice.ItemsSource = DiscountIncidence.Choices.Where(x => value || x.Code != "therapist")
-                .Select(x => new { x.Code, x.Label }).ToArray();
+            _choice.ItemsSource = DiscountIncidence.Choices.Where(x => value || x.Value != "therapist")
+                .Select(x => new { Code = x.Value, x.Label }).ToArray();
             // A selection of "therapist" that is no longer offered falls back to "both"; any other
             // selection is kept.
             _choice.SelectedValue = !value && current == "therapist" ? "both" : current;
@@ -55,7 +55,7 @@ public sealed class DiscountBearerPicker : StackPanel
     {
         FlowDirection = FlowDirection.RightToLeft;
         Children.Add(new TextBlock { Text = "تخفیف از سهم", Margin = new Thickness(0, 5, 0, 5) });
-        _choice.ItemsSource = DiscountIncidence.Choices.Select(x => new { x.Code, x.Label }).ToArray();
+        _choice.ItemsSource = DiscountIncidence.Choices.Select(x => new { Code = x.Value, x.Label }).ToArray();
         _choice.DisplayMemberPath = "Label"; _choice.SelectedValuePath = "Code"; _choice.SelectedIndex = 0;
         _choice.SelectionChanged += (_, _) => { Refresh(); Changed?.Invoke(this, System.EventArgs.Empty); };
         _cap.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondaryBrush");

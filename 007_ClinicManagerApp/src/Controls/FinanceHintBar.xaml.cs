@@ -98,7 +98,7 @@ public partial class FinanceHintBar : UserControl
         {
             // The current role is passed on so the help dialog can decide for itself what that
             // role may see.
-            new HelpDialog(HelpPageKey.FinanceQuestions, CurrentRole())
+            new HelpDialog(HelpPageKey.FinanceFaq, CurrentRole())
             {
                 Owner = Window.GetWindow(this),
             }.ShowDialog();

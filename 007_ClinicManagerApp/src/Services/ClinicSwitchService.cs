@@ -18,7 +18,7 @@ public static class ClinicSwitchService
     /// non-positive clinicId, the same clinic, or a user cancel returns false.
     /// </summary>
     public static bool OfferSwitchIfDifferentClinic(int? clinicId, string? clinicName,
-        Window? owner, bool mandatory)
+        Window? owner, bool mandatory = false)
     {
         // Rejects null as well as zero or negative ids.
         if (clinicId is not > 0) return false;

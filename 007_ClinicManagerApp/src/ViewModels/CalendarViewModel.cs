@@ -87,10 +87,10 @@ public partial class CalendarViewModel : ViewModelBase
         // month name.
         var start = JalaliDate.ToParts(CurrentWeekStart);
         var end = JalaliDate.ToParts(CurrentWeekStart.AddDays(6));
-        var startDay = JalaliDate.ToPersianDigits(start.day.ToString());
-        var endDay = JalaliDate.ToPersianDigits(end.day.ToString());
-        var startMonth = JalaliDate.MonthName(start.month);
-        var endMonth = JalaliDate.MonthName(end.month);
+        var startDay = JalaliDate.ToPersianDigits(start.Day.ToString());
+        var endDay = JalaliDate.ToPersianDigits(end.Day.ToString());
+        var startMonth = JalaliDate.MonthName(start.Month);
+        var endMonth = JalaliDate.MonthName(end.Month);
         WeekTitle = $"هفته {startDay} {startMonth} تا {endDay} {endMonth}";
     }
 

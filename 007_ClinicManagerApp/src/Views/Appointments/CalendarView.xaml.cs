@@ -81,8 +81,8 @@ namespace ClinicManager.App.Views.Appointments
             // reload and before the grids are built, or appointments outside the old window are
             // dropped by the hour-offset checks.
             var range = CalendarLayout.HourWindow(appointments);
-            _gridStartHour = range.gridStart;
-            _gridEndHour = range.gridEnd;
+            _gridStartHour = range.Start;
+            _gridEndHour = range.End;
         }
 
         /// <summary>Translates placements onto the grid through the shared layout helper.</summary>
