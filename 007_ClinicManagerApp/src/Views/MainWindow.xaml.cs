@@ -105,6 +105,19 @@ namespace ClinicManager.App.Views
             // Every frame navigation pushes the new page title to an open assistant window. This
             // covers pages reached by any route, not only through the sidebar.
             MainFrame.Navigated += (_, _) => UpdateAssistantContext();
+
+            // Ctrl+K opens the global search over the window; a chosen result opens its page.
+            var search = new ViewModels.GlobalSearchViewModel(
+                App.Current.GetService<IClientService>(), App.Current.GetService<IAppointmentService>(),
+                App.Current.GetService<ISessionService>(), _authService);
+            GlobalSearch.DataContext = search;
+            search.ResultSelected += (_, result) => NavigateTo(result.Type switch
+            {
+                ViewModels.SearchResultType.Client => AppPage.Clients,
+                ViewModels.SearchResultType.Appointment => AppPage.Calendar,
+                _ => AppPage.Sessions,
+            });
+            CommandBindings.Add(new CommandBinding(ClinicManager.App.Commands.GlobalCommands.GlobalSearch, (_, _) => search.Open()));
         }
 
         /// <summary>
