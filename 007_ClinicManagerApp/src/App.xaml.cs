@@ -19,8 +19,12 @@ public partial class App : Application
     /// <summary>The application's service container; null until the start sequence built it.</summary>
     public IServiceProvider? Services { get; private set; }
 
-    /// <summary>Resolves a registered service; an unregistered type throws.</summary>
-    public T GetService<T>() where T : class => Services!.GetRequiredService<T>();
+    /// <summary>
+    /// Resolves a service from the container; a type with no registration gives null (callers such
+    /// as ClientsView treat an absent service that way). Needs the container built: callers that
+    /// may run without it check <see cref="Services"/> first.
+    /// </summary>
+    public T GetService<T>() where T : class => Services!.GetService<T>()!;
 
     /// <summary>
     /// One container for the whole app. The real class is registered for every type the app
