@@ -164,6 +164,17 @@ namespace ClinicManager.App.Views
                 }
                 else
                 {
+                    // The account belongs to another clinic: the program offers to reopen with
+                    // that clinic's data (ClinicSwitchService restarts it); this is not a wrong
+                    // password, so it does not count as an attempt.
+                    if (result.SwitchToClinicId is int switchToClinicId)
+                    {
+                        if (!ClinicManager.App.Services.ClinicSwitchService.OfferSwitchIfDifferentClinic(
+                                switchToClinicId, null, this))
+                            ShowError(result.Message ?? "این حساب مال کلینیک دیگری است.");
+                        return;
+                    }
+
                     // Rate limiting (429) and refusal (403) come from the server, not from a wrong
                     // password, so they return before the local counter grows and never lock the
                     // window.
