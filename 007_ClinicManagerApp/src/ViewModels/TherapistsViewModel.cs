@@ -73,7 +73,7 @@ public partial class TherapistsViewModel : ViewModelBase
     private bool _isActive = true;
 
     [ObservableProperty]
-    private decimal _clinicSharePercent = AppSettings.DefaultCommissionPercent;
+    private decimal _clinicSharePercent = ClinicManager.Core.Configuration.AppSettings.DefaultCommissionPercent;
 
     [ObservableProperty]
     private ObservableCollection<TherapistCommission> _commissionHistory = new();
@@ -655,7 +655,7 @@ public partial class TherapistsViewModel : ViewModelBase
         IsActive = true;
         // The commission resets to the app-wide default, which is what a new therapist gets in
         // SaveTherapistAsync.
-        ClinicSharePercent = AppSettings.DefaultCommissionPercent;
+        ClinicSharePercent = ClinicManager.Core.Configuration.AppSettings.DefaultCommissionPercent;
     }
 
     partial void OnTherapistsChanged(ObservableCollection<Therapist> value)
