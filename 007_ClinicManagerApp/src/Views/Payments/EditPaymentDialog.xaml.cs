@@ -23,7 +23,7 @@ namespace ClinicManager.App.Views.Payments
             _paymentService = paymentService;
 
             new Shared.AssistantPageHint(
-                    ClinicManager.Core.Help.HelpPageKey.PaymentEdit,
+                    ClinicManager.Core.Help.HelpPageKey.Debtors,
                     "ویرایش پرداخت", "payments",
                     Shared.AssistantPageHint.ConfirmedServerId(payment))
                 .Track(this);
