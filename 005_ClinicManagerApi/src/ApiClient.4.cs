@@ -539,7 +539,7 @@ namespace ClinicManager.Api
             return new LicenseActivationResult
             {
                 Success = false,
-                Error = LicenseActivationError.ValidationError,
+                Error = LicenseActivationError.ServerError,
                 Message = "خطا در ارتباط با سرور"
             };
         }
@@ -613,7 +613,7 @@ namespace ClinicManager.Api
             return new LicenseValidationResult
             {
                 IsValid = false,
-                Error = LicenseValidationError.ValidationError,
+                Error = LicenseValidationError.NetworkError,
                 Message = "خطا در ارتباط با سرور"
             };
         }
