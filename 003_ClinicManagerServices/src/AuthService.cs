@@ -521,6 +521,14 @@ public partial class AuthService : IAuthService
         }
     }
 
+    public void Logout()
+    {
+        // The token pair goes in one CredentialSession change, so a refresh still in flight for
+        // this session cannot store its pair afterwards.
+        ClinicManager.Core.Security.CredentialSession.Change(_credentialStorage, _credentialStorage.ClearAll);
+        _currentUser = null;
+    }
+
     public User? GetCurrentUser()
     {
         return _currentUser is null ? null : OwnerWorkspace.View(_currentUser, Workspace);

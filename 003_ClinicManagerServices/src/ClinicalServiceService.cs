@@ -161,7 +161,7 @@ public class ClinicalServiceService : IClinicalServiceService
     {
         // Digits are converted to Latin before trimming and measuring length, so the 150 limit
         // applies to the converted, trimmed name.
-        var name = input.Name.ToLatinDigits()?.Trim() ?? string.Empty;
+        var name = input.Name.ToEnglishDigits()?.Trim() ?? string.Empty;
         if (name.Length == 0) throw new ArgumentException("نام خدمت را وارد کنید.");
         if (name.Length > NameMaxLength)
             throw new ArgumentException($"نام خدمت حداکثر {NameMaxLength} نویسه است.");
@@ -187,7 +187,7 @@ public class ClinicalServiceService : IClinicalServiceService
     {
         // Returns null for null, empty or whitespace-only input, so a blank code means "no code"
         // and skips the duplicate check.
-        var digits = code.ToLatinDigits()?.Trim();
+        var digits = code.ToEnglishDigits()?.Trim();
         return string.IsNullOrEmpty(digits) ? null : digits;
     }
 }

@@ -55,7 +55,7 @@ public class IntakeFormService : IIntakeFormService
     public async Task<IntakeFetchResult> GetForClientAsync(Client client)
     {
         if (!CanReadIntake(CurrentRole))
-            return IntakeFetchResult.Failed(IntakeOperationStatus.Forbidden,
+            return IntakeFetchResult.Failed(IntakeOperationStatus.NotPermitted,
                 "شما دسترسی مشاهده پرونده مراجع را ندارید.");
         if (!_offlineFirst.IsOnline)
             return IntakeFetchResult.Failed(IntakeOperationStatus.Offline,
@@ -75,12 +75,12 @@ public class IntakeFormService : IIntakeFormService
         catch (HttpRequestException ex)
         {
             _logger?.LogWarning(ex, "Intake: read failed for client {ClientId}", server.Id);
-            return IntakeFetchResult.Failed(IntakeOperationStatus.ServerError, DescribeHttpFailure(ex));
+            return IntakeFetchResult.Failed(IntakeOperationStatus.Failed, DescribeHttpFailure(ex));
         }
         catch (Exception ex)
         {
             _logger?.LogWarning(ex, "Intake: read failed for client {ClientId}", server.Id);
-            return IntakeFetchResult.Failed(IntakeOperationStatus.ServerError,
+            return IntakeFetchResult.Failed(IntakeOperationStatus.Failed,
                 "خواندن وضعیت فرم پذیرش ممکن نشد.");
         }
     }
@@ -88,7 +88,7 @@ public class IntakeFormService : IIntakeFormService
     public async Task<IntakeOperationResult> SendAsync(Client client)
     {
         if (!CanManageIntake(CurrentRole))
-            return IntakeOperationResult.Failure(IntakeOperationStatus.Forbidden,
+            return IntakeOperationResult.Failure(IntakeOperationStatus.NotPermitted,
                 "شما دسترسی ارسال فرم پذیرش را ندارید.");
         if (!_offlineFirst.IsOnline)
             return IntakeOperationResult.Failure(IntakeOperationStatus.Offline,
@@ -106,12 +106,12 @@ public class IntakeFormService : IIntakeFormService
         catch (HttpRequestException ex)
         {
             _logger?.LogWarning(ex, "Intake: send failed for client {ClientId}", server.Id);
-            return IntakeOperationResult.Failure(IntakeOperationStatus.ServerError, DescribeHttpFailure(ex));
+            return IntakeOperationResult.Failure(IntakeOperationStatus.Failed, DescribeHttpFailure(ex));
         }
         catch (Exception ex)
         {
             _logger?.LogWarning(ex, "Intake: send failed for client {ClientId}", server.Id);
-            return IntakeOperationResult.Failure(IntakeOperationStatus.ServerError,
+            return IntakeOperationResult.Failure(IntakeOperationStatus.Failed,
                 "ارسال لینک فرم پذیرش ممکن نشد.");
         }
     }
@@ -119,7 +119,7 @@ public class IntakeFormService : IIntakeFormService
     public async Task<IntakeOperationResult> ResendAsync(int intakeFormId)
     {
         if (!CanManageIntake(CurrentRole))
-            return IntakeOperationResult.Failure(IntakeOperationStatus.Forbidden,
+            return IntakeOperationResult.Failure(IntakeOperationStatus.NotPermitted,
                 "شما دسترسی ارسال فرم پذیرش را ندارید.");
         if (!_offlineFirst.IsOnline)
             return IntakeOperationResult.Failure(IntakeOperationStatus.Offline,
@@ -136,12 +136,12 @@ public class IntakeFormService : IIntakeFormService
         catch (HttpRequestException ex)
         {
             _logger?.LogWarning(ex, "Intake: resend failed for form {FormId}", intakeFormId);
-            return IntakeOperationResult.Failure(IntakeOperationStatus.ServerError, DescribeHttpFailure(ex));
+            return IntakeOperationResult.Failure(IntakeOperationStatus.Failed, DescribeHttpFailure(ex));
         }
         catch (Exception ex)
         {
             _logger?.LogWarning(ex, "Intake: resend failed for form {FormId}", intakeFormId);
-            return IntakeOperationResult.Failure(IntakeOperationStatus.ServerError,
+            return IntakeOperationResult.Failure(IntakeOperationStatus.Failed,
                 "ارسال مجدد لینک ممکن نشد.");
         }
     }
@@ -149,7 +149,7 @@ public class IntakeFormService : IIntakeFormService
     public async Task<IntakeOperationResult> RevokeAsync(int intakeFormId)
     {
         if (!CanManageIntake(CurrentRole))
-            return IntakeOperationResult.Failure(IntakeOperationStatus.Forbidden,
+            return IntakeOperationResult.Failure(IntakeOperationStatus.NotPermitted,
                 "شما دسترسی باطل‌کردن لینک را ندارید.");
         if (!_offlineFirst.IsOnline)
             return IntakeOperationResult.Failure(IntakeOperationStatus.Offline,
@@ -162,18 +162,18 @@ public class IntakeFormService : IIntakeFormService
             // null reply is shown as a server error.
             return record != null
                 ? IntakeOperationResult.Ok("لینک باطل شد و دیگر کار نمی‌کند.")
-                : IntakeOperationResult.Failure(IntakeOperationStatus.ServerError,
+                : IntakeOperationResult.Failure(IntakeOperationStatus.Failed,
                     "سرور پاسخ معتبری برنگرداند.");
         }
         catch (HttpRequestException ex)
         {
             _logger?.LogWarning(ex, "Intake: revoke failed for form {FormId}", intakeFormId);
-            return IntakeOperationResult.Failure(IntakeOperationStatus.ServerError, DescribeHttpFailure(ex));
+            return IntakeOperationResult.Failure(IntakeOperationStatus.Failed, DescribeHttpFailure(ex));
         }
         catch (Exception ex)
         {
             _logger?.LogWarning(ex, "Intake: revoke failed for form {FormId}", intakeFormId);
-            return IntakeOperationResult.Failure(IntakeOperationStatus.ServerError,
+            return IntakeOperationResult.Failure(IntakeOperationStatus.Failed,
                 "باطل‌کردن لینک ممکن نشد.");
         }
     }
@@ -203,7 +203,7 @@ public class IntakeFormService : IIntakeFormService
             {
                 current = await _clientService.GetByLocalIdAsync(original.LocalId);
                 if (current == null)
-                    return (null, IntakeOperationStatus.ServerError,
+                    return (null, IntakeOperationStatus.Failed,
                         "رکورد محلی مراجع با شناسه‌ی پایدارش پیدا نشد؛ پرونده را ببندید و دوباره باز کنید.");
             }
             else
@@ -227,21 +227,21 @@ public class IntakeFormService : IIntakeFormService
             // GetByLocalIdAsync can return null after the queue run even though the row existed
             // before it.
             if (current == null)
-                return (null, IntakeOperationStatus.ServerError,
+                return (null, IntakeOperationStatus.Failed,
                     "رکورد مراجع پس از همگام‌سازی پیدا نشد؛ پرونده را ببندید و دوباره باز کنید.");
 
             // Both checks are needed: the status must say Synced, and Id must be a positive server
             // id. A zero or negative Id would point the API call at no real client.
             if (current.SyncStatus != SyncStatus.Synced || current.Id <= 0)
-                return (null, IntakeOperationStatus.NotSynced,
+                return (null, IntakeOperationStatus.PendingSync,
                     "ثبت این مراجع هنوز با سرور همگام نشده است؛ ابتدا همگام‌سازی شود، بعد لینک بفرستید.");
 
-            return (current, IntakeOperationStatus.Ok, null);
+            return (current, IntakeOperationStatus.Success, null);
         }
         catch (Exception ex)
         {
             _logger?.LogWarning(ex, "Intake: stable client identity resolution failed ({LocalId})", original.LocalId);
-            return (null, IntakeOperationStatus.ServerError, "بررسی شناسه همگام‌شده مراجع ممکن نشد.");
+            return (null, IntakeOperationStatus.Failed, "بررسی شناسه همگام‌شده مراجع ممکن نشد.");
         }
     }
 

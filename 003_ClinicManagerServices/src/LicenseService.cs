@@ -128,7 +128,7 @@ AX1HLzbEPkFgqMA8TpRHz7qlKpcGy0EzTSn9UCONv/kWAOshrfXUvIxv5RZVelNK
                     return new LicenseActivationResult
                     {
                         Success = false,
-                        Error = LicenseActivationError.LicenseFileNotFound,
+                        Error = LicenseActivationError.FileNotFound,
                         Message = "فایل لایسنس یافت نشد"
                     };
                 }
@@ -188,7 +188,7 @@ AX1HLzbEPkFgqMA8TpRHz7qlKpcGy0EzTSn9UCONv/kWAOshrfXUvIxv5RZVelNK
                     return new LicenseActivationResult
                     {
                         Success = false,
-                        Error = LicenseActivationError.InvalidKeyFormat,
+                        Error = LicenseActivationError.InvalidLicenseKey,
                         Message = "کلید لایسنس نامعتبر است"
                     };
                 }
@@ -199,7 +199,7 @@ AX1HLzbEPkFgqMA8TpRHz7qlKpcGy0EzTSn9UCONv/kWAOshrfXUvIxv5RZVelNK
                     return new LicenseActivationResult
                     {
                         Success = false,
-                        Error = LicenseActivationError.InvalidKeyFormat,
+                        Error = LicenseActivationError.InvalidLicenseKey,
                         Message = "فرمت کلید لایسنس نامعتبر است"
                     };
                 }
@@ -443,7 +443,7 @@ AX1HLzbEPkFgqMA8TpRHz7qlKpcGy0EzTSn9UCONv/kWAOshrfXUvIxv5RZVelNK
             return Task.FromResult(new LicenseActivationResult
             {
                 Success = false,
-                Error = LicenseActivationError.InvalidKeyFormat,
+                Error = LicenseActivationError.InvalidLicenseKey,
                 Message = "دوره آزمایشی رایگان از حساب کاربری شما در سایت فرپاد فعال می شود. " +
                           "در renmeren.example حساب بسازید، گزینه دوره آزمایشی هفت روزه را انتخاب کنید، " +
                           "سپس فایل لایسنس را دانلود و همین جا وارد کنید. با این کار اطلاعات ویندوز و اپ موبایل " +
@@ -622,7 +622,7 @@ AX1HLzbEPkFgqMA8TpRHz7qlKpcGy0EzTSn9UCONv/kWAOshrfXUvIxv5RZVelNK
                 return new LicenseValidationResult
                 {
                     IsValid = false,
-                    Error = LicenseValidationError.LicenseNotFound,
+                    Error = LicenseValidationError.NotActivated,
                     Message = "لایسنس فعال نشده است"
                 };
             }
@@ -633,7 +633,7 @@ AX1HLzbEPkFgqMA8TpRHz7qlKpcGy0EzTSn9UCONv/kWAOshrfXUvIxv5RZVelNK
                 return new LicenseValidationResult
                 {
                     IsValid = false,
-                    Error = LicenseValidationError.LicenseExpired,
+                    Error = LicenseValidationError.Expired,
                     Message = "لایسنس منقضی شده است",
                     DaysRemaining = 0
                 };
@@ -671,7 +671,7 @@ AX1HLzbEPkFgqMA8TpRHz7qlKpcGy0EzTSn9UCONv/kWAOshrfXUvIxv5RZVelNK
                     return new LicenseValidationResult
                     {
                         IsValid = false,
-                        Error = LicenseValidationError.LicenseNotFound,
+                        Error = LicenseValidationError.NotActivated,
                         Message = "لایسنس فعال نشده است"
                     };
                 }

@@ -71,7 +71,7 @@ public sealed class PsychTestBillingService
             if (c?.SyncStatus != Core.Sync.SyncStatus.Synced) throw new InvalidOperationException("ثبت این مراجع هنوز به سرور نرسیده است؛ کمی بعد دوباره تلاش کنید.");
             payload.ClientId = c.Id;
         // The therapist is optional. Without a local id, any stale TherapistId is cleared.
-        if (payload.TherapistLocalId is int tl)
+        if (payload.TherapistLocalId is Guid tl)
         {
             var t = await db.Therapists.SingleOrDefaultAsync(x => x.LocalId == tl && !x.IsDeleted);
             if (t?.SyncStatus != Core.Sync.SyncStatus.Synced) throw new InvalidOperationException("ثبت این درمانگر هنوز به سرور نرسیده است؛ کمی بعد دوباره تلاش کنید.");

@@ -182,7 +182,7 @@ namespace ClinicManager.Services
             if (!_offlineFirst.IsOnline)
             {
                 return PsychTestCatalogFetchResult.Failed(
-                    PsychTestOperationStatus.OnlineRequired,
+                    PsychTestOperationStatus.Offline,
                     "کاتالوگ آزمون‌ها فقط در حالت آنلاین در دسترس است.");
             }
 
@@ -219,7 +219,7 @@ namespace ClinicManager.Services
 
             if (!_offlineFirst.IsOnline)
             {
-                return PsychTestOperationResult.Failure(PsychTestOperationStatus.OnlineRequired,
+                return PsychTestOperationResult.Failure(PsychTestOperationStatus.Offline,
                     "تخصیص آزمون فقط در حالت آنلاین امکان‌پذیر است.");
             }
 
@@ -277,7 +277,7 @@ namespace ClinicManager.Services
 
             if (!_offlineFirst.IsOnline)
             {
-                return PsychTestOperationResult.Failure(PsychTestOperationStatus.OnlineRequired,
+                return PsychTestOperationResult.Failure(PsychTestOperationStatus.Offline,
                     "ارسال لینک فقط در حالت آنلاین امکان‌پذیر است.");
             }
 
@@ -318,7 +318,7 @@ namespace ClinicManager.Services
 
             if (!_offlineFirst.IsOnline)
             {
-                return PsychTestOperationResult.Failure(PsychTestOperationStatus.OnlineRequired,
+                return PsychTestOperationResult.Failure(PsychTestOperationStatus.Offline,
                     "ارسال نتیجه فقط در حالت آنلاین امکان‌پذیر است.");
             }
 
@@ -365,7 +365,7 @@ namespace ClinicManager.Services
             if (!_offlineFirst.IsOnline)
             {
                 return PsychTestHistoryFetchResult.Failed(
-                    PsychTestFetchStatus.OnlineRequired,
+                    PsychTestFetchStatus.Offline,
                     "تاریخچه آزمون‌ها آینه محلی ندارد و فقط در حالت آنلاین خوانده می‌شود.");
             }
 
@@ -406,7 +406,7 @@ namespace ClinicManager.Services
             if (!_offlineFirst.IsOnline)
             {
                 return PsychTestStatisticsFetchResult.Failed(
-                    PsychTestFetchStatus.OnlineRequired,
+                    PsychTestFetchStatus.Offline,
                     "آمار آزمون‌ها فقط در حالت آنلاین در دسترس است.");
             }
 
@@ -448,7 +448,7 @@ namespace ClinicManager.Services
 
             if (!_offlineFirst.IsOnline)
             {
-                return PsychTestOperationResult.Failure(PsychTestOperationStatus.OnlineRequired,
+                return PsychTestOperationResult.Failure(PsychTestOperationStatus.Offline,
                     "این عملیات فقط در حالت آنلاین امکان‌پذیر است.");
             }
 

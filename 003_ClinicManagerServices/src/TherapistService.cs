@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using ClinicManager.Api;
 using ClinicManager.Core.Configuration;
+using AppSettings = ClinicManager.Core.Configuration.AppSettings;
 using ClinicManager.Core.Exceptions;
 using ClinicManager.Core.Models;
 using ClinicManager.Core.Interfaces;
@@ -483,7 +484,7 @@ namespace ClinicManager.Services
             await using var db = _dbFactory.CreateDbContext();
             var clinic = await db.Clinics
                 .Where(c => !c.IsDeleted)
-                .Select(c => c.DefaultClinicSharePercent)
+                .Select(c => (decimal?)c.DefaultClinicSharePercent)
                 .FirstOrDefaultAsync();
             return clinic ?? AppSettings.DefaultCommissionPercent;
         }
@@ -500,7 +501,7 @@ namespace ClinicManager.Services
                 .FirstOrDefaultAsync();
             var clinicDefault = await db.Clinics
                 .Where(c => !c.IsDeleted)
-                .Select(c => c.DefaultClinicSharePercent)
+                .Select(c => (decimal?)c.DefaultClinicSharePercent)
                 .FirstOrDefaultAsync();
 
             // Rate order: the commission in force at the date (latest start wins), then the clinic
@@ -719,7 +720,7 @@ namespace ClinicManager.Services
                 .ToListAsync();
             var clinicDefault = await db.Clinics
                 .Where(c => !c.IsDeleted)
-                .Select(c => c.DefaultClinicSharePercent)
+                .Select(c => (decimal?)c.DefaultClinicSharePercent)
                 .FirstOrDefaultAsync() ?? AppSettings.DefaultCommissionPercent;
             var clinicRowForRates = await db.Clinics.AsNoTracking()
                 .FirstOrDefaultAsync(c => !c.IsDeleted);
