@@ -9,6 +9,7 @@ using ClinicManager.Core.Configuration;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Time;
 using ClinicManager.Core.Updates;
+using AppSettings = ClinicManager.Core.Configuration.AppSettings;
 
 namespace ClinicManager.Services
 {
@@ -1279,12 +1280,12 @@ namespace ClinicManager.Services
                     TryDeleteInstaller(marker);
                     ClearPendingMarker();
                     break;
-                case UpdateRecoveryAction.Abandoned:
+                case UpdateRecoveryAction.GiveUp:
                     Log("Update abandoned: " + decision.Message);
                     ClearPendingMarker();
                     OnError?.Invoke(this, decision.Message ?? "به‌روزرسانی ناتمام ماند.");
                     break;
-                case UpdateRecoveryAction.Rearm:
+                case UpdateRecoveryAction.RetryAvailable:
                     Log($"Update incomplete — re-arming install for {marker!.ToVersion} (attempt {marker.Attempts})");
                     _lastCheckResult = new UpdateCheckResult
                     {

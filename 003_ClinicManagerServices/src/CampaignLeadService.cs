@@ -172,7 +172,7 @@ public class CampaignLeadService : ICampaignLeadService
                     FullName = FirstNonBlank(lead.FullName, client?.FullName) ?? "متقاضی کمپین",
                     Phone = lead.Mobile, // keep the person reachable even with no chart record
                     Status = ParticipantStatus.Registered,
-                    PaymentStatus = ParticipantPaymentStatus.None,
+                    PaymentStatus = ParticipantPaymentStatus.Pending,
                     AmountPaid = 0m,
                     Notes = $"ثبت‌نام قطعی از کمپین (متقاضی #{lead.Id})",
                     RegistrationDate = ClinicClock.Now.Date,

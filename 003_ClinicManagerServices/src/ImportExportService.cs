@@ -526,7 +526,7 @@ public class ImportExportService : IImportExportService
         row.IsDuplicate = true;
         row.DuplicateInfo = $"موجود در سیستم: {existingSameName.FirstName} {existingSameName.LastName}";
         if (row.Status != RowValidationStatus.Error)
-          row.Status = RowValidationStatus.Sharing;
+          row.Status = RowValidationStatus.Duplicate;
       }
       else
       {
@@ -633,7 +633,7 @@ public class ImportExportService : IImportExportService
       {
         // With Stop, the failing row is recorded and the loop ends. FailCount is not increased,
         // and the Cancelled status is kept at the end.
-        if (options.ErrorBehavior == ErrorBehavior.Stop)
+        if (options.ErrorBehavior == ErrorBehavior.StopOnError)
         {
           result.Status = ImportStatus.Cancelled;
           result.FailedRows.Add(new FailedImportRow
@@ -644,7 +644,7 @@ public class ImportExportService : IImportExportService
           });
           break;
         }
-        else if (options.ErrorBehavior == ErrorBehavior.Skip)
+        else if (options.ErrorBehavior == ErrorBehavior.SkipErrors)
         {
           result.FailCount++;
           result.FailedRows.Add(new FailedImportRow
@@ -697,7 +697,7 @@ public class ImportExportService : IImportExportService
     // Cancelled is kept as it is. Otherwise any failed row turns the result into
     // CompletedWithErrors.
     if (result.Status != ImportStatus.Cancelled)
-      result.Status = result.FailCount > 0 ? ImportStatus.CompletedWithErrors : ImportStatus.Completed;
+      result.Status = result.FailCount > 0 ? ImportStatus.CompletedWithErrors : ImportStatus.Success;
 
     _logger?.LogInformation("Import completed: {Success}/{Total} rows imported in {Duration}",
         result.SuccessCount, result.TotalRows, result.Duration);
@@ -757,7 +757,7 @@ public class ImportExportService : IImportExportService
     {
       // With the Jalali format, text the regex does not match gives null. It does not fall back to
       // the other parser.
-      if (format == DateFormat.Jalali)
+      if (format == DateFormat.Shamsi)
       {
         // پارس تاریخ جلالی مثل 1370/05/15
         var match = System.Text.RegularExpressions.Regex.Match(dateStr, @"(\d{2,4})[/\-](\d{1,2})[/\-](\d{1,2})");

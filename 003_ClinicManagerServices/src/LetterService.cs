@@ -22,13 +22,13 @@ public class LetterService : ILetterService
 
     private static readonly Dictionary<LetterType, string> LetterPrefixes = new()
     {
-        { LetterType.Incoming, "ارج" },
-        { LetterType.Outgoing, "گو" },
-        { LetterType.Internal, "گز" },
-        { LetterType.Report, "حق" },
-        { LetterType.Notification, "بیم" },
-        { LetterType.Minutes, "آم" },
-        { LetterType.Contract, "دا" }
+        { LetterType.Referral, "ارج" },
+        { LetterType.Certificate, "گو" },
+        { LetterType.Report, "گز" },
+        { LetterType.Legal, "حق" },
+        { LetterType.Insurance, "بیم" },
+        { LetterType.Educational, "آم" },
+        { LetterType.Internal, "دا" }
     };
 
     public LetterService(IDbContextFactory<ClinicDbContext> dbFactory, IDbWriteGate writeGate,

@@ -83,7 +83,7 @@ public sealed class WorkshopInstallmentService
             // collected still projects as Paid.
             row.PaymentStatus = plan.Remaining == 0m ? ParticipantPaymentStatus.Paid
                 : plan.Collected > 0m ? ParticipantPaymentStatus.Partial
-                : ParticipantPaymentStatus.Unpaid;
+                : ParticipantPaymentStatus.Pending;
             // A row with a pending local edit keeps its own version; overwriting it with the
             // server's would clash with that edit when it syncs.
             if (row.SyncStatus == SyncStatus.Synced)

@@ -440,8 +440,8 @@ public class WorkshopService : IWorkshopService
         var stats = new WorkshopStats
         {
             TotalWorkshops = workshops.Count,
-            ActiveWorkshops = workshops.Count(w => w.Status == WorkshopStatus.InProgress),
-            UpcomingWorkshops = workshops.Count(w => w.Status == WorkshopStatus.Registration),
+            ActiveWorkshops = workshops.Count(w => w.Status == WorkshopStatus.Ongoing),
+            UpcomingWorkshops = workshops.Count(w => w.Status == WorkshopStatus.Published),
             CompletedWorkshops = workshops.Count(w => w.Status == WorkshopStatus.Completed),
             TotalParticipants = participantCount,
             TotalRevenue = totalRevenue
@@ -678,7 +678,7 @@ public class WorkshopService : IWorkshopService
         // Any money value on a new registration is a financial action and
         // requires permission to manage workshop money.
         if (participant.AmountPaid != 0 || participant.AgreedFee is not null ||
-            participant.PaymentStatus != ParticipantPaymentStatus.Unpaid)
+            participant.PaymentStatus != ParticipantPaymentStatus.Pending)
         {
             RoleGuard.Require(_userContext, RoleAccess.CanManageWorkshopMoney, "ثبت مالی شرکت‌کننده کارگاه");
         }

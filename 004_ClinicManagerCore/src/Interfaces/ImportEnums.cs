@@ -16,7 +16,8 @@ public enum DuplicateBehavior
 {
     Skip = 0,
     Update,
-    CreateNew
+    CreateNew,
+    Stop
 }
 
 /// <summary>

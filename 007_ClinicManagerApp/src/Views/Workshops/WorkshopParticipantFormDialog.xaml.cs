@@ -287,7 +287,7 @@ public partial class WorkshopParticipantFormDialog : Window
             // A zero effective fee always counts as paid. Example: fee 500,000, paid 200,000 gives
             // Partial; paid 0 gives Unpaid.
             participant.PaymentStatus = effFee == 0 || amountPaid >= effFee ? ParticipantPaymentStatus.Paid
-                : amountPaid > 0 ? ParticipantPaymentStatus.Partial : ParticipantPaymentStatus.Unpaid;
+                : amountPaid > 0 ? ParticipantPaymentStatus.Partial : ParticipantPaymentStatus.Pending;
 
             // DialogResult is set only after the service returns, so on any exception the dialog
             // stays open and shows the error.
