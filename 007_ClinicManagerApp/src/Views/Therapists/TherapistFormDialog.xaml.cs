@@ -588,7 +588,7 @@ namespace ClinicManager.App.Views.Therapists
                 // A timestamp to the second in the file name keeps successive uploads for one
                 // therapist from overwriting each other.
                 var newFileName = $"profile_{ClinicManager.Core.Time.ClinicClock.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)}{ext}";
-                return await _fileService.SaveFileAsync(_selectedProfileImagePath, $"Therapists/{therapistId}/profile", newFileName);
+                return await _fileService.SaveFileAsync(_selectedProfileImagePath, $"Therapists/{therapistId}", "profile", newFileName);
             }
             catch { return _therapist?.ProfileImagePath; }
         }
