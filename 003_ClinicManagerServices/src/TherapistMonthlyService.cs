@@ -63,7 +63,7 @@ public sealed class TherapistMonthlyService
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { _logger?.LogWarning(ex, "Online share report failed; falling back to local mirror"); }
         DateTime start, end; string? activeMonth = null;
         if (fromDate.HasValue && toDate.HasValue) { start = fromDate.Value.Date; end = toDate.Value.Date; }
-        else { activeMonth = string.IsNullOrWhiteSpace(month) ? MonthlySettlementAllocation.MonthKey(ClinicClock.Today) : month; (start, end) = MonthlySettlementAllocation.Bounds(activeMonth); }
+        else { activeMonth = string.IsNullOrWhiteSpace(month) ? MonthlySettlementAllocation.MonthKey(ClinicClock.Today) : month; var bounds = MonthlySettlementAllocation.Bounds(activeMonth); (start, end) = (bounds.Start, bounds.EndEastern); }
         return await _offline.RunDbGuardedAsync(async () =>
         { await using var db = _factory.CreateDbContext();
             // An unknown therapist id throws rather than returning an unfiltered report for every
@@ -71,9 +71,9 @@ public sealed class TherapistMonthlyService
             var therapistId = therapistLocalId.HasValue ? db.Therapists.Where(t => t.LocalId == therapistLocalId.Value).Select(t => (int?)t.Id).SingleOrDefault() ?? throw new KeyNotFoundException("درمانگر در داده محلی دستگاه یافت نشد.") : (int?)null;
             var unresolved = db.PendingOperations.Where(p => p.Status != OperationStatus.Completed && FinancialEntities.Contains(p.EntityType));
             var pending = await PendingOperationQueries.StillOnTheirWay(unresolved).AnyAsync();
-            // Blocked covers operations that will not sync on their own: dead-lettered,
-            // conflicting, expired auth, or failed with retries used up.
-            var blocked = await unresolved.AnyAsync(p => p.Status == OperationStatus.DeadLetter || p.Status == OperationStatus.Conflict || p.Status == OperationStatus.AuthExpired || (p.Status == OperationStatus.Failed && p.RetryCount >= p.MaxRetries));
+            // Blocked covers operations that will not sync on their own: rejected, conflicting,
+            // held on the server, or failed with retries used up.
+            var blocked = await unresolved.AnyAsync(p => p.Status == OperationStatus.Rejected || p.Status == OperationStatus.Conflict || p.Status == OperationStatus.HeldOnServer || (p.Status == OperationStatus.Failed && p.RetryCount >= p.MaxRetries));
             // Blocked takes priority over pending, so a report with both kinds of operation is
             // marked "blocked".
             var report = LocalShareReportService.Build(db, start, end, activeMonth, therapistId); report.DataSource = "local"; report.Confirmation = blocked ? "blocked" : pending ? "pending" : "cached"; return new LocalShareReportService.ReportLoadResult(report, true, pending); });
