@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using ClinicManager.Core.Configuration;
+using AppSettings = ClinicManager.Core.Configuration.AppSettings;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Time;
 using ClinicManager.Core.Updates;

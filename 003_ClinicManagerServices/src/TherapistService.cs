@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using ClinicManager.Api;
 using ClinicManager.Core.Configuration;
+using AppSettings = ClinicManager.Core.Configuration.AppSettings;
 using ClinicManager.Core.Exceptions;
 using ClinicManager.Core.Models;
 using ClinicManager.Core.Interfaces;
