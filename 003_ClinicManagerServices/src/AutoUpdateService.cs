@@ -6,10 +6,10 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using ClinicManager.Core.Configuration;
+using AppSettings = ClinicManager.Core.Configuration.AppSettings;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Time;
 using ClinicManager.Core.Updates;
-using AppSettings = ClinicManager.Core.Configuration.AppSettings;
 
 namespace ClinicManager.Services
 {
