@@ -80,8 +80,10 @@ public static class LocalShareReportService
                 workshopPayments)
             .ToList();
 
+        // Held sessions of the period; one still to come owes nothing yet.
         var sessions = db.Sessions.AsNoTracking()
-            .Where(s => s.SessionDate >= lo && s.SessionDate < hiExclusive && !s.IsDeleted)
+            .Where(s => s.SessionDate >= lo && s.SessionDate < hiExclusive && !s.IsDeleted
+                && (s.Status == "completed" || s.Status == "cancelled" || s.Status == "no_show"))
             .ToList();
         // Sessions outside the period (or deleted) still carry the receipts paid for them here.
         var extraSessionIds = receipts.Where(p => p.SessionId != null).Select(p => p.SessionId!.Value)
