@@ -285,7 +285,7 @@ public partial class AppointmentService : IAppointmentService
         // sync order stay together.
         var writes = new List<SyncWrite>
         {
-            new(appointment, OperationType.Upsert)
+            new(appointment, OperationType.Update)
         };
         // When no existing booking was found, existing is null here, and the linked writes follow
         // only the booking's status.
@@ -445,7 +445,7 @@ public partial class AppointmentService : IAppointmentService
         package.UsedSessions = Math.Max(0, package.UsedSessions - 1);
         if (package.Status == "completed") package.Status = "active";
         package.UpdatedAt = ClinicClock.Now;
-        writes.Add(new SyncWrite(package, OperationType.Upsert));
+        writes.Add(new SyncWrite(package, OperationType.Update));
         return writes;
     }
 

@@ -333,7 +333,9 @@ public sealed partial class OfflineFirstSaveService : IOfflineFirstService
                     {
                         OperationType.Create => "create",
                         OperationType.Delete => "delete",
-                        _ when row is { LastSyncedAt: null } && op.OperationType != OperationType.Update => "create",
+                        // A row the server has never sent back is created there, whatever the
+                        // local verb; the server keys it by its local id.
+                        _ when row is { LastSyncedAt: null } => "create",
                         _ => "update"
                     },
                     Version = row?.Version ?? op.EntityVersion,
@@ -660,7 +662,7 @@ public sealed partial class OfflineFirstSaveService : IOfflineFirstService
         {
             await using var db = _factory.CreateDbContext();
             var held = await db.Set<PendingOperation>()
-                .Where(p => p.LocalId == localId && (p.Status == OperationStatus.HeldOnServer || p.Status == OperationStatus.KeptLocal))
+                .Where(p => p.LocalId == localId && p.Status == OperationStatus.HeldOnServer)
                 .ToListAsync(cancellationToken);
             foreach (var op in held.Where(op => Wire(op.EntityType) == entityType || op.EntityType == entityType))
                 op.Status = OperationStatus.Completed;
@@ -689,7 +691,7 @@ public sealed partial class OfflineFirstSaveService : IOfflineFirstService
             var ops = await db.Set<PendingOperation>()
                 .Where(p => p.LocalId == conflict.LocalId && p.Status == OperationStatus.Conflict).ToListAsync();
             var resend = conflict.ErrorCode != PullApplyFailed
-                         && resolution is not (ConflictResolution.KeepServer or ConflictResolution.ForceLocal);
+                         && resolution != ConflictResolution.KeepServer;
             foreach (var op in ops)
             {
                 if (resend)

@@ -12,7 +12,7 @@ namespace ClinicManager.Services.Sync;
 
 /// <summary>
 /// Builds the held-changes list for the signed-in user from the server's /held rows (or their
-/// SQLite snapshot) plus local KeptLocal pending operations, and publishes the item count for the
+/// SQLite snapshot) plus local held pending operations, and publishes the item count for the
 /// badge. Snapshots are stored per clinic, user and role.
 /// </summary>
 public class HeldChangesService : IHeldChangesService
@@ -316,7 +316,7 @@ public class HeldChangesService : IHeldChangesService
             // An empty Guid is treated the same as a missing local id. Such a row is neither
             // deduplicated against nor looked up locally.
             var lid = Guid.TryParse(s.EntityLocalId, out var g) && g != Guid.Empty ? g : (Guid?)null;
-            // Server rows are recorded first. A KeptLocal operation for the same type and local id
+            // Server rows are recorded first. A held local operation for the same type and local id
             // is then skipped below, so one acknowledgement never appears twice.
             if (lid is Guid server) seenLocalIds.Add((s.EntityType, server));
             var existsLocally = s.Operation != "delete" && lid != null
@@ -354,10 +354,10 @@ public class HeldChangesService : IHeldChangesService
             });
         }
 
-        // Newest first: if several KeptLocal operations share a type and local id, only the most
+        // Newest first: if several held local operations share a type and local id, only the most
         // recent is listed, because the set below rejects later ones.
         var pending = await db.PendingOperations
-            .Where(p => p.Status == OperationStatus.KeptLocal)
+            .Where(p => p.Status == OperationStatus.HeldOnServer)
             .OrderByDescending(p => p.CreatedAt)
             .ToListAsync(ct);
         foreach (var op in pending)
