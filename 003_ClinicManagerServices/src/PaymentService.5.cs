@@ -79,7 +79,18 @@ public partial class PaymentService : IPaymentService
                 d.TherapistName = therapistNames.GetValueOrDefault(sessionTherapistIds[d.SessionId]) ?? "";
             // Fully paid test charges are left out; only those with a positive Remaining are kept.
             var tests = chargesByClient[clientId]
-                .Select(c => new DebtTestSummary(c))
+                .Select(c =>
+                {
+                    // What was paid against this charge counts off its amount.
+                    var paid = paymentsByClient[clientId].Where(p => p.PsychTestChargeId == c.Id)
+                        .Sum(PaymentSettlement.SettledAmount);
+                    return new DebtTestSummary
+                    {
+                        ChargeId = c.Id, Title = c.Title, InstanceId = c.InstanceId, CompletedAt = c.CompletedAt,
+                        TherapistName = c.TherapistId is int t ? therapistNames.GetValueOrDefault(t) ?? "" : "",
+                        Amount = c.Amount, AmountPaid = paid, Remaining = c.Amount - paid
+                    };
+                })
                 .Where(c => c.Remaining > 0).ToList();
             // Clients are returned only with a debt, a positive paid-out credit or an open test
             // charge.
