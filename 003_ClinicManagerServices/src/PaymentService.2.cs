@@ -306,6 +306,27 @@ public partial class PaymentService : IPaymentService
         return origin ?? "clinic";
     }
 
+    /// <summary>
+    /// <see cref="RegisteredByForAsync"/> for many payments at once; payments whose origin is not
+    /// recorded are left out, for the caller to read as the clinic.
+    /// </summary>
+    internal static async Task<Dictionary<int, string>> RegisteredByBulkAsync(ClinicDbContext db, IEnumerable<Payment> payments)
+    {
+        var list = payments.ToList();
+        var sessionIds = list.Where(p => p.SessionId != null).Select(p => p.SessionId!.Value).Distinct().ToList();
+        var appointmentIds = list.Where(p => p.AppointmentId != null).Select(p => p.AppointmentId!.Value).Distinct().ToList();
+        var bySession = await db.Sessions.AsNoTracking()
+            .Where(s => sessionIds.Contains(s.Id) && s.RegisteredBy != null).ToDictionaryAsync(s => s.Id, s => s.RegisteredBy!);
+        var byAppointment = await db.Appointments.AsNoTracking()
+            .Where(a => appointmentIds.Contains(a.Id) && a.RegisteredBy != null).ToDictionaryAsync(a => a.Id, a => a.RegisteredBy!);
+        var origins = new Dictionary<int, string>();
+        foreach (var p in list)
+            if ((p.SessionId is int sid && bySession.TryGetValue(sid, out var origin))
+                || (p.AppointmentId is int aid && byAppointment.TryGetValue(aid, out origin)))
+                origins[p.Id] = origin;
+        return origins;
+    }
+
     private InvalidOperationException CommissionRateUnavailable(Therapist therapist)
     {
         // On a device that does not hold therapist_commissions rows for this
