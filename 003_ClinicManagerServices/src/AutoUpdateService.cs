@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using ClinicManager.Core.Configuration;
+using AppSettings = ClinicManager.Core.Configuration.AppSettings;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Time;
 using ClinicManager.Core.Updates;
@@ -1279,12 +1280,12 @@ namespace ClinicManager.Services
                     TryDeleteInstaller(marker);
                     ClearPendingMarker();
                     break;
-                case UpdateRecoveryAction.Abandoned:
+                case UpdateRecoveryAction.GiveUp:
                     Log("Update abandoned: " + decision.Message);
                     ClearPendingMarker();
                     OnError?.Invoke(this, decision.Message ?? "به‌روزرسانی ناتمام ماند.");
                     break;
-                case UpdateRecoveryAction.Rearm:
+                case UpdateRecoveryAction.RetryAvailable:
                     Log($"Update incomplete — re-arming install for {marker!.ToVersion} (attempt {marker.Attempts})");
                     _lastCheckResult = new UpdateCheckResult
                     {
