@@ -412,7 +412,7 @@ namespace ClinicManager.App.Views.Clients
             IntakeFetchResult fetched = await service.GetForClientAsync(_existingClient);
             if (!fetched.IsOk)
             {
-                if (fetched.Status == IntakeOperationStatus.Forbidden)
+                if (fetched.Status == IntakeOperationStatus.NotPermitted)
                 {
                     IntakeFormCard.Visibility = Visibility.Collapsed;
                     return;

@@ -190,9 +190,9 @@ public partial class PsychTestAssignDialog : Window
     {
         var guidance = result.Status switch
         {
-            PsychTestOperationStatus.NetworkError => "اینترنت را وصل کنید و دوباره «ثبت و ارسال آزمون» را بزنید.",
-            PsychTestOperationStatus.Forbidden => "این کار را مدیر کلینیک یا مشاور همین مراجع می‌تواند انجام دهد.",
-            PsychTestOperationStatus.SyncPending => "اطلاعات این مراجع هنوز به سرور نرسیده؛ یک دقیقه بعد دوباره بزنید.",
+            PsychTestOperationStatus.Offline => "اینترنت را وصل کنید و دوباره «ثبت و ارسال آزمون» را بزنید.",
+            PsychTestOperationStatus.NotPermitted => "این کار را مدیر کلینیک یا مشاور همین مراجع می‌تواند انجام دهد.",
+            PsychTestOperationStatus.PendingSync => "اطلاعات این مراجع هنوز به سرور نرسیده؛ یک دقیقه بعد دوباره بزنید.",
             _ => "چند لحظه بعد دوباره «ثبت و ارسال آزمون» را بزنید. اگر باز هم نشد با پشتیبانی نیکاوا تماس بگیرید."
         };
         StatusBox.SetResourceReference(Border.BackgroundProperty, "ErrorLightBrush");

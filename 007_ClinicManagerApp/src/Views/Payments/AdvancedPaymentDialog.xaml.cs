@@ -463,7 +463,7 @@ namespace ClinicManager.App.Views.Payments
                 ReferenceNumber = ReferenceTextBox?.Text.Trim() ?? "",
                 Notes = NotesTextBox?.Text.Trim() ?? "",
                 LocalId = Guid.NewGuid(),
-                SyncStatus = SyncStatus.PendingCreate,
+                SyncStatus = SyncStatus.Pending,
                 CreatedAt = ClinicClock.Now,
                 UpdatedAt = ClinicClock.Now
             };

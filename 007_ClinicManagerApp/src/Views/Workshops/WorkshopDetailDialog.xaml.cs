@@ -403,7 +403,7 @@ public partial class WorkshopDetailDialog : Window
             // so an expected amount of 0 counts as Paid.
             var fullStatus = expected == 0 || newTotal >= expected
                 ? ParticipantPaymentStatus.Paid
-                : (newTotal > 0 ? ParticipantPaymentStatus.Partial : ParticipantPaymentStatus.Unpaid);
+                : (newTotal > 0 ? ParticipantPaymentStatus.Partial : ParticipantPaymentStatus.Pending);
             if (!await EnsureWorkshopIdIsCurrentAsync()) return;
             await _workshopService.UpdatePaymentStatusAsync(
                 participant.Id, fullStatus, newTotal,
