@@ -1628,10 +1628,10 @@ namespace ClinicManager.App.Views.Appointments
                 clientService,
                 roomService,
                 clinicService,
-                defaultDate: info.Date,
-                defaultStartTime: ResolveCellStartTime(info),
-                defaultRoomId: info.RoomId,
-                defaultTherapistId: info.TherapistId,
+                prefilledDate: info.Date,
+                prefilledTime: ResolveCellStartTime(info),
+                prefilledRoomId: info.RoomId,
+                prefilledTherapistId: info.TherapistId,
                 lockedTherapistId: lockedTherapistId);
             dialog.Owner = Window.GetWindow(this);
 

@@ -60,10 +60,10 @@ internal static class CampaignLeadActions
             App.Current.GetService<IClientService>(),
             App.Current.GetService<IRoomService>(),
             App.Current.GetService<IClinicService>(),
-            prefilledClient: client,
-            preferredTherapistId: lead.Landing?.TherapistId,
-            hasPrefilledService: prefilledServiceId != null,
-            initialServiceId: prefilledServiceId)
+            preSelectedClient: client,
+            prefilledTherapistId: lead.Landing?.TherapistId,
+            isServiceMode: prefilledServiceId != null,
+            preselectedServiceId: prefilledServiceId)
         {
             Owner = owner
         };

@@ -953,7 +953,7 @@ namespace ClinicManager.App.Views.Clients
         {
             var billing = App.Current.GetService<ClinicManager.Services.PsychTestBillingService>();
             var dialog = new ClinicManager.App.Views.PsychTests.TestBillingDialog(
-                billing, isAdmin: false, clientId: _client.Id);
+                billing, prices: false, clientId: _client.Id);
             dialog.Owner = this;
             dialog.ShowDialog();
             // The summary is reloaded however the dialog was closed, because a fee may have been

@@ -468,7 +468,7 @@ namespace ClinicManager.App.Views.Clients
             var roomService = App.Current.GetService<IRoomService>();
             var clinicService = App.Current.GetService<IClinicService>();
 
-            var dialog = new NewAppointmentDialog(appointmentService, _clientService, roomService, clinicService, client, serviceMode: true)
+            var dialog = new NewAppointmentDialog(appointmentService, _clientService, roomService, clinicService, client, isServiceMode: true)
             {
                 Owner = Window.GetWindow(this)
             };

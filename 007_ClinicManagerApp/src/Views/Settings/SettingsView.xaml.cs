@@ -65,7 +65,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl
     private void OnTestPrices(object sender, RoutedEventArgs e)
     {
         var svc = App.Current.GetService<ClinicManager.Services.PsychTestBillingService>();
-        var win = new ClinicManager.App.Views.PsychTests.TestBillingDialog(svc, editMode: true) { Owner = Window.GetWindow(this) };
+        var win = new ClinicManager.App.Views.PsychTests.TestBillingDialog(svc, prices: true) { Owner = Window.GetWindow(this) };
         win.ShowDialog();
     }
 

@@ -658,12 +658,12 @@ namespace ClinicManager.App.Views.Therapists
             try
             {
                 var servicesJson = ServicesEditor.BuildCatalog(
-                    sessionFee: (decimal)SessionFeeNumeric.Value,
-                    durationMinutes: GetSelectedDurationMinutes(),
-                    primaryCommission: (decimal)ClinicShareNumeric.Value,
+                    primaryFee: (decimal)SessionFeeNumeric.Value,
+                    primaryDuration: GetSelectedDurationMinutes(),
+                    primaryRate: (decimal)ClinicShareNumeric.Value,
                     // نرخ جدا فقط وقتی نوشته می‌شود که تیک «همان سهم کلینیک» برداشته شده باشد؛
                     // در غیر این حالت null می‌نویسیم.
-                    secondaryCommission: SameRateCheckBox?.IsChecked == true
+                    primarySecond: SameRateCheckBox?.IsChecked == true
                         ? null : (decimal?)SelfBookedShareNumeric.Value);
 
                 Therapist? therapist;
