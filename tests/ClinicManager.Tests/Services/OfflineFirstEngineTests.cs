@@ -134,6 +134,26 @@ public sealed class OfflineFirstEngineTests : IDisposable
         Assert.Equal(4, db.PendingOperations.Single().BaseVersion);
     }
 
+    [Fact]
+    public async Task A_pull_does_not_overwrite_a_local_change_still_on_its_way()
+    {
+        var saved = await _clients.CreateAsync(NewClient());
+        _server.Up = true;
+        _server.Incoming.Add(new EntityChange
+        {
+            EntityType = "client", LocalId = saved.LocalId, ServerId = 77, Version = 3, Operation = "update",
+            Data = new() { ["first_name"] = JsonSerializer.SerializeToElement("سارا") }
+        });
+        await _engine.RefreshConnectionAsync();
+
+        await _engine.DeltaSyncAsync();
+
+        using var db = _factory.CreateDbContext();
+        Assert.Equal(("مریم", SyncStatus.Pending), (db.Clients.Single().FirstName, db.Clients.Single().SyncStatus));
+        Assert.Equal(1, _engine.PendingCount);
+        Assert.True(_engine.LastCompletedPull!.LatestDeferredAt > 0);
+    }
+
     private static Client NewClient() => new() { FirstName = "مریم", LastName = "احمدی", Phone = "09121234567" };
 
     public void Dispose()
@@ -155,6 +175,7 @@ public sealed class OfflineFirstEngineTests : IDisposable
         public string? RefuseWith;
         public int? ConflictAtVersion;
         public List<EntityChange> Pushed { get; } = new();
+        public List<EntityChange> Incoming { get; } = new();
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
@@ -168,7 +189,7 @@ public sealed class OfflineFirstEngineTests : IDisposable
                 {
                     EntityType = c.EntityType, LocalId = c.LocalId, ServerId = FirstServerId + i,
                     Operation = c.Operation, Version = c.Version, Data = c.Data
-                }).GroupBy(c => c.EntityType).ToDictionary(g => g.Key, g => g.ToList());
+                }).Concat(Incoming).GroupBy(c => c.EntityType).ToDictionary(g => g.Key, g => g.ToList());
                 return Json(JsonSerializer.Serialize(new DeltaSyncResponse { Changes = echo }));
             }
             if (!path.EndsWith("/sync/")) return new HttpResponseMessage(HttpStatusCode.NotFound);
