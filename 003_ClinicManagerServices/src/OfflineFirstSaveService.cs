@@ -276,7 +276,8 @@ public sealed partial class OfflineFirstSaveService : IOfflineFirstService
 
     public async Task ProcessQueueAsync()
     {
-        if (!_isOnline) return;
+        // Offline nothing is attempted, so no outcome of an earlier push is left to be read as this one's.
+        if (!_isOnline) { LastPushOutcome = null; return; }
         await _pushLock.WaitAsync();
         try
         {
