@@ -21,6 +21,7 @@ public sealed class OfflineFirstEngineTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("offline-first-").FullName;
     private readonly Server _server = new();
     private readonly Factory _factory;
+    private readonly ApiClient _api;
     private readonly OfflineFirstSaveService _engine;
     private readonly ClientService _clients;
 
@@ -32,10 +33,10 @@ public sealed class OfflineFirstEngineTests : IDisposable
         var options = new DbContextOptionsBuilder<ClinicDbContext>();
         ClinicDatabase.Configure(options, path);
         _factory = new Factory(options.Options);
-        var api = new ApiClient("http://clinic.test/api/v1", new Tokens(), transport: _server);
-        _engine = new OfflineFirstSaveService(_factory, api);
+        _api = new ApiClient("http://clinic.test/api/v1", new Tokens(), transport: _server);
+        _engine = new OfflineFirstSaveService(_factory, _api);
         _engine.SetClinicId(1);
-        _clients = new ClientService(api, _factory, _engine, new DbWriteGate());
+        _clients = new ClientService(_api, _factory, _engine, new DbWriteGate());
     }
 
     [Fact]
@@ -152,6 +153,25 @@ public sealed class OfflineFirstEngineTests : IDisposable
         Assert.Equal(("مریم", SyncStatus.Pending), (db.Clients.Single().FirstName, db.Clients.Single().SyncStatus));
         Assert.Equal(1, _engine.PendingCount);
         Assert.True(_engine.LastCompletedPull!.LatestDeferredAt > 0);
+    }
+
+    [Fact]
+    public async Task A_sync_cycle_pushes_and_pulls_through_the_engine_and_reports_the_result()
+    {
+        await _clients.CreateAsync(NewClient());
+        var sync = new SyncService(_api, _engine);
+        var reports = new List<ClinicManager.Core.Interfaces.SyncCompletedEventArgs>();
+        sync.OnSyncCompleted += (_, e) => reports.Add(e);
+
+        await sync.SyncAsync();
+        _server.Up = true;
+        await sync.SyncAsync();
+
+        Assert.Equal((false, true), (reports[0].Success, reports[1].Success));
+        Assert.Equal(1, reports[1].SyncedCount);
+        Assert.NotNull(sync.LastSyncTime);
+        using var db = _factory.CreateDbContext();
+        Assert.Equal((0, Server.FirstServerId), (sync.PendingOperationsCount, db.Clients.Single().Id));
     }
 
     private static Client NewClient() => new() { FirstName = "مریم", LastName = "احمدی", Phone = "09121234567" };
