@@ -174,6 +174,27 @@ public sealed class OfflineFirstEngineTests : IDisposable
         Assert.Equal((0, Server.FirstServerId), (sync.PendingOperationsCount, db.Clients.Single().Id));
     }
 
+    [Fact]
+    public async Task A_write_the_server_holds_is_listed_as_held_until_the_decision_releases_it()
+    {
+        var saved = await _clients.CreateAsync(NewClient());
+        _server.Up = true;
+        _server.HoldAs = 5;
+        await _engine.RefreshConnectionAsync();
+        await _engine.ProcessQueueAsync();
+        Assert.Equal((1, 0), (_engine.HeldOnServerCount, _engine.PendingCount));
+
+        _server.Up = false;
+        await _engine.RefreshConnectionAsync();
+        var held = new HeldChangesService(_api, _factory, _engine, new DbWriteGate(), new Reception());
+        var item = Assert.Single((await held.LoadAsync()).Items);
+        Assert.Equal((5, "client", saved.LocalId, true), (item.HeldId, item.EntityType, item.EntityLocalId, item.IsLocalOnly));
+
+        await _engine.ReconcileHeldOnServerAsync("client", saved.LocalId);
+        Assert.Empty((await held.LoadAsync()).Items);
+        Assert.Equal(0, _engine.HeldOnServerCount);
+    }
+
     private static Client NewClient() => new() { FirstName = "مریم", LastName = "احمدی", Phone = "09121234567" };
 
     public void Dispose()
@@ -194,6 +215,7 @@ public sealed class OfflineFirstEngineTests : IDisposable
         public bool Up;
         public string? RefuseWith;
         public int? ConflictAtVersion;
+        public int? HoldAs;
         public List<EntityChange> Pushed { get; } = new();
         public List<EntityChange> Incoming { get; } = new();
 
@@ -215,8 +237,12 @@ public sealed class OfflineFirstEngineTests : IDisposable
             if (!path.EndsWith("/sync/")) return new HttpResponseMessage(HttpStatusCode.NotFound);
             var body = JsonSerializer.Deserialize<SyncRequest>(await request.Content!.ReadAsStringAsync(ct))!;
             Pushed.AddRange(body.Changes);
-            var errors = RefuseWith is null ? new List<SyncError>() : body.Changes
-                .Select(c => new SyncError { LocalId = c.LocalId, EntityType = c.EntityType, ErrorCode = RefuseWith, ErrorMessage = "نقش شما اجازه این کار را ندارد" })
+            var errors = RefuseWith is null && HoldAs is null ? new List<SyncError>() : body.Changes
+                .Select(c => new SyncError
+                {
+                    LocalId = c.LocalId, EntityType = c.EntityType, ErrorCode = RefuseWith ?? "VERSION_CONFLICT",
+                    ErrorMessage = "نقش شما اجازه این کار را ندارد", Held = HoldAs is not null, HeldId = HoldAs
+                })
                 .ToList();
             var conflicts = ConflictAtVersion is not int version ? new List<SyncConflictInfo>() : body.Changes
                 .Select(c => new SyncConflictInfo { LocalId = c.LocalId, EntityType = c.EntityType, ServerVersion = version, ConflictingFields = ["phone"] })
@@ -226,6 +252,11 @@ public sealed class OfflineFirstEngineTests : IDisposable
 
         private static HttpResponseMessage Json(string json) =>
             new(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+    }
+
+    private sealed class Reception : ICurrentUserContext
+    {
+        public User? Current { get; } = new() { Id = 3, ClinicId = 1, Role = "Secretary" };
     }
 
     private sealed class Tokens : ICredentialStorage
