@@ -642,19 +642,38 @@ public sealed partial class OfflineFirstSaveService : IOfflineFirstService
         await RunInTransactionAsync(async () =>
         {
             await using var db = CreateContext();
-            if (!HasEntity<SyncRecordState>(db)) return;
-            foreach (var state in await db.Set<SyncRecordState>().Where(s => s.PendingOperation != null).ToListAsync())
+            // The schema repair makes this table and records in it the pending rows no queue
+            // entry covers.
+            if (await db.Database.SqlQueryRaw<int>(
+                    "SELECT COUNT(*) AS \"Value\" FROM sqlite_master WHERE type = 'table' AND name = 'SyncRecordStates'")
+                .SingleAsync() == 0) return;
+            var states = await db.Database.SqlQueryRaw<RecordState>(
+                "SELECT \"EntityType\", \"LocalId\", \"PendingOperation\" FROM \"SyncRecordStates\" WHERE \"PendingOperation\" IS NOT NULL")
+                .ToListAsync();
+            foreach (var state in states)
             {
-                var queued = await db.Set<PendingOperation>().AnyAsync(p => p.LocalId == state.LocalId && p.Status != OperationStatus.Completed);
+                var localId = Guid.Parse(state.LocalId);
+                var queued = await db.Set<PendingOperation>().AnyAsync(p => p.LocalId == localId && p.Status != OperationStatus.Completed);
                 if (queued || EntityTypeFor(db, state.EntityType) is not { } type
-                    || await FindAsync(db, type.ClrType, state.LocalId, null) is not { } row) continue;
-                await QueueOperationOnlyAsync(db, row, state.PendingOperation!.Value);
+                    || await FindAsync(db, type.ClrType, localId, null) is not { } row) continue;
+                await QueueOperationOnlyAsync(db, row, (OperationType)state.PendingOperation);
+                // The queue carries the change from here on.
+                await db.Database.ExecuteSqlRawAsync(
+                    "UPDATE \"SyncRecordStates\" SET \"PendingOperation\" = NULL WHERE \"EntityType\" = {0} AND \"LocalId\" = {1}",
+                    state.EntityType, state.LocalId);
                 recovered++;
             }
             await db.SaveChangesAsync();
         });
         if (recovered > 0) _logger?.LogInformation("Re-queued {Count} local rows that had lost their queue entry", recovered);
         await RefreshCountsAsync();
+    }
+
+    private sealed class RecordState
+    {
+        public string EntityType { get; set; } = "";
+        public string LocalId { get; set; } = "";
+        public int PendingOperation { get; set; }
     }
 
     public async Task ReconcileHeldOnServerAsync(string entityType, Guid localId, CancellationToken cancellationToken = default)

@@ -195,6 +195,25 @@ public sealed class OfflineFirstEngineTests : IDisposable
         Assert.Equal(0, _engine.HeldOnServerCount);
     }
 
+    [Fact]
+    public async Task A_pending_row_without_a_queue_entry_is_queued_again_once_at_start()
+    {
+        // A row left pending with no queue entry, as an older version could leave it; the start's
+        // schema repair records it.
+        var lost = NewClient();
+        lost.SyncStatus = SyncStatus.Pending;
+        using (var db = _factory.CreateDbContext()) { db.Clients.Add(lost); db.SaveChanges(); }
+        ClinicDatabase.Prepare(Path.Combine(_dir, "clinic.db"));
+
+        await _engine.RecoverMissingQueueRowsAsync();
+        await _engine.RecoverMissingQueueRowsAsync();
+
+        using var check = _factory.CreateDbContext();
+        var op = Assert.Single(check.PendingOperations);
+        Assert.Equal((lost.LocalId, OperationType.Create), (op.LocalId, op.OperationType));
+        Assert.Equal(1, _engine.PendingCount);
+    }
+
     private static Client NewClient() => new() { FirstName = "مریم", LastName = "احمدی", Phone = "09121234567" };
 
     public void Dispose()
