@@ -81,9 +81,6 @@ public class ClinicDbContext : DbContext
     public DbSet<WorkshopSession> WorkshopSessions { get; set; } = null!;
     public DbSet<Workshop> Workshops { get; set; } = null!;
 
-    /// <summary>The clinic services catalogue under the name the booking code reads it by.</summary>
-    public DbSet<ClinicalService> TherapyServices => ClinicServices;
-
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         base.OnModelCreating(modelBuilder);
