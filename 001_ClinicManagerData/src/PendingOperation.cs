@@ -101,7 +101,6 @@ namespace ClinicManager.Data
         }
 
         /// <summary>True if this operation can be retried.</summary>
-        // Interim: Core's OperationStatus has no GaveUp yet; Rejected (never retried) stands in.
         public bool CanRetry => RetryCount < MaxRetries && Status != OperationStatus.Rejected;
 
         /// <summary>Exponential backoff delay for retry (in seconds).</summary>
