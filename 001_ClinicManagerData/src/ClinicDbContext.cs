@@ -12,7 +12,15 @@ namespace ClinicManager.Data;
 /// </summary>
 public class ClinicDbContext : DbContext
 {
-    public ClinicDbContext(DbContextOptions<ClinicDbContext> options) : base(options) { }
+    public ClinicDbContext(DbContextOptions<ClinicDbContext> options) : base(options)
+    {
+        // A context opened inside a LocalTransactionScope shares that scope's connection and transaction.
+        if (LocalTransactionScope.Current is { } tx)
+        {
+            Database.SetDbConnection(tx.Connection);
+            Database.UseTransaction(tx);
+        }
+    }
 
     /// <summary>
     /// Trial flag of the local store; the trial banner reads it only when the licence service

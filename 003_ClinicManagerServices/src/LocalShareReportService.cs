@@ -357,6 +357,7 @@ public static class LocalShareReportService
             {
                 PaymentId = p.Id,
                 PaymentDate = p.PaymentDate,
+                PaymentType = p.PaymentType,
                 OriginalReceived = p.FinalAmount,
                 RefundedAmount = Math.Min(p.RefundedAmount, p.FinalAmount),
                 Received = received,

@@ -784,17 +784,8 @@ public sealed partial class OfflineFirstSaveService : IOfflineFirstService
 
     // ── helpers ───────────────────────────────────────────────────────
 
-    /// <summary>A context that joins the local transaction open in this flow, if any.</summary>
-    private ClinicDbContext CreateContext()
-    {
-        var db = _factory.CreateDbContext();
-        if (LocalTransactionScope.Current is { } tx && db.Database.CurrentTransaction is null)
-        {
-            db.Database.SetDbConnection(tx.Connection);
-            db.Database.UseTransaction(tx);
-        }
-        return db;
-    }
+    /// <summary>A context that joins the local transaction open in this flow, if any (ClinicDbContext does).</summary>
+    private ClinicDbContext CreateContext() => _factory.CreateDbContext();
 
     private static bool HasEntity<T>(DbContext db) => db.Model.FindEntityType(typeof(T)) is not null;
 

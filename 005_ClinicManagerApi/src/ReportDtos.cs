@@ -173,6 +173,7 @@ namespace ClinicManager.Api
     {
         public int PaymentId { get; set; }
         public DateTime PaymentDate { get; set; }
+        public string PaymentType { get; set; } = "";
         public decimal OriginalReceived { get; set; }
         public decimal RefundedAmount { get; set; }
         public decimal Received { get; set; }
