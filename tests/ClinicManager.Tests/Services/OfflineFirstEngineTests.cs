@@ -21,6 +21,7 @@ public sealed class OfflineFirstEngineTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("offline-first-").FullName;
     private readonly Server _server = new();
     private readonly Factory _factory;
+    private readonly ApiClient _api;
     private readonly OfflineFirstSaveService _engine;
     private readonly ClientService _clients;
 
@@ -32,10 +33,10 @@ public sealed class OfflineFirstEngineTests : IDisposable
         var options = new DbContextOptionsBuilder<ClinicDbContext>();
         ClinicDatabase.Configure(options, path);
         _factory = new Factory(options.Options);
-        var api = new ApiClient("http://clinic.test/api/v1", new Tokens(), transport: _server);
-        _engine = new OfflineFirstSaveService(_factory, api);
+        _api = new ApiClient("http://clinic.test/api/v1", new Tokens(), transport: _server);
+        _engine = new OfflineFirstSaveService(_factory, _api);
         _engine.SetClinicId(1);
-        _clients = new ClientService(api, _factory, _engine, new DbWriteGate());
+        _clients = new ClientService(_api, _factory, _engine, new DbWriteGate());
     }
 
     [Fact]
@@ -134,6 +135,85 @@ public sealed class OfflineFirstEngineTests : IDisposable
         Assert.Equal(4, db.PendingOperations.Single().BaseVersion);
     }
 
+    [Fact]
+    public async Task A_pull_does_not_overwrite_a_local_change_still_on_its_way()
+    {
+        var saved = await _clients.CreateAsync(NewClient());
+        _server.Up = true;
+        _server.Incoming.Add(new EntityChange
+        {
+            EntityType = "client", LocalId = saved.LocalId, ServerId = 77, Version = 3, Operation = "update",
+            Data = new() { ["first_name"] = JsonSerializer.SerializeToElement("سارا") }
+        });
+        await _engine.RefreshConnectionAsync();
+
+        await _engine.DeltaSyncAsync();
+
+        using var db = _factory.CreateDbContext();
+        Assert.Equal(("مریم", SyncStatus.Pending), (db.Clients.Single().FirstName, db.Clients.Single().SyncStatus));
+        Assert.Equal(1, _engine.PendingCount);
+        Assert.True(_engine.LastCompletedPull!.LatestDeferredAt > 0);
+    }
+
+    [Fact]
+    public async Task A_sync_cycle_pushes_and_pulls_through_the_engine_and_reports_the_result()
+    {
+        await _clients.CreateAsync(NewClient());
+        var sync = new SyncService(_api, _engine);
+        var reports = new List<ClinicManager.Core.Interfaces.SyncCompletedEventArgs>();
+        sync.OnSyncCompleted += (_, e) => reports.Add(e);
+
+        await sync.SyncAsync();
+        _server.Up = true;
+        await sync.SyncAsync();
+
+        Assert.Equal((false, true), (reports[0].Success, reports[1].Success));
+        Assert.Equal(1, reports[1].SyncedCount);
+        Assert.NotNull(sync.LastSyncTime);
+        using var db = _factory.CreateDbContext();
+        Assert.Equal((0, Server.FirstServerId), (sync.PendingOperationsCount, db.Clients.Single().Id));
+    }
+
+    [Fact]
+    public async Task A_write_the_server_holds_is_listed_as_held_until_the_decision_releases_it()
+    {
+        var saved = await _clients.CreateAsync(NewClient());
+        _server.Up = true;
+        _server.HoldAs = 5;
+        await _engine.RefreshConnectionAsync();
+        await _engine.ProcessQueueAsync();
+        Assert.Equal((1, 0), (_engine.HeldOnServerCount, _engine.PendingCount));
+
+        _server.Up = false;
+        await _engine.RefreshConnectionAsync();
+        var held = new HeldChangesService(_api, _factory, _engine, new DbWriteGate(), new Reception());
+        var item = Assert.Single((await held.LoadAsync()).Items);
+        Assert.Equal((5, "client", saved.LocalId, true), (item.HeldId, item.EntityType, item.EntityLocalId, item.IsLocalOnly));
+
+        await _engine.ReconcileHeldOnServerAsync("client", saved.LocalId);
+        Assert.Empty((await held.LoadAsync()).Items);
+        Assert.Equal(0, _engine.HeldOnServerCount);
+    }
+
+    [Fact]
+    public async Task A_pending_row_without_a_queue_entry_is_queued_again_once_at_start()
+    {
+        // A row left pending with no queue entry, as an older version could leave it; the start's
+        // schema repair records it.
+        var lost = NewClient();
+        lost.SyncStatus = SyncStatus.Pending;
+        using (var db = _factory.CreateDbContext()) { db.Clients.Add(lost); db.SaveChanges(); }
+        ClinicDatabase.Prepare(Path.Combine(_dir, "clinic.db"));
+
+        await _engine.RecoverMissingQueueRowsAsync();
+        await _engine.RecoverMissingQueueRowsAsync();
+
+        using var check = _factory.CreateDbContext();
+        var op = Assert.Single(check.PendingOperations);
+        Assert.Equal((lost.LocalId, OperationType.Create), (op.LocalId, op.OperationType));
+        Assert.Equal(1, _engine.PendingCount);
+    }
+
     private static Client NewClient() => new() { FirstName = "مریم", LastName = "احمدی", Phone = "09121234567" };
 
     public void Dispose()
@@ -154,7 +234,9 @@ public sealed class OfflineFirstEngineTests : IDisposable
         public bool Up;
         public string? RefuseWith;
         public int? ConflictAtVersion;
+        public int? HoldAs;
         public List<EntityChange> Pushed { get; } = new();
+        public List<EntityChange> Incoming { get; } = new();
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
@@ -168,14 +250,18 @@ public sealed class OfflineFirstEngineTests : IDisposable
                 {
                     EntityType = c.EntityType, LocalId = c.LocalId, ServerId = FirstServerId + i,
                     Operation = c.Operation, Version = c.Version, Data = c.Data
-                }).GroupBy(c => c.EntityType).ToDictionary(g => g.Key, g => g.ToList());
+                }).Concat(Incoming).GroupBy(c => c.EntityType).ToDictionary(g => g.Key, g => g.ToList());
                 return Json(JsonSerializer.Serialize(new DeltaSyncResponse { Changes = echo }));
             }
             if (!path.EndsWith("/sync/")) return new HttpResponseMessage(HttpStatusCode.NotFound);
             var body = JsonSerializer.Deserialize<SyncRequest>(await request.Content!.ReadAsStringAsync(ct))!;
             Pushed.AddRange(body.Changes);
-            var errors = RefuseWith is null ? new List<SyncError>() : body.Changes
-                .Select(c => new SyncError { LocalId = c.LocalId, EntityType = c.EntityType, ErrorCode = RefuseWith, ErrorMessage = "نقش شما اجازه این کار را ندارد" })
+            var errors = RefuseWith is null && HoldAs is null ? new List<SyncError>() : body.Changes
+                .Select(c => new SyncError
+                {
+                    LocalId = c.LocalId, EntityType = c.EntityType, ErrorCode = RefuseWith ?? "VERSION_CONFLICT",
+                    ErrorMessage = "نقش شما اجازه این کار را ندارد", Held = HoldAs is not null, HeldId = HoldAs
+                })
                 .ToList();
             var conflicts = ConflictAtVersion is not int version ? new List<SyncConflictInfo>() : body.Changes
                 .Select(c => new SyncConflictInfo { LocalId = c.LocalId, EntityType = c.EntityType, ServerVersion = version, ConflictingFields = ["phone"] })
@@ -185,6 +271,11 @@ public sealed class OfflineFirstEngineTests : IDisposable
 
         private static HttpResponseMessage Json(string json) =>
             new(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+    }
+
+    private sealed class Reception : ICurrentUserContext
+    {
+        public User? Current { get; } = new() { Id = 3, ClinicId = 1, Role = "Secretary" };
     }
 
     private sealed class Tokens : ICredentialStorage
