@@ -93,7 +93,7 @@ namespace ClinicManager.App.Views.Payments
             if (_paymentService == null) return;
             try
             {
-                var payments = await _paymentService.GetAllAsync(limit: 100);
+                var payments = await _paymentService.GetAllAsync(take: 100);
                 // History is drawn from the first 100 payments returned, with deleted ones removed
                 // and the newest first.
                 _allHistory = payments.Where(p => !p.IsDeleted)

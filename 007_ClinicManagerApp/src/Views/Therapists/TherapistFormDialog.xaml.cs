@@ -715,7 +715,7 @@ namespace ClinicManager.App.Views.Therapists
                     // A null password tells the sync to leave the login password alone, matching
                     // the PasswordHash above, which is only replaced when something was typed.
                     var therapistPassword = string.IsNullOrWhiteSpace(typedPassword) ? null : typedPassword;
-                    await _userService.SyncTherapistUserAsync(_therapist, therapistPassword: therapistPassword);
+                    await _userService.SyncTherapistUserAsync(_therapist, plainPassword: therapistPassword);
                     therapist = _therapist;
                 }
                 else
@@ -771,7 +771,7 @@ namespace ClinicManager.App.Views.Therapists
                     // sync, and both must use the same value or the therapist record and the user
                     // account will disagree.
                     var therapistPassword = string.IsNullOrWhiteSpace(typedPassword) ? "123456789" : typedPassword;
-                    await _userService.SyncTherapistUserAsync(savedTherapist, therapistPassword: therapistPassword);
+                    await _userService.SyncTherapistUserAsync(savedTherapist, plainPassword: therapistPassword);
                     therapist = savedTherapist;
                 }
 
