@@ -1,4 +1,5 @@
 using ClinicManager.App.Logging;
+using ClinicManager.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System.Windows;
@@ -39,11 +40,11 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// SERVICE REGISTRATION — to be written once Services compile: ClinicDbContext factory,
-    /// Api client, Infrastructure (credentials, tokens, session timeout), Services and the App's
-    /// own view models, each under the type its callers resolve.
+    /// The real class for every service the app resolves, over the clinic's server named in the
+    /// configuration.
     /// </summary>
     private static void RegisterServices(IServiceCollection services)
     {
+        services.AddClinicServices(ClinicManager.Core.Configuration.AppSettings.ApiBaseUrl);
     }
 }
