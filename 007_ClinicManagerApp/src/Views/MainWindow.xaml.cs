@@ -288,6 +288,9 @@ namespace ClinicManager.App.Views
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                     {
                         FileName = exePath,
+                        // The new process waits for this one to exit, which still holds the
+                        // single-instance lock (as ClinicSwitchService.Restart does).
+                        Arguments = $"--after-exit={Environment.ProcessId}",
                         UseShellExecute = true
                     });
                     _clockTimer.Stop();
