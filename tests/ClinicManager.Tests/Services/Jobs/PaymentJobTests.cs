@@ -12,7 +12,7 @@ public class PaymentJobTests
     public async Task Payment_lowers_the_debt_and_a_paid_out_refund_marks_the_payment_refunded()
     {
         using var host = new ServiceHost();
-        FinanceJobData.SignInManager(host);
+        await FinanceJobData.SignInManagerAsync(host);
         var client = await FinanceJobData.ClientAsync(host);
         var therapist = await FinanceJobData.TherapistAsync(host);
         var session = await FinanceJobData.CompletedSessionAsync(host, client, therapist, 1_000_000m, ClinicClock.Today);
