@@ -41,4 +41,47 @@ public class PaymentJobTests
             ClientId = client.Id, PaymentId = paid.Id, RefundType = "other", RefundAmount = 500_000m, Status = "pending"
         }));
     }
+
+    [Fact]
+    public async Task Debt_spends_package_money_on_its_sessions_at_the_package_rate_then_open_credit_oldest_first_and_ignores_other_clients_links()
+    {
+        using var host = new ServiceHost();
+        await FinanceJobData.SignInManagerAsync(host);
+        var client = await FinanceJobData.ClientAsync(host);
+        var other = await FinanceJobData.ClientAsync(host, "رضا");
+        var therapist = await FinanceJobData.TherapistAsync(host);
+        var package = await host.Get<ISessionPackageService>().CreateAsync(new SessionPackage
+        {
+            ClientId = client.Id, TherapistId = therapist.Id, Name = "پکیج ۳ جلسه‌ای", TotalSessions = 3, PricePerSession = 300_000m, StartDate = ClinicClock.Today
+        });
+        var sessions = host.Get<ISessionService>();
+        Task<Session> Completed(decimal fee, int daysAgo, int? packageId = null) => sessions.CreateAsync(new Session
+        {
+            ClientId = client.Id, TherapistId = therapist.Id, SessionDate = ClinicClock.Today.AddDays(-daysAgo), Fee = fee, Status = "completed", SessionPackageId = packageId
+        });
+        var s1 = await Completed(400_000m, 3, package.Id);
+        var s2 = await Completed(400_000m, 2, package.Id);
+        var s3 = await Completed(200_000m, 1);
+        var payments = host.Get<IPaymentService>();
+        Task<Payment> Pay(int clientId, decimal amount, string type, int? sessionId = null, int? packageId = null) => payments.CreateAsync(new Payment
+        {
+            ClientId = clientId, SessionId = sessionId, SessionPackageId = packageId, Amount = amount,
+            PaymentType = type, PaymentMethod = "cash", Status = "completed", PaymentDate = ClinicClock.Now
+        });
+
+        await Pay(client.Id, 450_000m, "package", packageId: package.Id);
+        await Pay(client.Id, 100_000m, "deposit");
+        // Another client's receipt pointing at this client's session pays nothing for it.
+        await Pay(other.Id, 200_000m, "session", sessionId: s3.Id);
+
+        // Package sessions cost 300,000 each (900,000 / 3): the pool pays s1 whole and s2 half,
+        // the deposit takes 100,000 more off s2, the oldest debt.
+        var debtor = Assert.Single(await payments.GetAllDebtorsAsync());
+        Assert.Equal((client.Id, 250_000m), (debtor.ClientId, debtor.TotalDebt));
+        Assert.Equal([(s2.Id, 300_000m, 50_000m), (s3.Id, 200_000m, 200_000m)],
+            debtor.UnpaidSessions.OrderBy(d => d.SessionDate).Select(d => (d.SessionId, d.Fee, d.Remaining)));
+        Assert.DoesNotContain(s1.Id, debtor.UnpaidSessions.Select(d => d.SessionId));
+        // The other client's receipt is held as their credit.
+        Assert.Equal(-200_000m, await payments.GetClientDebtAsync(other.Id));
+    }
 }
