@@ -9,7 +9,7 @@ namespace ClinicManager.Tests.Services.Jobs;
 public class PaymentJobTests
 {
     [Fact]
-    public async Task Payment_lowers_the_debt_and_a_paid_out_refund_marks_the_payment_refunded()
+    public async Task Payment_lowers_the_debt_and_a_paid_out_part_refund_raises_it_again()
     {
         using var host = new ServiceHost();
         await FinanceJobData.SignInManagerAsync(host);
@@ -27,7 +27,7 @@ public class PaymentJobTests
         Assert.Equal(400_000m, await payments.GetClientDebtAsync(client.Id));
         Assert.Equal(400_000m, await payments.GetSessionRemainingAsync(session.Id));
 
-        // A paid-out part refund counts back onto the debt; pending claims above what is left are refused.
+        // A paid-out part refund counts back onto the debt.
         var refunds = host.Get<IRefundService>();
         await refunds.CreateManualAsync(new Refund
         {
@@ -36,10 +36,6 @@ public class PaymentJobTests
         var stored = await payments.GetByIdAsync(paid.Id);
         Assert.Equal((200_000m, "partially_refunded"), (stored!.RefundedAmount, stored.Status));
         Assert.Equal(600_000m, await payments.GetClientDebtAsync(client.Id));
-        await Assert.ThrowsAsync<ArgumentException>(() => refunds.CreateManualAsync(new Refund
-        {
-            ClientId = client.Id, PaymentId = paid.Id, RefundType = "other", RefundAmount = 500_000m, Status = "pending"
-        }));
     }
 
     [Fact]
@@ -83,5 +79,56 @@ public class PaymentJobTests
         Assert.DoesNotContain(s1.Id, debtor.UnpaidSessions.Select(d => d.SessionId));
         // The other client's receipt is held as their credit.
         Assert.Equal(-200_000m, await payments.GetClientDebtAsync(other.Id));
+    }
+
+    [Fact]
+    public async Task Refund_claims_share_one_cap_per_receipt_go_pending_approved_paid_and_a_policy_cancellation_refunds_the_session()
+    {
+        using var host = new ServiceHost();
+        await FinanceJobData.SignInManagerAsync(host);
+        var client = await FinanceJobData.ClientAsync(host);
+        var other = await FinanceJobData.ClientAsync(host, "رضا");
+        var therapist = await FinanceJobData.TherapistAsync(host);
+        var payments = host.Get<IPaymentService>();
+        var refunds = host.Get<IRefundService>();
+        var sessions = host.Get<ISessionService>();
+        async Task<(Session, Payment)> PaidAhead()
+        {
+            var session = await sessions.CreateAsync(new Session
+            {
+                ClientId = client.Id, TherapistId = therapist.Id, SessionDate = ClinicClock.Today.AddDays(3), Fee = 1_000_000m, Status = "scheduled"
+            });
+            return (session, await payments.CreateAsync(new Payment
+            {
+                ClientId = client.Id, SessionId = session.Id, TherapistId = therapist.Id, Amount = 1_000_000m,
+                PaymentType = "session", PaymentMethod = "card", Status = "completed", PaymentDate = ClinicClock.Now
+            }));
+        }
+        var (session, paid) = await PaidAhead();
+        Refund Claim(decimal amount, int clientId) => new() { ClientId = clientId, PaymentId = paid.Id, RefundType = "other", RefundAmount = amount, Reason = "درخواست مراجع" };
+
+        // Open claims hold their part of the receipt; a rejected one frees it; only paid-out money moves the receipt.
+        var first = await refunds.CreateManualAsync(Claim(600_000m, client.Id));
+        await Assert.ThrowsAsync<ArgumentException>(() => refunds.CreateManualAsync(Claim(500_000m, client.Id)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => refunds.CreateManualAsync(Claim(100_000m, other.Id)));
+        await refunds.RejectAsync(first.Id, 1, "اشتباه");
+        var second = await refunds.CreateManualAsync(Claim(300_000m, client.Id));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => refunds.MarkAsPaidAsync(second.Id, "card"));
+        await refunds.ApproveAsync(second.Id, 1);
+        Assert.Equal((0m, "completed"), ((await payments.GetByIdAsync(paid.Id))!.RefundedAmount, (await payments.GetByIdAsync(paid.Id))!.Status));
+        await refunds.MarkAsPaidAsync(second.Id, "card", "TR-1");
+        var afterPaid = await payments.GetByIdAsync(paid.Id);
+        Assert.Equal((300_000m, "partially_refunded"), (afterPaid!.RefundedAmount, afterPaid.Status));
+
+        // Cancelled three days ahead under the default policy: a free cancellation, refunded at
+        // once in full, but never above what the receipt still holds.
+        var policy = (await host.Get<ICancellationPolicyService>().GetDefaultAsync())!;
+        await Assert.ThrowsAsync<ArgumentException>(() => refunds.CreateForSessionCancellationAsync(session, policy, "انصراف"));
+        var (untouched, untouchedPaid) = await PaidAhead();
+        untouched.Status = "cancelled";
+        await sessions.UpdateAsync(untouched);
+        var cancellation = await refunds.CreateForSessionCancellationAsync(untouched, policy, "انصراف");
+        Assert.Equal((untouchedPaid.Id, 1_000_000m, "completed"), (cancellation.PaymentId, cancellation.RefundAmount, cancellation.Status));
+        Assert.Equal("refunded", (await payments.GetByIdAsync(untouchedPaid.Id))!.Status);
     }
 }
