@@ -131,4 +131,36 @@ public class PaymentJobTests
         Assert.Equal((untouchedPaid.Id, 1_000_000m, "completed"), (cancellation.PaymentId, cancellation.RefundAmount, cancellation.Status));
         Assert.Equal("refunded", (await payments.GetByIdAsync(untouchedPaid.Id))!.Status);
     }
+
+    [Fact]
+    public async Task Card_collection_with_no_reader_answer_is_held_for_review_then_recorded_once_from_the_verified_receipt()
+    {
+        using var host = new ServiceHost();
+        await FinanceJobData.SignInManagerAsync(host);
+        var client = await FinanceJobData.ClientAsync(host);
+        var therapist = await FinanceJobData.TherapistAsync(host);
+        var collections = host.Get<AppointmentPosCollectionService>();
+        var booking = new Appointment { ClientId = client.Id, TherapistId = therapist.Id, AppointmentDate = ClinicClock.Today, StartTime = new(10, 0, 0), EndTime = new(10, 45, 0) };
+        Payment Draft() => new()
+        {
+            ClientId = client.Id, TherapistId = therapist.Id, Amount = 800_000m, FinalAmount = 800_000m,
+            PaymentType = "session", PaymentMethod = "pos", Status = "completed", PaymentDate = ClinicClock.Now
+        };
+
+        // No reader answers here, so the charge is unknown: the hold stays for review, and a second
+        // charge for the same client is refused until it is settled.
+        var (result, receiptId) = await collections.CollectAsync(booking, Draft(), () => Task.FromResult(""));
+        Assert.Equal((false, PosTransactionStatus.Error), (result.Success, result.Status));
+        var review = await collections.FindAsync(client.Id);
+        Assert.Equal((receiptId, 800_000m, false), (review!.Id, review.Amount, review.Approved));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => collections.CollectAsync(booking, Draft(), () => Task.FromResult("")));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => collections.RecordAsync(receiptId));
+
+        // Staff match the bank receipt: the payment is stored under the receipt id, and only once.
+        var recorded = await collections.RecordAsync(receiptId, "123456");
+        Assert.Equal((receiptId, "123456", 800_000m, "completed"), (recorded.LocalId, recorded.ReferenceNumber, recorded.FinalAmount, recorded.Status));
+        Assert.Null(await collections.FindAsync(client.Id));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => collections.RecordAsync(receiptId, "123456"));
+        Assert.Single(await host.Get<IPaymentService>().GetByClientAsync(client.Id));
+    }
 }
