@@ -163,4 +163,40 @@ public class PaymentJobTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => collections.RecordAsync(receiptId, "123456"));
         Assert.Single(await host.Get<IPaymentService>().GetByClientAsync(client.Id));
     }
+
+    [Fact]
+    public async Task Corrected_receipt_keeps_its_split_whole_and_never_drops_below_refunds_and_a_deleted_one_reopens_the_debt()
+    {
+        using var host = new ServiceHost();
+        await FinanceJobData.SignInManagerAsync(host);
+        var client = await FinanceJobData.ClientAsync(host);
+        var therapist = await FinanceJobData.TherapistAsync(host, clinicPercent: 40m);
+        var session = await FinanceJobData.CompletedSessionAsync(host, client, therapist, 1_000_000m, ClinicClock.Today);
+        var payments = host.Get<IPaymentService>();
+        var paid = await payments.CreateAsync(new Payment
+        {
+            ClientId = client.Id, SessionId = session.Id, TherapistId = therapist.Id, Amount = 1_000_000m,
+            PaymentType = "session", PaymentMethod = "cash", Status = "completed", PaymentDate = ClinicClock.Now
+        });
+        Assert.Equal((400_000m, 600_000m), (paid.ClinicAmount, paid.TherapistAmount));
+
+        // EditPaymentDialog: the amount is corrected on a copy of the stored row.
+        var edit = (await payments.GetByIdAsync(paid.Id))!;
+        edit.Amount = 700_000m;
+        var corrected = await payments.UpdateAsync(edit);
+        Assert.Equal((700_000m, 280_000m, 420_000m), (corrected.FinalAmount, corrected.ClinicAmount, corrected.TherapistAmount));
+        Assert.Equal(300_000m, await payments.GetClientDebtAsync(client.Id));
+
+        await host.Get<IRefundService>().CreateManualAsync(new Refund
+        {
+            ClientId = client.Id, PaymentId = paid.Id, RefundType = "other", RefundAmount = 500_000m, Status = "completed"
+        });
+        var below = (await payments.GetByIdAsync(paid.Id))!;
+        below.Amount = 400_000m;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => payments.UpdateAsync(below));
+
+        Assert.True(await payments.DeleteAsync(paid.Id));
+        Assert.Null(await payments.GetByIdAsync(paid.Id));
+        Assert.Equal(1_000_000m, await payments.GetClientDebtAsync(client.Id));
+    }
 }
