@@ -1,7 +1,14 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using ClinicManager.Api;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
+using ClinicManager.Core.Sync;
 using ClinicManager.Core.Time;
+using ClinicManager.Data;
 using ClinicManager.Services;
+using Microsoft.EntityFrameworkCore;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
@@ -42,5 +49,74 @@ public class WorkshopJobTests
         var certified = await workshops.IssueCertificateAsync(participant.Id);
         Assert.Equal($"WS-{new System.Globalization.PersianCalendar().GetYear(ClinicClock.Now)}-{workshop.Id:D4}-001", certified.CertificateNumber);
         await Assert.ThrowsAsync<InvalidOperationException>(() => workshops.IssueCertificateAsync(participant.Id));
+    }
+
+    [Fact]
+    public async Task Installment_plan_and_receipt_from_the_clinic_server_are_projected_onto_the_participant_and_close_direct_payment()
+    {
+        var server = new InstallmentServer();
+        using var host = new ServiceHost(server);
+        var auth = await FinanceJobData.SignInManagerAsync(host);
+        var workshops = host.Get<IWorkshopService>();
+        var workshop = await workshops.CreateWorkshopAsync(new Workshop { Title = "ذهن‌آگاهی", StartDate = ClinicClock.Today, Fee = 2_000_000m });
+        var participant = await workshops.RegisterParticipantAsync(new WorkshopParticipant { WorkshopId = workshop.Id, FullName = "نرگس موسوی", Phone = "09121112233" });
+        var installments = new WorkshopInstallmentService(host.Get<IApiClient>(), host.Get<IOfflineFirstService>(), auth, host.Get<IDbContextFactory<ClinicDbContext>>());
+
+        // Installments are kept by the server: refused offline and for rows it has not accepted yet.
+        var engine = host.Get<OfflineFirstSaveService>();
+        Assert.Contains("اتصال اینترنت", (await Assert.ThrowsAsync<InvalidOperationException>(() => installments.GetContextAsync(participant.LocalId))).Message);
+        await engine.RefreshConnectionAsync();
+        Assert.True(engine.IsOnline);
+        Assert.Contains("همگام نشده", (await Assert.ThrowsAsync<InvalidOperationException>(() => installments.GetContextAsync(participant.LocalId))).Message);
+        using (var db = host.Get<IDbContextFactory<ClinicDbContext>>().CreateDbContext())
+        {
+            // As the sync leaves them once the server has accepted both rows.
+            foreach (var row in db.Workshops) row.SyncStatus = SyncStatus.Synced;
+            foreach (var row in db.WorkshopParticipants) row.SyncStatus = SyncStatus.Synced;
+            db.SaveChanges();
+        }
+
+        Assert.Null((await installments.GetContextAsync(participant.LocalId)).Plan);
+        await installments.SaveAsync(participant.LocalId, new { version = 1, entries = new[] { new { amount = 1_000_000m }, new { amount = 1_000_000m } } });
+        var afterPlan = Assert.Single(await workshops.GetParticipantsByWorkshopAsync(workshop.Id));
+        Assert.Equal((true, ParticipantPaymentStatus.Pending, 0m), (afterPlan.HasInstallmentPlan, afterPlan.PaymentStatus, afterPlan.AmountPaid));
+        await installments.ReceiveAsync(participant.LocalId, new { amount = 1_000_000m });
+        var afterReceipt = Assert.Single(await workshops.GetParticipantsByWorkshopAsync(workshop.Id));
+        Assert.Equal((ParticipantPaymentStatus.Partial, 1_000_000m, 2_000_000m), (afterReceipt.PaymentStatus, afterReceipt.AmountPaid, afterReceipt.AgreedFee));
+        Assert.Equal($"/api/v1/website/pwa/clinic/workshops/{workshop.Id}/participants/{participant.Id}/installments/receipts", server.Paths[^1]);
+
+        // With a plan, money goes through the installments only.
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            workshops.UpdatePaymentStatusAsync(participant.Id, ParticipantPaymentStatus.Paid, 2_000_000m));
+    }
+
+    /// <summary>The clinic's server: health, sync pushes accepted, and one participant's installment ledger.</summary>
+    private sealed class InstallmentServer : HttpMessageHandler
+    {
+        private decimal _collected;
+        private bool _planned;
+        public List<string> Paths { get; } = new();
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var path = request.RequestUri!.AbsolutePath;
+            if (path.EndsWith("/health")) return Json(new { status = "ok" });
+            if (path.EndsWith("/sync/")) return Json(new SyncResponse());
+            if (path.EndsWith("/sync/delta")) return Json(new DeltaSyncResponse());
+            if (!path.Contains("/installments")) return Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound));
+            Paths.Add(path);
+            if (path.EndsWith("/context"))
+                return Json(new { participant_version = 1, principal = 2_000_000m, amount_paid = 0m, plan = _planned ? Plan() : null });
+            if (request.Method == HttpMethod.Put) _planned = true;
+            if (path.EndsWith("/receipts")) _collected += 1_000_000m;
+            return Json(Plan());
+        }
+
+        private object Plan() => new { id = 7, version = 1, participant_version = 2, principal = 2_000_000m, collected = _collected, remaining = 2_000_000m - _collected };
+
+        private static Task<HttpResponseMessage> Json(object body) => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
+        {
+            Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")
+        });
     }
 }
