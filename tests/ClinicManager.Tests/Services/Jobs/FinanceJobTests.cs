@@ -24,14 +24,19 @@ public class FinanceJobTests
             ClientId = client.Id, SessionId = session.Id, TherapistId = therapist.Id, Amount = 1_000_000m,
             PaymentType = "session", PaymentMethod = "cash", Status = "completed", PaymentDate = ClinicClock.Now
         });
+        // A deposit with no therapist has no split: it stays with the clinic, unsplit.
+        await host.Get<IPaymentService>().CreateAsync(new Payment
+        {
+            ClientId = client.Id, Amount = 100_000m, PaymentType = "deposit", PaymentMethod = "card", Status = "completed", PaymentDate = ClinicClock.Now
+        });
         await host.Get<IClinicExpenseService>().CreateAsync(new ClinicExpense { Vendor = "مالک", Category = "rent", Amount = 300_000m, ExpenseDate = ClinicClock.Today });
 
         var financial = host.Get<IFinancialService>();
         var summary = await financial.ComputeSummaryAsync(ClinicClock.Today.AddDays(-1), ClinicClock.Today);
-        Assert.Equal((1_000_000m, 300_000m), (summary.Income, summary.Expenses));
-        Assert.Equal(700_000m, summary.Net);
+        Assert.Equal((1_100_000m, 300_000m), (summary.Income, summary.Expenses));
+        Assert.Equal(800_000m, summary.Net);
         var shares = await financial.ComputeReceiptSharesAsync(ClinicClock.Today, ClinicClock.Today);
-        Assert.Equal((400_000m, 600_000m, 0m), (shares.Clinic, shares.Therapists, shares.Unsplit));
+        Assert.Equal((400_000m, 600_000m, 100_000m), (shares.Clinic, shares.Therapists, shares.Unsplit));
 
         // The server is unreachable, so the monthly share report is built from the local mirror.
         var monthly = new TherapistMonthlyService(host.Get<ClinicManager.Api.IApiClient>(), host.Get<IOfflineFirstService>(), auth,
