@@ -1,0 +1,70 @@
+using ClinicManager.Core.Interfaces;
+using ClinicManager.Core.Models;
+
+namespace ClinicManager.Tests.Services.Jobs;
+
+/// <summary>Job 5: booking through AppointmentService as NewAppointmentDialog calls it
+/// (CheckConflictDetailAsync, then CreateAsync), free slots from the therapist's own programme.</summary>
+public sealed class AppointmentJobTests
+{
+    private static readonly DateTime Day = DateTime.Today.AddDays(7);
+
+    private static Appointment At(Client c, Therapist t, int hour, int? roomId = null) => new()
+    {
+        ClientId = c.Id, TherapistId = t.Id, RoomId = roomId, AppointmentDate = Day,
+        StartTime = TimeSpan.FromHours(hour), EndTime = TimeSpan.FromHours(hour + 1), DurationMinutes = 60
+    };
+
+    [Fact]
+    public async Task Booking_is_stored_a_clash_is_refused_and_free_slots_leave_out_the_booked_hour()
+    {
+        using var host = new ServiceHost();
+        var appointments = host.Get<IAppointmentService>();
+        var client = await JobSeed.ClientAsync(host);
+        var therapist = await JobSeed.TherapistAsync(host);
+        await host.Get<ITherapistService>().SetAvailabilityAsync(new TherapistAvailability
+        {
+            TherapistId = therapist.Id, DayOfWeek = Day.DayOfWeek, IsAvailable = true,
+            StartTime = TimeSpan.FromHours(9), EndTime = TimeSpan.FromHours(12), EffectiveFrom = DateTime.Today
+        });
+
+        var booked = await appointments.CreateAsync(At(client, therapist, 10));
+
+        Assert.Equal(("scheduled", 10), (booked.Status, (await appointments.GetByDateAsync(Day)).Single().StartTime.Hours));
+        var other = await JobSeed.ClientAsync(host, "نرگس", "09130000000");
+        Assert.NotNull(await appointments.CheckConflictDetailAsync(therapist.Id, null, other.Id, Day,
+            TimeSpan.FromHours(10.5), TimeSpan.FromHours(11.5), null, true));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => appointments.CreateAsync(At(other, therapist, 10)));
+
+        var slots = await appointments.GetAvailableSlotsAsync(therapist.Id, Day);
+        Assert.Contains(slots, s => s.StartTime == TimeSpan.FromHours(9) && s.IsAvailable);
+        Assert.All(slots, s => Assert.Equal(!(s.StartTime < TimeSpan.FromHours(11) && s.EndTime > TimeSpan.FromHours(10)), s.IsAvailable));
+    }
+
+    [Fact]
+    public async Task Client_and_room_clashes_are_refused_a_bad_booking_is_rejected_and_a_cancelled_slot_is_free_again()
+    {
+        using var host = new ServiceHost();
+        var appointments = host.Get<IAppointmentService>();
+        var client = await JobSeed.ClientAsync(host);
+        var other = await JobSeed.ClientAsync(host, "نرگس", "09130000000");
+        var therapist = await JobSeed.TherapistAsync(host);
+        var second = await JobSeed.TherapistAsync(host);
+        var room = await host.Get<IRoomService>().CreateAsync(new Room { Name = "اتاق ۱", Capacity = 1, IsActive = true });
+        var first = await appointments.CreateAsync(At(client, therapist, 10, room.Id));
+
+        // The same client with another therapist, and another client in the same room, clash.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => appointments.CreateAsync(At(client, second, 10)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => appointments.CreateAsync(At(other, second, 10, room.Id)));
+        // An end before the start, and an unknown client, are refused before any check.
+        var backwards = At(other, second, 10);
+        backwards.EndTime = TimeSpan.FromHours(9);
+        await Assert.ThrowsAsync<ArgumentException>(() => appointments.CreateAsync(backwards));
+        await Assert.ThrowsAsync<ArgumentException>(() => appointments.CreateAsync(At(new Client { Id = 999 }, second, 14)));
+
+        Assert.True(await appointments.CancelAsync(first.Id, "بیماری"));
+        var again = await appointments.CreateAsync(At(other, therapist, 10, room.Id));
+        Assert.Equal("cancelled", (await appointments.GetByIdAsync(first.Id))!.Status);
+        Assert.Equal(room.Id, again.RoomId);
+    }
+}
