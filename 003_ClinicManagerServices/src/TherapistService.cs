@@ -941,8 +941,8 @@ namespace ClinicManager.Services
         {
             await using var db = _dbFactory.CreateDbContext();
             var dayOfWeek = date.DayOfWeek;
-            // This cast assumes DayOfWeekPersian uses the same numbers as System.DayOfWeek.
-            var persianDay = (DayOfWeekPersian)dayOfWeek;
+            // DayOfWeekPersian starts at Saturday, so the day is mapped by name, not cast.
+            var persianDay = Enum.Parse<DayOfWeekPersian>(dayOfWeek.ToString());
             var specificAvailability = await db.TherapistAvailabilities
                 .Where(a => a.TherapistId == therapistId &&
                     a.DayOfWeek == dayOfWeek &&
