@@ -1,0 +1,56 @@
+using ClinicManager.Core.Interfaces;
+using ClinicManager.Core.Models;
+
+namespace ClinicManager.Tests.Services.Jobs;
+
+/// <summary>Job 10: therapists through TherapistService as TherapistFormDialog and
+/// TherapistAvailabilityDialog call it.</summary>
+public sealed class TherapistJobTests
+{
+    private static DateTime Next(DayOfWeek day) => DateTime.Today.AddDays(((int)day - (int)DateTime.Today.DayOfWeek + 7) % 7 + 7);
+
+    [Fact]
+    public async Task Added_therapist_takes_a_weekly_programme_with_a_break_and_a_new_programme_replaces_the_old()
+    {
+        using var host = new ServiceHost();
+        var therapists = host.Get<ITherapistService>();
+        var therapist = await JobSeed.TherapistAsync(host, 600_000);
+        var monday = Next(DayOfWeek.Monday);
+        TherapistAvailability Day(int from, int to) => new()
+        {
+            TherapistId = therapist.Id, DayOfWeek = DayOfWeek.Monday, IsAvailable = true, EffectiveFrom = DateTime.Today,
+            StartTime = TimeSpan.FromHours(from), EndTime = TimeSpan.FromHours(to),
+            BreakStartTime = TimeSpan.FromHours(12), BreakEndTime = TimeSpan.FromHours(13)
+        };
+
+        await therapists.SetAvailabilityAsync(Day(9, 17));
+
+        Assert.Equal(600_000m, (await therapists.GetActiveAsync()).Single().DefaultSessionFee);
+        Assert.True(await therapists.IsAvailableAsync(therapist.Id, monday, TimeSpan.FromHours(10), TimeSpan.FromHours(11)));
+        Assert.False(await therapists.IsAvailableAsync(therapist.Id, monday, TimeSpan.FromHours(12), TimeSpan.FromHours(13)));
+        Assert.False(await therapists.IsAvailableAsync(therapist.Id, monday, TimeSpan.FromHours(17), TimeSpan.FromHours(18)));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => therapists.SetAvailabilityAsync(Day(13, 17)));
+
+        await therapists.SetAvailabilityAsync(Day(11, 19));
+        var week = await therapists.GetWeeklyScheduleAsync(therapist.Id);
+        Assert.Equal(TimeSpan.FromHours(19), week.Single(a => a.DayOfWeek == DayOfWeek.Monday).EndTime);
+        Assert.True(await therapists.IsAvailableAsync(therapist.Id, monday, TimeSpan.FromHours(17), TimeSpan.FromHours(18)));
+    }
+
+    [Fact]
+    public async Task Therapist_without_an_own_programme_works_the_clinic_week_on_the_right_days()
+    {
+        using var host = new ServiceHost();
+        var therapist = await JobSeed.TherapistAsync(host);
+        await host.Get<IClinicService>().SaveWorkingDaysAsync(Enum.GetValues<DayOfWeekPersian>().Select(d => new WorkingDay
+        {
+            DayOfWeek = d, IsWorkingDay = d != DayOfWeekPersian.Friday,
+            StartTime = TimeSpan.FromHours(8), EndTime = TimeSpan.FromHours(18)
+        }).ToList());
+        var therapists = host.Get<ITherapistService>();
+
+        Assert.Null(await therapists.GetAvailabilityAsync(therapist.Id, Next(DayOfWeek.Friday)));
+        Assert.Equal(TimeSpan.FromHours(8), (await therapists.GetAvailabilityAsync(therapist.Id, Next(DayOfWeek.Saturday)))!.StartTime);
+        Assert.Equal(6, (await therapists.GetWeeklyScheduleAsync(therapist.Id)).Count);
+    }
+}
