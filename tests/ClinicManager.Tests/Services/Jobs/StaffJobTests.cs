@@ -1,0 +1,41 @@
+using System.Globalization;
+using ClinicManager.Core.Interfaces;
+using ClinicManager.Core.Models;
+
+namespace ClinicManager.Tests.Services.Jobs;
+
+/// <summary>Job 11: personnel through StaffService as StaffFormDialog, LeaveRequestDialog and
+/// PersonnelView call it.</summary>
+public sealed class StaffJobTests
+{
+    [Fact]
+    public async Task Staff_member_gets_a_login_requests_leave_once_per_period_and_clocks_in_and_out()
+    {
+        using var host = new ServiceHost();
+        var staffService = host.Get<IStaffService>();
+        var users = host.Get<IUserService>();
+        var staff = await staffService.CreateWithLoginAsync(new Staff
+        {
+            FirstName = "زهرا", LastName = "کریمی", NationalId = "0012345679", Mobile = "09141112233",
+            Username = "09141112233", Role = "Secretary", HireDate = DateTime.Today.AddYears(-2), CanLogin = true, IsActive = true
+        }, "Clinic#2026", users);
+
+        Assert.Equal("زهرا", (await users.GetByUsernameAsync("09141112233"))!.FirstName);
+
+        var start = DateTime.Today.AddDays(10);
+        await staffService.RequestLeaveAsync(new StaffLeave { StaffId = staff.Id, StartDate = start, EndDate = start.AddDays(2), LeaveType = "Annual" });
+        await Assert.ThrowsAsync<InvalidOperationException>(() => staffService.RequestLeaveAsync(
+            new StaffLeave { StaffId = staff.Id, StartDate = start.AddDays(1), EndDate = start.AddDays(4), LeaveType = "Annual" }));
+        Assert.Equal("Pending", Assert.Single(await staffService.GetLeavesAsync(staff.Id)).Status);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => staffService.ClockOutAsync(staff.Id));
+        await staffService.ClockInAsync(staff.Id);
+        await staffService.ClockOutAsync(staff.Id);
+        var today = await staffService.GetTodayAttendanceAsync(staff.Id);
+        Assert.Equal("Present", today!.Status);
+        Assert.NotNull(today.ClockOut);
+        var pc = new PersianCalendar();
+        var summary = await staffService.GetAttendanceSummaryAsync(staff.Id, pc.GetYear(DateTime.Today), pc.GetMonth(DateTime.Today));
+        Assert.Equal(1, summary.PresentDays);
+    }
+}
