@@ -1,5 +1,8 @@
+using ClinicManager.Api;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
+using ClinicManager.Services;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
@@ -15,4 +18,29 @@ internal static class JobSeed
             FirstName = "سارا", LastName = "احمدی", Mobile = "09351234567", DefaultSessionFee = fee,
             DefaultSessionDurationMinutes = 60
         });
+
+    /// <summary>
+    /// The app's services over the host's workspace, for a sign-in: the real CredentialStorage
+    /// keeps tokens with Windows DPAPI, which this machine lacks, so here they stay in memory.
+    /// </summary>
+    public static ServiceProvider SignInServices(HttpMessageHandler? server = null)
+    {
+        var services = new ServiceCollection().AddClinicServices(ServiceHost.ApiBaseUrl);
+        services.AddSingleton<ICredentialStorage>(new MemoryCredentials());
+        services.AddSingleton(sp => new ApiClient(ServiceHost.ApiBaseUrl, sp.GetRequiredService<ICredentialStorage>(), transport: server));
+        return services.BuildServiceProvider();
+    }
+
+    private sealed class MemoryCredentials : ICredentialStorage
+    {
+        private readonly Dictionary<string, string> _values = new();
+        public void StoreAccessToken(string token) => _values["access"] = token;
+        public string? GetAccessToken() => _values.GetValueOrDefault("access");
+        public void StoreRefreshToken(string token) => _values["refresh"] = token;
+        public string? GetRefreshToken() => _values.GetValueOrDefault("refresh");
+        public void ClearAll() => _values.Clear();
+        public bool HasAccessToken => _values.ContainsKey("access");
+        public void StoreValue(string key, string value) => _values[key] = value;
+        public string? GetValue(string key) => _values.GetValueOrDefault(key);
+    }
 }

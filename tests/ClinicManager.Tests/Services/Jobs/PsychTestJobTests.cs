@@ -1,0 +1,96 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using ClinicManager.Core.Interfaces;
+using ClinicManager.Core.Models;
+using ClinicManager.Core.Sync;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClinicManager.Tests.Services.Jobs;
+
+/// <summary>Job 13: psychological tests, server-backed, through PsychTestService as
+/// PsychTestAssignDialog calls it; the completed test's charge comes back with the sync and is
+/// billed into the client's debt.</summary>
+public sealed class PsychTestJobTests
+{
+    [Fact]
+    public async Task Signed_in_admin_assigns_a_test_to_a_synced_client_and_its_charge_is_owed_after_the_sync()
+    {
+        var server = new Server();
+        using var host = new ServiceHost();
+        using var app = JobSeed.SignInServices(server);
+        await app.GetRequiredService<IUserService>().CreateAsync(new User
+        {
+            Username = "09121110000", Mobile = "09121110000", Email = "", FirstName = "مدیر", LastName = "کلینیک", Role = "Admin", ClinicId = 1
+        }, "Clinic#2026");
+        var tests = app.GetRequiredService<IPsychTestService>();
+        var client = await app.GetRequiredService<IClientService>().CreateAsync(new Client { FirstName = "مریم", Phone = "09121234567" });
+
+        // Not signed in: refused before the server is asked.
+        Assert.Equal(PsychTestOperationStatus.NotPermitted, (await tests.AssignAsync(client, 3, false)).Status);
+
+        Assert.True((await app.GetRequiredService<IAuthService>().LoginAsync("09121110000", "Clinic#2026")).Success);
+        await app.GetRequiredService<ISyncService>().SyncAsync();
+        var serverId = (await app.GetRequiredService<IClientService>().GetByLocalIdAsync(client.LocalId))!.Id;
+        var assigned = await tests.AssignAsync(client, 3, sendSms: false);
+
+        Assert.True(assigned.IsSuccess, assigned.Message);
+        Assert.Equal(serverId, server.AssignedClientId);
+
+        server.Incoming.Add(new EntityChange
+        {
+            EntityType = "psych_test_charge", LocalId = Guid.NewGuid(), ServerId = 41, Version = 1, Operation = "create",
+            Data = new()
+            {
+                ["client_id"] = JsonSerializer.SerializeToElement(serverId),
+                ["instance_id"] = JsonSerializer.SerializeToElement(55),
+                ["title"] = JsonSerializer.SerializeToElement("MMPI"),
+                ["amount"] = JsonSerializer.SerializeToElement(300_000m),
+                ["completed_at"] = JsonSerializer.SerializeToElement(DateTime.Now)
+            }
+        });
+        await app.GetRequiredService<ISyncService>().SyncAsync();
+        Assert.Equal(300_000m, await app.GetRequiredService<IPaymentService>().GetClientDebtAsync(serverId));
+    }
+
+    /// <summary>The clinic's server: sign-in, health, sync push and pull, test assignment.</summary>
+    private sealed class Server : HttpMessageHandler
+    {
+        public const int FirstServerId = 900;
+        public int? AssignedClientId;
+        private readonly List<EntityChange> _pushed = new();
+        public List<EntityChange> Incoming { get; } = new();
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var path = request.RequestUri!.AbsolutePath;
+            if (path.EndsWith("/auth/login/desktop"))
+                return Json("""{"success":true,"access_token":"a1","refresh_token":"r1","user_id":7,"role":"admin","clinic_id":1}""");
+            if (path.EndsWith("/health")) return Json("{\"status\":\"ok\"}");
+            if (path.EndsWith("/psych-tests/"))
+            {
+                using var doc = JsonDocument.Parse(await request.Content!.ReadAsStringAsync(ct));
+                AssignedClientId = doc.RootElement.GetProperty("client_id").GetInt32();
+                return Json("""{"instance_id":55,"definition_key":"mmpi","status":"pending","sms_sent":false}""");
+            }
+            if (path.EndsWith("/sync/delta"))
+            {
+                var echo = _pushed.Select((c, i) => new EntityChange
+                {
+                    EntityType = c.EntityType, LocalId = c.LocalId, ServerId = FirstServerId + i,
+                    Operation = c.Operation, Version = c.Version, Data = c.Data
+                }).Concat(Incoming).GroupBy(c => c.EntityType).ToDictionary(g => g.Key, g => g.ToList());
+                return Json(JsonSerializer.Serialize(new DeltaSyncResponse { Changes = echo }));
+            }
+            if (path.EndsWith("/sync/"))
+            {
+                _pushed.AddRange(JsonSerializer.Deserialize<SyncRequest>(await request.Content!.ReadAsStringAsync(ct))!.Changes);
+                return Json(JsonSerializer.Serialize(new SyncResponse()));
+            }
+            return new HttpResponseMessage(HttpStatusCode.NotFound);
+        }
+
+        private static HttpResponseMessage Json(string json) =>
+            new(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+    }
+}
