@@ -1,0 +1,41 @@
+using ClinicManager.Core.Interfaces;
+using ClinicManager.Core.Models;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClinicManager.Tests.Services.Jobs;
+
+/// <summary>Job 19: users, roles and rooms through UserService and RoomService as UserFormDialog
+/// and RoomSetupView call them, signed in through AuthService as LoginWindow does (offline: the
+/// clinic's server is unreachable).</summary>
+public sealed class SettingsJobTests
+{
+    [Fact]
+    public async Task Admin_adds_a_user_and_a_room_and_the_reception_role_is_refused_both()
+    {
+        using var host = new ServiceHost();
+        using var app = JobSeed.SignInServices();
+        var users = app.GetRequiredService<IUserService>();
+        var rooms = app.GetRequiredService<IRoomService>();
+        var auth = app.GetRequiredService<IAuthService>();
+        User Account(string mobile, string role) => new()
+        {
+            Username = mobile, Mobile = mobile, Email = "", FirstName = "نام", LastName = role, Role = role, ClinicId = 1
+        };
+        await users.CreateAsync(Account("09121110000", "Admin"), "Clinic#2026");
+
+        Assert.True((await auth.LoginAsync("09121110000", "Clinic#2026")).Success);
+        await users.CreateAsync(Account("09122220000", "Secretary"), "Desk#2026a");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => users.CreateAsync(Account("09122220000", "Admin"), "Desk#2026a"));
+        var room = await rooms.CreateAsync(new Room { Name = "اتاق بازی", Capacity = 2, IsActive = true });
+        auth.Logout();
+
+        Assert.True((await auth.LoginAsync("09122220000", "Desk#2026a")).Success);
+        Assert.Equal("Secretary", app.GetRequiredService<ICurrentUserContext>().Current!.Role);
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => rooms.CreateAsync(new Room { Name = "اتاق ۲", Capacity = 1 }));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => users.CreateAsync(Account("09123330000", "Admin"), "Clinic#2026"));
+
+        Assert.Equal("اتاق بازی", Assert.Single(await rooms.GetAllAsync()).Name);
+        Assert.Equal("09122220000", Assert.Single(await users.GetAllAsync()).Username);
+        Assert.Equal(room.Id, (await rooms.GetActiveAsync()).Single().Id);
+    }
+}
