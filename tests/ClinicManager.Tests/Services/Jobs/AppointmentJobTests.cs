@@ -67,4 +67,35 @@ public sealed class AppointmentJobTests
         Assert.Equal("cancelled", (await appointments.GetByIdAsync(first.Id))!.Status);
         Assert.Equal(room.Id, again.RoomId);
     }
+
+    [Fact]
+    public async Task Moving_a_booking_ignores_its_own_slot_is_refused_onto_another_and_a_revived_cancellation_is_checked_again()
+    {
+        using var host = new ServiceHost();
+        var appointments = host.Get<IAppointmentService>();
+        var client = await JobSeed.ClientAsync(host);
+        var other = await JobSeed.ClientAsync(host, "نرگس", "09130000000");
+        var therapist = await JobSeed.TherapistAsync(host);
+        var first = await appointments.CreateAsync(At(client, therapist, 10));
+        var second = await appointments.CreateAsync(At(other, therapist, 12));
+
+        var moved = (await appointments.GetByIdAsync(first.Id))!;
+        moved.StartTime = TimeSpan.FromHours(10.5);
+        moved.EndTime = TimeSpan.FromHours(11.5);
+        await appointments.UpdateAsync(moved);
+
+        var onto = (await appointments.GetByIdAsync(first.Id))!;
+        onto.StartTime = TimeSpan.FromHours(11.5);
+        onto.EndTime = TimeSpan.FromHours(12.5);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => appointments.UpdateAsync(onto));
+
+        await appointments.CancelAsync(second.Id, "لغو");
+        var taker = await appointments.CreateAsync(At(client, therapist, 12));
+        var revived = (await appointments.GetByIdAsync(second.Id))!;
+        revived.Status = "scheduled";
+        await Assert.ThrowsAsync<InvalidOperationException>(() => appointments.UpdateAsync(revived));
+
+        var live = (await appointments.GetByDateAsync(Day)).Where(a => a.Status == "scheduled").ToList();
+        Assert.Equal(new[] { (first.Id, 10.5), (taker.Id, 12.0) }, live.Select(a => (a.Id, a.StartTime.TotalHours)).ToArray());
+    }
 }
