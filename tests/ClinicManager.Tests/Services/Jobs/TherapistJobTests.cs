@@ -53,4 +53,27 @@ public sealed class TherapistJobTests
         Assert.Equal(TimeSpan.FromHours(8), (await therapists.GetAvailabilityAsync(therapist.Id, Next(DayOfWeek.Saturday)))!.StartTime);
         Assert.Equal(6, (await therapists.GetWeeklyScheduleAsync(therapist.Id)).Count);
     }
+
+    [Fact]
+    public async Task Therapist_with_an_upcoming_booking_is_not_deleted_and_once_archived_takes_no_new_booking()
+    {
+        using var host = new ServiceHost();
+        var therapists = host.Get<ITherapistService>();
+        var appointments = host.Get<IAppointmentService>();
+        var client = await JobSeed.ClientAsync(host);
+        var therapist = await JobSeed.TherapistAsync(host);
+        Appointment At(int hour) => new()
+        {
+            ClientId = client.Id, TherapistId = therapist.Id, AppointmentDate = DateTime.Today.AddDays(2),
+            StartTime = TimeSpan.FromHours(hour), EndTime = TimeSpan.FromHours(hour + 1), DurationMinutes = 60
+        };
+        await appointments.CreateAsync(At(10));
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => therapists.DeleteAsync(therapist.Id));
+        Assert.True(await therapists.SetActiveAsync(therapist.Id, false));
+
+        await Assert.ThrowsAsync<ArgumentException>(() => appointments.CreateAsync(At(14)));
+        Assert.Empty(await therapists.GetActiveAsync());
+        Assert.Single(await therapists.GetAllAsync());
+    }
 }
