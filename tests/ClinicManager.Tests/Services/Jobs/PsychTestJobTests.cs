@@ -3,21 +3,23 @@ using System.Text;
 using System.Text.Json;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
+using ClinicManager.Api;
 using ClinicManager.Core.Sync;
+using ClinicManager.Services;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 13: psychological tests, server-backed, through PsychTestService as
-/// PsychTestAssignDialog calls it; the completed test's charge comes back with the sync and is
-/// billed into the client's debt.</summary>
+/// <summary>Job 13: psychological tests, server-backed, through PsychTestService and
+/// PsychTestBillingService as PsychTestAssignDialog and RecordInClinicTestDialog call them; the
+/// charge comes back with the sync and is billed into the client's debt.</summary>
 public sealed class PsychTestJobTests
 {
     [Fact]
-    public async Task Signed_in_admin_assigns_a_test_to_a_synced_client_and_its_charge_is_owed_after_the_sync()
+    public async Task Signed_in_admin_assigns_a_test_to_a_synced_client_and_one_recorded_in_clinic_is_billed_to_its_debt()
     {
         var server = new Server();
-        using var host = new ServiceHost();
+        using var host = new ServiceHost(); // the workspace and its database
         using var app = JobSeed.SignInServices(server);
         await app.GetRequiredService<IUserService>().CreateAsync(new User
         {
@@ -37,29 +39,21 @@ public sealed class PsychTestJobTests
         Assert.True(assigned.IsSuccess, assigned.Message);
         Assert.Equal(serverId, server.AssignedClientId);
 
-        server.Incoming.Add(new EntityChange
+        // Recorded in the clinic: the server bills it, and the sync that follows brings the charge.
+        await app.GetRequiredService<PsychTestBillingService>().RecordInClinicAsync(new InClinicTestRequestDto
         {
-            EntityType = "psych_test_charge", LocalId = Guid.NewGuid(), ServerId = 41, Version = 1, Operation = "create",
-            Data = new()
-            {
-                ["client_id"] = JsonSerializer.SerializeToElement(serverId),
-                ["instance_id"] = JsonSerializer.SerializeToElement(55),
-                ["title"] = JsonSerializer.SerializeToElement("MMPI"),
-                ["amount"] = JsonSerializer.SerializeToElement(300_000m),
-                ["completed_at"] = JsonSerializer.SerializeToElement(DateTime.Now)
-            }
+            ClientLocalId = client.LocalId, DefinitionKey = "mmpi", TestDate = "1405-09-22", Amount = 300_000, PaymentMethod = "pos"
         });
-        await app.GetRequiredService<ISyncService>().SyncAsync();
         Assert.Equal(300_000m, await app.GetRequiredService<IPaymentService>().GetClientDebtAsync(serverId));
     }
 
-    /// <summary>The clinic's server: sign-in, health, sync push and pull, test assignment.</summary>
+    /// <summary>The clinic's server: sign-in, health, sync push and pull, test assignment and in-clinic billing.</summary>
     private sealed class Server : HttpMessageHandler
     {
         public const int FirstServerId = 900;
         public int? AssignedClientId;
         private readonly List<EntityChange> _pushed = new();
-        public List<EntityChange> Incoming { get; } = new();
+        private readonly List<EntityChange> _charges = new();
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
@@ -73,13 +67,29 @@ public sealed class PsychTestJobTests
                 AssignedClientId = doc.RootElement.GetProperty("client_id").GetInt32();
                 return Json("""{"instance_id":55,"definition_key":"mmpi","status":"pending","sms_sent":false}""");
             }
+            if (path.EndsWith("/in-clinic-tests"))
+            {
+                using var doc = JsonDocument.Parse(await request.Content!.ReadAsStringAsync(ct));
+                var clientId = doc.RootElement.GetProperty("client_id").GetInt32();
+                _charges.Add(new EntityChange
+                {
+                    EntityType = "psych_test_charge", LocalId = Guid.NewGuid(), ServerId = 41, Version = 1, Operation = "create",
+                    Data = new()
+                    {
+                        ["client_id"] = JsonSerializer.SerializeToElement(clientId),
+                        ["amount"] = JsonSerializer.SerializeToElement(doc.RootElement.GetProperty("amount").GetDecimal()),
+                        ["title"] = JsonSerializer.SerializeToElement("MMPI"), ["instance_id"] = JsonSerializer.SerializeToElement(56)
+                    }
+                });
+                return Json($$"""{"instance_id":56,"charge_id":41,"client_id":{{clientId}},"definition_key":"mmpi","amount":300000}""");
+            }
             if (path.EndsWith("/sync/delta"))
             {
                 var echo = _pushed.Select((c, i) => new EntityChange
                 {
                     EntityType = c.EntityType, LocalId = c.LocalId, ServerId = FirstServerId + i,
                     Operation = c.Operation, Version = c.Version, Data = c.Data
-                }).Concat(Incoming).GroupBy(c => c.EntityType).ToDictionary(g => g.Key, g => g.ToList());
+                }).Concat(_charges).GroupBy(c => c.EntityType).ToDictionary(g => g.Key, g => g.ToList());
                 return Json(JsonSerializer.Serialize(new DeltaSyncResponse { Changes = echo }));
             }
             if (path.EndsWith("/sync/"))
