@@ -9,15 +9,26 @@ namespace ClinicManager.Tests.Services.Jobs;
 /// <summary>A client and a therapist added through the app's own services, as the forms add them.</summary>
 internal static class JobSeed
 {
-    public static Task<Client> ClientAsync(ServiceHost host, string first = "مریم", string phone = "09121234567") =>
-        host.Get<IClientService>().CreateAsync(new Client { FirstName = first, LastName = "رضایی", Phone = phone });
+    public static Task<Client> ClientAsync(IServiceProvider app, string first = "مریم", string phone = "09121234567") =>
+        app.GetRequiredService<IClientService>().CreateAsync(new Client { FirstName = first, LastName = "رضایی", Phone = phone });
 
-    public static Task<Therapist> TherapistAsync(ServiceHost host, decimal fee = 500_000) =>
-        host.Get<ITherapistService>().CreateAsync(new Therapist
+    public static Task<Therapist> TherapistAsync(IServiceProvider app, decimal fee = 500_000) =>
+        app.GetRequiredService<ITherapistService>().CreateAsync(new Therapist
         {
             FirstName = "سارا", LastName = "احمدی", Mobile = "09351234567", DefaultSessionFee = fee,
             DefaultSessionDurationMinutes = 60
         });
+
+    /// <summary>The clinic's manager account, then signed in through AuthService as LoginWindow does.</summary>
+    public static async Task SignInAdminAsync(IServiceProvider app)
+    {
+        await app.GetRequiredService<IUserService>().CreateAsync(new User
+        {
+            Username = "09121110000", Mobile = "09121110000", Email = "", FirstName = "مدیر", LastName = "کلینیک", Role = "Admin", ClinicId = 1
+        }, "Clinic#2026");
+        if (!(await app.GetRequiredService<IAuthService>().LoginAsync("09121110000", "Clinic#2026")).Success)
+            throw new InvalidOperationException("sign-in failed");
+    }
 
     /// <summary>
     /// The app's services over the host's workspace, for a sign-in: the real CredentialStorage

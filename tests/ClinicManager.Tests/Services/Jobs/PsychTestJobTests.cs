@@ -21,17 +21,13 @@ public sealed class PsychTestJobTests
         var server = new Server();
         using var host = new ServiceHost(); // the workspace and its database
         using var app = JobSeed.SignInServices(server);
-        await app.GetRequiredService<IUserService>().CreateAsync(new User
-        {
-            Username = "09121110000", Mobile = "09121110000", Email = "", FirstName = "مدیر", LastName = "کلینیک", Role = "Admin", ClinicId = 1
-        }, "Clinic#2026");
         var tests = app.GetRequiredService<IPsychTestService>();
-        var client = await app.GetRequiredService<IClientService>().CreateAsync(new Client { FirstName = "مریم", Phone = "09121234567" });
+        var client = await JobSeed.ClientAsync(app);
 
         // Not signed in: refused before the server is asked.
         Assert.Equal(PsychTestOperationStatus.NotPermitted, (await tests.AssignAsync(client, 3, false)).Status);
 
-        Assert.True((await app.GetRequiredService<IAuthService>().LoginAsync("09121110000", "Clinic#2026")).Success);
+        await JobSeed.SignInAdminAsync(app);
         await app.GetRequiredService<ISyncService>().SyncAsync();
         var serverId = (await app.GetRequiredService<IClientService>().GetByLocalIdAsync(client.LocalId))!.Id;
         var assigned = await tests.AssignAsync(client, 3, sendSms: false);

@@ -1,19 +1,25 @@
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
+using ClinicManager.Services;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 6: sessions through SessionService as SessionViewModel and SessionCancellationDialog
-/// call it; the debt is the one PaymentService gives the debtor list.</summary>
+/// <summary>Job 6: sessions through SessionService, SessionExtraChargeService and RefundService as
+/// SessionViewModel and SessionCancellationDialog call them; the debt is the one PaymentService
+/// gives the debtor list.</summary>
 public sealed class SessionJobTests
 {
     [Fact]
-    public async Task Recorded_sessions_are_numbered_and_only_the_completed_one_is_owed()
+    public async Task Recorded_sessions_are_numbered_and_the_completed_one_is_owed_with_its_extra_charge()
     {
         using var host = new ServiceHost();
-        var sessions = host.Get<ISessionService>();
-        var client = await JobSeed.ClientAsync(host);
-        var therapist = await JobSeed.TherapistAsync(host);
+        using var app = JobSeed.SignInServices();
+        await JobSeed.SignInAdminAsync(app);
+        await app.GetRequiredService<IClinicService>().SaveClinicAsync(new Clinic { Name = "کلینیک آرامش" });
+        var sessions = app.GetRequiredService<ISessionService>();
+        var client = await JobSeed.ClientAsync(app);
+        var therapist = await JobSeed.TherapistAsync(app);
 
         var done = await sessions.CreateAsync(new Session
         {
@@ -23,10 +29,13 @@ public sealed class SessionJobTests
         {
             ClientId = client.Id, TherapistId = therapist.Id, SessionDate = DateTime.Today.AddDays(7), Fee = 500_000
         });
+        var extras = app.GetRequiredService<SessionExtraChargeService>();
+        await extras.SaveAsync(done.Id, "آزمون هوش", 50_000);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => extras.SaveAsync(next.Id, "آزمون هوش", 50_000));
 
         Assert.Equal((1, 2), (done.SessionNumber, next.SessionNumber));
         Assert.Equal(2, (await sessions.GetByClientAsync(client.Id)).Count);
-        Assert.Equal(500_000m, await host.Get<IPaymentService>().GetClientDebtAsync(client.Id));
+        Assert.Equal(550_000m, await app.GetRequiredService<IPaymentService>().GetClientDebtAsync(client.Id));
         await Assert.ThrowsAsync<ArgumentException>(() => sessions.CreateAsync(new Session
         {
             ClientId = client.Id, TherapistId = therapist.Id, SessionDate = DateTime.Today, Fee = -1
@@ -39,8 +48,8 @@ public sealed class SessionJobTests
         using var host = new ServiceHost();
         var sessions = host.Get<ISessionService>();
         var refunds = host.Get<IRefundService>();
-        var client = await JobSeed.ClientAsync(host);
-        var therapist = await JobSeed.TherapistAsync(host);
+        var client = await JobSeed.ClientAsync(host.Provider);
+        var therapist = await JobSeed.TherapistAsync(host.Provider);
         var policy = await host.Get<ICancellationPolicyService>().GetDefaultAsync();
         Assert.Equal(24, policy!.FreeHoursBeforeSession);
 

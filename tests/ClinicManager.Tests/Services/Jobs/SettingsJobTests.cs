@@ -21,9 +21,7 @@ public sealed class SettingsJobTests
         {
             Username = mobile, Mobile = mobile, Email = "", FirstName = "نام", LastName = role, Role = role, ClinicId = 1
         };
-        await users.CreateAsync(Account("09121110000", "Admin"), "Clinic#2026");
-
-        Assert.True((await auth.LoginAsync("09121110000", "Clinic#2026")).Success);
+        await JobSeed.SignInAdminAsync(app);
         await users.CreateAsync(Account("09122220000", "Secretary"), "Desk#2026a");
         await Assert.ThrowsAsync<InvalidOperationException>(() => users.CreateAsync(Account("09122220000", "Admin"), "Desk#2026a"));
         var room = await rooms.CreateAsync(new Room { Name = "اتاق بازی", Capacity = 2, IsActive = true });
