@@ -1299,10 +1299,13 @@ public class StaffService : IStaffService
         var yearsOfService = (ClinicClock.Today - staff.HireDate).Days / 365d;
         var totalEntitlement = (int)(ANNUAL_LEAVE_DAYS * Math.Min(yearsOfService, 1d));
 
+        // The year is a Persian one, as for the monthly attendance.
+        var (yearStart, _) = GetPersianMonthRange(year, 1);
+        var (_, yearEnd) = GetPersianMonthRange(year, 12);
         using var db = _dbFactory.CreateDbContext();
         var approvedLeaves = await db.StaffLeaves
             .Where(l => l.StaffId == staffId && l.LeaveType == "Annual" && l.Status == "Approved" &&
-                        l.StartDate.Year == year && !l.IsDeleted)
+                        l.StartDate >= yearStart && l.StartDate <= yearEnd && !l.IsDeleted)
             .ToListAsync();
         var usedDays = approvedLeaves.Sum(l => (l.EndDate - l.StartDate).Days + 1);
 
