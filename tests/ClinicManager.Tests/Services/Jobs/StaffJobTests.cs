@@ -22,11 +22,17 @@ public sealed class StaffJobTests
 
         Assert.Equal("زهرا", (await users.GetByUsernameAsync("09141112233"))!.FirstName);
 
+        // Leave: an overlapping request is refused; once approved, its days come off the balance
+        // LeaveRequestDialog shows for the current Persian year.
+        var pc = new PersianCalendar();
         var start = DateTime.Today.AddDays(10);
-        await staffService.RequestLeaveAsync(new StaffLeave { StaffId = staff.Id, StartDate = start, EndDate = start.AddDays(2), LeaveType = "Annual" });
+        var balance = await staffService.GetAnnualLeaveBalanceAsync(staff.Id, pc.GetYear(start));
+        var leave = await staffService.RequestLeaveAsync(new StaffLeave { StaffId = staff.Id, StartDate = start, EndDate = start.AddDays(2), LeaveType = "Annual" });
         await Assert.ThrowsAsync<InvalidOperationException>(() => staffService.RequestLeaveAsync(
             new StaffLeave { StaffId = staff.Id, StartDate = start.AddDays(1), EndDate = start.AddDays(4), LeaveType = "Annual" }));
         Assert.Equal("Pending", Assert.Single(await staffService.GetLeavesAsync(staff.Id)).Status);
+        await staffService.ApproveLeaveAsync(leave.Id, 1);
+        Assert.Equal(balance - 3, await staffService.GetAnnualLeaveBalanceAsync(staff.Id, pc.GetYear(start)));
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => staffService.ClockOutAsync(staff.Id));
         await staffService.ClockInAsync(staff.Id);
@@ -34,7 +40,6 @@ public sealed class StaffJobTests
         var today = await staffService.GetTodayAttendanceAsync(staff.Id);
         Assert.Equal("Present", today!.Status);
         Assert.NotNull(today.ClockOut);
-        var pc = new PersianCalendar();
         var summary = await staffService.GetAttendanceSummaryAsync(staff.Id, pc.GetYear(DateTime.Today), pc.GetMonth(DateTime.Today));
         Assert.Equal(1, summary.PresentDays);
     }
