@@ -11,7 +11,7 @@ namespace ClinicManager.Tests;
 /// <summary>
 /// The app's service collection (AddClinicServices) on a fresh clinic workspace in a temporary
 /// folder, opened as the start opens it. The clinic's server is the given handler, or an
-/// unreachable local address; credentials and keys stay inside the folder.
+/// unreachable local address; keys stay inside the folder and the sign-in's tokens in memory.
 /// </summary>
 public sealed class ServiceHost : IDisposable
 {
@@ -25,7 +25,8 @@ public sealed class ServiceHost : IDisposable
         ClinicWorkspace.Root = Root;
         ClinicDatabase.OpenWorkspace();
         var services = new ServiceCollection().AddClinicServices(ApiBaseUrl);
-        services.AddSingleton<ICredentialStorage>(new CredentialStorage(Root));
+        // The real CredentialStorage protects tokens with DPAPI, which is Windows-only.
+        services.AddSingleton<ICredentialStorage>(new MemoryCredentials());
         services.AddSingleton<IEncryptionService>(new EncryptionService(new DpapiKeyManager(Path.Combine(Root, "keys"))));
         services.AddSingleton(sp => new ApiClient(ApiBaseUrl, sp.GetRequiredService<ICredentialStorage>(), transport: server));
         Provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true, ValidateScopes = true });
@@ -39,5 +40,18 @@ public sealed class ServiceHost : IDisposable
         ClinicWorkspace.Root = null;
         SqliteConnection.ClearAllPools();
         try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+
+    private sealed class MemoryCredentials : ICredentialStorage
+    {
+        private readonly Dictionary<string, string> _values = new();
+        public void StoreAccessToken(string token) => _values["access"] = token;
+        public string? GetAccessToken() => _values.GetValueOrDefault("access");
+        public void StoreRefreshToken(string token) => _values["refresh"] = token;
+        public string? GetRefreshToken() => _values.GetValueOrDefault("refresh");
+        public void ClearAll() => _values.Clear();
+        public bool HasAccessToken => _values.ContainsKey("access");
+        public void StoreValue(string key, string value) => _values[key] = value;
+        public string? GetValue(string key) => _values.GetValueOrDefault(key);
     }
 }

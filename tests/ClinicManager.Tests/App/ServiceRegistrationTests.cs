@@ -1,7 +1,6 @@
 using ClinicManager.Api;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Data;
-using ClinicManager.Infrastructure.Security;
 using ClinicManager.Infrastructure.Services;
 using ClinicManager.Services;
 using ClinicManager.Services.Sync;
@@ -21,7 +20,7 @@ public class ServiceRegistrationTests
         using var host = new ServiceHost();
         var expected = new (Type Service, Type Real)[]
         {
-            (typeof(IApiClient), typeof(ApiClient)), (typeof(ICredentialStorage), typeof(CredentialStorage)),
+            (typeof(IApiClient), typeof(ApiClient)),
             (typeof(ITokenRefreshService), typeof(TokenRefreshService)), (typeof(ISessionTimeoutService), typeof(SessionTimeoutService)),
             (typeof(ICurrentUserContext), typeof(CurrentUserContext)), (typeof(IOfflineFirstService), typeof(OfflineFirstSaveService)),
             (typeof(IEventAggregator), typeof(EventAggregator)), (typeof(ISettingsService), typeof(SettingsService)),

@@ -20,8 +20,8 @@ public sealed class AppointmentJobTests
     {
         using var host = new ServiceHost();
         var appointments = host.Get<IAppointmentService>();
-        var client = await JobSeed.ClientAsync(host.Provider);
-        var therapist = await JobSeed.TherapistAsync(host.Provider);
+        var client = await JobSeed.ClientAsync(host);
+        var therapist = await JobSeed.TherapistAsync(host);
         await host.Get<ITherapistService>().SetAvailabilityAsync(new TherapistAvailability
         {
             TherapistId = therapist.Id, DayOfWeek = Day.DayOfWeek, IsAvailable = true,
@@ -31,7 +31,7 @@ public sealed class AppointmentJobTests
         var booked = await appointments.CreateAsync(At(client, therapist, 10));
 
         Assert.Equal(("scheduled", 10), (booked.Status, (await appointments.GetByDateAsync(Day)).Single().StartTime.Hours));
-        var other = await JobSeed.ClientAsync(host.Provider, "نرگس", "09130000000");
+        var other = await JobSeed.ClientAsync(host, "نرگس", "09130000000");
         Assert.NotNull(await appointments.CheckConflictDetailAsync(therapist.Id, null, other.Id, Day,
             TimeSpan.FromHours(10.5), TimeSpan.FromHours(11.5), null, true));
         await Assert.ThrowsAsync<InvalidOperationException>(() => appointments.CreateAsync(At(other, therapist, 10)));
@@ -46,10 +46,10 @@ public sealed class AppointmentJobTests
     {
         using var host = new ServiceHost();
         var appointments = host.Get<IAppointmentService>();
-        var client = await JobSeed.ClientAsync(host.Provider);
-        var other = await JobSeed.ClientAsync(host.Provider, "نرگس", "09130000000");
-        var therapist = await JobSeed.TherapistAsync(host.Provider);
-        var second = await JobSeed.TherapistAsync(host.Provider);
+        var client = await JobSeed.ClientAsync(host);
+        var other = await JobSeed.ClientAsync(host, "نرگس", "09130000000");
+        var therapist = await JobSeed.TherapistAsync(host);
+        var second = await JobSeed.TherapistAsync(host);
         var room = await host.Get<IRoomService>().CreateAsync(new Room { Name = "اتاق ۱", Capacity = 1, IsActive = true });
         var first = await appointments.CreateAsync(At(client, therapist, 10, room.Id));
 
@@ -73,9 +73,9 @@ public sealed class AppointmentJobTests
     {
         using var host = new ServiceHost();
         var appointments = host.Get<IAppointmentService>();
-        var client = await JobSeed.ClientAsync(host.Provider);
-        var other = await JobSeed.ClientAsync(host.Provider, "نرگس", "09130000000");
-        var therapist = await JobSeed.TherapistAsync(host.Provider);
+        var client = await JobSeed.ClientAsync(host);
+        var other = await JobSeed.ClientAsync(host, "نرگس", "09130000000");
+        var therapist = await JobSeed.TherapistAsync(host);
         var first = await appointments.CreateAsync(At(client, therapist, 10));
         var second = await appointments.CreateAsync(At(other, therapist, 12));
 

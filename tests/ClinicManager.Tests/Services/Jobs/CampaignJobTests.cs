@@ -14,8 +14,8 @@ public class CampaignJobTests
     public async Task Landing_lead_is_followed_up_then_converted_once_into_the_workshop_and_a_client_file()
     {
         using var host = new ServiceHost();
-        await FinanceJobData.ClinicAsync(host);
-        await FinanceJobData.SignInManagerAsync(host);
+        await JobSeed.ClinicAsync(host);
+        await JobSeed.SignInAdminAsync(host);
         var workshop = await host.Get<IWorkshopService>().CreateWorkshopAsync(new Workshop
         {
             Title = "مدیریت استرس", StartDate = ClinicClock.Today.AddDays(10), TotalSessions = 1, MaxParticipants = 1

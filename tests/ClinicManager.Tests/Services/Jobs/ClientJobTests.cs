@@ -13,7 +13,7 @@ public sealed class ClientJobTests
         using var host = new ServiceHost();
         var clients = host.Get<IClientService>();
 
-        var saved = await JobSeed.ClientAsync(host.Provider, "علی", "0912 765 4321");
+        var saved = await JobSeed.ClientAsync(host, "علی", "0912 765 4321");
 
         Assert.Equal("09127654321", saved.Phone);
         Assert.False(string.IsNullOrWhiteSpace(saved.FileNumber));
@@ -32,8 +32,8 @@ public sealed class ClientJobTests
         await Assert.ThrowsAsync<ArgumentException>(() =>
             clients.CreateAsync(new Client { FirstName = "x", Phone = "12345", NationalId = "1111111111" }));
 
-        var client = await JobSeed.ClientAsync(host.Provider);
-        var therapist = await JobSeed.TherapistAsync(host.Provider);
+        var client = await JobSeed.ClientAsync(host);
+        var therapist = await JobSeed.TherapistAsync(host);
         var appointment = await host.Get<IAppointmentService>().CreateAsync(new Appointment
         {
             ClientId = client.Id, TherapistId = therapist.Id, AppointmentDate = DateTime.Today.AddDays(1),

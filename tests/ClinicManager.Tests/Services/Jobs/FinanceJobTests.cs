@@ -14,11 +14,11 @@ public class FinanceJobTests
     public async Task Session_receipt_is_split_by_the_therapist_share_and_with_an_expense_gives_the_period_net_and_the_cash_close()
     {
         using var host = new ServiceHost();
-        await FinanceJobData.ClinicAsync(host);
-        var auth = await FinanceJobData.SignInManagerAsync(host);
-        var client = await FinanceJobData.ClientAsync(host);
-        var therapist = await FinanceJobData.TherapistAsync(host, clinicPercent: 40m);
-        var session = await FinanceJobData.CompletedSessionAsync(host, client, therapist, 1_000_000m, ClinicClock.Today);
+        await JobSeed.ClinicAsync(host);
+        await JobSeed.SignInAdminAsync(host);
+        var client = await JobSeed.ClientAsync(host);
+        var therapist = await JobSeed.TherapistAsync(host, clinicPercent: 40m);
+        var session = await JobSeed.CompletedSessionAsync(host, client, therapist, 1_000_000m, ClinicClock.Today);
         await host.Get<IPaymentService>().CreateAsync(new Payment
         {
             ClientId = client.Id, SessionId = session.Id, TherapistId = therapist.Id, Amount = 1_000_000m,
@@ -39,9 +39,7 @@ public class FinanceJobTests
         Assert.Equal((400_000m, 600_000m, 100_000m), (shares.Clinic, shares.Therapists, shares.Unsplit));
 
         // The server is unreachable, so the monthly share report is built from the local mirror.
-        var monthly = new TherapistMonthlyService(host.Get<ClinicManager.Api.IApiClient>(), host.Get<IOfflineFirstService>(), auth,
-            host.Get<IDbContextFactory<ClinicDbContext>>(), host.Get<ISyncService>());
-        var report = await monthly.ShareReportAsync();
+        var report = await host.Get<TherapistMonthlyService>().ShareReportAsync();
         Assert.True(report.IsOfflineLocal);
         var row = Assert.Single(report.Report.Rows, r => r.TherapistId == therapist.Id);
         Assert.Equal((1_000_000m, 400_000m, 600_000m), (report.Report.Totals.Received, report.Report.Totals.ClinicShare, row.TherapistShare));
@@ -58,9 +56,9 @@ public class FinanceJobTests
     public async Task Closed_accounting_month_refuses_payments_expenses_and_refunds_dated_in_it()
     {
         using var host = new ServiceHost();
-        await FinanceJobData.ClinicAsync(host);
-        await FinanceJobData.SignInManagerAsync(host);
-        var client = await FinanceJobData.ClientAsync(host);
+        await JobSeed.ClinicAsync(host);
+        await JobSeed.SignInAdminAsync(host);
+        var client = await JobSeed.ClientAsync(host);
         var payments = host.Get<IPaymentService>();
         var lastMonth = ClinicClock.Today.AddDays(-40);
         var paid = await payments.CreateAsync(new Payment

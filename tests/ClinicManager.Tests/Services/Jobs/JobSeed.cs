@@ -1,57 +1,45 @@
-using ClinicManager.Api;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
-using ClinicManager.Services;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>A client and a therapist added through the app's own services, as the forms add them.</summary>
+/// <summary>Rows the job tests start from, made through the app's own services as the forms make them.</summary>
 internal static class JobSeed
 {
-    public static Task<Client> ClientAsync(IServiceProvider app, string first = "مریم", string phone = "09121234567") =>
-        app.GetRequiredService<IClientService>().CreateAsync(new Client { FirstName = first, LastName = "رضایی", Phone = phone });
-
-    public static Task<Therapist> TherapistAsync(IServiceProvider app, decimal fee = 500_000) =>
-        app.GetRequiredService<ITherapistService>().CreateAsync(new Therapist
-        {
-            FirstName = "سارا", LastName = "احمدی", Mobile = "09351234567", DefaultSessionFee = fee,
-            DefaultSessionDurationMinutes = 60
-        });
-
-    /// <summary>The clinic's manager account, then signed in through AuthService as LoginWindow does.</summary>
-    public static async Task SignInAdminAsync(IServiceProvider app)
+    /// <summary>The clinic's manager account, signed in through AuthService as LoginWindow signs in.</summary>
+    public static async Task SignInAdminAsync(ServiceHost host)
     {
-        await app.GetRequiredService<IUserService>().CreateAsync(new User
+        await host.Get<IUserService>().CreateAsync(new User
         {
             Username = "09121110000", Mobile = "09121110000", Email = "", FirstName = "مدیر", LastName = "کلینیک", Role = "Admin", ClinicId = 1
         }, "Clinic#2026");
-        if (!(await app.GetRequiredService<IAuthService>().LoginAsync("09121110000", "Clinic#2026")).Success)
-            throw new InvalidOperationException("sign-in failed");
+        var result = await host.Get<IAuthService>().LoginAsync("09121110000", "Clinic#2026");
+        Assert.True(result.Success, result.Message);
     }
 
-    /// <summary>
-    /// The app's services over the host's workspace, for a sign-in: the real CredentialStorage
-    /// keeps tokens with Windows DPAPI, which this machine lacks, so here they stay in memory.
-    /// </summary>
-    public static ServiceProvider SignInServices(HttpMessageHandler? server = null)
+    /// <summary>The clinic's own row, as ClinicSetupView saves it at the first start.</summary>
+    public static async Task ClinicAsync(ServiceHost host) =>
+        Assert.True((await host.Get<IClinicService>().SaveClinicAsync(new Clinic { Name = "کلینیک آرامش", Address = "تهران", Phone = "02112345678" })).Success);
+
+    public static Task<Client> ClientAsync(ServiceHost host, string first = "مریم", string phone = "09121234567") =>
+        host.Get<IClientService>().CreateAsync(new Client { FirstName = first, LastName = "رضایی", Phone = phone });
+
+    /// <summary>A therapist; with <paramref name="clinicPercent"/>, the clinic's share from the start of 2020 (needs a signed-in manager).</summary>
+    public static async Task<Therapist> TherapistAsync(ServiceHost host, decimal fee = 1_000_000m, decimal? clinicPercent = null)
     {
-        var services = new ServiceCollection().AddClinicServices(ServiceHost.ApiBaseUrl);
-        services.AddSingleton<ICredentialStorage>(new MemoryCredentials());
-        services.AddSingleton(sp => new ApiClient(ServiceHost.ApiBaseUrl, sp.GetRequiredService<ICredentialStorage>(), transport: server));
-        return services.BuildServiceProvider();
+        var therapists = host.Get<ITherapistService>();
+        var therapist = await therapists.CreateAsync(new Therapist
+        {
+            FirstName = "سارا", LastName = "احمدی", Mobile = "09351234567", IsActive = true, DefaultSessionFee = fee, DefaultSessionDurationMinutes = 45
+        });
+        if (clinicPercent is decimal percent)
+            await therapists.SetCommissionAsync(therapist.Id, percent, new DateTime(2020, 1, 1));
+        return therapist;
     }
 
-    private sealed class MemoryCredentials : ICredentialStorage
-    {
-        private readonly Dictionary<string, string> _values = new();
-        public void StoreAccessToken(string token) => _values["access"] = token;
-        public string? GetAccessToken() => _values.GetValueOrDefault("access");
-        public void StoreRefreshToken(string token) => _values["refresh"] = token;
-        public string? GetRefreshToken() => _values.GetValueOrDefault("refresh");
-        public void ClearAll() => _values.Clear();
-        public bool HasAccessToken => _values.ContainsKey("access");
-        public void StoreValue(string key, string value) => _values[key] = value;
-        public string? GetValue(string key) => _values.GetValueOrDefault(key);
-    }
+    public static Task<Session> CompletedSessionAsync(ServiceHost host, Client client, Therapist therapist, decimal fee, DateTime date) =>
+        host.Get<ISessionService>().CreateAsync(new Session
+        {
+            ClientId = client.Id, TherapistId = therapist.Id, SessionDate = date, Fee = fee, Status = "completed"
+        });
 }

@@ -12,7 +12,7 @@ public class LetterJobTests
     public async Task Letters_are_numbered_in_sequence_per_type_and_year_written_sent_and_then_closed_to_edits()
     {
         using var host = new ServiceHost();
-        await FinanceJobData.SignInManagerAsync(host);
+        await JobSeed.SignInAdminAsync(host);
         var letters = host.Get<ILetterService>();
         var year = new PersianCalendar().GetYear(ClinicClock.Now);
 

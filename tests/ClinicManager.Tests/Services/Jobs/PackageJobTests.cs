@@ -12,11 +12,11 @@ public class PackageJobTests
     public async Task Plan_sold_with_full_payment_then_cancelled_with_a_refund_no_larger_than_what_was_paid()
     {
         using var host = new ServiceHost();
-        await FinanceJobData.ClinicAsync(host);
-        var auth = await FinanceJobData.SignInManagerAsync(host);
-        var client = await FinanceJobData.ClientAsync(host);
-        var therapist = await FinanceJobData.TherapistAsync(host);
-        var service = FinanceJobData.PackagePlans(host, auth);
+        await JobSeed.ClinicAsync(host);
+        await JobSeed.SignInAdminAsync(host);
+        var client = await JobSeed.ClientAsync(host);
+        var therapist = await JobSeed.TherapistAsync(host);
+        var service = host.Get<PackagePlanService>();
         var plan = await service.SavePlanAsync(new SessionPackagePlan { Name = "دو جلسه", SessionCount = 2, DiscountPercent = 10m });
 
         var day = ClinicClock.Today.AddDays(3);
@@ -52,17 +52,17 @@ public class PackageJobTests
     public async Task Bundled_package_is_used_once_per_completed_session_until_spent_and_a_cancelled_session_is_given_back()
     {
         using var host = new ServiceHost();
-        await FinanceJobData.SignInManagerAsync(host);
-        var client = await FinanceJobData.ClientAsync(host);
-        var therapist = await FinanceJobData.TherapistAsync(host);
+        await JobSeed.SignInAdminAsync(host);
+        var client = await JobSeed.ClientAsync(host);
+        var therapist = await JobSeed.TherapistAsync(host);
         var packages = host.Get<ISessionPackageService>();
         var package = await packages.CreateAsync(new SessionPackage
         {
             ClientId = client.Id, TherapistId = therapist.Id, Name = "پکیج ۲ جلسه‌ای", TotalSessions = 2, PricePerSession = 500_000m, StartDate = ClinicClock.Today
         });
-        var s1 = await FinanceJobData.CompletedSessionAsync(host, client, therapist, 500_000m, ClinicClock.Today.AddDays(-2));
-        var s2 = await FinanceJobData.CompletedSessionAsync(host, client, therapist, 500_000m, ClinicClock.Today.AddDays(-1));
-        var s3 = await FinanceJobData.CompletedSessionAsync(host, client, therapist, 500_000m, ClinicClock.Today);
+        var s1 = await JobSeed.CompletedSessionAsync(host, client, therapist, 500_000m, ClinicClock.Today.AddDays(-2));
+        var s2 = await JobSeed.CompletedSessionAsync(host, client, therapist, 500_000m, ClinicClock.Today.AddDays(-1));
+        var s3 = await JobSeed.CompletedSessionAsync(host, client, therapist, 500_000m, ClinicClock.Today);
 
         Assert.NotNull(await PackageConsumption.TryConsumeAsync(packages, package.Id, s1.Id));
         Assert.Null(await PackageConsumption.TryConsumeAsync(packages, package.Id, s1.Id));

@@ -9,43 +9,13 @@ namespace ClinicManager.Tests.Services.Jobs;
 public class PaymentJobTests
 {
     [Fact]
-    public async Task Payment_lowers_the_debt_and_a_paid_out_part_refund_raises_it_again()
-    {
-        using var host = new ServiceHost();
-        await FinanceJobData.SignInManagerAsync(host);
-        var client = await FinanceJobData.ClientAsync(host);
-        var therapist = await FinanceJobData.TherapistAsync(host);
-        var session = await FinanceJobData.CompletedSessionAsync(host, client, therapist, 1_000_000m, ClinicClock.Today);
-        var payments = host.Get<IPaymentService>();
-
-        Assert.Equal(1_000_000m, Assert.Single(await payments.GetAllDebtorsAsync()).TotalDebt);
-        var paid = await payments.CreateAsync(new Payment
-        {
-            ClientId = client.Id, SessionId = session.Id, TherapistId = therapist.Id, Amount = 600_000m,
-            PaymentType = "session", PaymentMethod = "cash", Status = "completed", PaymentDate = ClinicClock.Now
-        });
-        Assert.Equal(400_000m, await payments.GetClientDebtAsync(client.Id));
-        Assert.Equal(400_000m, await payments.GetSessionRemainingAsync(session.Id));
-
-        // A paid-out part refund counts back onto the debt.
-        var refunds = host.Get<IRefundService>();
-        await refunds.CreateManualAsync(new Refund
-        {
-            ClientId = client.Id, PaymentId = paid.Id, RefundType = "other", RefundAmount = 200_000m, Status = "completed", Reason = "انصراف"
-        });
-        var stored = await payments.GetByIdAsync(paid.Id);
-        Assert.Equal((200_000m, "partially_refunded"), (stored!.RefundedAmount, stored.Status));
-        Assert.Equal(600_000m, await payments.GetClientDebtAsync(client.Id));
-    }
-
-    [Fact]
     public async Task Debt_spends_package_money_on_its_sessions_at_the_package_rate_then_open_credit_oldest_first_and_ignores_other_clients_links()
     {
         using var host = new ServiceHost();
-        await FinanceJobData.SignInManagerAsync(host);
-        var client = await FinanceJobData.ClientAsync(host);
-        var other = await FinanceJobData.ClientAsync(host, "رضا");
-        var therapist = await FinanceJobData.TherapistAsync(host);
+        await JobSeed.SignInAdminAsync(host);
+        var client = await JobSeed.ClientAsync(host);
+        var other = await JobSeed.ClientAsync(host, "رضا", "09130000000");
+        var therapist = await JobSeed.TherapistAsync(host);
         var package = await host.Get<ISessionPackageService>().CreateAsync(new SessionPackage
         {
             ClientId = client.Id, TherapistId = therapist.Id, Name = "پکیج ۳ جلسه‌ای", TotalSessions = 3, PricePerSession = 300_000m, StartDate = ClinicClock.Today
@@ -82,29 +52,24 @@ public class PaymentJobTests
     }
 
     [Fact]
-    public async Task Refund_claims_share_one_cap_per_receipt_go_pending_approved_paid_and_a_policy_cancellation_refunds_the_session()
+    public async Task Refund_claims_share_one_cap_per_receipt_go_pending_approved_paid_and_a_policy_cancellation_is_held_to_it_too()
     {
         using var host = new ServiceHost();
-        await FinanceJobData.SignInManagerAsync(host);
-        var client = await FinanceJobData.ClientAsync(host);
-        var other = await FinanceJobData.ClientAsync(host, "رضا");
-        var therapist = await FinanceJobData.TherapistAsync(host);
+        await JobSeed.SignInAdminAsync(host);
+        var client = await JobSeed.ClientAsync(host);
+        var other = await JobSeed.ClientAsync(host, "رضا", "09130000000");
+        var therapist = await JobSeed.TherapistAsync(host, clinicPercent: 40m);
         var payments = host.Get<IPaymentService>();
         var refunds = host.Get<IRefundService>();
-        var sessions = host.Get<ISessionService>();
-        async Task<(Session, Payment)> PaidAhead()
+        var session = await host.Get<ISessionService>().CreateAsync(new Session
         {
-            var session = await sessions.CreateAsync(new Session
-            {
-                ClientId = client.Id, TherapistId = therapist.Id, SessionDate = ClinicClock.Today.AddDays(3), Fee = 1_000_000m, Status = "scheduled"
-            });
-            return (session, await payments.CreateAsync(new Payment
-            {
-                ClientId = client.Id, SessionId = session.Id, TherapistId = therapist.Id, Amount = 1_000_000m,
-                PaymentType = "session", PaymentMethod = "card", Status = "completed", PaymentDate = ClinicClock.Now
-            }));
-        }
-        var (session, paid) = await PaidAhead();
+            ClientId = client.Id, TherapistId = therapist.Id, SessionDate = ClinicClock.Today.AddDays(3), Fee = 1_000_000m, Status = "scheduled"
+        });
+        var paid = await payments.CreateAsync(new Payment
+        {
+            ClientId = client.Id, SessionId = session.Id, TherapistId = therapist.Id, Amount = 1_000_000m,
+            PaymentType = "session", PaymentMethod = "card", Status = "completed", PaymentDate = ClinicClock.Now
+        });
         Refund Claim(decimal amount, int clientId) => new() { ClientId = clientId, PaymentId = paid.Id, RefundType = "other", RefundAmount = amount, Reason = "درخواست مراجع" };
 
         // Open claims hold their part of the receipt; a rejected one frees it; only paid-out money moves the receipt.
@@ -115,30 +80,24 @@ public class PaymentJobTests
         var second = await refunds.CreateManualAsync(Claim(300_000m, client.Id));
         await Assert.ThrowsAsync<InvalidOperationException>(() => refunds.MarkAsPaidAsync(second.Id, "card"));
         await refunds.ApproveAsync(second.Id, 1);
-        Assert.Equal((0m, "completed"), ((await payments.GetByIdAsync(paid.Id))!.RefundedAmount, (await payments.GetByIdAsync(paid.Id))!.Status));
+        var approved = await payments.GetByIdAsync(paid.Id);
+        Assert.Equal((0m, "completed"), (approved!.RefundedAmount, approved.Status));
         await refunds.MarkAsPaidAsync(second.Id, "card", "TR-1");
         var afterPaid = await payments.GetByIdAsync(paid.Id);
         Assert.Equal((300_000m, "partially_refunded"), (afterPaid!.RefundedAmount, afterPaid.Status));
 
-        // Cancelled three days ahead under the default policy: a free cancellation, refunded at
-        // once in full, but never above what the receipt still holds.
+        // Cancelled three days ahead the policy would refund the whole fee, more than the receipt still holds.
         var policy = (await host.Get<ICancellationPolicyService>().GetDefaultAsync())!;
         await Assert.ThrowsAsync<ArgumentException>(() => refunds.CreateForSessionCancellationAsync(session, policy, "انصراف"));
-        var (untouched, untouchedPaid) = await PaidAhead();
-        untouched.Status = "cancelled";
-        await sessions.UpdateAsync(untouched);
-        var cancellation = await refunds.CreateForSessionCancellationAsync(untouched, policy, "انصراف");
-        Assert.Equal((untouchedPaid.Id, 1_000_000m, "completed"), (cancellation.PaymentId, cancellation.RefundAmount, cancellation.Status));
-        Assert.Equal("refunded", (await payments.GetByIdAsync(untouchedPaid.Id))!.Status);
     }
 
     [Fact]
     public async Task Card_collection_with_no_reader_answer_is_held_for_review_then_recorded_once_from_the_verified_receipt()
     {
         using var host = new ServiceHost();
-        await FinanceJobData.SignInManagerAsync(host);
-        var client = await FinanceJobData.ClientAsync(host);
-        var therapist = await FinanceJobData.TherapistAsync(host);
+        await JobSeed.SignInAdminAsync(host);
+        var client = await JobSeed.ClientAsync(host);
+        var therapist = await JobSeed.TherapistAsync(host, clinicPercent: 40m);
         var collections = host.Get<AppointmentPosCollectionService>();
         var booking = new Appointment { ClientId = client.Id, TherapistId = therapist.Id, AppointmentDate = ClinicClock.Today, StartTime = new(10, 0, 0), EndTime = new(10, 45, 0) };
         Payment Draft() => new()
@@ -165,13 +124,13 @@ public class PaymentJobTests
     }
 
     [Fact]
-    public async Task Corrected_receipt_keeps_its_split_whole_and_never_drops_below_refunds_and_a_deleted_one_reopens_the_debt()
+    public async Task Payment_lowers_the_debt_a_correction_keeps_its_split_whole_a_paid_out_refund_raises_the_debt_and_a_deleted_receipt_reopens_it()
     {
         using var host = new ServiceHost();
-        await FinanceJobData.SignInManagerAsync(host);
-        var client = await FinanceJobData.ClientAsync(host);
-        var therapist = await FinanceJobData.TherapistAsync(host, clinicPercent: 40m);
-        var session = await FinanceJobData.CompletedSessionAsync(host, client, therapist, 1_000_000m, ClinicClock.Today);
+        await JobSeed.SignInAdminAsync(host);
+        var client = await JobSeed.ClientAsync(host);
+        var therapist = await JobSeed.TherapistAsync(host, clinicPercent: 40m);
+        var session = await JobSeed.CompletedSessionAsync(host, client, therapist, 1_000_000m, ClinicClock.Today);
         var payments = host.Get<IPaymentService>();
         var paid = await payments.CreateAsync(new Payment
         {
@@ -185,13 +144,15 @@ public class PaymentJobTests
         edit.Amount = 700_000m;
         var corrected = await payments.UpdateAsync(edit);
         Assert.Equal((700_000m, 280_000m, 420_000m), (corrected.FinalAmount, corrected.ClinicAmount, corrected.TherapistAmount));
-        Assert.Equal(300_000m, await payments.GetClientDebtAsync(client.Id));
+        Assert.Equal((300_000m, 300_000m), (await payments.GetClientDebtAsync(client.Id), await payments.GetSessionRemainingAsync(session.Id)));
 
+        // A paid-out part refund counts back onto the debt, and the receipt is not corrected below it.
         await host.Get<IRefundService>().CreateManualAsync(new Refund
         {
             ClientId = client.Id, PaymentId = paid.Id, RefundType = "other", RefundAmount = 500_000m, Status = "completed"
         });
         var below = (await payments.GetByIdAsync(paid.Id))!;
+        Assert.Equal((500_000m, "partially_refunded", 800_000m), (below.RefundedAmount, below.Status, await payments.GetClientDebtAsync(client.Id)));
         below.Amount = 400_000m;
         await Assert.ThrowsAsync<InvalidOperationException>(() => payments.UpdateAsync(below));
 

@@ -6,7 +6,6 @@ using ClinicManager.Core.Models;
 using ClinicManager.Api;
 using ClinicManager.Core.Sync;
 using ClinicManager.Services;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
@@ -19,28 +18,27 @@ public sealed class PsychTestJobTests
     public async Task Signed_in_admin_assigns_a_test_to_a_synced_client_and_one_recorded_in_clinic_is_billed_to_its_debt()
     {
         var server = new Server();
-        using var host = new ServiceHost(); // the workspace and its database
-        using var app = JobSeed.SignInServices(server);
-        var tests = app.GetRequiredService<IPsychTestService>();
-        var client = await JobSeed.ClientAsync(app);
+        using var host = new ServiceHost(server);
+        var tests = host.Get<IPsychTestService>();
+        var client = await JobSeed.ClientAsync(host);
 
         // Not signed in: refused before the server is asked.
         Assert.Equal(PsychTestOperationStatus.NotPermitted, (await tests.AssignAsync(client, 3, false)).Status);
 
-        await JobSeed.SignInAdminAsync(app);
-        await app.GetRequiredService<ISyncService>().SyncAsync();
-        var serverId = (await app.GetRequiredService<IClientService>().GetByLocalIdAsync(client.LocalId))!.Id;
+        await JobSeed.SignInAdminAsync(host);
+        await host.Get<ISyncService>().SyncAsync();
+        var serverId = (await host.Get<IClientService>().GetByLocalIdAsync(client.LocalId))!.Id;
         var assigned = await tests.AssignAsync(client, 3, sendSms: false);
 
         Assert.True(assigned.IsSuccess, assigned.Message);
         Assert.Equal(serverId, server.AssignedClientId);
 
         // Recorded in the clinic: the server bills it, and the sync that follows brings the charge.
-        await app.GetRequiredService<PsychTestBillingService>().RecordInClinicAsync(new InClinicTestRequestDto
+        await host.Get<PsychTestBillingService>().RecordInClinicAsync(new InClinicTestRequestDto
         {
             ClientLocalId = client.LocalId, DefinitionKey = "mmpi", TestDate = "1405-09-22", Amount = 300_000, PaymentMethod = "pos"
         });
-        Assert.Equal(300_000m, await app.GetRequiredService<IPaymentService>().GetClientDebtAsync(serverId));
+        Assert.Equal(300_000m, await host.Get<IPaymentService>().GetClientDebtAsync(serverId));
     }
 
     /// <summary>The clinic's server: sign-in, health, sync push and pull, test assignment and in-clinic billing.</summary>

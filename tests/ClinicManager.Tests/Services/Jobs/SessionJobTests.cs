@@ -1,7 +1,6 @@
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
 using ClinicManager.Services;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
@@ -14,12 +13,11 @@ public sealed class SessionJobTests
     public async Task Recorded_sessions_are_numbered_and_the_completed_one_is_owed_with_its_extra_charge()
     {
         using var host = new ServiceHost();
-        using var app = JobSeed.SignInServices();
-        await JobSeed.SignInAdminAsync(app);
-        await app.GetRequiredService<IClinicService>().SaveClinicAsync(new Clinic { Name = "کلینیک آرامش" });
-        var sessions = app.GetRequiredService<ISessionService>();
-        var client = await JobSeed.ClientAsync(app);
-        var therapist = await JobSeed.TherapistAsync(app);
+        await JobSeed.SignInAdminAsync(host);
+        await JobSeed.ClinicAsync(host);
+        var sessions = host.Get<ISessionService>();
+        var client = await JobSeed.ClientAsync(host);
+        var therapist = await JobSeed.TherapistAsync(host);
 
         var done = await sessions.CreateAsync(new Session
         {
@@ -29,13 +27,13 @@ public sealed class SessionJobTests
         {
             ClientId = client.Id, TherapistId = therapist.Id, SessionDate = DateTime.Today.AddDays(7), Fee = 500_000
         });
-        var extras = app.GetRequiredService<SessionExtraChargeService>();
+        var extras = host.Get<SessionExtraChargeService>();
         await extras.SaveAsync(done.Id, "آزمون هوش", 50_000);
         await Assert.ThrowsAsync<InvalidOperationException>(() => extras.SaveAsync(next.Id, "آزمون هوش", 50_000));
 
         Assert.Equal((1, 2), (done.SessionNumber, next.SessionNumber));
         Assert.Equal(2, (await sessions.GetByClientAsync(client.Id)).Count);
-        Assert.Equal(550_000m, await app.GetRequiredService<IPaymentService>().GetClientDebtAsync(client.Id));
+        Assert.Equal(550_000m, await host.Get<IPaymentService>().GetClientDebtAsync(client.Id));
         await Assert.ThrowsAsync<ArgumentException>(() => sessions.CreateAsync(new Session
         {
             ClientId = client.Id, TherapistId = therapist.Id, SessionDate = DateTime.Today, Fee = -1
@@ -46,19 +44,27 @@ public sealed class SessionJobTests
     public async Task Cancelling_with_the_default_policy_refunds_an_early_cancellation_in_full_and_a_late_one_not_at_all()
     {
         using var host = new ServiceHost();
+        await JobSeed.SignInAdminAsync(host);
         var sessions = host.Get<ISessionService>();
         var refunds = host.Get<IRefundService>();
-        var client = await JobSeed.ClientAsync(host.Provider);
-        var therapist = await JobSeed.TherapistAsync(host.Provider);
+        var payments = host.Get<IPaymentService>();
+        var client = await JobSeed.ClientAsync(host);
+        var therapist = await JobSeed.TherapistAsync(host, clinicPercent: 40m);
         var policy = await host.Get<ICancellationPolicyService>().GetDefaultAsync();
         Assert.Equal(24, policy!.FreeHoursBeforeSession);
 
-        async Task<Refund> Cancel(DateTime day, int? appointmentId = null)
+        async Task<Refund> Cancel(DateTime day, int? appointmentId = null, decimal paidAhead = 0)
         {
             var session = await sessions.CreateAsync(new Session
             {
                 ClientId = client.Id, TherapistId = therapist.Id, SessionDate = day, Fee = 400_000, AppointmentId = appointmentId
             });
+            if (paidAhead > 0)
+                await payments.CreateAsync(new Payment
+                {
+                    ClientId = client.Id, SessionId = session.Id, TherapistId = therapist.Id, Amount = paidAhead,
+                    PaymentType = "session", PaymentMethod = "card", Status = "completed", PaymentDate = DateTime.Now
+                });
             session.Status = "cancelled";
             session.CancellationReason = "بیماری";
             await sessions.UpdateAsync(session);
@@ -70,10 +76,12 @@ public sealed class SessionJobTests
             ClientId = client.Id, TherapistId = therapist.Id, AppointmentDate = DateTime.Today.AddDays(3),
             StartTime = TimeSpan.FromHours(10), EndTime = TimeSpan.FromHours(11), DurationMinutes = 60
         });
-        var early = await Cancel(DateTime.Today.AddDays(3), appointment.Id);
+        var early = await Cancel(DateTime.Today.AddDays(3), appointment.Id, paidAhead: 400_000);
         var late = await Cancel(DateTime.Today);
 
-        Assert.Equal((400_000m, 0m), (early.RefundAmount, early.PenaltyAmount));
+        // The early refund is paid out at once against the session's receipt.
+        Assert.Equal((400_000m, 0m, "completed"), (early.RefundAmount, early.PenaltyAmount, early.Status));
+        Assert.Equal("refunded", (await payments.GetByIdAsync(early.PaymentId!.Value))!.Status);
         Assert.Equal((0m, 400_000m), (late.RefundAmount, late.PenaltyAmount));
         Assert.Equal("cancelled", (await host.Get<IAppointmentService>().GetByIdAsync(appointment.Id))!.Status);
         Assert.Equal(2, (await sessions.GetByClientAsync(client.Id)).Count(s => s.Status == "cancelled"));

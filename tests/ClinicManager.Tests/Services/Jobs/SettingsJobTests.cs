@@ -1,6 +1,5 @@
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
@@ -13,22 +12,21 @@ public sealed class SettingsJobTests
     public async Task Admin_adds_a_user_and_a_room_and_the_reception_role_is_refused_both()
     {
         using var host = new ServiceHost();
-        using var app = JobSeed.SignInServices();
-        var users = app.GetRequiredService<IUserService>();
-        var rooms = app.GetRequiredService<IRoomService>();
-        var auth = app.GetRequiredService<IAuthService>();
+        var users = host.Get<IUserService>();
+        var rooms = host.Get<IRoomService>();
+        var auth = host.Get<IAuthService>();
         User Account(string mobile, string role) => new()
         {
             Username = mobile, Mobile = mobile, Email = "", FirstName = "نام", LastName = role, Role = role, ClinicId = 1
         };
-        await JobSeed.SignInAdminAsync(app);
+        await JobSeed.SignInAdminAsync(host);
         await users.CreateAsync(Account("09122220000", "Secretary"), "Desk#2026a");
         await Assert.ThrowsAsync<InvalidOperationException>(() => users.CreateAsync(Account("09122220000", "Admin"), "Desk#2026a"));
         var room = await rooms.CreateAsync(new Room { Name = "اتاق بازی", Capacity = 2, IsActive = true });
         auth.Logout();
 
         Assert.True((await auth.LoginAsync("09122220000", "Desk#2026a")).Success);
-        Assert.Equal("Secretary", app.GetRequiredService<ICurrentUserContext>().Current!.Role);
+        Assert.Equal("Secretary", host.Get<ICurrentUserContext>().Current!.Role);
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => rooms.CreateAsync(new Room { Name = "اتاق ۲", Capacity = 1 }));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => users.CreateAsync(Account("09123330000", "Admin"), "Clinic#2026"));
 

@@ -14,7 +14,7 @@ public sealed class TherapistJobTests
     {
         using var host = new ServiceHost();
         var therapists = host.Get<ITherapistService>();
-        var therapist = await JobSeed.TherapistAsync(host.Provider, 600_000);
+        var therapist = await JobSeed.TherapistAsync(host, 600_000);
         var monday = Next(DayOfWeek.Monday);
         TherapistAvailability Day(int from, int to) => new()
         {
@@ -41,7 +41,7 @@ public sealed class TherapistJobTests
     public async Task Therapist_without_an_own_programme_works_the_clinic_week_on_the_right_days()
     {
         using var host = new ServiceHost();
-        var therapist = await JobSeed.TherapistAsync(host.Provider);
+        var therapist = await JobSeed.TherapistAsync(host);
         await host.Get<IClinicService>().SaveWorkingDaysAsync(Enum.GetValues<DayOfWeekPersian>().Select(d => new WorkingDay
         {
             DayOfWeek = d, IsWorkingDay = d != DayOfWeekPersian.Friday,
@@ -60,8 +60,8 @@ public sealed class TherapistJobTests
         using var host = new ServiceHost();
         var therapists = host.Get<ITherapistService>();
         var appointments = host.Get<IAppointmentService>();
-        var client = await JobSeed.ClientAsync(host.Provider);
-        var therapist = await JobSeed.TherapistAsync(host.Provider);
+        var client = await JobSeed.ClientAsync(host);
+        var therapist = await JobSeed.TherapistAsync(host);
         Appointment At(int hour) => new()
         {
             ClientId = client.Id, TherapistId = therapist.Id, AppointmentDate = DateTime.Today.AddDays(2),

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
-using ClinicManager.Api;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
 using ClinicManager.Core.Sync;
@@ -19,7 +18,7 @@ public class WorkshopJobTests
     public async Task Participant_registered_up_to_capacity_pays_attends_and_gets_a_numbered_certificate()
     {
         using var host = new ServiceHost();
-        await FinanceJobData.SignInManagerAsync(host);
+        await JobSeed.SignInAdminAsync(host);
         var workshops = host.Get<IWorkshopService>();
         var workshop = await workshops.CreateWorkshopAsync(new Workshop
         {
@@ -56,11 +55,11 @@ public class WorkshopJobTests
     {
         var server = new InstallmentServer();
         using var host = new ServiceHost(server);
-        var auth = await FinanceJobData.SignInManagerAsync(host);
+        await JobSeed.SignInAdminAsync(host);
         var workshops = host.Get<IWorkshopService>();
         var workshop = await workshops.CreateWorkshopAsync(new Workshop { Title = "ذهن‌آگاهی", StartDate = ClinicClock.Today, Fee = 2_000_000m });
         var participant = await workshops.RegisterParticipantAsync(new WorkshopParticipant { WorkshopId = workshop.Id, FullName = "نرگس موسوی", Phone = "09121112233" });
-        var installments = new WorkshopInstallmentService(host.Get<IApiClient>(), host.Get<IOfflineFirstService>(), auth, host.Get<IDbContextFactory<ClinicDbContext>>());
+        var installments = host.Get<WorkshopInstallmentService>();
 
         // Installments are kept by the server: refused offline and for rows it has not accepted yet.
         var engine = host.Get<OfflineFirstSaveService>();
