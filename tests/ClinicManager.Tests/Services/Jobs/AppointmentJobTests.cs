@@ -42,7 +42,7 @@ public sealed class AppointmentJobTests
     }
 
     [Fact]
-    public async Task Client_and_room_clashes_are_refused_a_bad_booking_is_rejected_and_a_cancelled_slot_is_free_again()
+    public async Task Client_and_room_clashes_are_refused_and_a_bad_booking_is_rejected()
     {
         using var host = new ServiceHost();
         var appointments = host.Get<IAppointmentService>();
@@ -61,23 +61,19 @@ public sealed class AppointmentJobTests
         backwards.EndTime = TimeSpan.FromHours(9);
         await Assert.ThrowsAsync<ArgumentException>(() => appointments.CreateAsync(backwards));
         await Assert.ThrowsAsync<ArgumentException>(() => appointments.CreateAsync(At(new Client { Id = 999 }, second, 14)));
-
-        Assert.True(await appointments.CancelAsync(first.Id, "بیماری"));
-        var again = await appointments.CreateAsync(At(other, therapist, 10, room.Id));
-        Assert.Equal("cancelled", (await appointments.GetByIdAsync(first.Id))!.Status);
-        Assert.Equal(room.Id, again.RoomId);
     }
 
     [Fact]
-    public async Task Moving_a_booking_ignores_its_own_slot_is_refused_onto_another_and_a_revived_cancellation_is_checked_again()
+    public async Task Moving_a_booking_ignores_its_own_slot_is_refused_onto_another_a_cancelled_slot_is_free_and_a_revived_cancellation_is_checked_again()
     {
         using var host = new ServiceHost();
         var appointments = host.Get<IAppointmentService>();
         var client = await JobSeed.ClientAsync(host);
         var other = await JobSeed.ClientAsync(host, "نرگس", "09130000000");
         var therapist = await JobSeed.TherapistAsync(host);
+        var room = await host.Get<IRoomService>().CreateAsync(new Room { Name = "اتاق ۱", Capacity = 1, IsActive = true });
         var first = await appointments.CreateAsync(At(client, therapist, 10));
-        var second = await appointments.CreateAsync(At(other, therapist, 12));
+        var second = await appointments.CreateAsync(At(other, therapist, 12, room.Id));
 
         var moved = (await appointments.GetByIdAsync(first.Id))!;
         moved.StartTime = TimeSpan.FromHours(10.5);
@@ -89,8 +85,9 @@ public sealed class AppointmentJobTests
         onto.EndTime = TimeSpan.FromHours(12.5);
         await Assert.ThrowsAsync<InvalidOperationException>(() => appointments.UpdateAsync(onto));
 
-        await appointments.CancelAsync(second.Id, "لغو");
-        var taker = await appointments.CreateAsync(At(client, therapist, 12));
+        // A cancelled booking frees its therapist's hour and its room.
+        Assert.True(await appointments.CancelAsync(second.Id, "لغو"));
+        var taker = await appointments.CreateAsync(At(client, therapist, 12, room.Id));
         var revived = (await appointments.GetByIdAsync(second.Id))!;
         revived.Status = "scheduled";
         await Assert.ThrowsAsync<InvalidOperationException>(() => appointments.UpdateAsync(revived));
