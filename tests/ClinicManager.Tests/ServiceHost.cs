@@ -42,7 +42,8 @@ public sealed class ServiceHost : IDisposable
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 
-    private sealed class MemoryCredentials : ICredentialStorage
+    /// <summary>Tokens kept in memory for the tests' ApiClients.</summary>
+    internal sealed class MemoryCredentials : ICredentialStorage
     {
         private readonly Dictionary<string, string> _values = new();
         public void StoreAccessToken(string token) => _values["access"] = token;

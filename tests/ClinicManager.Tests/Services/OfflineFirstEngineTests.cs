@@ -33,7 +33,9 @@ public sealed class OfflineFirstEngineTests : IDisposable
         var options = new DbContextOptionsBuilder<ClinicDbContext>();
         ClinicDatabase.Configure(options, path);
         _factory = new Factory(options.Options);
-        _api = new ApiClient("http://clinic.test/api/v1", new Tokens(), transport: _server);
+        var tokens = new ServiceHost.MemoryCredentials();
+        tokens.StoreAccessToken("token");
+        _api = new ApiClient("http://clinic.test/api/v1", tokens, transport: _server);
         _engine = new OfflineFirstSaveService(_factory, _api);
         _engine.SetClinicId(1);
         _clients = new ClientService(_api, _factory, _engine, new DbWriteGate());
@@ -276,18 +278,5 @@ public sealed class OfflineFirstEngineTests : IDisposable
     private sealed class Reception : ICurrentUserContext
     {
         public User? Current { get; } = new() { Id = 3, ClinicId = 1, Role = "Secretary" };
-    }
-
-    private sealed class Tokens : ICredentialStorage
-    {
-        private readonly Dictionary<string, string> _values = new() { ["access"] = "token" };
-        public void StoreAccessToken(string token) => _values["access"] = token;
-        public string? GetAccessToken() => _values.GetValueOrDefault("access");
-        public void StoreRefreshToken(string token) => _values["refresh"] = token;
-        public string? GetRefreshToken() => _values.GetValueOrDefault("refresh");
-        public void ClearAll() => _values.Clear();
-        public bool HasAccessToken => _values.ContainsKey("access");
-        public void StoreValue(string key, string value) => _values[key] = value;
-        public string? GetValue(string key) => _values.GetValueOrDefault(key);
     }
 }
