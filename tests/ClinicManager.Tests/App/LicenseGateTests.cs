@@ -1,15 +1,12 @@
 using System.Net;
-using ClinicManager.Api;
 using ClinicManager.Core.Interfaces;
-using ClinicManager.Infrastructure.Security;
-using ClinicManager.Services;
 
 namespace ClinicManager.Tests.App;
 
 /// <summary>
 /// The licence gate of the app's start (App.PassLicenseGateAsync): LicenseKeyView activates the
-/// chosen licence file through LicenseService.ActivateAsync, and the gate opens only when the
-/// service then holds a valid licence. The licence server here is a local stand-in that refuses.
+/// chosen licence file through the app's LicenseService, and the gate opens only when the service
+/// then holds a valid licence. The licence server here is a local stand-in that refuses.
 /// </summary>
 public class LicenseGateTests
 {
@@ -24,52 +21,32 @@ public class LicenseGateTests
         }
     }
 
-    private sealed class Store : ICredentialStorage
-    {
-        private readonly Dictionary<string, string> _values = new();
-        public string? Access, Refresh;
-        public void StoreAccessToken(string token) => Access = token;
-        public string? GetAccessToken() => Access;
-        public void StoreRefreshToken(string token) => Refresh = token;
-        public string? GetRefreshToken() => Refresh;
-        public void ClearAll() { Access = Refresh = null; _values.Clear(); }
-        public bool HasAccessToken => Access is not null;
-        public void StoreValue(string key, string value) => _values[key] = value;
-        public string? GetValue(string key) => _values.GetValueOrDefault(key);
-    }
-
     [Fact]
     public async Task A_forged_licence_file_or_a_key_the_server_refuses_leaves_the_gate_closed()
     {
         var server = new RefusingLicenceServer();
-        using var api = new ApiClient("http://licence.test/api/v1", new Store(), transport: server);
-        var licenses = new LicenseService(api, new EncryptionService());
+        using var host = new ServiceHost(server);
+        var licenses = host.Get<ILicenseService>();
 
-        var file = Path.Combine(Path.GetTempPath(), $"forged-{Guid.NewGuid():N}.lic");
+        var file = Path.Combine(host.Root, "forged.lic");
         File.WriteAllText(file, """
             {"version":1,"license_key":"ABCD-EFGH-IJKL-MNOP","clinic_id":3,"owner_name":"کلینیک آزمون",
              "owner_phone":"09120000000","plan":"enterprise","expires_at":"2099-01-01","signature":"Zm9yZ2Vk"}
             """);
-        try
-        {
-            var fromFile = await licenses.ActivateAsync(file);
-            Assert.False(fromFile.Success);
-            Assert.Equal(LicenseActivationError.InvalidSignature, fromFile.Error);
 
-            var missing = await licenses.ActivateAsync(file + ".missing");
-            Assert.Equal(LicenseActivationError.FileNotFound, missing.Error);
+        var fromFile = await licenses.ActivateAsync(file);
+        Assert.False(fromFile.Success);
+        Assert.Equal(LicenseActivationError.InvalidSignature, fromFile.Error);
 
-            // A well-formed key goes to the server; its refusal stands.
-            var fromKey = await licenses.ActivateWithKeyAsync("ABCD-EFGH-IJKL-MNOP");
-            Assert.False(fromKey.Success);
-            Assert.True(server.Calls > 0);
+        var missing = await licenses.ActivateAsync(file + ".missing");
+        Assert.Equal(LicenseActivationError.FileNotFound, missing.Error);
 
-            Assert.Null(licenses.CurrentLicense);
-            Assert.False(licenses.IsLicenseValid);
-        }
-        finally
-        {
-            File.Delete(file);
-        }
+        // A well-formed key goes to the server; its refusal stands.
+        var fromKey = await licenses.ActivateWithKeyAsync("ABCD-EFGH-IJKL-MNOP");
+        Assert.False(fromKey.Success);
+        Assert.True(server.Calls > 0);
+
+        Assert.Null(licenses.CurrentLicense);
+        Assert.False(licenses.IsLicenseValid);
     }
 }
