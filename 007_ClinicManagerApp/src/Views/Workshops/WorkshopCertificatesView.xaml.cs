@@ -1,9 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using ClinicManager.Core.DTOs;
 using ClinicManager.Core.Models;
-using ClinicManager.Services.Interfaces;
 
 namespace ClinicManager.App.Views.Workshops
 {
