@@ -33,34 +33,34 @@ public partial class TherapistScheduleDialog : Window
     private static readonly string[] PersianDayNames = { "یکشنبه", "دوشنبه", "سه‌شنبه", "چهارشنبه", "پنج‌شنبه", "جمعه", "شنبه" };
 
     // Colors
-    private static SolidColorBrush WorkingHourBrush =>
+    private static Brush WorkingHourBrush =>
         ClinicManager.App.Helpers.ThemeBrush.Get("SuccessLightBrush", 0xE7F8EFu);
 
-    private static SolidColorBrush BookedSlotBrush =>
+    private static Brush BookedSlotBrush =>
         ClinicManager.App.Helpers.ThemeBrush.Get("StatusScheduledBrush", 0x0069A8u);
 
-    private static SolidColorBrush BookedSlotTextBrush =>
+    private static Brush BookedSlotTextBrush =>
         ClinicManager.App.Helpers.ThemeBrush.Get("StatusOnFillBrush", 0xFFFFFFu);
 
-    private static SolidColorBrush PastBookedBrush =>
+    private static Brush PastBookedBrush =>
         ClinicManager.App.Helpers.ThemeBrush.Get("WarningLightBrush", 0xFEF3D7u);
 
-    private static SolidColorBrush PastBookedBorderBrush =>
+    private static Brush PastBookedBorderBrush =>
         ClinicManager.App.Helpers.ThemeBrush.Get("WarningTextBrush", 0xAB6400u);
 
-    private static SolidColorBrush BreakTimeBrush =>
+    private static Brush BreakTimeBrush =>
         ClinicManager.App.Helpers.ThemeBrush.Get("InfoLightBrush", 0xDFF2FEu);
 
-    private static SolidColorBrush BreakTimeTextBrush =>
+    private static Brush BreakTimeTextBrush =>
         ClinicManager.App.Helpers.ThemeBrush.Get("InfoTextBrush", 0x0069A8u);
 
-    private static SolidColorBrush UnavailableBrush =>
+    private static Brush UnavailableBrush =>
         ClinicManager.App.Helpers.ThemeBrush.Get("MutedBrush", 0xF1F4F7u);
 
-    private static SolidColorBrush CellBorderBrush =>
+    private static Brush CellBorderBrush =>
         ClinicManager.App.Helpers.ThemeBrush.Get("BorderBrush", 0xE5E5E5u);
 
-    private static SolidColorBrush HeaderBrush =>
+    private static Brush HeaderBrush =>
         ClinicManager.App.Helpers.ThemeBrush.Get("PrimaryBrush", 0x0069A8u);
 
     private List<TherapistAvailability> _availabilities = new();

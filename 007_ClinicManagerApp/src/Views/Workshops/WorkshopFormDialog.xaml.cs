@@ -613,7 +613,7 @@ namespace ClinicManager.App.Views.Workshops
                 BuildWorkshopDraft(),
                 clinicName,
                 facilitatorName: GetFacilitatorName(),
-                clinicLogo: clinicLogo)
+                logo: clinicLogo)
             {
                 Owner = this
             };
