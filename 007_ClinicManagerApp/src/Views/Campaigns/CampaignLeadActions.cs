@@ -24,7 +24,7 @@ internal static class CampaignLeadActions
         {
             // First try respects workshop capacity; a full workshop surfaces as
             // WorkshopFullException instead of a result flag.
-            await leads.ConvertToWorkshopParticipantAsync(lead.Id, force: false);
+            await leads.ConvertToWorkshopParticipantAsync(lead.Id, allowOverCapacity: false);
         }
         catch (WorkshopFullException ex)
         {
@@ -38,7 +38,7 @@ internal static class CampaignLeadActions
             if (!confirm) return false;
 
             // Retried with force only after staff explicitly confirm the over-capacity signup.
-            await leads.ConvertToWorkshopParticipantAsync(lead.Id, force: true);
+            await leads.ConvertToWorkshopParticipantAsync(lead.Id, allowOverCapacity: true);
         }
 
         ToastService.Success($"{lead.DisplayName} به شرکت‌کنندگان کارگاه اضافه شد؛ وضعیت پرداختش «در انتظار» است.");
@@ -60,10 +60,10 @@ internal static class CampaignLeadActions
             App.Current.GetService<IClientService>(),
             App.Current.GetService<IRoomService>(),
             App.Current.GetService<IClinicService>(),
-            prefilledClient: client,
-            preferredTherapistId: lead.Landing?.TherapistId,
-            hasPrefilledService: prefilledServiceId != null,
-            initialServiceId: prefilledServiceId)
+            preSelectedClient: client,
+            prefilledTherapistId: lead.Landing?.TherapistId,
+            isServiceMode: prefilledServiceId != null,
+            preselectedServiceId: prefilledServiceId)
         {
             Owner = owner
         };

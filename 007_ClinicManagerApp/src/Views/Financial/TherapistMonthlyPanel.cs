@@ -219,7 +219,7 @@ public sealed class TherapistMonthlyPanel : System.Windows.Controls.UserControl
                     : " این گزارش با اتصال اینترنت دریافت می‌شود.");
             try
             {
-                var local = await _service.ShareReportAsync(Month, null, null, null, null, allowCachedFallback: true);
+                var local = await _service.ShareReportAsync(Month, null, null, null, null, localOnly: true);
                 // When local data loads, this replaces the server error text, and the status then
                 // describes the local basis instead.
                 _status.Text = "مبنای گزارش: داده محلی دستگاه. گزارش تازه سرور با اتصال اینترنت دریافت می‌شود.";

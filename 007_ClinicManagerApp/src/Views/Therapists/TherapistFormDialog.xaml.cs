@@ -658,12 +658,12 @@ namespace ClinicManager.App.Views.Therapists
             try
             {
                 var servicesJson = ServicesEditor.BuildCatalog(
-                    sessionFee: (decimal)SessionFeeNumeric.Value,
-                    durationMinutes: GetSelectedDurationMinutes(),
-                    primaryCommission: (decimal)ClinicShareNumeric.Value,
+                    primaryFee: (decimal)SessionFeeNumeric.Value,
+                    primaryDuration: GetSelectedDurationMinutes(),
+                    primaryRate: (decimal)ClinicShareNumeric.Value,
                     // نرخ جدا فقط وقتی نوشته می‌شود که تیک «همان سهم کلینیک» برداشته شده باشد؛
                     // در غیر این حالت null می‌نویسیم.
-                    secondaryCommission: SameRateCheckBox?.IsChecked == true
+                    primarySecond: SameRateCheckBox?.IsChecked == true
                         ? null : (decimal?)SelfBookedShareNumeric.Value);
 
                 Therapist? therapist;
@@ -707,15 +707,15 @@ namespace ClinicManager.App.Views.Therapists
                             (decimal)ClinicShareNumeric.Value,
                             ClinicManager.Core.Time.ClinicClock.Today,
                             "تغییر درصد",
-                            recordedByUserId: null,
-                            isUserTriggered: true,
-                            secondRate: requestedSecond);
+                            createdByUserId: null,
+                            updateSelfBooked: true,
+                            selfBookedClinicSharePercent: requestedSecond);
                     }
 
                     // A null password tells the sync to leave the login password alone, matching
                     // the PasswordHash above, which is only replaced when something was typed.
                     var therapistPassword = string.IsNullOrWhiteSpace(typedPassword) ? null : typedPassword;
-                    await _userService.SyncTherapistUserAsync(_therapist, therapistPassword: therapistPassword);
+                    await _userService.SyncTherapistUserAsync(_therapist, plainPassword: therapistPassword);
                     therapist = _therapist;
                 }
                 else
@@ -763,15 +763,15 @@ namespace ClinicManager.App.Views.Therapists
                         (decimal)ClinicShareNumeric.Value,
                         ClinicManager.Core.Time.ClinicClock.Today,
                         "درصد اولیه",
-                        recordedByUserId: null,
-                        isUserTriggered: true,
-                        secondRate: SelectedSecondRate);
+                        createdByUserId: null,
+                        updateSelfBooked: true,
+                        selfBookedClinicSharePercent: SelectedSecondRate);
 
                     // The default password is used in two places here, the hash above and this
                     // sync, and both must use the same value or the therapist record and the user
                     // account will disagree.
                     var therapistPassword = string.IsNullOrWhiteSpace(typedPassword) ? "123456789" : typedPassword;
-                    await _userService.SyncTherapistUserAsync(savedTherapist, therapistPassword: therapistPassword);
+                    await _userService.SyncTherapistUserAsync(savedTherapist, plainPassword: therapistPassword);
                     therapist = savedTherapist;
                 }
 

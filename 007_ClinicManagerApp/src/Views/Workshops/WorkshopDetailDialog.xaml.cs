@@ -1211,7 +1211,7 @@ public partial class WorkshopDetailDialog : Window
         }
         if (!await EnsureWorkshopIdIsCurrentAsync()) return;
         var created = await App.Current.GetService<ClinicManager.Api.IApiClient>()!
-            .CreateWorkshopExpenseAsync(_workshopId, title, amount, Core.Time.ClinicClock.Today);
+            .CreateWorkshopExpenseAsync(_workshopId, title, amount, Core.Time.ClinicClock.Today, null);
         if (created is null)
         {
             MessageDialog.ShowError("ثبت هزینه انجام نشد. اتصال اینترنت را بررسی کنید.", "خطا");

@@ -83,7 +83,7 @@ public partial class WorkshopSmsDialog : Window
             {
                 // RefreshScope is async void, so the summary and counter below run after the
                 // await. A fast scope change can refresh before this fetch completes.
-                var all = await _workshopService.SearchParticipantDirectoryAsync(null, limit: 0);
+                var all = await _workshopService.SearchParticipantDirectoryAsync(null, excludeWorkshopId: 0);
                 _allWorkshopsRecipients = all
                     .Where(p => !string.IsNullOrWhiteSpace(p.Phone))
                     .Select(p => new RecipientOption { Display = p.FullName, Phone = p.Phone!.Trim() })
@@ -177,7 +177,7 @@ public partial class WorkshopSmsDialog : Window
         _historyLoaded = true;
         try
         {
-            var all = await _workshopService.SearchParticipantDirectoryAsync(null, limit: 0);
+            var all = await _workshopService.SearchParticipantDirectoryAsync(null, excludeWorkshopId: 0);
             var nameByPhone = new Dictionary<string, string>();
             foreach (var p in all)
             {
