@@ -144,7 +144,7 @@ namespace ClinicManager.App.Views.Letters
             switch (_letter.Status)
             {
                 case LetterStatus.Draft:
-                case LetterStatus.InReview:
+                case LetterStatus.PendingApproval:
                 case LetterStatus.Approved:
                     if (RoleAccess.CanEditLetter(role)) BtnEdit.Visibility = Visibility.Visible;
                     // Sending uses the edit permission. There is no separate send check.
@@ -155,7 +155,7 @@ namespace ClinicManager.App.Views.Letters
                     if (RoleAccess.CanEditLetter(role)) BtnEdit.Visibility = Visibility.Visible;
                     if (RoleAccess.CanDeleteLetter(role)) BtnDelete.Visibility = Visibility.Visible;
                     break;
-                case LetterStatus.Received:
+                case LetterStatus.Delivered:
                 case LetterStatus.Archived:
                     if (RoleAccess.CanDeleteLetter(role)) BtnDelete.Visibility = Visibility.Visible;
                     break;
@@ -815,7 +815,7 @@ namespace ClinicManager.App.Views.Letters
             {
                 // Marks the letter as sent by physical delivery with no further details, then
                 // reloads so the buttons follow the new status.
-                await _letterService.MarkAsSentAsync(_letter.Id, DeliveryMethod.Physical, null);
+                await _letterService.MarkAsSentAsync(_letter.Id, DeliveryMethod.InPerson, null);
                 await LoadLetterAsync();
                 ClinicManager.App.Services.ToastService.Success("نامه با موفقیت ارسال شد.");
             }

@@ -274,7 +274,7 @@ public partial class LetterEditorDialog : Window
             {
                 // A failure here is swallowed, so the dialog still closes with true and the letter
                 // stays a draft.
-                await _letterService.MarkAsSentAsync(SavedLetter.Id, DeliveryMethod.Manual);
+                await _letterService.MarkAsSentAsync(SavedLetter.Id, DeliveryMethod.InPerson);
             }
             catch { }
         }

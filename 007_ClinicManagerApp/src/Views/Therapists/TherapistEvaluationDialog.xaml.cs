@@ -100,7 +100,7 @@ namespace ClinicManager.App.Views.Therapists
                 catch (Exception ex)
                 {
                     failures.Add("شاخص های ارزیابی — " +
-                        EvaluationFailureMessage.Describe(ex, EvaluationFailureMessage.Surface.Assessor));
+                        EvaluationFailureMessage.Describe(ex, EvaluationFailureMessage.Surface.ManagerReport));
                     FormPanel.Visibility = Visibility.Collapsed;
                 }
 
@@ -113,7 +113,7 @@ namespace ClinicManager.App.Views.Therapists
                     // The message tells the user that while the lock state is unknown, a second
                     // submission for an already evaluated month will be refused.
                     failures.Add("وضعیت قفل ماهانه خوانده نشد — " +
-                        EvaluationFailureMessage.Describe(ex, EvaluationFailureMessage.Surface.Assessor) +
+                        EvaluationFailureMessage.Describe(ex, EvaluationFailureMessage.Surface.ManagerReport) +
                         " تا وقتی مشخص نشده، اگر این ماه قبلاً ارزیابی ثبت شده باشد، ثبت دوباره رد می شود.");
                 }
 
@@ -124,7 +124,7 @@ namespace ClinicManager.App.Views.Therapists
                 catch (Exception ex)
                 {
                     failures.Add("تاریخچه ارزیابی — " +
-                        EvaluationFailureMessage.Describe(ex, EvaluationFailureMessage.Surface.Assessor));
+                        EvaluationFailureMessage.Describe(ex, EvaluationFailureMessage.Surface.ManagerReport));
                     // On failure the section still appears for managers, with its "no history"
                     // text, instead of keeping stale items.
                     ApplyHistory(new List<TherapistEvaluation>());

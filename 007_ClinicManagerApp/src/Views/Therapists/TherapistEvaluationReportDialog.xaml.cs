@@ -118,7 +118,7 @@ public partial class TherapistEvaluationReportDialog : Window
         catch (Exception ex)
         {
             if (version != _loadVersion) return;
-            EmptyText.Text = EvaluationFailureMessage.Describe(ex, EvaluationFailureMessage.Surface.Report);
+            EmptyText.Text = EvaluationFailureMessage.Describe(ex, EvaluationFailureMessage.Surface.ManagerReport);
             EmptyOverlay.Visibility = Visibility.Visible;
         }
         finally

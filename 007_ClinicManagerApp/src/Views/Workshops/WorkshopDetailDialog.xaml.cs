@@ -403,7 +403,7 @@ public partial class WorkshopDetailDialog : Window
             // so an expected amount of 0 counts as Paid.
             var fullStatus = expected == 0 || newTotal >= expected
                 ? ParticipantPaymentStatus.Paid
-                : (newTotal > 0 ? ParticipantPaymentStatus.Partial : ParticipantPaymentStatus.Unpaid);
+                : (newTotal > 0 ? ParticipantPaymentStatus.Partial : ParticipantPaymentStatus.Pending);
             if (!await EnsureWorkshopIdIsCurrentAsync()) return;
             await _workshopService.UpdatePaymentStatusAsync(
                 participant.Id, fullStatus, newTotal,
@@ -714,7 +714,7 @@ public partial class WorkshopDetailDialog : Window
                     FullName = p.DisplayName,
                     AttendanceRate = att,
                     CertificateStatus = p.CertificateStatus,
-                    CertificateStatusDisplay = p.CertificateStatus == CertificateStatus.NotEligible ? "واجد شرایط" : p.CertificateStatusDisplay,
+                    CertificateStatusDisplay = p.CertificateStatus == CertificateStatus.NotIssued ? "واجد شرایط" : p.CertificateStatusDisplay,
                     CertificateNumber = p.CertificateNumber,
                     CertificateDate = p.CertificateDate
                 });
@@ -737,7 +737,7 @@ public partial class WorkshopDetailDialog : Window
             return;
         }
         // A certificate number and date only make sense once a certificate has been issued.
-        if (item.CertificateStatus == CertificateStatus.NotEligible)
+        if (item.CertificateStatus == CertificateStatus.NotIssued)
         {
             ClinicManager.App.Services.ToastService.Info("ابتدا گواهی را صادر کنید، سپس شماره و تاریخ را ویرایش کنید.");
             return;

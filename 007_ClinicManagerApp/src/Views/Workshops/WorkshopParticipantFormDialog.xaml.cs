@@ -285,9 +285,9 @@ public partial class WorkshopParticipantFormDialog : Window
             // تسویه وضعیت پرداخت بر پایهٔ هزینهٔ مؤثر شرکت‌کننده
             var effFee = participant.EffectiveFee(_workshopFee);
             // A zero effective fee always counts as paid. Example: fee 500,000, paid 200,000 gives
-            // Partial; paid 0 gives Unpaid.
+            // Partial; paid 0 gives Pending.
             participant.PaymentStatus = effFee == 0 || amountPaid >= effFee ? ParticipantPaymentStatus.Paid
-                : amountPaid > 0 ? ParticipantPaymentStatus.Partial : ParticipantPaymentStatus.Unpaid;
+                : amountPaid > 0 ? ParticipantPaymentStatus.Partial : ParticipantPaymentStatus.Pending;
 
             // DialogResult is set only after the service returns, so on any exception the dialog
             // stays open and shows the error.
