@@ -224,6 +224,11 @@ namespace ClinicManager.App.Views.Letters
             }
         }
 
+        private void BtnTemplates_Click(object sender, RoutedEventArgs e)
+        {
+            new LetterTemplateManagerDialog(_letterService) { Owner = Window.GetWindow(this) }.ShowDialog();
+        }
+
         // ==================== نامه داخلی (Phase 17) ====================
 
         private void BtnInternalSend_Click(object sender, RoutedEventArgs e)
