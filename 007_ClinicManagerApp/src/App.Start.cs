@@ -13,6 +13,7 @@ using ClinicManager.App.Views.Shared;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Data;
 using ClinicManager.Infrastructure.Services;
+using ClinicManager.Services.Pos;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -67,8 +68,9 @@ public partial class App
 
         try
         {
-            // Must run before anything opens the database: it moves database files.
-            var switchOutcome = ClinicWorkspace.ApplyPendingSwitch();
+            // A pending clinic switch moves database files, so it runs before anything opens the
+            // database; then the live database is created or migrated and repaired.
+            var switchOutcome = ClinicDatabase.OpenWorkspace();
             if (switchOutcome is not null)
                 _logger.LogInformation("Clinic workspace switched from {From} to {To} (restored: {Restored})",
                     switchOutcome.From, switchOutcome.To, switchOutcome.RestoredExisting);
@@ -77,8 +79,6 @@ public partial class App
 
             if (switchOutcome is not null)
                 ClinicSwitchService.CompleteSwitch(GetService<ICredentialStorage>(), switchOutcome);
-
-            PrepareDatabase();
 
             ThemeManager.LoadSavedTheme();
 
@@ -99,14 +99,6 @@ public partial class App
             MessageDialog.ShowError(UserFacingError.Safe(ex, "برنامه باز نشد. جزئیات در پوشه گزارش‌ها ثبت شد."), "خطا در شروع برنامه");
             Shutdown(1);
         }
-    }
-
-    /// <summary>
-    /// DATABASE — creates, migrates and repairs the local database through the Data part's start
-    /// entry point (being written in 001); called here once it exists.
-    /// </summary>
-    private void PrepareDatabase()
-    {
     }
 
     /// <summary>
@@ -225,9 +217,9 @@ public partial class App
     }
 
     /// <summary>
-    /// Work that runs for the whole session: licence refresh and expiry lock, token refresh and
-    /// the inactivity timeout. Sync, notifications and session-expiry recovery are started by
-    /// MainWindow itself.
+    /// Work that runs for the whole session: licence refresh and expiry lock, token refresh, the
+    /// inactivity timeout and the card reader. Sync, notifications and session-expiry recovery
+    /// are started by MainWindow itself.
     /// </summary>
     private void StartBackgroundWork()
     {
@@ -251,6 +243,25 @@ public partial class App
         EventManager.RegisterClassHandler(typeof(Window), UIElement.PreviewMouseDownEvent,
             new MouseButtonEventHandler((_, _) => RegisterUserActivity()));
         _sessionTimeout.Start();
+
+        _ = StartPosAsync();
+    }
+
+    /// <summary>
+    /// Connects the card reader from the saved settings; without one, or when it cannot be
+    /// reached, the program runs without it.
+    /// </summary>
+    private async Task StartPosAsync()
+    {
+        try
+        {
+            var settings = await GetService<ISettingsService>().LoadAsync();
+            await PosBootstrapper.ConfigureAndMaybeStartAsync(GetService<IPosService>(), settings, _logger);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogWarning(ex, "POS start skipped");
+        }
     }
 
     /// <summary>A timeout stops the service; the next activity (at sign-in) starts it again.</summary>
