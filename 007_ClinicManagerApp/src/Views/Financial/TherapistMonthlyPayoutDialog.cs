@@ -124,7 +124,7 @@ public sealed class TherapistMonthlyPayoutDialog : Window
             month.Items.Add(new ComboBoxItem { Content = JalaliDate.MonthName(m), Tag = m }); month.SelectedIndex = 0; } };
         // Setting the year fills the month list through the handler above, so the month can be
         // selected only after this line.
-        var (jy, jm, _) = JalaliDate.ToParts(MonthlySettlementAllocation.Bounds(key).Item1); year.SelectedValue = jy;
+        var (jy, jm, _) = JalaliDate.ToParts(MonthlySettlementAllocation.Bounds(key).Start); year.SelectedValue = jy;
         // Single throws if the key's month is not among the listed months.
         month.SelectedItem = month.Items.Cast<ComboBoxItem>().Single(m => (int)m.Tag! == jm);
         row.Children.Add(month); row.Children.Add(year); panel.Children.Add(row);

@@ -122,9 +122,9 @@ namespace ClinicManager.App.Views.Therapists
                     // plus the delta at its settlement month. Each line appears only if its month
                     // start falls inside the range, so one entry can show zero, one or both lines.
                     AddAdjustmentLine(MonthlySettlementAllocation.Bounds(
-                        entry.EarningMonth).start, -entry.Delta, start, end, entry);
+                        entry.EarningMonth).Start, -entry.Delta, start, end, entry);
                     AddAdjustmentLine(MonthlySettlementAllocation.Bounds(
-                        entry.SettlementMonth).start, entry.Delta, start, end, entry);
+                        entry.SettlementMonth).Start, entry.Delta, start, end, entry);
                 }
 
                 PayableText.Text = "سهم قابل تسویه پس از اصلاحیه: " + Fa(calc.AdjustedTherapistShare);
