@@ -807,9 +807,9 @@ namespace ClinicManager.App.Views
             // Levels not listed here also show amber.
             var mapped = view.Level switch
             {
-                SyncHealthLevel.Available => successColor,
+                SyncHealthLevel.Synced => successColor,
                 SyncHealthLevel.Offline => offlineColor,
-                SyncHealthLevel.NeedsAttention => view.LastSyncIsStale ? errorColor : warningColor,
+                SyncHealthLevel.Attention => view.LastSyncIsStale ? errorColor : warningColor,
                 _ => warningColor,
             };
 
