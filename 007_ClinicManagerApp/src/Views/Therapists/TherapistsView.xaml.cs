@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ClinicManager.Api;
 using ClinicManager.App.ViewModels;
+using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
 
 namespace ClinicManager.App.Views.Therapists;
@@ -18,7 +19,11 @@ public partial class TherapistsView : Page
     public TherapistsView()
     {
         InitializeComponent();
-        _viewModel = App.Current.GetService<TherapistsViewModel>();
+        _viewModel = new TherapistsViewModel(
+            App.Current.GetService<ITherapistService>(),
+            App.Current.GetService<IFileService>(),
+            App.Current.GetService<IOfflineFirstService>(),
+            App.Current.GetService<ISyncService>());
         DataContext = _viewModel;
     }
 
