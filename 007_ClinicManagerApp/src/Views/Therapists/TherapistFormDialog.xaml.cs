@@ -707,9 +707,9 @@ namespace ClinicManager.App.Views.Therapists
                             (decimal)ClinicShareNumeric.Value,
                             ClinicManager.Core.Time.ClinicClock.Today,
                             "تغییر درصد",
-                            recordedByUserId: null,
-                            isUserTriggered: true,
-                            secondRate: requestedSecond);
+                            createdByUserId: null,
+                            updateSelfBooked: true,
+                            selfBookedClinicSharePercent: requestedSecond);
                     }
 
                     // A null password tells the sync to leave the login password alone, matching
@@ -763,9 +763,9 @@ namespace ClinicManager.App.Views.Therapists
                         (decimal)ClinicShareNumeric.Value,
                         ClinicManager.Core.Time.ClinicClock.Today,
                         "درصد اولیه",
-                        recordedByUserId: null,
-                        isUserTriggered: true,
-                        secondRate: SelectedSecondRate);
+                        createdByUserId: null,
+                        updateSelfBooked: true,
+                        selfBookedClinicSharePercent: SelectedSecondRate);
 
                     // The default password is used in two places here, the hash above and this
                     // sync, and both must use the same value or the therapist record and the user
