@@ -46,5 +46,7 @@ public partial class App : Application
     private static void RegisterServices(IServiceCollection services)
     {
         services.AddClinicServices(ClinicManager.Core.Configuration.AppSettings.ApiBaseUrl);
+        services.AddTransient<ViewModels.SettingsViewModel>();
+        services.AddTransient<ViewModels.DashboardViewModel>();
     }
 }

@@ -7,7 +7,6 @@ using ClinicManager.Data;
 using Microsoft.EntityFrameworkCore;
 using CoreIntf = ClinicManager.Core.Interfaces;
 using CoreSync = ClinicManager.Core.Sync;
-using Dialogs = ClinicManager.App.Services.DialogService;
 using ClinicManager.Core.Models;
 using Microsoft.Extensions.DependencyInjection;
 using HandyControl.Controls;
@@ -120,10 +119,10 @@ namespace ClinicManager.App.ViewModels
         }
 
         [RelayCommand]
-        private Task RetryAsync(SyncIssueRow row) => ResolveAsync(row, CoreSync.ConflictResolution.RetryAsIs);
+        private Task RetryAsync(SyncIssueRow row) => ResolveAsync(row, CoreSync.ConflictResolution.KeepLocal);
 
         [RelayCommand]
-        private Task DiscardAsync(SyncIssueRow row) => ResolveAsync(row, CoreSync.ConflictResolution.ForceLocal);
+        private Task DiscardAsync(SyncIssueRow row) => ResolveAsync(row, CoreSync.ConflictResolution.KeepLocal);
 
         [RelayCommand]
         private Task MergeAsync(SyncIssueRow row) => ResolveAsync(row, CoreSync.ConflictResolution.Merge);
@@ -155,5 +154,59 @@ namespace ClinicManager.App.ViewModels
             // the cleared rejections disappear from the list.
             await LoadAsync();
         }
+    }
+
+    /// <summary>صفحهٔ تنظیمات: نام مطب و وضعیت به‌روزرسانی.</summary>
+    public partial class SettingsViewModel : ObservableObject
+    {
+        private readonly CoreIntf.IClinicService _clinicService;
+        private readonly CoreIntf.ISettingsService _settingsService;
+        private readonly CoreIntf.IAutoUpdateService _updateService;
+        private bool _updateEventsAttached;
+
+        [ObservableProperty] private string _clinicName = string.Empty;
+        [ObservableProperty] private CoreIntf.UpdateState _updateState;
+        [ObservableProperty] private string _latestVersion = string.Empty;
+
+        public event Action? SettingsSaved;
+
+        public SettingsViewModel(CoreIntf.IClinicService clinicService, CoreIntf.ISettingsService settingsService,
+            CoreIntf.IAutoUpdateService updateService)
+        {
+            _clinicService = clinicService;
+            _settingsService = settingsService;
+            _updateService = updateService;
+        }
+
+        [RelayCommand]
+        private async Task LoadSettingsAsync()
+        {
+            var clinic = await _clinicService.GetClinicAsync();
+            ClinicName = !string.IsNullOrWhiteSpace(clinic?.Name)
+                ? clinic.Name
+                : (await _settingsService.LoadAsync())?.ClinicName ?? string.Empty;
+            UpdateState = _updateService.State;
+            LatestVersion = _updateService.LatestVersion;
+        }
+
+        public void AttachUpdateEvents()
+        {
+            if (_updateEventsAttached) return;
+            _updateService.OnStateChanged += OnUpdateStateChanged;
+            _updateService.OnUpdateAvailable += OnUpdateAvailable;
+            _updateEventsAttached = true;
+        }
+
+        public void DetachUpdateEvents()
+        {
+            _updateService.OnStateChanged -= OnUpdateStateChanged;
+            _updateService.OnUpdateAvailable -= OnUpdateAvailable;
+            _updateEventsAttached = false;
+        }
+
+        private void OnUpdateStateChanged(object? sender, CoreIntf.UpdateState state) => UpdateState = state;
+
+        private void OnUpdateAvailable(object? sender, CoreIntf.UpdateCheckResult result) =>
+            LatestVersion = result.NewVersion ?? LatestVersion;
     }
 }
