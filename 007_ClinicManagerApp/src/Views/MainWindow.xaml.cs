@@ -489,6 +489,7 @@ namespace ClinicManager.App.Views
             NavCalendar.Visibility = RoleAccess.HasMenuAccess(role, "Calendar") ? Visibility.Visible : Visibility.Collapsed;
             NavPayments.Visibility = RoleAccess.HasMenuAccess(role, "Debtors") ? Visibility.Visible : Visibility.Collapsed;
             NavFinancial.Visibility = RoleAccess.CanAccessFinancialSection(role) ? Visibility.Visible : Visibility.Collapsed;
+            NavGateway.Visibility = NavFinancial.Visibility;
             NavTherapists.Visibility = RoleAccess.HasMenuAccess(role, "Therapists") ? Visibility.Visible : Visibility.Collapsed;
             NavPersonnel.Visibility = RoleAccess.HasMenuAccess(role, "Personnel") ? Visibility.Visible : Visibility.Collapsed;
             NavSurveys.Visibility = RoleAccess.HasMenuAccess(role, "Surveys") ? Visibility.Visible : Visibility.Collapsed;
@@ -1153,6 +1154,15 @@ namespace ClinicManager.App.Views
             PageTitle.Text = "مالی";
             PageSubtitle.Text = "درآمد، هزینه و خالص";
             MainFrame.Navigate(new Views.Financial.FinancialView());
+        }
+
+        private void NavGateway_Click(object sender, RoutedEventArgs e)
+        {
+            SetActiveNav(NavGateway);
+            _currentHelpPage = HelpPageKey.Financial;
+            PageTitle.Text = "درگاه پرداخت";
+            PageSubtitle.Text = "پرداخت آنلاین و تراکنش‌ها";
+            MainFrame.Navigate(new Views.Gateway.PaymentGatewayView());
         }
 
         private void NavTherapists_Click(object sender, RoutedEventArgs e)
