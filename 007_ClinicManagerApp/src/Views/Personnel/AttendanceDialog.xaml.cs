@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ClinicManager.App.Services;
 using ClinicManager.App.Views.Shared;
+using ClinicManager.Core.Helpers;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
 using ClinicManager.Core.Time;
@@ -39,7 +40,7 @@ namespace ClinicManager.App.Views.Personnel
 
         private async Task LoadMonthAsync()
         {
-            MonthText.Text = $"{PersianMonthName(_month)} {ToPersianDigits(_year.ToString())}";
+            MonthText.Text = $"{JalaliDate.MonthName(_month)} {JalaliDate.ToPersianDigits(_year.ToString())}";
             try
             {
                 var rows = await _staffService.GetMonthlyAttendanceAsync(_staffId, _year, _month);
@@ -48,11 +49,11 @@ namespace ClinicManager.App.Views.Personnel
 
                 var summary = await _staffService.GetAttendanceSummaryAsync(_staffId, _year, _month);
                 SummaryText.Text =
-                    $"حاضر: {ToPersianDigits(summary.PresentDays.ToString())}  ·  " +
-                    $"غایب: {ToPersianDigits(summary.AbsentDays.ToString())}  ·  " +
-                    $"مرخصی: {ToPersianDigits(summary.LeaveDays.ToString())}  ·  " +
-                    $"ساعت کار: {ToPersianDigits(summary.TotalWorkedHours.ToString("0.#"))}  ·  " +
-                    $"اضافه‌کار: {ToPersianDigits(summary.TotalOvertimeHours.ToString("0.#"))}";
+                    $"حاضر: {JalaliDate.ToPersianDigits(summary.PresentDays.ToString())}  ·  " +
+                    $"غایب: {JalaliDate.ToPersianDigits(summary.AbsentDays.ToString())}  ·  " +
+                    $"مرخصی: {JalaliDate.ToPersianDigits(summary.LeaveDays.ToString())}  ·  " +
+                    $"ساعت کار: {JalaliDate.ToPersianDigits(summary.TotalWorkedHours.ToString("0.#"))}  ·  " +
+                    $"اضافه‌کار: {JalaliDate.ToPersianDigits(summary.TotalOvertimeHours.ToString("0.#"))}";
             }
             catch (Exception ex)
             {
@@ -157,41 +158,11 @@ namespace ClinicManager.App.Views.Personnel
         {
             time = null;
             if (string.IsNullOrWhiteSpace(text)) return true;
-            if (!TimeSpan.TryParse(ToLatinDigits(text.Trim()), CultureInfo.InvariantCulture, out var parsed)
+            if (!TimeSpan.TryParse(JalaliDate.ToEnglishDigits(text.Trim()), CultureInfo.InvariantCulture, out var parsed)
                 || parsed < TimeSpan.Zero || parsed >= TimeSpan.FromDays(1))
                 return false;
             time = parsed;
             return true;
-        }
-
-        private static string PersianMonthName(int month) => month switch
-        {
-            1 => "فروردین", 2 => "اردیبهشت", 3 => "خرداد",
-            4 => "تیر", 5 => "مرداد", 6 => "شهریور",
-            7 => "مهر", 8 => "آبان", 9 => "آذر",
-            10 => "دی", 11 => "بهمن", 12 => "اسفند",
-            _ => ""
-        };
-
-        private static string ToLatinDigits(string input)
-        {
-            char[] chars = input.ToCharArray();
-            for (int i = 0; i < chars.Length; i++)
-            {
-                if (chars[i] >= '۰' && chars[i] <= '۹') chars[i] = (char)('0' + (chars[i] - '۰'));
-                else if (chars[i] >= '٠' && chars[i] <= '٩') chars[i] = (char)('0' + (chars[i] - '٠'));
-            }
-            return new string(chars);
-        }
-
-        private static string ToPersianDigits(string input)
-        {
-            if (string.IsNullOrEmpty(input)) return input;
-            char[] persian = { '۰', '۱', '۲', '۳', '۴', '۵', '۶', '۷', '۸', '۹' };
-            char[] chars = input.ToCharArray();
-            for (int i = 0; i < chars.Length; i++)
-                if (char.IsDigit(chars[i]) && chars[i] <= '9') chars[i] = persian[chars[i] - '0'];
-            return new string(chars);
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ClinicManager.App.Services;
 using ClinicManager.App.Views.Shared;
+using ClinicManager.Core.Helpers;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
 using ClinicManager.Core.Time;
@@ -19,11 +20,6 @@ namespace ClinicManager.App.Views.Personnel
     /// </summary>
     public partial class SalaryCalculationDialog : HandyControl.Controls.Window
     {
-        private static readonly string[] MonthNames =
-        {
-            "فروردین", "اردیبهشت", "خرداد", "تیر", "مرداد", "شهریور",
-            "مهر", "آبان", "آذر", "دی", "بهمن", "اسفند"
-        };
 
         private readonly IStaffService _staffService;
         private readonly int _staffId;
@@ -38,7 +34,7 @@ namespace ClinicManager.App.Views.Personnel
 
             var pc = new PersianCalendar();
             var year = pc.GetYear(ClinicClock.Now);
-            MonthComboBox.ItemsSource = MonthNames;
+            MonthComboBox.ItemsSource = JalaliDate.MonthNames;
             MonthComboBox.SelectedIndex = pc.GetMonth(ClinicClock.Now) - 1;
             YearComboBox.ItemsSource = Enumerable.Range(year - 2, 3).Reverse().ToList();
             YearComboBox.SelectedItem = year;
@@ -160,10 +156,10 @@ namespace ClinicManager.App.Views.Personnel
             StatusText.Text = saved
                 ? $"فیش {salary.PeriodDisplay}: {salary.StatusDisplay}"
                 : $"محاسبه {salary.PeriodDisplay} (هنوز ذخیره نشده)";
-            DaysText.Text = Fa($"{salary.WorkingDays} / {salary.PresentDays} / {salary.AbsentDays} / {salary.LeaveDays}");
+            DaysText.Text = JalaliDate.ToPersianDigits($"{salary.WorkingDays} / {salary.PresentDays} / {salary.AbsentDays} / {salary.LeaveDays}");
             BaseSalaryText.Text = Money(salary.BaseSalary);
             AllowancesText.Text = Money(salary.HousingAllowance + salary.TransportAllowance + salary.FoodAllowance + salary.FamilyAllowance);
-            OvertimeText.Text = Fa(salary.OvertimeHours.ToString("0.#")) + " ساعت · " + Money(salary.OvertimePay);
+            OvertimeText.Text = JalaliDate.ToPersianDigits(salary.OvertimeHours.ToString("0.#")) + " ساعت · " + Money(salary.OvertimePay);
 
             BonusBox.Text = salary.Bonus.ToString("0");
             OtherEarningsBox.Text = salary.OtherEarnings.ToString("0");
@@ -185,32 +181,11 @@ namespace ClinicManager.App.Views.Personnel
 
         private static bool TryReadAmount(TextBox box, out decimal amount)
         {
-            var text = ToLatinDigits(box.Text.Trim()).Replace(",", "").Replace("٬", "");
+            var text = JalaliDate.ToEnglishDigits(box.Text.Trim()).Replace(",", "").Replace("٬", "");
             if (text.Length == 0) { amount = 0m; return true; }
             return decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out amount) && amount >= 0m;
         }
 
-        private static string Money(decimal amount) => Fa(amount.ToString("N0", CultureInfo.InvariantCulture)) + " تومان";
-
-        private static string ToLatinDigits(string input)
-        {
-            char[] chars = input.ToCharArray();
-            for (int i = 0; i < chars.Length; i++)
-            {
-                if (chars[i] >= '۰' && chars[i] <= '۹') chars[i] = (char)('0' + (chars[i] - '۰'));
-                else if (chars[i] >= '٠' && chars[i] <= '٩') chars[i] = (char)('0' + (chars[i] - '٠'));
-            }
-            return new string(chars);
-        }
-
-        private static string Fa(string input)
-        {
-            if (string.IsNullOrEmpty(input)) return input;
-            char[] persian = { '۰', '۱', '۲', '۳', '۴', '۵', '۶', '۷', '۸', '۹' };
-            char[] chars = input.ToCharArray();
-            for (int i = 0; i < chars.Length; i++)
-                if (chars[i] >= '0' && chars[i] <= '9') chars[i] = persian[chars[i] - '0'];
-            return new string(chars);
-        }
+        private static string Money(decimal amount) => JalaliDate.ToPersianDigits(amount.ToString("N0", CultureInfo.InvariantCulture)) + " تومان";
     }
 }
