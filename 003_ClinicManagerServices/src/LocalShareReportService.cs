@@ -427,6 +427,28 @@ public static class LocalShareReportService
     private static Dictionary<int, decimal> PaidInMonth(ClinicDbContext db, string month)
     {
         var bounds = MonthlySettlementAllocation.Bounds(month);
+        return PaidIn(db, bounds.Start, bounds.EndExclusive, key => key == month);
+    }
+
+    /// <summary>
+    /// What each therapist was paid for the period from <paramref name="from"/> to <paramref name="to"/>
+    /// (inclusive), read as the month's report reads it: the parts of each live payout's allocations
+    /// for the months wholly inside the period, or the whole payout when it carries none and was
+    /// paid within the period.
+    /// </summary>
+    public static Dictionary<int, decimal> PaidInPeriod(ClinicDbContext db, DateTime from, DateTime to)
+    {
+        // Month keys ("yyyy-MM") sort in time order: a month lies wholly inside the period when it
+        // comes after the day before its first day and before the day after its last.
+        var before = MonthlySettlementAllocation.MonthKey(from.Date.AddDays(-1));
+        var after = MonthlySettlementAllocation.MonthKey(to.Date.AddDays(1));
+        return PaidIn(db, from.Date, to.Date.AddDays(1),
+            key => string.CompareOrdinal(key, before) > 0 && string.CompareOrdinal(key, after) < 0);
+    }
+
+    private static Dictionary<int, decimal> PaidIn(ClinicDbContext db, DateTime start, DateTime endExclusive,
+        Func<string, bool> counts)
+    {
         var paid = new Dictionary<int, decimal>();
         foreach (var settlement in db.TherapistSettlements.AsNoTracking()
                      .Where(s => !s.IsDeleted && s.Status != "cancelled").ToList())
@@ -437,11 +459,11 @@ public static class LocalShareReportService
                 try
                 {
                     var allocations = JsonSerializer.Deserialize<Dictionary<string, long>>(settlement.MonthlyAllocationsJson);
-                    if (allocations != null && allocations.TryGetValue(month, out var part)) amount = part;
+                    if (allocations != null) amount = allocations.Where(a => counts(a.Key)).Sum(a => (decimal)a.Value);
                 }
                 catch (JsonException) { }
             }
-            else if (settlement.PaidAt is { } paidAt && paidAt >= bounds.Start && paidAt < bounds.EndExclusive)
+            else if (settlement.PaidAt is { } paidAt && paidAt >= start && paidAt < endExclusive)
                 amount = settlement.AmountPaid;
             if (amount != 0m)
                 paid[settlement.TherapistId] = paid.GetValueOrDefault(settlement.TherapistId) + amount;

@@ -842,7 +842,10 @@ namespace ClinicManager.Services
             var row = report.Rows.Single();
             // One governed report owns the payable components. Existing
             // settlements/allocations are separate payout ledgers; they do
-            // not mutate the historical entitlement being displayed again.
+            // not mutate the historical entitlement being displayed again,
+            // but what they paid in the period comes off its balance, as in
+            // the month's report.
+            var paid = LocalShareReportService.PaidInPeriod(db, periodStart, periodEnd).GetValueOrDefault(therapistId);
             var adjustmentIds = report.Adjustments
                 .Where(a => a.JournalEntryId != null)
                 .Select(a => a.JournalEntryId!.Value)
@@ -895,10 +898,10 @@ namespace ClinicManager.Services
                 PreviousBalance = 0,
                 AdjustmentTotal = row.JournalAdjustmentTotal,
                 AdjustedTherapistShare = row.AdjustedTherapistShare,
-                PaidAmount = row.PaidAmount ?? 0,
+                PaidAmount = paid,
                 ContractRates = row.ContractRates,
                 Adjustments = adjustments,
-                AmountDue = row.Balance ?? 0,
+                AmountDue = row.AdjustedTherapistShare - paid,
                 PaymentDetails = paymentDetails,
                 SelfBookedRevenue = selfBookedDetails.Sum(d => d.Amount),
                 SelfBookedTherapistShare = selfBookedDetails.Sum(d => d.TherapistAmount),

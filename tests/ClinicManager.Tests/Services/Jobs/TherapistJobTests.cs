@@ -1,10 +1,11 @@
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
+using ClinicManager.Core.Time;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 10: therapists through TherapistService as TherapistFormDialog and
-/// TherapistAvailabilityDialog call it.</summary>
+/// <summary>Job 10: therapists through TherapistService as TherapistFormDialog,
+/// TherapistAvailabilityDialog and TherapistsViewModel's settlements call it.</summary>
 public sealed class TherapistJobTests
 {
     private static DateTime Next(DayOfWeek day) => DateTime.Today.AddDays(((int)day - (int)DateTime.Today.DayOfWeek + 7) % 7 + 7);
@@ -75,5 +76,39 @@ public sealed class TherapistJobTests
         await Assert.ThrowsAsync<ArgumentException>(() => appointments.CreateAsync(At(14)));
         Assert.Empty(await therapists.GetActiveAsync());
         Assert.Single(await therapists.GetAllAsync());
+    }
+
+    [Fact]
+    public async Task Settlement_of_a_period_owes_the_therapist_share_until_it_is_paid()
+    {
+        using var host = new ServiceHost();
+        await JobSeed.SignInAdminAsync(host);
+        var client = await JobSeed.ClientAsync(host);
+        var therapist = await JobSeed.TherapistAsync(host, 800_000m, clinicPercent: 30m);
+        var session = await JobSeed.CompletedSessionAsync(host, client, therapist, 800_000m, ClinicClock.Today);
+        await host.Get<IPaymentService>().CreateAsync(new Payment
+        {
+            ClientId = client.Id, SessionId = session.Id, TherapistId = therapist.Id, Amount = 800_000m, PaymentType = "session",
+            PaymentMethod = "cash", Status = "completed", PaymentDate = ClinicClock.Now
+        });
+        var therapists = host.Get<ITherapistService>();
+        var from = ClinicClock.Today.AddMonths(-1);
+
+        // Create and Pay as TherapistsViewModel records them.
+        var calc = await therapists.CalculateSettlementAsync(therapist.Id, from, ClinicClock.Today);
+        Assert.Equal((560_000m, 0m, 560_000m), (calc.TherapistShare, calc.PaidAmount, calc.AmountDue));
+        var settlement = await therapists.CreateSettlementAsync(new TherapistSettlement
+        {
+            TherapistId = therapist.Id, PeriodStart = from, PeriodEnd = ClinicClock.Today, TotalRevenue = calc.TotalRevenue,
+            ClinicShare = calc.ClinicShare, TherapistShare = calc.TherapistShare, AmountDue = calc.AmountDue,
+            Status = "pending", SessionCount = calc.SessionCount
+        });
+        settlement.AmountPaid = settlement.AmountDue;
+        settlement.Status = "paid";
+        settlement.PaidAt = ClinicClock.Now;
+        await therapists.UpdateSettlementAsync(settlement);
+
+        calc = await therapists.CalculateSettlementAsync(therapist.Id, from, ClinicClock.Today);
+        Assert.Equal((560_000m, 560_000m, 0m), (calc.TherapistShare, calc.PaidAmount, calc.AmountDue));
     }
 }
