@@ -238,9 +238,10 @@ namespace ClinicManager.Services
                 await using var transaction = await db.Database.BeginTransactionAsync();
                 var row = await db.Therapists
                     .FirstOrDefaultAsync(t => t.Id == incoming.Id && !t.IsDeleted);
-                // The row must belong to the caller; a wrong Id and someone else's profile give
-                // the same error.
-                if (row == null || row.UserId != user.Id)
+                // The row must belong to the caller, linked either way (Therapist.UserId from the
+                // server, User.RefId from a login made offline); a wrong Id and someone else's
+                // profile give the same error.
+                if (row == null || (row.UserId != user.Id && user.RefId != row.Id))
                     throw new UnauthorizedAccessException("پروفایل درمانگر یافت نشد.");
                 // Two tabs editing professional data is as real as
                 // two tabs editing hours — a stale save must not win.
@@ -302,7 +303,7 @@ namespace ClinicManager.Services
             // profile with this Id.
             if (!RoleAccess.IsTherapistRole(user.Role)
                 || !await db.Therapists.AnyAsync(t =>
-                    t.Id == therapistId && t.UserId == user.Id && !t.IsDeleted))
+                    t.Id == therapistId && (t.UserId == user.Id || t.Id == user.RefId) && !t.IsDeleted))
                 throw new UnauthorizedAccessException("تغییر برنامه این درمانگر مجاز نیست.");
         }
 

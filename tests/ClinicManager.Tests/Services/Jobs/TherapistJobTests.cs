@@ -5,7 +5,7 @@ using ClinicManager.Core.Time;
 namespace ClinicManager.Tests.Services.Jobs;
 
 /// <summary>Job 10: therapists through TherapistService as TherapistFormDialog,
-/// TherapistAvailabilityDialog and TherapistsViewModel's settlements call it.</summary>
+/// TherapistAvailabilityDialog, TherapistsViewModel's settlements and ProfessionalProfileDialog call it.</summary>
 public sealed class TherapistJobTests
 {
     private static DateTime Next(DayOfWeek day) => DateTime.Today.AddDays(((int)day - (int)DateTime.Today.DayOfWeek + 7) % 7 + 7);
@@ -110,5 +110,40 @@ public sealed class TherapistJobTests
 
         calc = await therapists.CalculateSettlementAsync(therapist.Id, from, ClinicClock.Today);
         Assert.Equal((560_000m, 560_000m, 0m), (calc.TherapistShare, calc.PaidAmount, calc.AmountDue));
+    }
+
+    [Fact]
+    public async Task Therapist_whose_login_was_made_offline_saves_their_own_profile_and_programme()
+    {
+        using var host = new ServiceHost();
+        await JobSeed.SignInAdminAsync(host);
+        var therapists = host.Get<ITherapistService>();
+        var users = host.Get<IUserService>();
+        var therapist = await therapists.CreateAsync(new Therapist
+        {
+            FirstName = "سارا", LastName = "احمدی", Mobile = "09351234567", Username = "09351234567", IsActive = true,
+            CanLogin = true, DefaultSessionFee = 1_000_000m, DefaultSessionDurationMinutes = 45,
+            PasswordHash = users.HashPassword("Therapy#2026")
+        });
+        // As TherapistFormDialog links the login while the server is unreachable.
+        await users.SyncTherapistUserAsync(therapist, plainPassword: "Therapy#2026");
+        var auth = host.Get<IAuthService>();
+        auth.Logout();
+        Assert.True((await auth.LoginAsync("09351234567", "Therapy#2026")).Success);
+
+        // As ProfessionalProfileDialog sends it.
+        var mine = (await therapists.GetByIdAsync(therapist.Id))!;
+        await therapists.UpdateOwnProfessionalProfileAsync(new Therapist
+        {
+            Id = mine.Id, LocalId = mine.LocalId, Version = mine.Version, FirstName = "سارا", LastName = "احمدی",
+            Specialty = "روان‌درمانگر", Bio = "درمان شناختی رفتاری"
+        });
+        Assert.Equal("درمان شناختی رفتاری", (await therapists.GetByIdAsync(therapist.Id))!.Bio);
+        await therapists.SetAvailabilityAsync(new TherapistAvailability
+        {
+            TherapistId = therapist.Id, DayOfWeek = DayOfWeek.Monday, IsAvailable = true, EffectiveFrom = DateTime.Today,
+            StartTime = TimeSpan.FromHours(9), EndTime = TimeSpan.FromHours(17)
+        });
+        Assert.Equal(TimeSpan.FromHours(17), (await therapists.GetWeeklyScheduleAsync(therapist.Id)).Single(a => a.DayOfWeek == DayOfWeek.Monday).EndTime);
     }
 }
