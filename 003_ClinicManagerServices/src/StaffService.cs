@@ -958,7 +958,7 @@ public class StaffService : IStaffService
             TransportAllowance = staff.TransportAllowance,
             FoodAllowance = staff.FoodAllowance,
             FamilyAllowance = staff.FamilyAllowance,
-            OvertimePay = 0m,
+            OvertimePay = CalculateOvertimePay(staff.BaseSalary, summary.TotalOvertimeHours),
             WorkingDays = summary.WorkingDays,
             PresentDays = summary.PresentDays,
             AbsentDays = summary.AbsentDays,

@@ -74,7 +74,6 @@ namespace ClinicManager.App.Views.Personnel
                 }
 
                 var salary = await _staffService.CalculateSalaryAsync(_staffId, SelectedYear, SelectedMonth);
-                salary.OvertimePay = _staffService.CalculateOvertimePay(salary.BaseSalary, salary.OvertimeHours);
                 Show(salary);
             }
             catch (Exception ex)
