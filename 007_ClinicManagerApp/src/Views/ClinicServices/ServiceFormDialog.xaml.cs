@@ -67,9 +67,13 @@ public partial class ServiceFormDialog : Window
             return;
         }
 
-        // The share text box is never read, so an edit keeps the stored share and a new service
-        // gets 0.
-        decimal operatorShare = _originalService?.OperatorSharePercent ?? 0m;
+        // Parsed with the invariant culture, as the box is filled, so "12.5" reads back as 12.5.
+        if (!decimal.TryParse(InputParsing.ToLatinDigits(TxtOperatorShare.Text).Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal operatorShare))
+        {
+            ToastService.Warning("سهم اپراتور را به درصد و با عدد وارد کنید.");
+            TxtOperatorShare.Focus();
+            return;
+        }
 
         var input = new ClinicalServiceInput(
             _originalService?.Id,
