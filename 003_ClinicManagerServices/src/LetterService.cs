@@ -78,13 +78,18 @@ public class LetterService : ILetterService
 
     private async Task CacheLetterLocallyAsync(ClinicDbContext db, Letter l)
     {
-        var existing = await db.Letters.FirstOrDefaultAsync(x => x.Id == l.Id);
+        // As the sync pull matches: by LocalId first, then by Id. A local letter not yet synced is
+        // left to the sync queue, so a server letter sharing its Id never overwrites it.
+        var existing = await db.Letters.FirstOrDefaultAsync(x => x.LocalId == l.LocalId)
+                       ?? await db.Letters.FirstOrDefaultAsync(x => x.Id == l.Id);
         if (existing == null)
         {
             l.LocalId = l.LocalId == Guid.Empty ? Guid.NewGuid() : l.LocalId;
+            l.SyncStatus = SyncStatus.Synced;
+            l.LastSyncedAt = ClinicClock.Now;
             db.Letters.Add(l);
         }
-        else
+        else if (existing.SyncStatus == SyncStatus.Synced)
         {
             // فقط فیلدهای نمایش از سرور؛ حساس‌ترین فیلدها (نگارش متن، مسیر) محلی حفظ می‌شوند.
             existing.Title = l.Title;
@@ -490,6 +495,17 @@ public class LetterService : ILetterService
 
     public async Task<Letter> MarkAsSentAsync(int letterId, DeliveryMethod method, string? trackingNumber = null)
     {
+        // نامهٔ بدون شماره هنگام ارسال، مانند SubmitForApprovalAsync، شمارهٔ بعدی کلینیک را می‌گیرد
+        LetterType? typeForNumber = null;
+        using (var peekDb = _dbFactory.CreateDbContext())
+        {
+            var peek = await peekDb.Letters.FindAsync(letterId);
+            if (peek != null && string.IsNullOrEmpty(peek.LetterNumber))
+                typeForNumber = peek.LetterType;
+        }
+
+        var serverNumber = typeForNumber.HasValue ? await TryGetServerLetterNumberAsync(typeForNumber.Value) : null;
+
         return await _writeGate.RunAsync(async () =>
         {
             using var db = _dbFactory.CreateDbContext();
@@ -497,6 +513,11 @@ public class LetterService : ILetterService
             if (letter == null) throw new ArgumentException("نامه یافت نشد.");
             if (letter.Status != LetterStatus.Draft && letter.Status != LetterStatus.Approved)
                 throw new ArgumentException("فقط نامه‌های پیش‌نویس یا آماده قابل ارسال هستند.");
+
+            if (string.IsNullOrEmpty(letter.LetterNumber))
+                letter.LetterNumber = !string.IsNullOrEmpty(serverNumber)
+                    ? serverNumber
+                    : await GenerateLocalLetterNumberAsync(db, letter.LetterType);
 
             var oldStatus = letter.Status;
             letter.Status = LetterStatus.Sent;
