@@ -234,6 +234,43 @@ public partial class LetterEditorDialog : Window
         // Always selects the first option, so switching the type resets any subtype already
         // chosen.
         CmbSubType.SelectedIndex = 0;
+
+        // Not awaited, like LoadAttachmentsAsync; the list only offers templates, nothing is
+        // applied until one is picked.
+        LoadTemplatesAsync(letterType);
+    }
+
+    private async Task LoadTemplatesAsync(LetterType letterType)
+    {
+        try
+        {
+            CmbTemplate.ItemsSource = await _letterService.GetTemplatesByTypeAsync(letterType);
+        }
+        catch (Exception ex)
+        {
+            ShowError($"قالب‌های نامه بارگذاری نشد: {ex.Message}");
+        }
+    }
+
+    /// <summary>
+    /// Fills the body from the picked template, and the title from its subject when it has one.
+    /// Template variables are left to ApplyTemplateAsync, which prints them as blanks to fill in.
+    /// </summary>
+    private async void CmbTemplate_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (CmbTemplate.SelectedItem is not LetterTemplate template)
+            return;
+
+        try
+        {
+            if (!string.IsNullOrWhiteSpace(template.Subject))
+                TxtTitle.Text = template.Subject;
+            TxtBody.Text = await _letterService.ApplyTemplateAsync(template.Id, new System.Collections.Generic.Dictionary<string, string>());
+        }
+        catch (Exception ex)
+        {
+            ShowError($"قالب اعمال نشد: {ex.Message}");
+        }
     }
 
     private void OnFieldChanged(object sender, TextChangedEventArgs e)
