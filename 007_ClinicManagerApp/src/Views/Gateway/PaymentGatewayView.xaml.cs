@@ -1,4 +1,5 @@
 using ClinicManager.App.Helpers;
+using ClinicManager.Core.Helpers;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Time;
 using System.Windows;
@@ -65,9 +66,10 @@ public partial class PaymentGatewayView : Page
     {
         if (_gatewayService is null) return;
 
-        // Amount must be a whole positive number; decimals, separators and empty input are
-        // rejected.
-        if (!long.TryParse(AmountInput.Text, out var amount) || amount <= 0)
+        // Amount must be a whole positive number, in Persian or Latin digits with optional
+        // thousands commas; decimals and empty input are rejected.
+        if (!long.TryParse(InputParsing.ToLatinDigits(AmountInput.Text).Trim(), System.Globalization.NumberStyles.AllowThousands,
+                System.Globalization.CultureInfo.InvariantCulture, out var amount) || amount <= 0)
         {
             ShowStatus("مبلغ معتبر وارد کنید", true); return;
         }
