@@ -496,6 +496,7 @@ public sealed partial class OfflineFirstSaveService : IOfflineFirstService
             var request = new DeltaSyncRequest
             {
                 ClinicId = _clinicId,
+                EntityTypes = MirroredWireNames(),
                 SinceSeqs = _cursor.Seqs,
                 ScopeToken = _cursor.ScopeToken,
                 RetryRecords = _retryRecords.Count == 0 ? null : _retryRecords.ToList()
@@ -797,9 +798,19 @@ public sealed partial class OfflineFirstSaveService : IOfflineFirstService
         _ => JsonNamingPolicy.SnakeCaseLower.ConvertName(clrName)
     };
 
+    /// <summary>The entity types a pulled change can be written to: every syncable table of the local mirror.</summary>
+    private static IEnumerable<IEntityType> MirroredTypes(DbContext db) =>
+        db.Model.GetEntityTypes().Where(t => typeof(ISyncable).IsAssignableFrom(t.ClrType) && !t.IsOwned());
+
     private static IEntityType? EntityTypeFor(DbContext db, string name) =>
-        db.Model.GetEntityTypes().FirstOrDefault(t => typeof(ISyncable).IsAssignableFrom(t.ClrType) && !t.IsOwned()
-            && (t.ClrType.Name == name || Wire(t.ClrType.Name) == name));
+        MirroredTypes(db).FirstOrDefault(t => t.ClrType.Name == name || Wire(t.ClrType.Name) == name);
+
+    /// <summary>The wire names the pull asks for: every type <see cref="EntityTypeFor"/> can map.</summary>
+    private List<string> MirroredWireNames()
+    {
+        using var db = _factory.CreateDbContext();
+        return MirroredTypes(db).Select(t => Wire(t.ClrType.Name)).Distinct().ToList();
+    }
 
     private static Dictionary<string, object?> ToData(DbContext db, ISyncable entity)
     {

@@ -67,8 +67,12 @@ public sealed class OfflineFirstEngineTests : IDisposable
         Assert.Equal(("client", "create"), (Assert.Single(_server.Pushed).EntityType, _server.Pushed[0].Operation));
         Assert.Equal((0, 0), (_engine.PendingCount, _engine.UnsyncedCount));
 
-        // The pull brings the accepted row back under the server's id.
+        // The pull brings the accepted row back under the server's id, and asks for every type the
+        // local mirror keeps (the campaigns page's leads, workshops, letters, periods), not six only.
         await _engine.DeltaSyncAsync();
+        Assert.Superset(new HashSet<string> { "client", "room", "working_day", "service_landing_campaign", "landing_lead",
+                "workshop_participant", "letter", "accounting_period", "clinic_service" },
+            _server.Asked!.EntityTypes.ToHashSet());
         using (var db = _factory.CreateDbContext())
         {
             var row = db.Clients.Single();
@@ -239,6 +243,7 @@ public sealed class OfflineFirstEngineTests : IDisposable
         public int? HoldAs;
         public List<EntityChange> Pushed { get; } = new();
         public List<EntityChange> Incoming { get; } = new();
+        public DeltaSyncRequest? Asked;
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
@@ -247,6 +252,7 @@ public sealed class OfflineFirstEngineTests : IDisposable
             if (path.EndsWith("/health")) return Json("{\"status\":\"ok\"}");
             if (path.EndsWith("/sync/delta"))
             {
+                Asked = JsonSerializer.Deserialize<DeltaSyncRequest>(await request.Content!.ReadAsStringAsync(ct));
                 // Every accepted change comes back once, under the id the server gave it.
                 var echo = Pushed.Select((c, i) => new EntityChange
                 {
