@@ -122,7 +122,7 @@ namespace ClinicManager.App.ViewModels
         private Task RetryAsync(SyncIssueRow row) => ResolveAsync(row, CoreSync.ConflictResolution.KeepLocal);
 
         [RelayCommand]
-        private Task DiscardAsync(SyncIssueRow row) => ResolveAsync(row, CoreSync.ConflictResolution.KeepLocal);
+        private Task DiscardAsync(SyncIssueRow row) => ResolveAsync(row, CoreSync.ConflictResolution.KeepServer);
 
         [RelayCommand]
         private Task MergeAsync(SyncIssueRow row) => ResolveAsync(row, CoreSync.ConflictResolution.Merge);
