@@ -156,37 +156,189 @@ namespace ClinicManager.App.ViewModels
         }
     }
 
-    /// <summary>صفحهٔ تنظیمات: نام مطب و وضعیت به‌روزرسانی.</summary>
+    /// <summary>صفحهٔ تنظیمات: اطلاعات و ساعات کاری مطب، کارتخوان و وضعیت به‌روزرسانی.</summary>
     public partial class SettingsViewModel : ObservableObject
     {
         private readonly CoreIntf.IClinicService _clinicService;
         private readonly CoreIntf.ISettingsService _settingsService;
         private readonly CoreIntf.IAutoUpdateService _updateService;
+        private readonly CoreIntf.IPosService _posService;
         private bool _updateEventsAttached;
 
         [ObservableProperty] private string _clinicName = string.Empty;
+        [ObservableProperty] private string _clinicAddress = string.Empty;
+        [ObservableProperty] private byte[]? _clinicLogo;
         [ObservableProperty] private CoreIntf.UpdateState _updateState;
         [ObservableProperty] private string _latestVersion = string.Empty;
+
+        public ObservableCollection<WorkingDayViewModel> WorkingDays { get; } = new();
+
+        // The values PosBootstrapper reads from AppSettings.PosKind.
+        public IReadOnlyList<PosKindItem> PosKinds { get; } = new PosKindItem[]
+        {
+            new("None", "بدون اتصال (ثبت دستی)"),
+            new("Serial", "کابل (پورت COM)"),
+            new("Tcp", "شبکه (LAN)")
+        };
+        public ObservableCollection<string> PosPorts { get; } = new();
+        [ObservableProperty] private string _posKind = "None";
+        [ObservableProperty] private string _posPort = string.Empty;
+        [ObservableProperty] private string _posTcpHost = string.Empty;
+        [ObservableProperty] private int _posTcpPort = 1024;
+        [ObservableProperty] private string _posStatus = string.Empty;
 
         public event Action? SettingsSaved;
 
         public SettingsViewModel(CoreIntf.IClinicService clinicService, CoreIntf.ISettingsService settingsService,
-            CoreIntf.IAutoUpdateService updateService)
+            CoreIntf.IAutoUpdateService updateService, CoreIntf.IPosService posService)
         {
             _clinicService = clinicService;
             _settingsService = settingsService;
             _updateService = updateService;
+            _posService = posService;
         }
 
         [RelayCommand]
         private async Task LoadSettingsAsync()
         {
             var clinic = await _clinicService.GetClinicAsync();
+            var settings = await _settingsService.LoadAsync();
             ClinicName = !string.IsNullOrWhiteSpace(clinic?.Name)
                 ? clinic.Name
-                : (await _settingsService.LoadAsync())?.ClinicName ?? string.Empty;
+                : settings.ClinicName ?? string.Empty;
+            ClinicAddress = clinic?.Address ?? string.Empty;
+            ClinicLogo = clinic?.LogoData;
+            WorkingDays.Clear();
+            foreach (var day in await _clinicService.GetWorkingDaysAsync())
+                WorkingDays.Add(new WorkingDayViewModel
+                {
+                    DayOfWeek = day.DayOfWeek,
+                    DayName = JalaliDate.DayNames[(int)day.DayOfWeek],
+                    IsWorkingDay = day.IsWorkingDay,
+                    StartTime = day.StartTime.ToString(@"hh\:mm"),
+                    EndTime = day.EndTime.ToString(@"hh\:mm")
+                });
+            ShowPos(settings);
+            PosPorts.Clear();
+            foreach (var port in _posService.GetAvailablePorts()) PosPorts.Add(port);
             UpdateState = _updateService.State;
             LatestVersion = _updateService.LatestVersion;
+        }
+
+        /// <summary>Saves the clinic and its week through the same calls as ClinicSetupView.</summary>
+        [RelayCommand]
+        private async Task SaveClinicSettingsAsync()
+        {
+            if (string.IsNullOrWhiteSpace(ClinicName))
+            {
+                ToastService.Warning("لطفاً نام کلینیک را وارد کنید");
+                return;
+            }
+            try
+            {
+                // The logo is sent back as loaded, since SaveClinicAsync replaces it.
+                var result = await _clinicService.SaveClinicAsync(new Clinic
+                {
+                    Name = ClinicName.Trim(), Address = ClinicAddress.Trim(), LogoData = ClinicLogo
+                }, queueForSync: true);
+                if (!result.Success)
+                {
+                    ToastService.Error(result.Message ?? "خطا در ذخیره اطلاعات کلینیک");
+                    return;
+                }
+                var days = WorkingDays.Select(d => new WorkingDay
+                {
+                    DayOfWeek = d.DayOfWeek,
+                    IsWorkingDay = d.IsWorkingDay,
+                    StartTime = WireDate.TryParseTime(d.StartTime, out var start) ? start : new TimeSpan(8, 0, 0),
+                    EndTime = WireDate.TryParseTime(d.EndTime, out var end) ? end : new TimeSpan(18, 0, 0)
+                }).ToList();
+                if (!await _clinicService.SaveWorkingDaysAsync(days))
+                {
+                    ToastService.Error("خطا در ذخیره ساعات کاری");
+                    return;
+                }
+                SettingsSaved?.Invoke();
+            }
+            catch (Exception ex)
+            {
+                ToastService.Error($"خطا: {ex.Message}");
+            }
+        }
+
+        /// <summary>Saves the manually chosen card reader and applies it to the running service.</summary>
+        [RelayCommand]
+        private async Task SavePosAsync()
+        {
+            try
+            {
+                var settings = await _settingsService.LoadAsync();
+                settings.PosKind = PosKind;
+                settings.PosPort = PosPort.Trim();
+                settings.PosTcpHost = PosTcpHost.Trim();
+                settings.PosTcpPort = PosTcpPort;
+                await ApplyPosAsync(settings);
+            }
+            catch (Exception ex)
+            {
+                ToastService.Error($"خطا: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Tries each COM port and LAN candidate with the service's own handshake (DiagnoseAsync);
+        /// a reader found is saved and started, otherwise the saved settings are applied again.
+        /// </summary>
+        [RelayCommand]
+        private async Task AutoDetectPosAsync()
+        {
+            if (_posService is not ClinicManager.Services.PosService pos) return;
+            try
+            {
+                var progress = new Progress<string>(text => PosStatus = text);
+                var found = await Task.Run(() => pos.Discovery.AutoDetectAsync(async (kind, port, baud, host, tcpPort, ct) =>
+                {
+                    if (kind == "Serial") pos.ConfigureSerial(port!, baud ?? 19200);
+                    else pos.ConfigureTcp(host!, tcpPort ?? 1024);
+                    return (await pos.DiagnoseAsync()).Ok;
+                }, progress: progress));
+                var settings = await _settingsService.LoadAsync();
+                if (found is null)
+                {
+                    await ClinicManager.Services.Pos.PosBootstrapper.ConfigureAndMaybeStartAsync(_posService, settings);
+                    PosStatus = "کارتخوانی پیدا نشد. پرداخت‌ها را با «کارتخوان (ثبت دستی)» ثبت کنید.";
+                    return;
+                }
+                settings.PosKind = found.Kind;
+                if (found.PortName is not null) (settings.PosPort, settings.PosBaudRate) = (found.PortName, found.BaudRate ?? settings.PosBaudRate);
+                if (found.Host is not null) (settings.PosTcpHost, settings.PosTcpPort) = (found.Host, found.Port ?? settings.PosTcpPort);
+                await ApplyPosAsync(settings);
+            }
+            catch (Exception ex)
+            {
+                ToastService.Error($"خطا: {ex.Message}");
+            }
+        }
+
+        /// <summary>Saves the card reader settings and configures the running service as the start does.</summary>
+        private async Task ApplyPosAsync(CoreIntf.AppSettings settings)
+        {
+            await _settingsService.SaveAsync(settings);
+            ShowPos(settings);
+            _posService.Stop();
+            var connected = await ClinicManager.Services.Pos.PosBootstrapper.ConfigureAndMaybeStartAsync(_posService, settings);
+            PosStatus = connected ? "کارتخوان وصل شد."
+                : settings.PosKind == "None" ? "اتصال مستقیم کارتخوان خاموش است."
+                : "تنظیمات ذخیره شد ولی کارتخوان پاسخ نداد.";
+            SettingsSaved?.Invoke();
+        }
+
+        private void ShowPos(CoreIntf.AppSettings settings)
+        {
+            PosKind = settings.PosKind;
+            PosPort = settings.PosPort;
+            PosTcpHost = settings.PosTcpHost;
+            PosTcpPort = settings.PosTcpPort;
         }
 
         public void AttachUpdateEvents()

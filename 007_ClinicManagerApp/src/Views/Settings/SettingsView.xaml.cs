@@ -69,6 +69,11 @@ public partial class SettingsView : System.Windows.Controls.UserControl
         win.ShowDialog();
     }
 
+    /// <summary>Rooms are listed, added, edited and deleted in the first start's RoomSetupView.</summary>
+    private void OpenRooms_Click(object sender, RoutedEventArgs e) =>
+        new ClinicManager.App.Views.Setup.RoomSetupView(App.Current.GetService<ClinicManager.Core.Interfaces.IRoomService>())
+            { Owner = Window.GetWindow(this) }.ShowDialog();
+
     private System.Windows.Controls.Button[] _navButtons = Array.Empty<WpfButton>();
     private System.Windows.Controls.Border[] _panels = Array.Empty<System.Windows.Controls.Border>();
 
