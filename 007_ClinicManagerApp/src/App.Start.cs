@@ -10,6 +10,7 @@ using ClinicManager.App.Views;
 using ClinicManager.App.Views.License;
 using ClinicManager.App.Views.Setup;
 using ClinicManager.App.Views.Shared;
+using ClinicManager.Core.Installation;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Data;
 using ClinicManager.Infrastructure.Services;
@@ -41,6 +42,15 @@ public partial class App
     {
         base.OnStartup(e);
 
+        // The uninstall command Windows runs for this program (registered by the installer) opens
+        // only the uninstall window; the program ends when it closes.
+        if (e.Args.Contains(UninstallEntry.Argument))
+        {
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
+            new UninstallWindow().Show();
+            return;
+        }
+
         // A restart (ClinicSwitchService.Restart) passes the old process id; the old process
         // still holds the single-instance mutex until it exits.
         WaitForPreviousProcess(e.Args);
@@ -61,8 +71,13 @@ public partial class App
         BindingErrorTraceListener.Install(logDir);
         _fileLogger = new FileLoggerProvider(logDir);
         _logger = _fileLogger.CreateLogger(typeof(App).FullName!);
+        // A handler's exception (e.g. a save the service refused) is shown and the program goes on.
         DispatcherUnhandledException += (_, args) =>
+        {
             _logger.LogError(args.Exception, "Unhandled UI exception");
+            MessageDialog.ShowError(UserFacingError.Safe(args.Exception));
+            args.Handled = true;
+        };
         AppDomain.CurrentDomain.UnhandledException += (_, args) =>
             _logger.LogCritical(args.ExceptionObject as Exception, "Unhandled exception");
 
