@@ -6,6 +6,7 @@ using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Money;
 using ClinicManager.Core.Security;
 using ClinicManager.Data;
+using ClinicManager.Infrastructure.Security;
 using Microsoft.EntityFrameworkCore;
 
 namespace ClinicManager.App.Services;
@@ -77,12 +78,12 @@ public static class ClinicSwitchService
                 outcome.To.ToString(CultureInfo.InvariantCulture));
         });
 
-        // A clinic with no restored workspace gets empty sync time and cursor values, so its next
-        // sync starts from scratch.
-        if (!outcome.RestoredExisting)
+        // A clinic with no restored workspace has no sync time and cursor values, so its next
+        // sync starts from scratch. The store refuses an empty value: old ones are deleted.
+        if (!outcome.RestoredExisting && credentials is CredentialStorage store)
         {
-            credentials.StoreValue($"last_sync_time_{outcome.To}", string.Empty);
-            credentials.StoreValue($"seq_cursors_{outcome.To}", string.Empty);
+            store.DeleteValue($"last_sync_time_{outcome.To}");
+            store.DeleteValue($"seq_cursors_{outcome.To}");
         }
     }
 
