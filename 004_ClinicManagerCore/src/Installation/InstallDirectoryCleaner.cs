@@ -7,7 +7,8 @@ namespace ClinicManager.Core.Installation;
 
 /// <summary>
 /// Clears an install folder while keeping the clinic's data: database files, settings,
-/// license and mode markers, and the backup folders survive; everything else is removed.
+/// license and mode markers, and the data folders the program writes there (backups, parked
+/// clinics, licence, keys, documents) survive; everything else is removed.
 /// </summary>
 public static class InstallDirectoryCleaner
 {
@@ -20,23 +21,39 @@ public static class InstallDirectoryCleaner
     };
 
     /// <summary>
-    /// Files that must survive the update: UI settings, license and mode markers.
+    /// Files that must survive the update: UI settings, license and mode markers, the clinic
+    /// workspace's markers (ClinicWorkspace), the theme (ThemeManager), unsent feedback
+    /// (FeedbackService) and the update history (AutoUpdateService).
     /// Losing any of these would reset the app to a first-run state.
     /// </summary>
     public static readonly HashSet<string> PreservedFiles = new(StringComparer.OrdinalIgnoreCase)
     {
         "settings.json",
         "license.dat",
-        "mode.txt"
+        "mode.txt",
+        "active_clinic.txt",
+        "switch_to_clinic.txt",
+        "theme.txt",
+        "feedback_outbox.json",
+        "update_history.json"
     };
 
     /// <summary>
-    /// Backup folders under the install root that are kept.
+    /// Folders under the install root that are kept: backups, parked clinics (ClinicWorkspace),
+    /// the licence (LicenseService), the key and credential stores (DpapiKeyManager,
+    /// CredentialStorage), documents (FileService, StaffService) and logs.
     /// </summary>
     public static readonly HashSet<string> PreservedDirectories = new(StringComparer.OrdinalIgnoreCase)
     {
         "PreUpdateBackup",
-        "Backups"
+        "Backups",
+        "clinics",
+        "License",
+        "keys",
+        "secure",
+        "Documents",
+        "StaffDocuments",
+        "logs"
     };
 
     /// <summary>
@@ -72,7 +89,7 @@ public static class InstallDirectoryCleaner
         {
         }
 
-        // Directories: keep only the backup folders.
+        // Directories: keep only the preserved folders.
         try
         {
             // Only top-level folders are matched against the preserved names. A folder named

@@ -10,7 +10,7 @@ public class UninstallScriptTests
     private const string Desktop = @"C:\Users\O'Neil\Desktop\lanneza - مدیریت کلینیک.lnk";
     private const string StartMenu = @"C:\Users\O'Neil\Start Menu\Programs\Renmeren";
 
-    private static string DecodedPowerShell(string script)
+    internal static string DecodedPowerShell(string script)
     {
         var encoded = Regex.Match(script, @"-EncodedCommand (\S+)").Groups[1].Value;
         return Encoding.Unicode.GetString(Convert.FromBase64String(encoded));
