@@ -21,7 +21,8 @@ public partial class AppointmentService : IAppointmentService
         var errors = new List<string>();
 
         if (appointment.ClientId <= 0) errors.Add("مراجع الزامی است.");
-        if (appointment.TherapistId <= 0) errors.Add("درمانگر الزامی است.");
+        // A service booking may go without an operator (therapist 0); a therapy session may not.
+        if (appointment.TherapistId <= 0 && !appointment.IsServiceAppointment) errors.Add("درمانگر الزامی است.");
         // When start equals or follows end, the duration is zero or negative, so the 15-minute
         // rule below also fails and the user gets two messages.
         if (appointment.StartTime >= appointment.EndTime) errors.Add("زمان شروع باید قبل از زمان پایان باشد.");
@@ -56,7 +57,8 @@ public partial class AppointmentService : IAppointmentService
             if (!client) errors.Add("مراجع انتخاب‌شده یافت نشد یا حذف شده است.");
         }
 
-        if (existing is null || existing.TherapistId != appointment.TherapistId)
+        // A zero therapist on a service booking means no operator was chosen, so no lookup is made.
+        if (appointment.TherapistId > 0 && (existing is null || existing.TherapistId != appointment.TherapistId))
         {
             var therapist = await db.Therapists.AsNoTracking()
                 .FirstOrDefaultAsync(t => t.Id == appointment.TherapistId && !t.IsDeleted);

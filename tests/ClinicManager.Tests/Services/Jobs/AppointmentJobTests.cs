@@ -61,6 +61,12 @@ public sealed class AppointmentJobTests
         backwards.EndTime = TimeSpan.FromHours(9);
         await Assert.ThrowsAsync<ArgumentException>(() => appointments.CreateAsync(backwards));
         await Assert.ThrowsAsync<ArgumentException>(() => appointments.CreateAsync(At(new Client { Id = 999 }, second, 14)));
+        // A counselling booking needs its therapist; a service booking may go without an operator.
+        await Assert.ThrowsAsync<ArgumentException>(() => appointments.CreateAsync(At(other, new Therapist(), 14)));
+        var service = await host.Get<IClinicalServiceService>().SaveAsync(new ClinicalServiceInput(null, "نوروفیدبک", "101", null, 800_000, 45, 0, true));
+        var serviceBooking = At(other, new Therapist(), 14);
+        serviceBooking.ServiceId = service.Id;
+        Assert.Equal(0, (await appointments.CreateAsync(serviceBooking)).TherapistId);
     }
 
     [Fact]
