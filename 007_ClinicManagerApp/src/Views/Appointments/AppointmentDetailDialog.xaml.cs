@@ -2035,6 +2035,7 @@ namespace ClinicManager.App.Views.Appointments
                 await _appointmentService.UpdateAsync(_appointment);
 
                 ClinicManager.App.Services.ToastService.Success("تغییرات جلسه ذخیره شد.");
+                ActionTaken = "edited";
                 DialogResult = true;
                 Close();
             }
