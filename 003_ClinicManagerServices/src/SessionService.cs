@@ -72,6 +72,7 @@ public class SessionService : ISessionService
         using var db = _dbFactory.CreateDbContext();
         var localSessions = await db.Sessions
             .Include(s => s.SessionPackage)
+            .Include(s => s.ExtraCharges)
             .Where(s => s.SessionDate.Date >= startDate.Date && s.SessionDate.Date <= endDate.Date && !s.IsDeleted)
             .OrderBy(s => s.SessionDate)
             .ToListAsync();
@@ -117,6 +118,7 @@ public class SessionService : ISessionService
                 .Include(s => s.Client)
                 .Include(s => s.Therapist)
                 .Include(s => s.SessionPackage)
+                .Include(s => s.ExtraCharges)
                 .FirstOrDefaultAsync(s => s.Id == id && !s.IsDeleted);
             if (local != null) return local;
         }
@@ -227,7 +229,8 @@ public class SessionService : ISessionService
         session.UpdatedAt = ClinicClock.Now;
         session.Version = 1;
 
-        if (session.SessionNumber == 0)
+        // A cancelled or no-show session takes no number; it keeps its 0.
+        if (session.SessionNumber == 0 && session.Status is not ("cancelled" or "no_show"))
             session.SessionNumber = await GetNextSessionNumberAsync(session.ClientId);
 
         var saved = await _offlineFirst.SaveAndQueueAsync(session, OperationType.Create);
@@ -377,6 +380,8 @@ public class SessionService : ISessionService
         return await query.OrderByDescending(s => s.SessionDate).ToListAsync();
     }
 
+    // Counts the sessions that hold a number (not the cancelled or no-show ones, which keep 0),
+    // since a completion takes the next number from it.
     public async Task<int> GetClientSessionCountAsync(int clientId)
     {
         try
@@ -384,7 +389,7 @@ public class SessionService : ISessionService
             if (_offlineFirst.IsOnline)
             {
                 var all = await GetByClientAsync(clientId);
-                return all.Count;
+                return all.Count(s => s.SessionNumber > 0);
             }
         }
         catch (Exception ex)
@@ -393,7 +398,7 @@ public class SessionService : ISessionService
         }
 
         using var db = _dbFactory.CreateDbContext();
-        return await db.Sessions.CountAsync(s => s.ClientId == clientId && !s.IsDeleted);
+        return await db.Sessions.CountAsync(s => s.ClientId == clientId && !s.IsDeleted && s.SessionNumber > 0);
     }
 
     public async Task<Session?> GetLastSessionAsync(int clientId)

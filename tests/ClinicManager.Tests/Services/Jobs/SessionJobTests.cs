@@ -19,6 +19,11 @@ public sealed class SessionJobTests
         var client = await JobSeed.ClientAsync(host);
         var therapist = await JobSeed.TherapistAsync(host);
 
+        // A booking cancelled before it was held is recorded as AppointmentDetailDialog records it, with no number.
+        var missed = await sessions.CreateAsync(new Session
+        {
+            ClientId = client.Id, TherapistId = therapist.Id, SessionDate = DateTime.Today.AddDays(-7), Fee = 500_000, Status = "cancelled", SessionNumber = 0
+        });
         var done = await sessions.CreateAsync(new Session
         {
             ClientId = client.Id, TherapistId = therapist.Id, SessionDate = DateTime.Today, Fee = 500_000, Status = "completed"
@@ -31,8 +36,12 @@ public sealed class SessionJobTests
         await extras.SaveAsync(done.Id, "آزمون هوش", 50_000);
         await Assert.ThrowsAsync<InvalidOperationException>(() => extras.SaveAsync(next.Id, "آزمون هوش", 50_000));
 
-        Assert.Equal((1, 2), (done.SessionNumber, next.SessionNumber));
-        Assert.Equal(2, (await sessions.GetByClientAsync(client.Id)).Count);
+        Assert.Equal((0, 1, 2), (missed.SessionNumber, done.SessionNumber, next.SessionNumber));
+        // A completion takes its number from the sessions that hold one.
+        Assert.Equal((2, 3), (await sessions.GetClientSessionCountAsync(client.Id), (await sessions.GetByClientAsync(client.Id)).Count));
+        // The session's detail and the day's list carry its extra charge.
+        Assert.Equal((50_000m, 50_000m), ((await sessions.GetByIdAsync(done.Id))!.ExtraTotal,
+            (await sessions.GetByDateRangeAsync(DateTime.Today, DateTime.Today)).Single().ExtraTotal));
         Assert.Equal(550_000m, await host.Get<IPaymentService>().GetClientDebtAsync(client.Id));
         await Assert.ThrowsAsync<ArgumentException>(() => sessions.CreateAsync(new Session
         {
