@@ -86,23 +86,32 @@ public class RefundService : IRefundService
             .ToListAsync();
     }
 
-    public async Task<Refund> CreateForSessionCancellationAsync(
+    public async Task<Refund?> CreateForSessionCancellationAsync(
         Session session, CancellationPolicy policy, string reason)
     {
         // Cancellations made by the system are settled at once, so the refund is created as
         // completed with PaidAt set and counts toward the payment's refunded amount right away.
-        var calculation = policy.CalculateRefund(session.SessionDate, ClinicClock.Now, session.FinalCost);
+        // The session starts at its date plus StartTime; SessionDate holds the date only.
+        var calculation = policy.CalculateRefund(session.SessionDate.Date + session.StartTime.GetValueOrDefault(), ClinicClock.Now, session.FinalCost);
+
+        // Only money received for the session goes back: with no settled receipt no refund is
+        // written, and the refund never exceeds the receipt it is paid from.
+        var paymentId = await FindSettledPaymentIdAsync(session.ClientId, session.Id, session.SessionPackageId);
+        if (paymentId is null) return null;
+        decimal paid;
+        using (var db = _dbFactory.CreateDbContext())
+            paid = await db.Payments.Where(p => p.Id == paymentId).Select(p => p.FinalAmount).FirstAsync();
 
         var refund = new Refund
         {
             ClientId = session.ClientId,
             SessionId = session.Id,
-            PaymentId = await FindSettledPaymentIdAsync(session.ClientId, session.Id, session.SessionPackageId),
+            PaymentId = paymentId,
             RefundType = "session_cancellation",
             OriginalAmount = session.FinalCost,
             PenaltyPercent = calculation.PenaltyPercent,
             PenaltyAmount = calculation.PenaltyAmount,
-            RefundAmount = calculation.RefundAmount,
+            RefundAmount = Math.Min(calculation.RefundAmount, paid),
             Reason = reason,
             Status = "completed", // سیستم خودکار - بلافاصله تأیید و پرداخت
             RequestedAt = ClinicClock.Now,
@@ -481,7 +490,7 @@ public class RefundService : IRefundService
         Session session, DateTime cancellationTime, CancellationPolicy? policy = null)
     {
         policy ??= await _policyService.GetDefaultAsync();
-        return policy.CalculateRefund(session.SessionDate, cancellationTime, session.FinalCost);
+        return policy.CalculateRefund(session.SessionDate.Date + session.StartTime.GetValueOrDefault(), cancellationTime, session.FinalCost);
     }
 
     public async Task<PackageRefundCalculation> CalculatePackageRefundAsync(

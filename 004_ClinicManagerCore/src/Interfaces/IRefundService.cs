@@ -19,7 +19,8 @@ public interface IRefundService
     Task<List<Refund>> GetApprovedUnpaidAsync();
 
     // Auto-calculate refund
-    Task<Refund> CreateForSessionCancellationAsync(Session session, CancellationPolicy policy, string reason);
+    /// <summary>Null when no settled receipt is found for the session: nothing is refunded.</summary>
+    Task<Refund?> CreateForSessionCancellationAsync(Session session, CancellationPolicy policy, string reason);
     /// <summary>
     /// Packages go through their own path because the refund depends on the whole package, not on
     /// one session.

@@ -34,6 +34,9 @@ namespace ClinicManager.App.Views.Sessions
         /// </summary>
         public Refund? CreatedRefund { get; private set; }
 
+        // SessionDate holds the date only; the hour is in StartTime.
+        private DateTime SessionStart => _session.SessionDate.Date + _session.StartTime.GetValueOrDefault();
+
         public SessionCancellationDialog(
             ISessionService sessionService,
             ICancellationPolicyService policyService,
@@ -93,11 +96,11 @@ namespace ClinicManager.App.Views.Sessions
         {
             HeaderSubtitle.Text = $"جلسه شماره {PersianCalendarHelper.ToPersianDigits(_session.SessionNumber)}";
             ClientNameText.Text = _session.Client?.FullName ?? "نامشخص";
-            SessionDateText.Text = $"{PersianCalendarHelper.FormatShortDate(_session.SessionDate)} - ساعت {PersianCalendarHelper.ToPersianDigits(_session.SessionDate.ToString("HH:mm"))}";
+            SessionDateText.Text = $"{PersianCalendarHelper.FormatShortDate(_session.SessionDate)} - ساعت {PersianCalendarHelper.ToPersianDigits(SessionStart.ToString("HH:mm"))}";
             SessionFeeText.Text = $"{PersianCalendarHelper.ToPersianDigits(_session.FinalCost.ToString("N0"))} تومان";
 
             // محاسبه زمان باقی‌مانده
-            var hoursBefore = (_session.SessionDate - ClinicClock.Now).TotalHours;
+            var hoursBefore = (SessionStart - ClinicClock.Now).TotalHours;
             if (hoursBefore > 24)
             {
                 // Whole days are truncated: 47.9 hours shows as 1 day.
@@ -139,9 +142,9 @@ namespace ClinicManager.App.Views.Sessions
                     RefundPercent = 100,
                     PenaltyAmount = 0,
                     PenaltyPercent = 0,
-                    SessionDateTime = _session.SessionDate,
+                    SessionDateTime = SessionStart,
                     CancellationTime = ClinicClock.Now,
-                    HoursBeforeSession = (_session.SessionDate - ClinicClock.Now).TotalHours,
+                    HoursBeforeSession = (SessionStart - ClinicClock.Now).TotalHours,
                     PolicyApplied = "no_policy"
                 };
             }
@@ -150,7 +153,7 @@ namespace ClinicManager.App.Views.Sessions
                 // The final argument is passed as null. Only the session time, current time and
                 // fee feed the policy.
                 _refundCalculation = _policy.CalculateRefund(
-                    _session.SessionDate,
+                    SessionStart,
                     ClinicClock.Now,
                     _session.FinalCost,
                     (decimal?)null);

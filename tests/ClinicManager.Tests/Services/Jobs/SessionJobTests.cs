@@ -1,5 +1,6 @@
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
+using ClinicManager.Core.Time;
 using ClinicManager.Services;
 
 namespace ClinicManager.Tests.Services.Jobs;
@@ -62,11 +63,11 @@ public sealed class SessionJobTests
         var policy = await host.Get<ICancellationPolicyService>().GetDefaultAsync();
         Assert.Equal(24, policy!.FreeHoursBeforeSession);
 
-        async Task<Refund> Cancel(DateTime day, int? appointmentId = null, decimal paidAhead = 0)
+        async Task<Refund?> Cancel(DateTime day, int? appointmentId = null, decimal paidAhead = 0, TimeSpan? start = null)
         {
             var session = await sessions.CreateAsync(new Session
             {
-                ClientId = client.Id, TherapistId = therapist.Id, SessionDate = day, Fee = 400_000, AppointmentId = appointmentId
+                ClientId = client.Id, TherapistId = therapist.Id, SessionDate = day, StartTime = start, Fee = 400_000, AppointmentId = appointmentId
             });
             if (paidAhead > 0)
                 await payments.CreateAsync(new Payment
@@ -86,13 +87,17 @@ public sealed class SessionJobTests
             StartTime = TimeSpan.FromHours(10), EndTime = TimeSpan.FromHours(11), DurationMinutes = 60
         });
         var early = await Cancel(DateTime.Today.AddDays(3), appointment.Id, paidAhead: 400_000);
+        // Tomorrow at 23:00 is more than a day ahead though its date is not: the part paid ahead comes back, and no more.
+        var evening = await Cancel(ClinicClock.Now.AddHours(1).Date.AddDays(1), paidAhead: 150_000, start: TimeSpan.FromHours(23));
         var late = await Cancel(DateTime.Today);
 
         // The early refund is paid out at once against the session's receipt.
-        Assert.Equal((400_000m, 0m, "completed"), (early.RefundAmount, early.PenaltyAmount, early.Status));
+        Assert.Equal((400_000m, 0m, "completed"), (early!.RefundAmount, early.PenaltyAmount, early.Status));
         Assert.Equal("refunded", (await payments.GetByIdAsync(early.PaymentId!.Value))!.Status);
-        Assert.Equal((0m, 400_000m), (late.RefundAmount, late.PenaltyAmount));
+        Assert.Equal(150_000m, evening!.RefundAmount);
+        // Nothing was paid for the late one, so no refund is written.
+        Assert.Null(late);
         Assert.Equal("cancelled", (await host.Get<IAppointmentService>().GetByIdAsync(appointment.Id))!.Status);
-        Assert.Equal(2, (await sessions.GetByClientAsync(client.Id)).Count(s => s.Status == "cancelled"));
+        Assert.Equal(3, (await sessions.GetByClientAsync(client.Id)).Count(s => s.Status == "cancelled"));
     }
 }
