@@ -909,6 +909,8 @@ public partial class PaymentDialog : Window
         // A deposit always counts as complete; only a full payment is measured
         // against the fee taken at a discount.
         var expected = Math.Max(0m, fee - discount);
+        // The receipt holds what was received plus its discount, as the other receipt paths do.
+        var (receiptAmount, receiptFinal) = AppointmentDetailDialog.CompletionReceiptAmounts(amount, discount > 0 ? discount : null);
 
         var payment = new Payment
         {
@@ -916,8 +918,8 @@ public partial class PaymentDialog : Window
             TherapistId = _appointment.TherapistId,
             AppointmentId = _appointment.Id,
             ServiceId = _appointment.ServiceId,
-            Amount = fee,
-            FinalAmount = amount,
+            Amount = receiptAmount,
+            FinalAmount = receiptFinal,
             DiscountAmount = discount > 0 ? discount : null,
             DiscountPercent = discount > 0 ? DiscountPercent : null,
             DiscountBearer = DiscountBearer,
