@@ -252,6 +252,13 @@ namespace ClinicManager.App.Views.Payments
                         var remaining = RemainingFor(a);
                         return new { Appointment = a, Session = session, Remaining = remaining };
                     })
+                    // A session completed without an appointment is listed too, with its own
+                    // remainder as the debtor card has it, under a stand-in appointment with no id.
+                    .Concat(sessions.Where(s => s.AppointmentId == null && remainingBySession.ContainsKey(s.Id)).Select(s => new
+                    {
+                        Appointment = new Appointment { AppointmentDate = s.SessionDate, StartTime = s.StartTime.GetValueOrDefault(), TherapistId = s.TherapistId, Therapist = s.Therapist, CustomFee = s.Fee },
+                        Session = s, Remaining = remainingBySession[s.Id]
+                    }))
                     .Where(x => x.Remaining > 0)
                     .OrderBy(x => x.Appointment.AppointmentDate)
                     .Select((x, i) => new AppointmentDebtItem(x.Appointment, i + 1, x.Remaining, x.Session))
@@ -451,7 +458,7 @@ namespace ClinicManager.App.Views.Payments
             var payment = new Payment
             {
                 ClientId = _selectedClient!.Id,
-                AppointmentId = _selectedAppointment!.Id,
+                AppointmentId = _selectedAppointment!.Id > 0 ? _selectedAppointment.Id : null,
                 SessionId = _selectedAppointment.SessionId,
                 TherapistId = _selectedAppointment.TherapistId,
                 Amount = amount,
