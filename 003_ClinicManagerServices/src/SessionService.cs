@@ -159,7 +159,8 @@ public class SessionService : ISessionService
     {
         var errors = new List<string>();
         if (session.ClientId <= 0) errors.Add("مراجع الزامی است.");
-        if (session.TherapistId <= 0) errors.Add("درمانگر الزامی است.");
+        // A service session completes a booking that may have gone without an operator.
+        if (session.TherapistId <= 0 && !session.IsServiceSession) errors.Add("درمانگر الزامی است.");
         if (session.Fee < 0) errors.Add("مبلغ جلسه نمی‌تواند منفی باشد.");
         if (session.SessionDate == default || session.SessionDate.Year < 2000 || session.SessionDate.Year > 2200)
             errors.Add("تاریخ جلسه نامعتبر است.");

@@ -66,7 +66,14 @@ public sealed class AppointmentJobTests
         var service = await host.Get<IClinicalServiceService>().SaveAsync(new ClinicalServiceInput(null, "نوروفیدبک", "101", null, 800_000, 45, 0, true));
         var serviceBooking = At(other, new Therapist(), 14);
         serviceBooking.ServiceId = service.Id;
-        Assert.Equal(0, (await appointments.CreateAsync(serviceBooking)).TherapistId);
+        serviceBooking = await appointments.CreateAsync(serviceBooking);
+        Assert.Equal(0, serviceBooking.TherapistId);
+        // AppointmentDetailDialog completes it into a service session with no operator either.
+        Assert.Equal(0, (await host.Get<ISessionService>().CreateAsync(new Session
+        {
+            ClientId = other.Id, TherapistId = 0, AppointmentId = serviceBooking.Id, ServiceId = service.Id,
+            SessionDate = serviceBooking.AppointmentDate, Fee = 800_000, Status = "completed"
+        })).TherapistId);
     }
 
     [Fact]

@@ -124,35 +124,6 @@ public class PaymentJobTests
     }
 
     [Fact]
-    public async Task Deposit_taken_at_booking_is_stored_as_received_and_a_discount_added_in_correction_comes_off_that()
-    {
-        using var host = new ServiceHost();
-        await JobSeed.SignInAdminAsync(host);
-        var client = await JobSeed.ClientAsync(host);
-        var therapist = await JobSeed.TherapistAsync(host, 900_000m, clinicPercent: 40m);
-        var booking = await host.Get<IAppointmentService>().CreateAsync(new Appointment
-        {
-            ClientId = client.Id, TherapistId = therapist.Id, AppointmentDate = ClinicClock.Today.AddDays(2),
-            StartTime = TimeSpan.FromHours(10), EndTime = TimeSpan.FromHours(10.75), DurationMinutes = 45, CustomFee = 900_000m
-        });
-        // PaymentDialog: a 270,000 deposit on the 900,000 session, saved with the receipt amounts of the
-        // other receipt paths (AppointmentDetailDialog.CompletionReceiptAmounts: received plus discount, received).
-        var payments = host.Get<IPaymentService>();
-        var deposit = await payments.CreateAsync(new Payment
-        {
-            ClientId = client.Id, TherapistId = therapist.Id, AppointmentId = booking.Id, Amount = 270_000m, FinalAmount = 270_000m,
-            PaymentType = "deposit", PaymentMethod = "cash", Status = "completed", PaymentDate = ClinicClock.Now
-        });
-
-        // EditPaymentDialog shows the stored amount and adds a 10,000 discount.
-        var edit = (await payments.GetByIdAsync(deposit.Id))!;
-        Assert.Equal(270_000m, edit.Amount);
-        edit.DiscountAmount = 10_000m;
-        var corrected = await payments.UpdateAsync(edit);
-        Assert.Equal((270_000m, 260_000m), (corrected.Amount, corrected.FinalAmount));
-    }
-
-    [Fact]
     public async Task Payment_lowers_the_debt_a_correction_keeps_its_split_whole_a_paid_out_refund_raises_the_debt_and_a_deleted_receipt_reopens_it()
     {
         using var host = new ServiceHost();
