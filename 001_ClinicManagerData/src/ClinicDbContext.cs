@@ -115,6 +115,8 @@ public class ClinicDbContext : DbContext
         modelBuilder.Entity<Payment>().HasOne(p => p.Refund).WithMany().HasForeignKey(p => p.RefundId);
         // A lead turned into a booking or a workshop seat keeps it under its Converted... column.
         modelBuilder.Entity<LandingLead>().HasOne(l => l.Appointment).WithMany().HasForeignKey(l => l.ConvertedAppointmentId);
+        // A service booking may go without an operator (TherapistId 0), so reads keep it.
+        modelBuilder.Entity<Appointment>().HasOne(a => a.Therapist).WithMany(t => t.Appointments).HasForeignKey(a => a.TherapistId).IsRequired(false);
         modelBuilder.Entity<LandingLead>().HasOne(l => l.WorkshopParticipant).WithMany().HasForeignKey(l => l.ConvertedWorkshopParticipantId);
     }
 }

@@ -68,6 +68,7 @@ public sealed class AppointmentJobTests
         serviceBooking.ServiceId = service.Id;
         serviceBooking = await appointments.CreateAsync(serviceBooking);
         Assert.Equal(0, serviceBooking.TherapistId);
+        Assert.Contains(await appointments.GetByClientAsync(other.Id), a => a.Id == serviceBooking.Id);
         // AppointmentDetailDialog completes it into a service session with no operator either.
         Assert.Equal(0, (await host.Get<ISessionService>().CreateAsync(new Session
         {
