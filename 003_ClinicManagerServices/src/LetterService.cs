@@ -380,11 +380,9 @@ public class LetterService : ILetterService
         return $"{prefix}/{jalaliYear}/{sequence.LastNumber:D4}";
     }
 
-    public async Task<Letter> SubmitForApprovalAsync(int letterId)
+    /// <summary>The server's next number for a letter that has none yet; null when it has one or the server gives none.</summary>
+    private async Task<string?> TryGetServerNumberForUnnumberedAsync(int letterId)
     {
-        // شماره نامه در صورت خالی بودن قبل از ارسال تایید تخصیص داده می‌شود
-        // تا نامه بدون شماره برای تایید ارسال نشود. چک و تولید داخل writer قفل
-        // انجام می‌شوند تا رقابت بر سر شماره متوقف شود.
         LetterType? typeForNumber = null;
         using (var peekDb = _dbFactory.CreateDbContext())
         {
@@ -394,7 +392,15 @@ public class LetterService : ILetterService
         }
 
         // تولید شماره از سرور (اتمیک) خارج از قفل
-        var serverNumber = typeForNumber.HasValue ? await TryGetServerLetterNumberAsync(typeForNumber.Value) : null;
+        return typeForNumber.HasValue ? await TryGetServerLetterNumberAsync(typeForNumber.Value) : null;
+    }
+
+    public async Task<Letter> SubmitForApprovalAsync(int letterId)
+    {
+        // شماره نامه در صورت خالی بودن قبل از ارسال تایید تخصیص داده می‌شود
+        // تا نامه بدون شماره برای تایید ارسال نشود. چک و تولید داخل writer قفل
+        // انجام می‌شوند تا رقابت بر سر شماره متوقف شود.
+        var serverNumber = await TryGetServerNumberForUnnumberedAsync(letterId);
 
         return await _writeGate.RunAsync(async () =>
         {
@@ -496,15 +502,7 @@ public class LetterService : ILetterService
     public async Task<Letter> MarkAsSentAsync(int letterId, DeliveryMethod method, string? trackingNumber = null)
     {
         // نامهٔ بدون شماره هنگام ارسال، مانند SubmitForApprovalAsync، شمارهٔ بعدی کلینیک را می‌گیرد
-        LetterType? typeForNumber = null;
-        using (var peekDb = _dbFactory.CreateDbContext())
-        {
-            var peek = await peekDb.Letters.FindAsync(letterId);
-            if (peek != null && string.IsNullOrEmpty(peek.LetterNumber))
-                typeForNumber = peek.LetterType;
-        }
-
-        var serverNumber = typeForNumber.HasValue ? await TryGetServerLetterNumberAsync(typeForNumber.Value) : null;
+        var serverNumber = await TryGetServerNumberForUnnumberedAsync(letterId);
 
         return await _writeGate.RunAsync(async () =>
         {
