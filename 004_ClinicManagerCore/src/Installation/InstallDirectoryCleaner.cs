@@ -41,7 +41,8 @@ public static class InstallDirectoryCleaner
     /// <summary>
     /// Folders under the install root that are kept: backups, parked clinics (ClinicWorkspace),
     /// the licence (LicenseService), the key and credential stores (DpapiKeyManager,
-    /// CredentialStorage), documents (FileService, StaffService) and logs.
+    /// CredentialStorage), documents (FileService, StaffService), queued clinical images
+    /// (ClinicalImageOutbox) and logs.
     /// </summary>
     public static readonly HashSet<string> PreservedDirectories = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -53,6 +54,7 @@ public static class InstallDirectoryCleaner
         "secure",
         "Documents",
         "StaffDocuments",
+        "clinical-image-outbox",
         "logs"
     };
 

@@ -66,6 +66,7 @@ public static class UninstallScript
             "            $n -eq 'secure' -or",
             "            $n -eq 'documents' -or",
             "            $n -eq 'staffdocuments' -or",
+            "            $n -eq 'clinical-image-outbox' -or",
             "            $n -eq 'logs'",
             "        )",
             "    } | Remove-Item -Recurse -Force",

@@ -36,6 +36,7 @@ public class InstallDirectoryCleanerTests
         {
             "License/license.dat", "keys/master.key", "keys/master.iv", "secure/clinic_id.dat", "secure/clinic_id.hmac",
             "Backups/a.bak", "StaffDocuments/3/cv.pdf", "logs/app.log", "Logs/update.log", "PreUpdateBackup/x.dll",
+            "clinical-image-outbox/1-1/x.edit",
             "theme.txt", "mode.txt", "license.dat", "feedback_outbox.json", "update_history.json", "old.bak", "Old.DB", "old.db-wal",
             "Settings.JSON"
         };
