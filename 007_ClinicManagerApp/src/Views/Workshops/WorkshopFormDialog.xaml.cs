@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using ClinicManager.App.Controls;
 using ClinicManager.App.Views.Shared;
+using ClinicManager.Core.Helpers;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
 
@@ -405,16 +406,16 @@ namespace ClinicManager.App.Views.Workshops
                 workshop.EndDate = DpEndDate.SelectedDate;
 
                 // Numbers
-                if (int.TryParse(TxtTotalSessions.Text, out var sessions))
+                if (int.TryParse(InputParsing.ToLatinDigits(TxtTotalSessions.Text), out var sessions))
                     workshop.TotalSessions = sessions;
 
-                if (int.TryParse(TxtDuration.Text, out var duration))
+                if (int.TryParse(InputParsing.ToLatinDigits(TxtDuration.Text), out var duration))
                     workshop.SessionDurationMinutes = duration;
 
-                if (int.TryParse(TxtMaxParticipants.Text, out var maxParticipants))
+                if (int.TryParse(InputParsing.ToLatinDigits(TxtMaxParticipants.Text), out var maxParticipants))
                     workshop.MaxParticipants = maxParticipants;
 
-                if (int.TryParse(TxtMinParticipants.Text, out var minParticipants))
+                if (int.TryParse(InputParsing.ToLatinDigits(TxtMinParticipants.Text), out var minParticipants))
                     workshop.MinParticipants = minParticipants;
 
                 workshop.Fee = TxtFee.Amount;
@@ -578,8 +579,8 @@ namespace ClinicManager.App.Views.Workshops
             draft.CertificateLanguage = _certificateLanguage;
             draft.CertificateLicenseNumber = _certificateLicenseNumber;
             draft.TitleEn = _titleEn;
-            if (int.TryParse(TxtTotalSessions.Text, out var sessions)) draft.TotalSessions = sessions;
-            if (int.TryParse(TxtDuration.Text, out var duration)) draft.SessionDurationMinutes = duration;
+            if (int.TryParse(InputParsing.ToLatinDigits(TxtTotalSessions.Text), out var sessions)) draft.TotalSessions = sessions;
+            if (int.TryParse(InputParsing.ToLatinDigits(TxtDuration.Text), out var duration)) draft.SessionDurationMinutes = duration;
             return draft;
         }
 
