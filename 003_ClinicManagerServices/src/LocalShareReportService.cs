@@ -422,7 +422,7 @@ public static class LocalShareReportService
 
     /// <summary>
     /// What each therapist was paid for the month: the month's part of each live payout's
-    /// allocations, or the whole payout when it carries none and was paid within the month.
+    /// allocations, or the whole payout when it carries none and settles a period within the month.
     /// </summary>
     private static Dictionary<int, decimal> PaidInMonth(ClinicDbContext db, string month)
     {
@@ -433,8 +433,8 @@ public static class LocalShareReportService
     /// <summary>
     /// What each therapist was paid for the period from <paramref name="from"/> to <paramref name="to"/>
     /// (inclusive), read as the month's report reads it: the parts of each live payout's allocations
-    /// for the months wholly inside the period, or the whole payout when it carries none and was
-    /// paid within the period.
+    /// for the months wholly inside the period, or the whole payout when it carries none and settles
+    /// a period wholly inside this one.
     /// </summary>
     public static Dictionary<int, decimal> PaidInPeriod(ClinicDbContext db, DateTime from, DateTime to)
     {
@@ -463,7 +463,7 @@ public static class LocalShareReportService
                 }
                 catch (JsonException) { }
             }
-            else if (settlement.PaidAt is { } paidAt && paidAt >= start && paidAt < endExclusive)
+            else if (settlement.PeriodStart >= start && settlement.PeriodEnd < endExclusive)
                 amount = settlement.AmountPaid;
             if (amount != 0m)
                 paid[settlement.TherapistId] = paid.GetValueOrDefault(settlement.TherapistId) + amount;

@@ -545,10 +545,12 @@ public sealed partial class OfflineFirstSaveService : IOfflineFirstService
         await RunInTransactionAsync(async () =>
         {
             await using var db = CreateContext();
-            var waiting = (await db.Set<PendingOperation>().StillOnTheirWay().Select(p => p.LocalId).ToListAsync()).ToHashSet();
+            var waiting = (await db.Set<PendingOperation>().StillOnTheirWay().Select(p => p.LocalId)
+                .Concat(db.Set<PendingOperation>().Where(p => p.Status == OperationStatus.Conflict).Select(p => p.LocalId)).ToListAsync()).ToHashSet();
             foreach (var change in page.Changes.Values.SelectMany(c => c))
             {
-                // A local change still on its way wins until the server has answered it.
+                // A local change still on its way wins until the server has answered it, and one in
+                // conflict until the user has decided it.
                 if (waiting.Contains(change.LocalId)) { deferred = true; continue; }
                 try
                 {

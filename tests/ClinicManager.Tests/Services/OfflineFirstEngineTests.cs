@@ -121,24 +121,38 @@ public sealed class OfflineFirstEngineTests : IDisposable
     [Fact]
     public async Task Version_conflict_waits_for_a_decision_and_keep_local_sends_it_again()
     {
-        await _clients.CreateAsync(NewClient());
+        var saved = await _clients.CreateAsync(NewClient());
         _server.Up = true;
         _server.ConflictAtVersion = 4;
         await _engine.RefreshConnectionAsync();
         SyncConflictEventArgs? raised = null;
         _engine.OnConflictDetected += (_, e) => raised = e;
 
-        await _engine.ProcessQueueAsync();
+        // The cycle's pull leaves the conflicted row's local phone until the user decides.
+        _server.Incoming.Add(new EntityChange
+        {
+            EntityType = "client", LocalId = saved.LocalId, Version = 4, Operation = "update",
+            Data = new() { ["phone"] = JsonSerializer.SerializeToElement("09124440005") }
+        });
+        await new SyncService(_api, _engine).SyncAsync();
 
         var conflict = Assert.Single(await _engine.GetConflictsAsync());
         Assert.Equal((1, 0, 4), (_engine.ConflictCount, _engine.PendingCount, conflict.ServerVersion));
         Assert.True(raised!.RequiresManualResolution);
+        using (var db = _factory.CreateDbContext()) Assert.Equal("09121234567", db.Clients.Single().Phone);
 
         await _engine.ResolveConflictAsync(conflict.Id, ConflictResolution.KeepLocal);
 
         Assert.Equal((0, 1), (_engine.ConflictCount, _engine.PendingCount));
-        using var db = _factory.CreateDbContext();
-        Assert.Equal(4, db.PendingOperations.Single().BaseVersion);
+        using (var db = _factory.CreateDbContext()) Assert.Equal(4, db.PendingOperations.Single().BaseVersion);
+        await _engine.ProcessQueueAsync();
+        Assert.Equal("09121234567", _server.Pushed[^1].Data["phone"]!.ToString());
+
+        // Discarding the local change takes the server's row at the next pull.
+        await _engine.ResolveConflictAsync(Assert.Single(await _engine.GetConflictsAsync()).Id, ConflictResolution.KeepServer);
+        await _engine.DeltaSyncAsync();
+        Assert.Equal(saved.LocalId, Assert.Single(_server.Asked!.RetryRecords!).LocalId);
+        using (var db = _factory.CreateDbContext()) Assert.Equal("09124440005", db.Clients.Single().Phone);
     }
 
     [Fact]

@@ -85,21 +85,23 @@ public sealed class TherapistJobTests
         await JobSeed.SignInAdminAsync(host);
         var client = await JobSeed.ClientAsync(host);
         var therapist = await JobSeed.TherapistAsync(host, 800_000m, clinicPercent: 30m);
-        var session = await JobSeed.CompletedSessionAsync(host, client, therapist, 800_000m, ClinicClock.Today);
+        // The period ends yesterday and is paid today.
+        var to = ClinicClock.Today.AddDays(-1);
+        var session = await JobSeed.CompletedSessionAsync(host, client, therapist, 800_000m, to);
         await host.Get<IPaymentService>().CreateAsync(new Payment
         {
             ClientId = client.Id, SessionId = session.Id, TherapistId = therapist.Id, Amount = 800_000m, PaymentType = "session",
-            PaymentMethod = "cash", Status = "completed", PaymentDate = ClinicClock.Now
+            PaymentMethod = "cash", Status = "completed", PaymentDate = to
         });
         var therapists = host.Get<ITherapistService>();
         var from = ClinicClock.Today.AddMonths(-1);
 
         // Create and Pay as TherapistsViewModel records them.
-        var calc = await therapists.CalculateSettlementAsync(therapist.Id, from, ClinicClock.Today);
+        var calc = await therapists.CalculateSettlementAsync(therapist.Id, from, to);
         Assert.Equal((560_000m, 0m, 560_000m), (calc.TherapistShare, calc.PaidAmount, calc.AmountDue));
         var settlement = await therapists.CreateSettlementAsync(new TherapistSettlement
         {
-            TherapistId = therapist.Id, PeriodStart = from, PeriodEnd = ClinicClock.Today, TotalRevenue = calc.TotalRevenue,
+            TherapistId = therapist.Id, PeriodStart = from, PeriodEnd = to, TotalRevenue = calc.TotalRevenue,
             ClinicShare = calc.ClinicShare, TherapistShare = calc.TherapistShare, AmountDue = calc.AmountDue,
             Status = "pending", SessionCount = calc.SessionCount
         });
@@ -108,8 +110,9 @@ public sealed class TherapistJobTests
         settlement.PaidAt = ClinicClock.Now;
         await therapists.UpdateSettlementAsync(settlement);
 
-        calc = await therapists.CalculateSettlementAsync(therapist.Id, from, ClinicClock.Today);
+        calc = await therapists.CalculateSettlementAsync(therapist.Id, from, to);
         Assert.Equal((560_000m, 560_000m, 0m), (calc.TherapistShare, calc.PaidAmount, calc.AmountDue));
+        Assert.Equal(0m, (await therapists.CalculateSettlementAsync(therapist.Id, ClinicClock.Today, ClinicClock.Today)).PaidAmount);
     }
 
     [Fact]
