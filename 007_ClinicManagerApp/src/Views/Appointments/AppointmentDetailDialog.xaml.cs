@@ -1527,6 +1527,7 @@ namespace ClinicManager.App.Views.Appointments
                 {
                     ClientId = _appointment.ClientId,
                     TherapistId = _appointment.TherapistId,
+                    ServiceId = _appointment.ServiceId,
                     AppointmentId = _appointment.Id,
                     SessionDate = _appointment.AppointmentDate,
                     DurationMinutes = _scheduledDuration,

@@ -215,8 +215,8 @@ namespace ClinicManager.App.Views.Payments
                 var appointments = await _appointmentService.GetByClientAsync(clientId);
                 var payments = await _paymentService.GetByClientAsync(clientId);
 
-                // Only completed, non-deleted payments count toward what has been paid.
-                var completedPayments = payments.Where(p => !p.IsDeleted && p.Status == "completed").ToList();
+                // Only received (settled), non-deleted payments count toward what has been paid.
+                var completedPayments = payments.Where(p => !p.IsDeleted && PaymentSettlement.IsSettled(p.Status)).ToList();
                 var sessions = _sessionService != null ? await _sessionService.GetByClientAsync(clientId) : new List<Session>();
 
                 // For completed sessions, the service's own remaining figure is fetched once per
@@ -227,7 +227,7 @@ namespace ClinicManager.App.Views.Payments
                     remainingBySession[session.Id] = await _paymentService.GetSessionRemainingAsync(session.Id);
                 }
 
-                // Appointments without a completed session fall back to cost minus the completed
+                // Appointments without a completed session fall back to cost minus the received
                 // payments linked by appointment id or session id. For example, a cost of 800,000
                 // with 300,000 paid leaves 500,000.
                 decimal RemainingFor(Appointment a)
@@ -238,7 +238,7 @@ namespace ClinicManager.App.Views.Payments
                         return rem;
                     }
                     var effectiveCost = session.EffectiveCost(a, null);
-                    var paid = completedPayments.Where(p => (p.AppointmentId == a.Id) || (session != null && p.SessionId == session.Id)).Sum(p => p.FinalAmount);
+                    var paid = completedPayments.Where(p => (p.AppointmentId == a.Id) || (session != null && p.SessionId == session.Id)).Sum(PaymentSettlement.SettledAmount);
                     return effectiveCost - paid;
                 }
 
@@ -350,7 +350,7 @@ namespace ClinicManager.App.Views.Payments
                 if (payment.PaymentMethod == "pos" && !_posManualOnly && PosPaymentRouting.UseDevice(_posService))
                 {
                     ShowError("لطفاً کارت را روی کارتخوان بکشید و رمز را وارد کنید...");
-                    var posResult = await _posService!.RequestPaymentAsync(payment.Amount, $"پرداخت جلسه #{_selectedAppointment?.Id}");
+                    var posResult = await _posService!.RequestPaymentAsync(payment.Amount, $"پرداخت جلسه #{payment.AppointmentId ?? payment.SessionId}");
 
                     if (!posResult.Success)
                     {
