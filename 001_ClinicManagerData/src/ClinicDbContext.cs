@@ -115,8 +115,10 @@ public class ClinicDbContext : DbContext
         modelBuilder.Entity<Payment>().HasOne(p => p.Refund).WithMany().HasForeignKey(p => p.RefundId);
         // A lead turned into a booking or a workshop seat keeps it under its Converted... column.
         modelBuilder.Entity<LandingLead>().HasOne(l => l.Appointment).WithMany().HasForeignKey(l => l.ConvertedAppointmentId);
-        // A service booking may go without an operator (TherapistId 0), so reads keep it.
+        // A service booking, and the session that completes it, may go without an operator
+        // (TherapistId 0), so reads keep them.
         modelBuilder.Entity<Appointment>().HasOne(a => a.Therapist).WithMany(t => t.Appointments).HasForeignKey(a => a.TherapistId).IsRequired(false);
+        modelBuilder.Entity<Session>().HasOne(s => s.Therapist).WithMany(t => t.Sessions).HasForeignKey(s => s.TherapistId).IsRequired(false);
         modelBuilder.Entity<LandingLead>().HasOne(l => l.WorkshopParticipant).WithMany().HasForeignKey(l => l.ConvertedWorkshopParticipantId);
     }
 }

@@ -74,8 +74,9 @@ public partial class AppointmentService : IAppointmentService
             // The day's bookings are loaded once and then filtered in memory for the therapist,
             // client and room checks.
             var candidates = await query.ToListAsync();
+            // A therapistId of zero (a service booking without an operator) skips the therapist checks.
             var sameTherapist = candidates.FirstOrDefault(a =>
-                a.TherapistId == therapistId && TimesOverlap(startTime, endTime, a.StartTime, a.EndTime));
+                therapistId > 0 && a.TherapistId == therapistId && TimesOverlap(startTime, endTime, a.StartTime, a.EndTime));
             if (sameTherapist != null)
             {
                 _logger?.LogWarning("Therapist time conflict: TherapistId={TherapistId}, Date={Date}, Time={StartTime}-{EndTime}",
@@ -133,7 +134,7 @@ public partial class AppointmentService : IAppointmentService
                     continue;
 
                 var existingRange = FormatTimeRange(sStart, sEnd);
-                if (s.TherapistId == therapistId)
+                if (therapistId > 0 && s.TherapistId == therapistId)
                 {
                     // Therapist callers do not get the client's name. The therapist's name is
                     // always shown in the client clash below.

@@ -69,12 +69,18 @@ public sealed class AppointmentJobTests
         serviceBooking = await appointments.CreateAsync(serviceBooking);
         Assert.Equal(0, serviceBooking.TherapistId);
         Assert.Contains(await appointments.GetByClientAsync(other.Id), a => a.Id == serviceBooking.Id);
+        // Another operatorless booking at that hour, in another room, is no therapist clash.
+        var alongside = At(client, new Therapist(), 14, room.Id);
+        alongside.ServiceId = service.Id;
+        await appointments.CreateAsync(alongside);
         // AppointmentDetailDialog completes it into a service session with no operator either.
         Assert.Equal(0, (await host.Get<ISessionService>().CreateAsync(new Session
         {
             ClientId = other.Id, TherapistId = 0, AppointmentId = serviceBooking.Id, ServiceId = service.Id,
             SessionDate = serviceBooking.AppointmentDate, Fee = 800_000, Status = "completed"
         })).TherapistId);
+        // Re-opening the booking finds that session.
+        Assert.NotNull(await host.Get<ISessionService>().GetByAppointmentIdAsync(serviceBooking.Id));
     }
 
     [Fact]
