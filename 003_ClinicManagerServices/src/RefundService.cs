@@ -95,12 +95,12 @@ public class RefundService : IRefundService
         var calculation = policy.CalculateRefund(session.SessionDate.Date + session.StartTime.GetValueOrDefault(), ClinicClock.Now, session.FinalCost);
 
         // Only money received for the session goes back: with no settled receipt no refund is
-        // written, and the refund never exceeds the receipt it is paid from.
+        // written, and the refund never exceeds what is left on the receipt it is paid from.
         var paymentId = await FindSettledPaymentIdAsync(session.ClientId, session.Id, session.SessionPackageId);
         if (paymentId is null) return null;
         decimal paid;
         using (var db = _dbFactory.CreateDbContext())
-            paid = await db.Payments.Where(p => p.Id == paymentId).Select(p => p.FinalAmount).FirstAsync();
+            paid = (await db.Payments.FirstAsync(p => p.Id == paymentId)).EffectiveAmount;
 
         var refund = new Refund
         {
