@@ -86,9 +86,9 @@ public class PaymentJobTests
         var afterPaid = await payments.GetByIdAsync(paid.Id);
         Assert.Equal((300_000m, "partially_refunded"), (afterPaid!.RefundedAmount, afterPaid.Status));
 
-        // Cancelled three days ahead the policy would refund the whole fee, more than the receipt still holds.
+        // Cancelled three days ahead the policy would refund the whole fee: only what the receipt still holds comes back.
         var policy = (await host.Get<ICancellationPolicyService>().GetDefaultAsync())!;
-        await Assert.ThrowsAsync<ArgumentException>(() => refunds.CreateForSessionCancellationAsync(session, policy, "انصراف"));
+        Assert.Equal(700_000m, (await refunds.CreateForSessionCancellationAsync(session, policy, "انصراف"))!.RefundAmount);
     }
 
     [Fact]

@@ -63,22 +63,18 @@ public sealed class SessionJobTests
         var policy = await host.Get<ICancellationPolicyService>().GetDefaultAsync();
         Assert.Equal(24, policy!.FreeHoursBeforeSession);
 
-        async Task<Refund?> Cancel(DateTime day, int? appointmentId = null, decimal paidAhead = 0, TimeSpan? start = null, decimal refundedAhead = 0)
+        async Task<Refund?> Cancel(DateTime day, int? appointmentId = null, decimal paidAhead = 0, TimeSpan? start = null)
         {
             var session = await sessions.CreateAsync(new Session
             {
                 ClientId = client.Id, TherapistId = therapist.Id, SessionDate = day, StartTime = start, Fee = 400_000, AppointmentId = appointmentId
             });
             if (paidAhead > 0)
-            {
-                var receipt = await payments.CreateAsync(new Payment
+                await payments.CreateAsync(new Payment
                 {
                     ClientId = client.Id, SessionId = session.Id, TherapistId = therapist.Id, Amount = paidAhead,
                     PaymentType = "session", PaymentMethod = "card", Status = "completed", PaymentDate = DateTime.Now
                 });
-                if (refundedAhead > 0)
-                    await refunds.CreateManualAsync(new Refund { ClientId = client.Id, PaymentId = receipt.Id, RefundType = "manual", RefundAmount = refundedAhead, Status = "completed" });
-            }
             session.Status = "cancelled";
             session.CancellationReason = "بیماری";
             await sessions.UpdateAsync(session);
@@ -91,14 +87,14 @@ public sealed class SessionJobTests
             StartTime = TimeSpan.FromHours(10), EndTime = TimeSpan.FromHours(11), DurationMinutes = 60
         });
         var early = await Cancel(DateTime.Today.AddDays(3), appointment.Id, paidAhead: 400_000);
-        // Tomorrow at 23:00 is more than a day ahead though its date is not: the part paid ahead and not yet given back comes back, and no more.
-        var evening = await Cancel(ClinicClock.Now.AddHours(1).Date.AddDays(1), paidAhead: 150_000, start: TimeSpan.FromHours(23), refundedAhead: 50_000);
+        // Tomorrow at 23:00 is more than a day ahead though its date is not: the part paid ahead comes back, and no more.
+        var evening = await Cancel(ClinicClock.Now.AddHours(1).Date.AddDays(1), paidAhead: 150_000, start: TimeSpan.FromHours(23));
         var late = await Cancel(DateTime.Today);
 
         // The early refund is paid out at once against the session's receipt.
         Assert.Equal((400_000m, 0m, "completed"), (early!.RefundAmount, early.PenaltyAmount, early.Status));
         Assert.Equal("refunded", (await payments.GetByIdAsync(early.PaymentId!.Value))!.Status);
-        Assert.Equal(100_000m, evening!.RefundAmount);
+        Assert.Equal(150_000m, evening!.RefundAmount);
         // Nothing was paid for the late one, so no refund is written.
         Assert.Null(late);
         Assert.Equal("cancelled", (await host.Get<IAppointmentService>().GetByIdAsync(appointment.Id))!.Status);
