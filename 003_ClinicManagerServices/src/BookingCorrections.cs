@@ -6,6 +6,7 @@ using ClinicManager.Core.Sync;
 using ClinicManager.Core.Time;
 using ClinicManager.Data;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace ClinicManager.Services;
 
@@ -14,13 +15,19 @@ internal static class BookingCorrections
     private static Task EnsurePeriodNotClosedAsync(ClinicDbContext db, DateTime date, int clinicId = 0) =>
         AccountingPeriodLock.EnsureOpenAsync(db, clinicId, date);
 
+    // Inside an open LocalTransactionScope the context already takes part in the scope's
+    // transaction, which the outermost caller commits or rolls back; outside one a correction
+    // begins and commits its own.
+    private static async Task<IDbContextTransaction?> BeginOwnTransactionAsync(ClinicDbContext db) =>
+        LocalTransactionScope.Current is null ? await db.Database.BeginTransactionAsync() : null;
+
     public static async Task<Payment> UpdatePayment(IDbContextFactory<ClinicDbContext> factory, IOfflineFirstService offline, IDbWriteGate gate, Payment incoming, User? actor, Guid? destinationLocalId = null)
     {
         Payment? saved = null;
         await gate.RunAsync(async () =>
         {
             using var db = factory.CreateDbContext();
-            await using var tx = await db.Database.BeginTransactionAsync();
+            await using var tx = await BeginOwnTransactionAsync(db);
             var row = await db.Payments.FirstOrDefaultAsync(p => p.Id == incoming.Id);
             if (row is null) throw new InvalidOperationException("پرداخت یافت نشد.");
             // Refuses edits while a relink of this receipt is still queued and not in conflict.
@@ -68,10 +75,13 @@ internal static class BookingCorrections
                 destination = null;
             }
             // Ownership fields never change in an edit. Moving to another session goes only
-            // through the relink path above.
+            // through the relink path above; a receipt taken on a booking before its session
+            // existed (a deposit) may only join that booking's session, as a new receipt does.
+            var joinsBookingSession = row.SessionId is null && row.AppointmentId is not null && incoming.SessionId is not null
+                && await db.Sessions.AnyAsync(s => s.Id == incoming.SessionId && s.AppointmentId == row.AppointmentId && s.ClientId == row.ClientId && !s.IsDeleted);
             if (incoming.ClientId != row.ClientId
                 || incoming.TherapistId != row.TherapistId
-                || incoming.SessionId != row.SessionId
+                || incoming.SessionId != row.SessionId && !joinsBookingSession
                 || incoming.AppointmentId != row.AppointmentId
                 || incoming.PaymentType != row.PaymentType
                 || incoming.PsychTestChargeId != row.PsychTestChargeId)
@@ -169,6 +179,7 @@ internal static class BookingCorrections
             row.ReferenceNumber = incoming.ReferenceNumber;
             row.Notes = incoming.Notes;
             row.DiscountBearer = incoming.DiscountBearer;
+            row.SessionId = incoming.SessionId;
             await DiscountReceiptContext.PrepareAsync(db, row);
             // Shares are recomputed when money or split inputs change, or when the stored split no
             // longer sums to the final amount.
@@ -199,7 +210,7 @@ internal static class BookingCorrections
                 Description = "اصلاح پرداخت ثبت‌شده"
             });
             await db.SaveChangesAsync();
-            await tx.CommitAsync();
+            if (tx is not null) await tx.CommitAsync();
             saved = row;
         });
         // The push is triggered only after the gate finishes and the transaction has committed.
@@ -324,7 +335,7 @@ internal static class BookingCorrections
         await gate.RunAsync(async () =>
         {
             using var db = factory.CreateDbContext();
-            await using var tx = await db.Database.BeginTransactionAsync();
+            await using var tx = await BeginOwnTransactionAsync(db);
             var payment = await db.Payments.FirstOrDefaultAsync(p => p.Id == id);
             if (payment is not null)
             {
@@ -334,7 +345,7 @@ internal static class BookingCorrections
             found = true;
                 await RemovePaymentAndQueueAsync(db, offline, payment, true);
                 await db.SaveChangesAsync();
-                await tx.CommitAsync();
+                if (tx is not null) await tx.CommitAsync();
             }
         });
         if (found && offline.IsOnline)
@@ -349,7 +360,7 @@ internal static class BookingCorrections
         var found = false;
         await gate.RunAsync(async () =>
         {
-            using var db = factory.CreateDbContext(); await using var tx = await db.Database.BeginTransactionAsync();
+            using var db = factory.CreateDbContext(); await using var tx = await BeginOwnTransactionAsync(db);
             // For a session delete, the parent appointment is loaded so it can be removed once its
             // last live session goes.
             var parent = appointment ? (int?)null : (await db.Sessions.FirstOrDefaultAsync(s => s.Id == id))?.AppointmentId;
@@ -399,7 +410,7 @@ internal static class BookingCorrections
             // appointment remains.
             if (appt is not null && (appointment || (await db.Sessions.Where(s => s.AppointmentId == appt.Id && !s.IsDeleted).ToListAsync()).All(s => sessionIds.Contains(s.Id))))
                 await StageAndQueueAsync(db, offline, appt, OperationType.Delete, appointment);
-            await db.SaveChangesAsync(); await tx.CommitAsync();
+            await db.SaveChangesAsync(); if (tx is not null) await tx.CommitAsync();
         });
         if (found && offline.IsOnline)
             offline.NudgePush("حذف جلسه و محاسبات وابسته");

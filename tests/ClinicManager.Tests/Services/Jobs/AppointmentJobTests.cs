@@ -1,10 +1,13 @@
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
+using ClinicManager.Core.Time;
+using ClinicManager.Services;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
 /// <summary>Job 5: booking through AppointmentService as NewAppointmentDialog calls it
-/// (CheckConflictDetailAsync, then CreateAsync), free slots from the therapist's own programme.</summary>
+/// (CheckConflictDetailAsync, then CreateAsync), free slots from the therapist's own programme, a booking
+/// completed as AppointmentDetailDialog completes it.</summary>
 public sealed class AppointmentJobTests
 {
     private static readonly DateTime Day = DateTime.Today.AddDays(7);
@@ -16,7 +19,7 @@ public sealed class AppointmentJobTests
     };
 
     [Fact]
-    public async Task Booking_is_stored_a_clash_is_refused_and_free_slots_leave_out_the_booked_hour()
+    public async Task Booking_is_stored_a_clash_is_refused_free_slots_leave_out_the_booked_hour_and_a_deposit_joins_the_session_completed_from_it()
     {
         using var host = new ServiceHost();
         var appointments = host.Get<IAppointmentService>();
@@ -39,6 +42,40 @@ public sealed class AppointmentJobTests
         var slots = await appointments.GetAvailableSlotsAsync(therapist.Id, Day);
         Assert.Contains(slots, s => s.StartTime == TimeSpan.FromHours(9) && s.IsAvailable);
         Assert.All(slots, s => Assert.Equal(!(s.StartTime < TimeSpan.FromHours(11) && s.EndTime > TimeSpan.FromHours(10)), s.IsAvailable));
+
+        // Today's booking takes a deposit in PaymentDialog; AppointmentDetailDialog completes it in one
+        // transaction: the session, the deposit given its id (CreateSessionRecord), then the rest paid.
+        await JobSeed.SignInAdminAsync(host);
+        await host.Get<ITherapistService>().SetCommissionAsync(therapist.Id, 40m, new DateTime(2020, 1, 1));
+        var held = At(client, therapist, 8);
+        held.AppointmentDate = ClinicClock.Today;
+        held = await appointments.CreateAsync(held);
+        var payments = host.Get<IPaymentService>();
+        Payment Receipt(decimal amount, string type, int? sessionId = null) => new()
+        {
+            ClientId = client.Id, TherapistId = therapist.Id, AppointmentId = held.Id, SessionId = sessionId, Amount = amount,
+            FinalAmount = amount, PaymentType = type, PaymentMethod = "cash", Status = "completed", PaymentDate = ClinicClock.Now
+        };
+        await payments.CreateAsync(Receipt(300_000m, "deposit"));
+        var session = new Session();
+        await host.Get<IOfflineFirstService>().RunInTransactionAsync(async () =>
+        {
+            held.Status = "completed";
+            await appointments.UpdateAsync(held);
+            session = await host.Get<ISessionService>().CreateAsync(new Session
+            {
+                ClientId = client.Id, TherapistId = therapist.Id, AppointmentId = held.Id, SessionDate = held.AppointmentDate, Fee = 800_000m, Status = "completed"
+            });
+            foreach (var deposit in (await payments.GetByClientAsync(client.Id)).Where(p => p.SessionId == null && p.AppointmentId == held.Id))
+            {
+                deposit.SessionId = session.Id;
+                await payments.UpdateAsync(deposit);
+            }
+            await payments.CreateAsync(Receipt(500_000m, "session", session.Id));
+        });
+        Assert.All(await payments.GetByClientAsync(client.Id), p => Assert.Equal(session.Id, p.SessionId));
+        var item = Assert.Single((await host.Get<TherapistMonthlyService>().ShareReportAsync()).Report.Items);
+        Assert.Equal((session.Id, 800_000m, 0m), (item.SessionId, item.Received, item.Outstanding));
     }
 
     [Fact]
