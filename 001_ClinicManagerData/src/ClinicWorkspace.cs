@@ -91,9 +91,9 @@ namespace ClinicManager.Data
         /// </summary>
         public static bool NeedsSwitch(int incomingClinicId, int? storedClinicIdHint = null)
         {
-            // The marker is read first. The file's content is used only when there is no readable
-            // marker, and the hint only when neither yields an owner.
-            var holder = ReadInt(ActiveMarker) ?? DetectBoundClinic(LiveDb) ?? storedClinicIdHint;
+            // The file's content is read first. The marker is used only when the content names no
+            // single owner, and the hint only when neither yields an owner.
+            var holder = DetectBoundClinic(LiveDb) ?? ReadInt(ActiveMarker) ?? storedClinicIdHint;
             // No switch is needed when the owner is unknown or the live file holds nothing to
             // lose.
             return holder is { } current && current != incomingClinicId && HasAnyData(LiveDb);
@@ -131,7 +131,7 @@ namespace ClinicManager.Data
         {
             // A missing or non-numeric request means nothing happens.
             if (ReadInt(PendingMarker) is not { } incoming) return null;
-            var holder = ReadInt(ActiveMarker) ?? DetectBoundClinic(LiveDb);
+            var holder = DetectBoundClinic(LiveDb) ?? ReadInt(ActiveMarker);
 
             // Switching to the current owner only clears the request and moves no files. An
             // unknown holder never matches, so it always parks.
