@@ -217,8 +217,10 @@ SELECT COUNT(*)
         var selectColumns = string.Join(", ", columns.Select(c => $"\"{c}\""));
         var foreignKeys = PragmaFlag(connection, "foreign_keys");
         if (foreignKeys) Execute(connection, "PRAGMA foreign_keys=OFF");
+        var legacyAlter = PragmaFlag(connection, "legacy_alter_table");
         try
         {
+            if (!legacyAlter) Execute(connection, "PRAGMA legacy_alter_table=ON");
             using var transaction = connection.BeginTransaction();
             Execute(connection, "ALTER TABLE \"LandingLeads\" RENAME TO \"LandingLeads_legacy_clientid\"", transaction);
             Execute(connection, """
@@ -272,6 +274,7 @@ CREATE INDEX IF NOT EXISTS IX_LandingLeads_FollowUpReminderAt ON "LandingLeads" 
         }
         finally
         {
+            if (!legacyAlter) Execute(connection, "PRAGMA legacy_alter_table=OFF");
             if (foreignKeys) Execute(connection, "PRAGMA foreign_keys=ON");
         }
         // Read again after commit so a rebuild that did not take effect stops startup.
@@ -281,7 +284,7 @@ CREATE INDEX IF NOT EXISTS IX_LandingLeads_FollowUpReminderAt ON "LandingLeads" 
 
     /// <summary>
     /// These defaults let ADD COLUMN work on a table that already has rows, since SQLite rejects
-    /// adding a NOT NULL column with no default. Rows filled in this way get the all-zero LocalId.
+    /// adding a NOT NULL column with no default. Rows filled in this way then get a new LocalId each.
     /// </summary>
     private static readonly (string Name, string SqlType)[] ClinicServiceColumns =
     [
@@ -307,7 +310,10 @@ CREATE INDEX IF NOT EXISTS IX_LandingLeads_FollowUpReminderAt ON "LandingLeads" 
         }
         foreach (var (name, sqlType) in ClinicServiceColumns)
             if (!ColumnExists(connection, "clinic_services", name))
+            {
                 Execute(connection, $"ALTER TABLE \"clinic_services\" ADD COLUMN \"{name}\" {sqlType}");
+                if (name == "LocalId") AssignClinicServiceLocalIds(connection);
+            }
         Execute(connection, """
 CREATE UNIQUE INDEX IF NOT EXISTS "IX_clinic_services_LocalId" ON "clinic_services" ("LocalId");
 CREATE INDEX IF NOT EXISTS "IX_clinic_services_ClinicId" ON "clinic_services" ("ClinicId");
@@ -335,6 +341,31 @@ SELECT {columns} FROM "ClinicServices" AS l
         List<string> missing = [.. ClinicServiceColumns.Where(c => !ColumnExists(connection, "clinic_services", c.Name)).Select(c => c.Name)];
         if (missing.Count > 0)
             throw new InvalidOperationException($"Critical SQLite schema repair failed: clinic_services is missing {string.Join(", ", missing)}.");
+    }
+
+    private static void AssignClinicServiceLocalIds(DbConnection connection)
+    {
+        var rowIds = new List<long>();
+        using (var select = connection.CreateCommand())
+        {
+            select.CommandText = "SELECT rowid FROM \"clinic_services\"";
+            using var reader = select.ExecuteReader();
+            while (reader.Read()) rowIds.Add(Convert.ToInt64(reader[0]));
+        }
+        foreach (var rowId in rowIds)
+        {
+            using var update = connection.CreateCommand();
+            update.CommandText = "UPDATE \"clinic_services\" SET \"LocalId\" = $localId WHERE rowid = $rowId";
+            var localId = update.CreateParameter();
+            localId.ParameterName = "$localId";
+            localId.Value = Guid.NewGuid().ToString().ToUpperInvariant();
+            update.Parameters.Add(localId);
+            var rowParameter = update.CreateParameter();
+            rowParameter.ParameterName = "$rowId";
+            rowParameter.Value = rowId;
+            update.Parameters.Add(rowParameter);
+            update.ExecuteNonQuery();
+        }
     }
 
     private static void Execute(DbConnection connection, string sql, DbTransaction? transaction = null)
