@@ -13,7 +13,6 @@ public class TokenRefreshHandler : DelegatingHandler
 {
     private readonly ICredentialStorage _credentialStorage;
     private readonly ITokenRefreshService _tokenRefreshService;
-    private bool _isRefreshing;
     private readonly SemaphoreSlim _refreshLock = new(1, 1);
 
     public TokenRefreshHandler(
@@ -51,18 +50,19 @@ public class TokenRefreshHandler : DelegatingHandler
         var response = await base.SendAsync(request, cancellationToken);
 
         // Handle 401 Unauthorized responses
-        if (response.StatusCode == HttpStatusCode.Unauthorized && !_isRefreshing)
+        if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
             // Use lock to prevent multiple concurrent refresh attempts
             if (await _refreshLock.WaitAsync(TimeSpan.FromSeconds(30), cancellationToken))
             {
                 try
                 {
-                    _isRefreshing = true;
-                    
                     if (response.StatusCode == HttpStatusCode.Unauthorized)
                     {
-                        var refreshed = await _tokenRefreshService.RefreshTokenAsync();
+                        // Another request may already have refreshed the token while this one waited
+                        var currentToken = _credentialStorage.GetAccessToken();
+                        var refreshed = (!string.IsNullOrEmpty(currentToken) && currentToken != accessToken)
+                            || await _tokenRefreshService.RefreshTokenAsync();
                         
                         if (refreshed)
                         {
@@ -83,7 +83,6 @@ public class TokenRefreshHandler : DelegatingHandler
                 }
                 finally
                 {
-                    _isRefreshing = false;
                     _refreshLock.Release();
                 }
             }
