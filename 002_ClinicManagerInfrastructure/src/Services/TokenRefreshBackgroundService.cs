@@ -12,10 +12,9 @@ namespace ClinicManager.Infrastructure.Services
         private readonly ICredentialStorage _credentialStorage;
         private readonly TimeSpan _checkInterval;
         /// <summary>
-        /// Created once per instance, so after StopAsync cancels it a later Start runs a loop that
-        /// exits at once.
+        /// Replaced by Start when a previous StopAsync has cancelled it, so a restarted loop runs.
         /// </summary>
-        private readonly CancellationTokenSource _cts;
+        private CancellationTokenSource _cts;
         private Task? _backgroundTask;
         private bool _isRunning;
         private bool _disposed;
@@ -54,6 +53,8 @@ namespace ClinicManager.Infrastructure.Services
                 return;
 
             _isRunning = true;
+            if (_cts.IsCancellationRequested)
+                _cts = new CancellationTokenSource();
             // The loop runs to its first await synchronously, then continues on the thread pool.
             _backgroundTask = RunBackgroundLoopAsync(_cts.Token);
         }
