@@ -400,6 +400,7 @@ namespace ClinicManager.Services
                     Log($"Download interrupted ({result.Error}); retry {attempt + 1}/{MaxDownloadAttempts} in " +
                         $"{delay.TotalSeconds:0}s, resuming");
                     using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct, _lifetimeCts.Token);
+                    _downloadCts = wait;
                     try
                     {
                         await Task.Delay(delay, wait.Token);
@@ -407,6 +408,10 @@ namespace ClinicManager.Services
                     catch (OperationCanceledException)
                     {
                         return result;
+                    }
+                    finally
+                    {
+                        _downloadCts = null;
                     }
                     attempt++;
                 }
