@@ -368,7 +368,9 @@ internal static class BookingCorrections
             if ((appointment ? appt : (object?)await db.Sessions.FirstOrDefaultAsync(s => s.Id == id)) is null) return;
             found = true;
             var sessionIds = appointment ? (await db.Sessions.Where(s => s.AppointmentId == id && !s.IsDeleted).ToListAsync()).Select(s => s.Id).ToList() : [id];
-            var payments = await db.Payments.Where(p => !p.IsDeleted && (p.SessionId != null && sessionIds.Contains(p.SessionId.Value) || appt != null && p.AppointmentId == appt.Id && p.SessionId == null)).ToListAsync();
+            // Appointment-level receipts go only when the appointment itself is removed.
+            var apptGoes = appt is not null && (appointment || (await db.Sessions.Where(s => s.AppointmentId == appt.Id && !s.IsDeleted).ToListAsync()).All(s => sessionIds.Contains(s.Id)));
+            var payments = await db.Payments.Where(p => !p.IsDeleted && (p.SessionId != null && sessionIds.Contains(p.SessionId.Value) || appt != null && apptGoes && p.AppointmentId == appt.Id && p.SessionId == null)).ToListAsync();
             var paymentIds = payments.Select(p => p.Id).ToList();
             var refunds = await db.Refunds.Where(r => !r.IsDeleted && (r.SessionId != null && sessionIds.Contains(r.SessionId.Value) || r.PaymentId != null && paymentIds.Contains(r.PaymentId.Value))).ToListAsync();
             if (!voidMoney && (payments.Count > 0 || refunds.Count > 0))
