@@ -228,6 +228,7 @@ namespace ClinicManager.Services
 
         public async Task<bool> AddHolidayAsync(Holiday holiday)
         {
+            RoleGuard.Require(_currentUser, RoleAccess.CanEditClinicSettings, "ویرایش تنظیمات کلینیک");
             try
             {
                 return await _writeGate.RunAsync(async () =>
@@ -255,6 +256,7 @@ namespace ClinicManager.Services
 
         public async Task<bool> RemoveHolidayAsync(int holidayId)
         {
+            RoleGuard.Require(_currentUser, RoleAccess.CanEditClinicSettings, "ویرایش تنظیمات کلینیک");
             try
             {
                 return await _writeGate.RunAsync(async () =>
