@@ -213,7 +213,8 @@ internal static class DiscountReceiptContext
                 ? s.ServiceId is null
                     ? (await PaymentService.ResolveClinicPercentAsync(
                         db, await db.Therapists.Include(t => t.Commissions)
-                            .FirstAsync(t => t.Id == s.TherapistId), s.RegisteredBy, s.SessionDate)).GetValueOrDefault()
+                            .FirstAsync(t => t.Id == s.TherapistId), s.RegisteredBy, s.SessionDate))
+                        ?? throw new System.InvalidOperationException("سهم درمانگر در دسترس نیست؛ ابتدا همگام‌سازی کنید.")
                     : 100
                 : null;
             foreach (var old in existing) {
@@ -264,7 +265,7 @@ internal static class DiscountReceiptContext
                 && (p.TherapistId is null || s.TherapistId == p.TherapistId));
             if (session is not null) FromSession(p, session);
             else await PrepareAsync(db, p);
-            if (p.DiscountBearer == "therapist" && p.TherapistId is null && session is null)
+            if (p.DiscountBearer == "therapist" && p.TherapistId is null && session is null && p.SessionId is null)
                 throw new System.InvalidOperationException(
                     "دریافت بدون درمانگر سهم درمانگری ندارد؛ تخفیف را «از سهم هر دو» یا «فقط کلینیک» ثبت کنید.");
             // A "both" payment whose shares already add up to FinalAmount keeps its stored split;
