@@ -163,7 +163,7 @@ public class ImportExportService : IImportExportService
     var usedTargets = new HashSet<string>(StringComparer.Ordinal);
 
     // نگاشت خودکار بر اساس نام‌های شناخته شده
-    var keyed = headers.ToDictionary(h => h, HeaderKey);
+    var keyed = headers.Distinct().ToDictionary(h => h, HeaderKey);
     // Pass 1: exact alias matches across all columns (so no loose match can consume a column first).
     // Pass 2: substring matches for columns still unmapped.
     foreach (var exactPass in new[] { true, false })
@@ -479,6 +479,14 @@ public class ImportExportService : IImportExportService
         ? ReadCsvRows(filePath, mapping, int.MaxValue)
         : ReadExcelRows(filePath, mapping, int.MaxValue));
 
+    // A full name is split into first and last name before any name key is built.
+    foreach (var row in rows.Where(r => string.IsNullOrWhiteSpace(r.FirstName) && string.IsNullOrWhiteSpace(r.LastName) && !string.IsNullOrWhiteSpace(r.FullName)))
+    {
+      var parts = row.FullName.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+      row.FirstName = parts[0];
+      row.LastName = parts.Length > 1 ? parts[1] : string.Empty;
+    }
+
     // Rows sharing a phone key are split by name key. Later rows with the same name as an earlier
     // one are marked as duplicates of the first row in that name group. Rows with a different name
     // only get a shared-number warning and still get their own record.
@@ -513,6 +521,7 @@ public class ImportExportService : IImportExportService
 
     // A matching phone alone is not a duplicate. Only a match on both the phone and the name key
     // marks the row; a new name on a known number only adds a warning.
+    var sharedRows = new HashSet<ClientImportRow>();
     foreach (var row in rows.Where(r => !string.IsNullOrEmpty(r.Phone)))
     {
       var normalizedPhone = CommonValidators.NormalizePhone(row.Phone);
@@ -525,6 +534,7 @@ public class ImportExportService : IImportExportService
       {
         row.IsDuplicate = true;
         row.DuplicateInfo = $"موجود در سیستم: {existingSameName.FirstName} {existingSameName.LastName}";
+        sharedRows.Add(row);
         if (row.Status != RowValidationStatus.Error)
           row.Status = RowValidationStatus.Duplicate;
       }
@@ -536,10 +546,13 @@ public class ImportExportService : IImportExportService
     }
 
     // Validation runs after the duplicate checks, so Status is decided from the full set of errors
-    // and warnings gathered on the row.
+    // and warnings gathered on the row; a row matching an existing client stays Duplicate unless it
+    // has an error.
     foreach (var row in rows)
     {
       ValidateRow(row);
+      if (sharedRows.Contains(row) && row.Status != RowValidationStatus.Error)
+        row.Status = RowValidationStatus.Duplicate;
     }
 
     return new ImportValidationResult
@@ -623,7 +636,8 @@ public class ImportExportService : IImportExportService
           else if (options.DuplicateBehavior == DuplicateBehavior.Stop)
           {
             result.DuplicateCount++;
-            continue;
+            result.Status = ImportStatus.Cancelled;
+            break;
           }
         }
       }
