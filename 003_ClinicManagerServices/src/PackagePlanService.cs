@@ -162,12 +162,17 @@ public sealed class PackagePlanService
                     .ExcludingForgiveness().OrderBy(p => p.Id).ToListAsync())
                     .Where(p => PaymentSettlement.SettledAmount(p) > 0).ToList();
                 var remaining = choice.RefundAmount;
+                var rowReceiptIds = rowReceipts.Select(p => p.Id).ToList();
+                var priorRefunds = await db.Refunds.Where(r => !r.IsDeleted && r.PaymentId != null
+                    && rowReceiptIds.Contains(r.PaymentId.Value)
+                    && (r.Status == "completed" || r.Status == "paid")).ToListAsync();
                 // The refund is spread across the session's receipts in Id order, each taking at
-                // most its settled amount; for example 300 against receipts of 200 and 200 yields
-                // refunds of 200 and 100.
+                // most its final amount less the larger of its stored refunded amount and its paid-out
+                // refunds; for example 300 against receipts of 200 and 200 yields refunds of 200 and 100.
                 foreach (var receipt in rowReceipts)
                 {
-                    var amount = Math.Min(remaining, PaymentSettlement.SettledAmount(receipt));
+                    var amount = Math.Min(remaining, receipt.FinalAmount - Math.Max(receipt.RefundedAmount,
+                        priorRefunds.Where(r => r.PaymentId == receipt.Id).Sum(r => r.RefundAmount)));
                     if (amount <= 0) continue;
                     await refunds.CreateManualAsync(new Refund { ClientId = details.Package.ClientId,
                         PaymentId = receipt.Id, SessionId = receipt.SessionId,
