@@ -152,13 +152,30 @@ public class GenericIranianPosDriver : IPosDriver
             {
                 await Transport.ConnectAsync(ct);
             }
-            // Refunds get 60 seconds against the sale's 90.
-            byte[] response = await Transport.SendAndReceiveFrameAsync(request, ETX, 1, TimeSpan.FromSeconds(60), ct);
-            return ParsePaymentResponse(response, amountRials);
         }
         catch (Exception ex)
         {
             return new PosDriverResult { Success = false, Message = ex.Message, ErrorCode = "REFUND_FAILED", AmountRials = amountRials };
+        }
+        try
+        {
+            // Refunds get 60 seconds against the sale's 90.
+            byte[] response = await Transport.SendAndReceiveFrameAsync(request, ETX, 1, TimeSpan.FromSeconds(60), ct);
+            return ParsePaymentResponse(response, amountRials);
+        }
+        catch (TimeoutException ex)
+        {
+            Logger?.LogWarning(ex, "POS refund timeout");
+            return Unconfirmed("TIMEOUT", amountRials, orig, null);
+        }
+        catch (OperationCanceledException)
+        {
+            return Unconfirmed("USER_CANCELLED", amountRials, orig, null);
+        }
+        catch (Exception ex)
+        {
+            Logger?.LogError(ex, "POS refund failed after send");
+            return Unconfirmed("TRANSPORT_ERROR", amountRials, orig, null);
         }
     }
 
