@@ -146,7 +146,7 @@ public sealed class TcpPosTransport : ClinicManager.Core.Interfaces.IPosTranspor
             {
                 // Polls Available so no read is left pending past the deadline on an idle socket;
                 // a null client also falls through to the read.
-                if (_client?.Available == 0)
+                if (_client?.Available == 0 && !_client.Client.Poll(0, SelectMode.SelectRead))
                 {
                     await Task.Delay(50, cts.Token);
                     continue;
