@@ -291,6 +291,8 @@ namespace ClinicManager.Services
 
         public async Task<bool> SetActiveAsync(int id, bool isActive)
         {
+            RoleGuard.Require(_currentUser, RoleAccess.CanEditTechnicalSettings, "تغییر وضعیت اتاق");
+
             Room? room;
             using (var db = _dbFactory.CreateDbContext())
             {
