@@ -122,7 +122,7 @@ public partial class SessionPackageService : ISessionPackageService
     {
         var now = ClinicClock.Now;
         using var db = _dbFactory.CreateDbContext();
-        return await db.SessionPackages
+        var packages = await db.SessionPackages
             .Include(p => p.Client)
             .Include(p => p.Therapist)
             .Where(p => p.ClientId == clientId && !p.IsDeleted &&
@@ -130,6 +130,8 @@ public partial class SessionPackageService : ISessionPackageService
                         (p.ExpiryDate == null || p.ExpiryDate > now))
             .OrderByDescending(p => p.CreatedAt)
             .ToListAsync();
+        await ProjectPerSessionAsync(db, packages);
+        return packages.Where(p => p.Status == "active").ToList();
     }
 
     public async Task<SessionPackage> CreateAsync(SessionPackage package)
