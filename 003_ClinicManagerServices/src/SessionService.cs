@@ -557,6 +557,7 @@ public class SessionService : ISessionService
         session.Status = "completed";
         session.UpdatedAt = ClinicClock.Now;
         await _offlineFirst.SaveAndQueueAsync(session, OperationType.Update);
+        await SyncLinkedAppointmentStatusAsync(session);
         if (_offlineFirst.IsOnline) _offlineFirst.NudgePush("تغییر وضعیت جلسه");
         return session;
     }
