@@ -88,13 +88,13 @@ public class SyncService : ISyncService
             TimeSpan.Zero,
             _connectionCheckInterval);
 
-        // The callback reschedules after every cycle, so the period given here only covers the
-        // first run; later runs follow CurrentInterval.
+        // The timer fires once; the callback reschedules it after every cycle, so later runs
+        // follow CurrentInterval.
         _syncTimer = new System.Threading.Timer(
             async _ => { await TrySyncAsync(); RescheduleSyncTimer(); },
             null,
             TimeSpan.FromSeconds(10),
-            CurrentInterval);
+            System.Threading.Timeout.InfiniteTimeSpan);
 
         // Re-enqueue stranded queue rows before the first sync cycle, so
         // already-stuck changes are retried once the connection allows.
@@ -120,9 +120,9 @@ public class SyncService : ISyncService
         var interval = CurrentInterval;
         try
         {
-            // Both due time and period are set to the new interval, so the next cycle waits a full
+            // The due time is set to the new interval with no period, so the next cycle waits a full
             // interval from the end of this one.
-            _syncTimer?.Change(interval, interval);
+            _syncTimer?.Change(interval, System.Threading.Timeout.InfiniteTimeSpan);
             _logger?.LogDebug("Sync timer re-scheduled. Failures={F}, Interval={I}s",
                 _consecutiveFailures, (int)interval.TotalSeconds);
         }
