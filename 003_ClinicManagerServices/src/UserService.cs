@@ -246,6 +246,8 @@ public class UserService : IUserService
             ClinicManager.Core.Models.RoleAccess.CanManageUsers,
             "ویرایش کاربر");
 
+        user.Username = UsernameNormalizer.Normalize(user.Username);
+
         // Die DB-schreibenden Schritte durch den Write-Gate schicken.
         var updated = await _writeGate.RunAsync(async () =>
         {
@@ -256,13 +258,17 @@ public class UserService : IUserService
                 throw new InvalidOperationException("کاربر یافت نشد");
             }
 
-            // If username is changed, check for duplicates
-            if (existing.Username != user.Username)
+            // If username is changed, check for duplicates; the same login keeps its stored form
+            if (UsernameNormalizer.Normalize(existing.Username) != user.Username)
             {
-                if (await db.Users.FirstOrDefaultAsync(u => u.Username == user.Username && u.Id != user.Id && !u.IsDeleted) != null)
+                if (await db.Users.FirstOrDefaultAsync(u => u.Username.ToLower() == user.Username && u.Id != user.Id && !u.IsDeleted) != null)
                 {
                     throw new InvalidOperationException("نام کاربری قبلاً استفاده شده است");
                 }
+            }
+            else
+            {
+                user.Username = existing.Username;
             }
 
             // The license owner's login identity is bound to the licence:
