@@ -563,6 +563,9 @@ public class WorkshopService : IWorkshopService
     {
         var sessions = new List<WorkshopSession>();
 
+        if (count > 0 && !days.Any(d => d >= DayOfWeek.Sunday && d <= DayOfWeek.Saturday))
+            throw new ArgumentException("روزهای برگزاری جلسات مشخص نشده است.");
+
         await _writeGate.RunAsync(async () =>
         {
             using var db = _dbFactory.CreateDbContext();
@@ -584,7 +587,7 @@ public class WorkshopService : IWorkshopService
             // Walks one day at a time and adds a session only on the listed weekdays. Example:
             // startDate on a Monday, days {Monday, Wednesday} and count 3 give sessions on Monday,
             // Wednesday and the next Monday. If days is empty or matches no weekday while count is
-            // above 0, the loop never ends.
+            // above 0, the call is rejected before the gate is taken.
             while (sessions.Count < count)
             {
                 if (days.Contains(currentDate.DayOfWeek))
@@ -703,6 +706,7 @@ public class WorkshopService : IWorkshopService
             }
             if (workshop == null)
                 throw new ArgumentException("کارگاه یافت نشد.");
+            participant.Workshop = workshop;
 
             // Capacity is checked against CurrentParticipantCount on the workshop loaded here,
             // which includes only non-deleted participants. A workshop at or over MaxParticipants
@@ -906,11 +910,18 @@ public class WorkshopService : IWorkshopService
             // clock's current time, not the Gregorian year.
             var pc = new System.Globalization.PersianCalendar();
             var jalaliYear = pc.GetYear(ClinicClock.Now);
-            // The sequence is one more than the count of non-deleted participants in this workshop
-            // that already hold a non-empty number. For workshop 7 with three numbered
+            // The sequence starts at one more than the count of non-deleted participants in this
+            // workshop that already hold a non-empty number, and skips any number already held by
+            // a participant of this workshop. For workshop 7 with three numbered
             // participants, the result is "WS-<Jalali year>-0007-004". Formats D4 and D3 only pad
             // with zeros; larger values print in full.
             var existingCount = await db.WorkshopParticipants.CountAsync(p => p.WorkshopId == participant.WorkshopId && !p.IsDeleted && p.CertificateNumber != null && p.CertificateNumber != "") + 1;
+            var usedNumbers = (await db.WorkshopParticipants
+                .Where(p => p.WorkshopId == participant.WorkshopId && p.CertificateNumber != null)
+                .Select(p => p.CertificateNumber)
+                .ToListAsync()).ToHashSet();
+            while (usedNumbers.Contains($"WS-{jalaliYear}-{participant.WorkshopId:D4}-{existingCount:D3}"))
+                existingCount++;
             participant.CertificateNumber = $"WS-{jalaliYear}-{participant.WorkshopId:D4}-{existingCount:D3}";
 
             participant.CertificateStatus = CertificateStatus.Issued;
