@@ -182,8 +182,8 @@ namespace ClinicManager.Core.Models
             if (result.PenaltyAmount < MinimumPenaltyAmount)
             {
                 // The refund is recomputed from the fee, so RefundPercent no longer matches the
-                // amounts. A minimum above the fee makes the refund negative.
-                result.PenaltyAmount = MinimumPenaltyAmount;
+                // amounts. A minimum above the fee is held to the fee, so the refund stays at zero.
+                result.PenaltyAmount = Math.Min(MinimumPenaltyAmount, sessionFee);
                 result.RefundAmount = sessionFee - result.PenaltyAmount;
             }
 
