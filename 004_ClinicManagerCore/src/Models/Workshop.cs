@@ -292,9 +292,9 @@ namespace ClinicManager.Core.Models
             _ => PaymentStatus.ToString()
         };
 
-        /// <summary>مانده قابل مطالبه از عضو بر پایه شهریه کارگاه؛ بدون کارگاه بارگذاری‌شده خالی است.</summary>
+        /// <summary>مانده قابل مطالبه از عضو بر پایه شهریهٔ مؤثر؛ بدون کارگاه بارگذاری‌شده خالی است.</summary>
         public decimal? RemainingAmount => Workshop is null ? null
-            : PaymentStatus == ParticipantPaymentStatus.Exempted ? 0m : Math.Max(0m, Workshop.Fee - AmountPaid);
+            : PaymentStatus == ParticipantPaymentStatus.Exempted ? 0m : Outstanding(Workshop.Fee);
 
         /// <summary>متن مانده پرداخت برای نمایش در گرید اعضا.</summary>
         public string RemainingDisplay
