@@ -11,7 +11,7 @@ public static class UsernameValidator
     /// ASCII letters, digits, '.', '_' and '-' only — nothing else, so the name
     /// stays safe as a file name or as a command-line argument.
     /// </summary>
-    private static readonly Regex LoginSafe = new(@"^[A-Za-z0-9._-]+$", RegexOptions.Compiled);
+    private static readonly Regex LoginSafe = new(@"^[A-Za-z0-9._-]+\z", RegexOptions.Compiled);
 
     /// <summary>True when <paramref name="username"/> is safe to use as a file name or command-line argument.</summary>
     public static bool IsLoginSafe(string username)
@@ -19,8 +19,8 @@ public static class UsernameValidator
         // Null, empty or whitespace-only input is rejected before the pattern runs, so an
         // all-space name never reaches the regex.
         if (string.IsNullOrWhiteSpace(username)) return false;
-        // The match runs on the trimmed value, so " bob " passes here; callers that store the name
-        // should trim it too, or the stored form differs from the checked one.
-        return LoginSafe.IsMatch(username.Trim());
+        // The match runs on the raw value, so " bob " is rejected here; the checked form is the
+        // stored form.
+        return LoginSafe.IsMatch(username);
     }
 }
