@@ -73,7 +73,7 @@ public class ValidationResult
     /// دریافت دیکشنری خطاها
     /// </summary>
     public Dictionary<string, string> GetErrorsDictionary()
-        => Errors.ToDictionary(e => e.FieldName, e => e.Message);
+        => Errors.GroupBy(e => e.FieldName).ToDictionary(g => g.Key, g => g.First().Message);
 
     /// <summary>
     /// دریافت همه خطاها به صورت متن
