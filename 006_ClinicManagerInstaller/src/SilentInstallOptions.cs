@@ -25,6 +25,11 @@ public class SilentInstallOptions
             // اگر باز هم داخلش نقل‌قول جفت‌نشده دیدیم: تکه‌ی قبل باید سوئیچ تنهای
             // همانی باشد، تکه‌ی بعد بالاجبار پارامتر/مقدار جداکرده می‌شود.
             var openQuote = arg.IndexOf('"');
+            if (openQuote < 0 && (arg.StartsWith('-') || arg.StartsWith('/')) && arg.Contains(' '))
+            {
+                repaired.AddRange(arg.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                continue;
+            }
             if (openQuote < 0)
             {
                 repaired.Add(arg);
