@@ -122,6 +122,8 @@ public partial class TherapistPicker : ComboBox
             {
                 // دکمه «وقت آزاد» داخل کارت: کلیک سطر را هم برای همان Row اجرا نکند.
                 if (FindButton(e.OriginalSource as DependencyObject) is not null) return;
+                // فقط کلیک روی خود سطر انتخاب می‌کند، نه روی نوار پیمایش.
+                if (e.OriginalSource is not DependencyObject source || ItemsControl.ContainerFromElement(_results, source) is null) return;
                 if (_results.SelectedItem is Row row) Select(row);
             };
         }
