@@ -35,7 +35,6 @@ public static class PersianTypography
         // pass; any NUL already present in the text is removed along with them.
         return text
             .Replace('ٔ', '\0') // ٔ  — breaks shaping/linking between letters
-            .Replace('ء', '\0') // ء  — detached hamza
             .Replace('ِ', '\0') // ِ  — detached kasra
             .Replace("\0", string.Empty);
     }
