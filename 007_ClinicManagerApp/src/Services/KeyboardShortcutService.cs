@@ -101,7 +101,11 @@ public class KeyboardShortcutService
     /// </summary>
     public void Unregister(KeyGesture gesture)
     {
-        _shortcuts.Remove(gesture);
+        var matches = _shortcuts.Keys
+            .Where(g => g.Key == gesture.Key && g.Modifiers == gesture.Modifiers)
+            .ToList();
+        foreach (var existing in matches)
+            _shortcuts.Remove(existing);
     }
 
     /// <summary>
