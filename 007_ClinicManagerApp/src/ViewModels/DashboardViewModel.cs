@@ -160,14 +160,15 @@ public partial class DashboardViewModel : ViewModelBase
             });
         }
 
-        // PendingPaymentsCount is set by LoadRevenueAsync, which runs alongside this method in
-        // LoadDataAsync, so this check reads whatever value that method has stored by this point.
-        if (PendingPaymentsCount > 0)
+        // LoadRevenueAsync runs alongside this method in LoadDataAsync, so the pending count is
+        // fetched here rather than read from PendingPaymentsCount.
+        var pendingPayments = await _paymentService.GetPendingPaymentsAsync();
+        if (pendingPayments.Count > 0)
         {
             AdminTasks.Add(new AdminTask
             {
                 Title = "پرداخت‌های معوقه",
-                Description = $"{ToPersianNumber(PendingPaymentsCount)} پرداخت در انتظار تأیید",
+                Description = $"{ToPersianNumber(pendingPayments.Count)} پرداخت در انتظار تأیید",
                 Icon = "💰",
                 NavigateTo = "Debtors",
                 Priority = AdminTaskPriority.Medium
