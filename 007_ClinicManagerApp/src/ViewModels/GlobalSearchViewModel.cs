@@ -22,6 +22,7 @@ namespace ClinicManager.App.ViewModels
         private readonly ISessionService _sessionService;
         private readonly IAuthService _authService;
         private readonly DispatcherTimer _debounceTimer;
+        private int _searchVersion;
         
         private const int DebounceDelayMs = 300;
         private const int MaxResults = 20;
@@ -76,6 +77,7 @@ namespace ClinicManager.App.ViewModels
         /// </summary>
         partial void OnSearchQueryChanged(string value)
         {
+            _searchVersion++;
             _debounceTimer.Stop();
 
             if (string.IsNullOrWhiteSpace(value))
@@ -94,6 +96,8 @@ namespace ClinicManager.App.ViewModels
             // rather than trusting the state at scheduling time.
             if (string.IsNullOrWhiteSpace(SearchQuery)) return;
 
+            var version = ++_searchVersion;
+
             try
             {
                 IsSearching = true;
@@ -107,6 +111,8 @@ namespace ClinicManager.App.ViewModels
                 var sessionsTask = SearchSessionsAsync(query);
 
                 await Task.WhenAll(clientsTask, appointmentsTask, sessionsTask);
+
+                if (version != _searchVersion) return;
 
                 var clients = await clientsTask;
                 var appointments = await appointmentsTask;
