@@ -222,8 +222,9 @@ public partial class SessionViewModel : ViewModelBase
                 SelectedSession.NextSessionGoals = NextSessionGoals;
                 SelectedSession.DurationMinutes = Duration;
                 SelectedSession.SessionType = SessionType;
-                // SessionDate is not copied back here, so a date changed in the edit form is not
-                // saved for an existing session.
+                // SessionDate is copied back here, so a date changed in the edit form is saved for
+                // an existing session.
+                SelectedSession.SessionDate = SessionDate;
                 SelectedSession.Fee = Fee;
                 
                 await _sessionService.UpdateAsync(SelectedSession);
