@@ -586,8 +586,7 @@ public partial class TherapistsViewModel : ViewModelBase
         await ExecuteAsync(async () =>
         {
             // The settlement copies the last calculation but takes the period from the current
-            // date pickers. Changing the dates after calculating therefore records figures for a
-            // different period than the one stored.
+            // date pickers. Changing the dates clears the calculation, so both always match.
             var settlement = new TherapistSettlement
             {
                 TherapistId = SelectedTherapist.Id,
@@ -729,5 +728,15 @@ public partial class TherapistsViewModel : ViewModelBase
     partial void OnSettlementCalculationChanged(TherapistSettlementCalculation? value)
     {
         OnPropertyChanged(nameof(HasSettlementCalculation));
+    }
+
+    partial void OnSettlementFromDateChanged(DateTime value)
+    {
+        SettlementCalculation = null;
+    }
+
+    partial void OnSettlementToDateChanged(DateTime value)
+    {
+        SettlementCalculation = null;
     }
 }
