@@ -183,7 +183,7 @@ public partial class UpdateDialogViewModel : ObservableObject
     /// </summary>
     public bool CanCancel => !IsMandatory && State == UpdateDialogState.Ready;
 
-    public bool CanExecuteAction => State == UpdateDialogState.Ready || State == UpdateDialogState.ReadyToInstall;
+    public bool CanExecuteAction => State == UpdateDialogState.Ready || State == UpdateDialogState.ReadyToInstall || State == UpdateDialogState.Failed;
 
     /// <summary>
     /// The website link appears only after an install was attempted, so a plain download failure
