@@ -47,6 +47,7 @@ namespace ClinicManager.App.Views.Appointments
         private bool _correctionBusy;
         private bool _isTherapistFormExpanded;
         private bool _loadingEditTherapyServices;
+        private bool _reorderingEditTherapists;
         private TherapyServiceDefinition? _selectedEditTherapyService;
         private string _initialStatus = "";
 
@@ -1753,8 +1754,8 @@ namespace ClinicManager.App.Views.Appointments
             if (RoleAccess.IsManagerRole(_authService.GetCurrentUser()?.Role ?? ""))
             {
                 EditInvoicePanel.Visibility = Visibility.Visible;
-                // The gross can be edited only without a package or for a per-session package. A
-                // prepaid package keeps its price.
+                // The gross can be edited only without a package or for a prepaid package. A
+                // per-session package keeps its price.
                 EditInvoiceGross.IsEnabled = appt.SessionPackageId == null || appt.SessionPackage?.IsPerSession == false;
                 EditFrozenTariffHint.Visibility = EditInvoiceGross.IsEnabled ? Visibility.Collapsed : Visibility.Visible;
                 _editInvoiceInitialGross = appt.CustomFee ?? _sessionFee;
@@ -1857,11 +1858,16 @@ namespace ClinicManager.App.Views.Appointments
             var selected = EditTherapistCombo.SelectedValue as int?;
             if (reorder)
             {
-                EditTherapistCombo.ItemsSource = _editTherapists
-                    .OrderBy(t => _editPresence.For(t.Id, day).Order)
-                    .Select(t => t with { Label = (t.Model?.FullName ?? t.Label) + " · " + _editPresence.For(t.Id, day).Label })
-                    .ToList();
-                EditTherapistCombo.SelectedValue = selected;
+                _reorderingEditTherapists = true;
+                try
+                {
+                    EditTherapistCombo.ItemsSource = _editTherapists
+                        .OrderBy(t => _editPresence.For(t.Id, day).Order)
+                        .Select(t => t with { Label = (t.Model?.FullName ?? t.Label) + " · " + _editPresence.For(t.Id, day).Label })
+                        .ToList();
+                    EditTherapistCombo.SelectedValue = selected;
+                }
+                finally { _reorderingEditTherapists = false; }
             }
 
             if (selected is not int therapist) return;
@@ -1874,6 +1880,7 @@ namespace ClinicManager.App.Views.Appointments
 
         private void EditTherapistCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
+            if (_reorderingEditTherapists) return;
             RefreshEditPresence(false);
             if (EditTherapyServiceCombo == null || _appointment == null)
                 return;
