@@ -29,6 +29,7 @@ namespace ClinicManager.App.Views.Appointments
         private List<Room> _rooms = new();
         private HashSet<int> _selectedRoomIds = new();
         private HashSet<int> _unpaidAppointmentIds = new();
+        private int _loadVersion;
 
         public DayScheduleView()
         {
@@ -94,13 +95,17 @@ namespace ClinicManager.App.Views.Appointments
 
         private async Task LoadAppointmentsAsync()
         {
+            var version = ++_loadVersion;
             SetLoading(true);
             
             try
             {
                 UpdateDateDisplay();
                 
-                _appointments = await _appointmentService.GetByDateAsync(_selectedDate);
+                var appointments = await _appointmentService.GetByDateAsync(_selectedDate);
+                if (version != _loadVersion) return;
+                _appointments = appointments;
+                HashSet<int> unpaid;
 
                 // Unpaid flags are optional decoration; if the context factory is missing or the
                 // query fails, the set is emptied and cards simply show their status colour.
@@ -110,11 +115,13 @@ namespace ClinicManager.App.Views.Appointments
                     // A short-lived context per load, disposed here, so tracked entities do not
                     // pile up across day changes.
                     using var db = dbf?.CreateDbContext();
-                    _unpaidAppointmentIds = db != null
+                    unpaid = db != null
                         ? await ClinicManager.Services.UnpaidAppointmentEvaluator.LoadUnpaidAppointmentIdsAsync(db, _appointments)
                         : new HashSet<int>();
                 }
-                catch { _unpaidAppointmentIds = new HashSet<int>(); }
+                catch { unpaid = new HashSet<int>(); }
+                if (version != _loadVersion) return;
+                _unpaidAppointmentIds = unpaid;
 
                 BuildSchedule();
                 UpdateAppointmentCount();
@@ -125,7 +132,8 @@ namespace ClinicManager.App.Views.Appointments
             }
             finally
             {
-                SetLoading(false);
+                if (version == _loadVersion)
+                    SetLoading(false);
             }
         }
 
@@ -386,7 +394,7 @@ namespace ClinicManager.App.Views.Appointments
         private void PrevDay_Click(object sender, RoutedEventArgs e)
         {
             // Changing the date and then reloading is fire-and-forget; quick clicks can start
-            // overlapping loads, and whichever finishes last sets the lists.
+            // overlapping loads, and only the most recently started one sets the lists.
             _selectedDate = _selectedDate.AddDays(-1);
             _ = LoadAppointmentsAsync();
         }
