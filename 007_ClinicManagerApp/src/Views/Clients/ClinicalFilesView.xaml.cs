@@ -72,9 +72,15 @@ public partial class ClinicalFilesView : Page
             }
             else
             {
-                // The administrator list holds at most the first InitialPageSize clients (page 0),
-                // so the count and the search cover only those rows.
-                clients = await _clientService.GetAllAsync(0, InitialPageSize);
+                // The administrator list is fetched page by page, InitialPageSize clients at a time,
+                // until a short page shows the end, so the count and the search cover every client.
+                clients = new List<Client>();
+                for (var page = 0; ; page++)
+                {
+                    var batch = await _clientService.GetAllAsync(page * InitialPageSize, InitialPageSize);
+                    clients.AddRange(batch);
+                    if (batch.Count < InitialPageSize) break;
+                }
             }
 
             // Last session date per client. Pulled once for the whole roster and
