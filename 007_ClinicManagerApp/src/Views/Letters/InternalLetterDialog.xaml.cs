@@ -92,7 +92,7 @@ public partial class InternalLetterDialog : Window
         catch (Exception ex)
         {
             ErrorText.Text = $"خطا در بارگذاری فهرست پرسنل: {ex.Message}";
-            SendButton.IsEnabled = false;
+            UpdateSendButtonState();
         }
     }
 
