@@ -13,7 +13,7 @@ public partial class LetterTemplateManagerDialog : Window
     private readonly ILetterService _letterService;
     private LetterTemplate? _selectedTemplate;
     /// <summary>
-    /// True only between "add" and the next list selection; decides whether Save creates or
+    /// True only between "add" and the next save or list selection; decides whether Save creates or
     /// updates.
     /// </summary>
     private bool _isNewTemplate;
@@ -127,12 +127,16 @@ public partial class LetterTemplateManagerDialog : Window
                 template.LetterType = Enum.Parse<LetterType>(typeItem.Tag?.ToString() ?? "Referral");
 
             if (_isNewTemplate)
+            {
                 await _letterService.CreateTemplateAsync(template);
+                _isNewTemplate = false;
+                _selectedTemplate = template;
+            }
             else
                 await _letterService.UpdateTemplateAsync(template);
 
-            // Reload after saving; _isNewTemplate stays true, so saving again creates a second
-            // copy.
+            // Reload after saving; a created template becomes the edit target, so saving again
+            // updates it.
             await LoadTemplatesAsync();
             ToastService.Success("قالب ذخیره شد.");
         }
