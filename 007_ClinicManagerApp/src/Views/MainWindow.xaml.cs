@@ -2160,6 +2160,8 @@ namespace ClinicManager.App.Views
                 return;
 
             _apiClient.OnSessionExpired -= HandleSessionExpired;
+            _syncService.OnSyncCompleted -= OnSyncCompletedRefreshOpenPage;
+            _syncService.OnSyncCompleted -= OnSyncCompletedFlushFeedback;
             if (DataContext is ViewModels.MainViewModel mainVm)
             {
                 mainVm.OnSessionInvalidated -= HandleSessionInvalidated;
