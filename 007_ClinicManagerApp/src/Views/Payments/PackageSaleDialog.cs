@@ -39,6 +39,7 @@ public sealed class PackageSaleDialog : Window
     /// non-null, conflict-free quote.
     /// </summary>
     private PackageSaleQuote? quote;
+    private int quoteGeneration;
     /// <summary>
     /// Set only while SaveAsync runs. QuoteAsync and SaveAsync both return early while it is true.
     /// </summary>
@@ -257,7 +258,7 @@ public sealed class PackageSaleDialog : Window
     /// <summary>
     /// Unchecking the payment box forces staff to confirm payment again for the new total.
     /// </summary>
-    private void InvalidateQuote() { quote = null; operationId = Guid.NewGuid(); SaveButton.IsEnabled = false; PaidInput.IsChecked = false; }
+    private void InvalidateQuote() { quoteGeneration++; quote = null; operationId = Guid.NewGuid(); SaveButton.IsEnabled = false; PaidInput.IsChecked = false; }
     private void RefreshSave() { SaveButton.IsEnabled = quote is { HasConflicts: false } && PaidInput.IsChecked == true; }
     private PackageSaleRow[] BuildRows() => [.. Rows.Select(r => r.ToRequest())];
     public async Task QuoteAsync()
@@ -271,7 +272,10 @@ public sealed class PackageSaleDialog : Window
             RowsGrid.CommitEdit(DataGridEditingUnit.Row, true);
             var plan = PlanInput.SelectedItem as SessionPackagePlan ?? throw new InvalidOperationException("مراجع و قالب پکیج را انتخاب کنید");
             var client = ClientInput.SelectedItem as Client ?? throw new InvalidOperationException("مراجع و قالب پکیج را انتخاب کنید");
-            quote = await service.QuoteAsync(plan.Id, plan.Version, client.Id, BuildRows());
+            var generation = quoteGeneration;
+            var result = await service.QuoteAsync(plan.Id, plan.Version, client.Id, BuildRows());
+            if (generation != quoteGeneration) return;
+            quote = result;
             // Assumes quote.Rows is in the same order as Rows and at least as long.
             for (var i = 0; i < Rows.Count; i++) Rows[i].ShowResult(quote.Rows[i]);
             SummaryText.Text = $"جمع {PackageUi.Money(quote.TotalGross)}   •   تخفیف {PackageUi.Money(quote.TotalDiscount)}   •   دریافت {PackageUi.Money(quote.TotalFinal)}";
