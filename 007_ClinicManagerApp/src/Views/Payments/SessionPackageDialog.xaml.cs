@@ -536,7 +536,7 @@ namespace ClinicManager.App.Views.Payments
             {
                 // When editing, the loaded package object is changed in place and passed to
                 // UpdateAsync.
-                var package = _existingPackage ?? new SessionPackage();
+                var package = _existingPackage ?? SavedPackage ?? new SessionPackage();
 
                 if (_existingPackage == null)
                 {
@@ -594,7 +594,7 @@ namespace ClinicManager.App.Views.Payments
                 
                 package.Notes = string.IsNullOrWhiteSpace(NotesTextBox.Text) ? null : NotesTextBox.Text.Trim();
 
-                if (_existingPackage != null)
+                if (_existingPackage != null || SavedPackage != null)
                 {
                     // The package must be saved first, because every appointment and session below
                     // carries its Id.
