@@ -22,6 +22,9 @@ namespace ClinicManager.App.Views.Payments
         private readonly ITherapistService? _therapistService;
         private List<Therapist> _therapists = new();
         private TherapistFinancialSummary? _currentSummary;
+        private Task? _loadTherapistsTask;
+        private DateTime _summaryFrom;
+        private DateTime _summaryTo;
 
         /// <summary>
         /// Set only after the service has accepted the settlement; callers should read it only when
@@ -58,6 +61,7 @@ namespace ClinicManager.App.Views.Payments
         {
             Loaded += async (s, e) =>
             {
+                if (_loadTherapistsTask != null) await _loadTherapistsTask;
                 TherapistSelector.SelectedValue = therapist.Id;
                 await CalculateSettlementAsync();
             };
@@ -65,7 +69,7 @@ namespace ClinicManager.App.Views.Payments
 
         private async void Dialog_Loaded(object sender, RoutedEventArgs e)
         {
-            await LoadTherapistsAsync();
+            await (_loadTherapistsTask = LoadTherapistsAsync());
         }
 
         private async Task LoadTherapistsAsync()
@@ -132,6 +136,8 @@ namespace ClinicManager.App.Views.Payments
 
                 if (_paymentService == null) return;
                 _currentSummary = await _paymentService.GetTherapistFinancialSummaryAsync(therapist.Id, from, to);
+                _summaryFrom = from;
+                _summaryTo = to;
 
                 // اگر مانده قابل تسویه با سطح دسترسی فعلی قابل محاسبه نباشد، ثبت تسویه ممکن است
                 // پرداخت تکراری بسازد؛ پس ثبت غیرفعال می‌شود و پیام خطا نمایش داده می‌شود.
@@ -282,8 +288,8 @@ namespace ClinicManager.App.Views.Payments
             return new TherapistSettlement
             {
                 TherapistId = therapist.Id,
-                PeriodStart = FromDatePicker.SelectedDate!.Value,
-                PeriodEnd = ToDatePicker.SelectedDate!.Value,
+                PeriodStart = _summaryFrom,
+                PeriodEnd = _summaryTo,
                 SessionCount = _currentSummary!.TotalSessions,
                 TotalRevenue = _currentSummary.TotalIncome,
                 ClinicShare = _currentSummary.ClinicShare,
