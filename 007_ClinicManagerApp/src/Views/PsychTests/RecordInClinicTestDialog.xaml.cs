@@ -119,7 +119,7 @@ public partial class RecordInClinicTestDialog : HandyControl.Controls.Window
             // loaded and does not fetch it again.
             if (_clientService is not null && _clients.Count == 0)
             {
-                var patients = await _clientService.GetAllAsync(0, 100);
+                var patients = await _clientService.GetAllAsync(0, int.MaxValue);
                 _clients = patients.Select(ToItem).ToList();
             }
 
