@@ -183,7 +183,7 @@ public partial class TestBillingDialog : HandyControl.Controls.Window
         var query = SearchInput.Text.Trim();
         // Filtering runs over the cached _allPrices, so typing never calls the server; an empty
         // query shows the whole list.
-        var shown = query.Length == 0 ? _allPrices : _allPrices.Where(p => p.Title.Contains(query, StringComparison.OrdinalIgnoreCase)).ToList();
+        var shown = query.Length == 0 ? _allPrices.ToList() : _allPrices.Where(p => p.Title.Contains(query, StringComparison.OrdinalIgnoreCase)).ToList();
         PriceList.ItemsSource = shown;
         EmptyText.Text = _allPrices.Count == 0 ? "آزمونی برای تعیین مبلغ پیدا نشد." : "آزمونی با این نام پیدا نشد.";
         // The empty message is suppressed while the error panel is visible, so the two never show
