@@ -261,7 +261,7 @@ namespace ClinicManager.App.Views.Sessions
                 await _sessionService.UpdateAsync(_session);
 
                 // ایجاد درخواست بازگشت وجه فقط هنگام جاری شدن لغو.
-                if (_refundCalculation != null && _refundCalculation.OriginalAmount > 0)
+                if (CreatedRefund == null && _refundCalculation != null && _refundCalculation.OriginalAmount > 0)
                 {
                     // With a policy, the refund service is given the policy itself rather than the
                     // values shown here. Its amounts come from that service.
