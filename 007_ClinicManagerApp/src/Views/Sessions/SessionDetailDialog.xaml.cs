@@ -366,7 +366,7 @@ public partial class SessionDetailDialog : Window
             // to managers.
             if (ClinicManager.Core.Models.RoleAccess.IsManagerRole(dialogRole)
                 && _session.Version > 1
-                && _session.SyncStatus == Core.Sync.SyncStatus.Synced)
+                && _session.SyncStatus != Core.Sync.SyncStatus.Synced)
             {
                 ManagementEditHint.Text = "اصلاحیه در انتظار تأیید سرور";
                 ManagementEditHint.Visibility = Visibility.Visible;
