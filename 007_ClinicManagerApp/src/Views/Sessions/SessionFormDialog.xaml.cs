@@ -122,7 +122,8 @@ namespace ClinicManager.App.Views.Sessions
             DurationInfoText.Text = PersianCalendarHelper.ToPersianDigits(_existingSession.DurationMinutes) + " دقیقه";
 
             // Cancelled and in-progress only get their own radio button in correction mode;
-            // otherwise they, and any unknown status, show as completed.
+            // otherwise no button is checked, so saving keeps their status. Any unknown status
+            // shows as completed.
             switch (_existingSession.Status)
             {
                 case "completed": StatusCompleted.IsChecked = true; break;
@@ -130,6 +131,8 @@ namespace ClinicManager.App.Views.Sessions
                 case "no_show": StatusNoShow.IsChecked = true; break;
                 case "cancelled" when _standaloneCorrection: StatusCancelled.IsChecked = true; break;
                 case "in_progress" when _standaloneCorrection: StatusInProgress.IsChecked = true; break;
+                case "cancelled":
+                case "in_progress": StatusCompleted.IsChecked = false; break;
                 default: StatusCompleted.IsChecked = true; break;
             }
 
