@@ -12,6 +12,7 @@ public partial class RoomSetupView : Window
 {
     private readonly IRoomService _roomService;
     private int _roomCounter = 0;
+    private bool _roomsLoaded;
 
     public bool SetupCompleted { get; private set; }
 
@@ -44,6 +45,7 @@ public partial class RoomSetupView : Window
         try
         {
             var rooms = await _roomService.GetAllAsync();
+            _roomsLoaded = true;
             if (rooms.Any())
             {
                 // بارگذاری اتاق‌های موجود
@@ -61,10 +63,11 @@ public partial class RoomSetupView : Window
             UpdateRoomCount();
             ValidateForm();
         }
-        catch
+        catch (Exception ex)
         {
             AddRoomEntry("اتاق ۱");
             UpdateRoomCount();
+            ShowError("خطا در بارگذاری اتاق‌ها: " + ex.Message);
         }
     }
 
@@ -369,7 +372,7 @@ public partial class RoomSetupView : Window
             // حذف اتاق‌های حذف شده
             foreach (var room in existingRooms)
             {
-                if (!currentIds.Contains(room.Id))
+                if (_roomsLoaded && !currentIds.Contains(room.Id))
                 {
                     await _roomService.DeleteAsync(room.Id);
                 }
