@@ -28,6 +28,7 @@ public partial class FeedbackDialog : Window
     /// </summary>
     private const int MaxLength = 4000;
     private bool _submitting;
+    private bool _closed;
 
     public FeedbackSubmitResult Result { get; private set; }
 
@@ -54,6 +55,7 @@ public partial class FeedbackDialog : Window
         BuildCategoryChips();
         UpdateCharCount();
         Loaded += (_, _) => MessageBox.Focus();
+        Closed += (_, _) => _closed = true;
     }
 
     private void BuildCategoryChips()
@@ -206,10 +208,11 @@ public partial class FeedbackDialog : Window
         _submitting = true;
         SubmitButton.IsEnabled = false;
         SubmitButton.Content = "در حال ارسال...";
+        FeedbackSubmitResult submitted;
         try
         {
             // The phone text is sent raw; any trimming or validation is left to the service.
-            Result = await _feedbackService.SubmitAsync(
+            submitted = await _feedbackService.SubmitAsync(
                 _selected,
                 message,
                 _locationKey,
@@ -222,7 +225,7 @@ public partial class FeedbackDialog : Window
         {
             // Exceptions become a rejected result so the caller always receives a Result after
             // submit rather than an exception.
-            Result = FeedbackSubmitResult.Rejected("ثبت بازخورد ممکن نشد: " + ex.Message);
+            submitted = FeedbackSubmitResult.Rejected("ثبت بازخورد ممکن نشد: " + ex.Message);
         }
         finally
         {
@@ -231,6 +234,12 @@ public partial class FeedbackDialog : Window
 
         // DialogResult is true only when the service accepted; a rejected result still closes the
         // dialog and is available through Result.
+        if (_closed)
+        {
+            return;
+        }
+
+        Result = submitted;
         DialogResult = Result?.Accepted == true;
         Close();
     }
