@@ -31,6 +31,8 @@ public partial class LoadingOverlay : UserControl
         DependencyProperty.Register(nameof(CanCancel), typeof(bool), typeof(LoadingOverlay),
             new PropertyMetadata(false));
 
+    private bool _completingHide;
+
     public LoadingOverlay()
     {
         InitializeComponent();
@@ -86,7 +88,7 @@ public partial class LoadingOverlay : UserControl
         // carried over.
         if ((bool)e.NewValue)
             overlay.Show(null, overlay.CanCancel);
-        else
+        else if (!overlay._completingHide)
             overlay.Hide();
     }
 
@@ -113,7 +115,9 @@ public partial class LoadingOverlay : UserControl
         {
             // State is reset only after the fade ends, so the message and progress stay visible
             // while the overlay fades out.
+            _completingHide = true;
             IsVisible = false;
+            _completingHide = false;
             Progress = 0;
             Message = string.Empty;
             ShowProgress = false;
