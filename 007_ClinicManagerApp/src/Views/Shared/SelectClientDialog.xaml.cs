@@ -15,6 +15,7 @@ namespace ClinicManager.App.Views.Shared
     {
         private readonly IClientService _clientService;
         private readonly int _excludeClientId;
+        private int _searchVersion;
 
         /// <summary>مراجع انتخاب شده (پس از DialogResult = true)</summary>
         public Client? SelectedClient { get; private set; }
@@ -35,6 +36,7 @@ namespace ClinicManager.App.Views.Shared
         private async void Search_TextChanged(object sender, TextChangedEventArgs e)
         {
             var term = SearchBox.Text.Trim();
+            var version = ++_searchVersion;
             // Old rows are cleared before the length check, so terms shorter than 2 characters
             // always show the hint with no stale results.
             Results.Children.Clear();
@@ -55,10 +57,15 @@ namespace ClinicManager.App.Views.Shared
             }
             catch
             {
+                if (version != _searchVersion)
+                    return;
                 EmptyHint.Text = "جست وجو انجام نشد. دوباره تلاش کنید.";
                 EmptyHint.Visibility = Visibility.Visible;
                 return;
             }
+
+            if (version != _searchVersion)
+                return;
 
             // An id of 0 (the default) excludes nothing, provided no client has id 0.
             var filtered = matches.Where(c => c.Id != _excludeClientId).ToList();
