@@ -556,6 +556,7 @@ public partial class WorkshopDetailDialog : Window
             // Both lists are read fresh for each session chosen, so the rows reflect what is
             // stored now, not the previous selection.
             var existingAttendance = await _workshopService.GetAttendanceBySessionAsync(sessionItem.Id);
+            BtnSaveAttendance.IsEnabled = true;
 
             if (participants.Count == 0)
             {
@@ -580,7 +581,13 @@ public partial class WorkshopDetailDialog : Window
             AttendanceList.Visibility = Visibility.Visible;
             AttendanceEmpty.Visibility = Visibility.Collapsed;
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            AttendanceList.ItemsSource = null;
+            AttendanceList.Visibility = Visibility.Collapsed;
+            BtnSaveAttendance.IsEnabled = false;
+            MessageDialog.ShowError($"خطا: {ex.Message}", "خطا");
+        }
     }
 
     private async void BtnSaveAttendance_Click(object sender, RoutedEventArgs e)
