@@ -20,6 +20,7 @@ public partial class WorkshopParticipantFormDialog : Window
     private readonly decimal _workshopFee;
     private int? _selectedClientId;
     private bool _loaded;
+    private bool _saving;
 
     public WorkshopParticipantFormDialog(IWorkshopService workshopService, int workshopId, decimal workshopFee, Guid workshopLocalId = default)
     {
@@ -239,6 +240,7 @@ public partial class WorkshopParticipantFormDialog : Window
     /// </summary>
     private async void Save_Click(object sender, RoutedEventArgs e)
     {
+        if (_saving) return;
         HideError();
 
         if (string.IsNullOrWhiteSpace(TxtFullName.Text))
@@ -255,6 +257,7 @@ public partial class WorkshopParticipantFormDialog : Window
             return;
         }
 
+        _saving = true;
         SetLoading(true);
         try
         {
@@ -303,6 +306,7 @@ public partial class WorkshopParticipantFormDialog : Window
         {
             // Runs after Close as well, which hides the overlay on a closed window.
             SetLoading(false);
+            _saving = false;
         }
     }
 
