@@ -56,6 +56,15 @@ public class MoneyRulesTests
     }
 
     [Fact]
+    public void A_minimum_penalty_above_the_session_fee_takes_the_fee_and_refunds_nothing()
+    {
+        var policy = new CancellationPolicy { SameDayPenaltyPercent = 50, MinimumPenaltyAmount = 300_000 };
+        var session = new DateTime(2026, 12, 14, 10, 0, 0);
+        var result = policy.CalculateRefund(session, session.AddHours(-2), 200_000);
+        Assert.Equal((200_000m, 0m), (result.PenaltyAmount, result.RefundAmount));
+    }
+
+    [Fact]
     public void Toman_entry_accepts_grouped_whole_amounts_and_refuses_fractions_negatives_and_rials()
     {
         static (bool, decimal) Parse(string text) => (TomanText.TryParseEntry(text, out var amount, out _), amount);
