@@ -81,6 +81,42 @@ public class ClinicDatabaseTests
     }
 
     [Fact]
+    public void StartGivesEachRowOfALegacyClinicServicesTableItsOwnLocalId()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "clinic-ws-" + Guid.NewGuid().ToString("N"));
+        ClinicWorkspace.Root = root;
+        try
+        {
+            ClinicDatabase.OpenWorkspace();
+            // A table from before LocalId that already holds two services.
+            using (var connection = new SqliteConnection("Data Source=" + ClinicDbContext.GetDatabasePath()))
+            {
+                connection.Open();
+                using var command = connection.CreateCommand();
+                command.CommandText = """
+DROP TABLE "clinic_services";
+CREATE TABLE "clinic_services" ("Id" INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT, "Name" TEXT NOT NULL);
+INSERT INTO "clinic_services" ("Name") VALUES ('مشاوره فردی'), ('مشاوره زوج');
+""";
+                command.ExecuteNonQuery();
+            }
+            SqliteConnection.ClearAllPools();
+
+            ClinicDatabase.OpenWorkspace();
+            using var db = Open();
+            var localIds = db.ClinicServices.Select(s => s.LocalId).ToList();
+            Assert.Equal(2, localIds.Distinct().Count());
+            Assert.True(db.ClinicServices.Any(s => s.LocalId == localIds[0]));
+        }
+        finally
+        {
+            ClinicWorkspace.Root = null;
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
+    [Fact]
     public void SwitchingClinicsParksTheLiveDatabaseAndRestoresItOnTheWayBack()
     {
         var root = Path.Combine(Path.GetTempPath(), "clinic-ws-" + Guid.NewGuid().ToString("N"));
@@ -110,6 +146,37 @@ public class ClinicDatabaseTests
             Assert.True(back!.RestoredExisting);
             Assert.Equal(1, ClinicWorkspace.ActiveClinicId);
             using (var db = Open()) Assert.Equal("مراجع", db.Clients.Single().FirstName);
+        }
+        finally
+        {
+            ClinicWorkspace.Root = null;
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void ALeftoverMarkerDoesNotHideTheClinicTheLiveFileBelongsTo()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "clinic-ws-" + Guid.NewGuid().ToString("N"));
+        ClinicWorkspace.Root = root;
+        try
+        {
+            ClinicDatabase.OpenWorkspace();
+            using (var db = Open())
+            {
+                db.Users.Add(new User { Username = "owner", ClinicId = 2 });
+                db.SaveChanges();
+            }
+            SqliteConnection.ClearAllPools();
+            ClinicWorkspace.MarkActive(1);
+
+            // Clinic 1 signs in on clinic 2's file: the switch is offered and clinic 2's file is parked as clinic 2.
+            Assert.True(ClinicWorkspace.NeedsSwitch(1));
+            ClinicWorkspace.RequestSwitch(1);
+            var outcome = ClinicDatabase.OpenWorkspace();
+            Assert.Equal((true, (int?)2), (outcome!.Switched, outcome.From));
+            Assert.True(File.Exists(ClinicWorkspace.ParkedDatabasePath("2")));
         }
         finally
         {
