@@ -79,6 +79,33 @@ public sealed class AppointmentJobTests
     }
 
     [Fact]
+    public async Task Deleting_one_session_of_a_booking_keeps_the_receipt_of_the_booking_that_remains()
+    {
+        using var host = new ServiceHost();
+        await JobSeed.SignInAdminAsync(host);
+        var client = await JobSeed.ClientAsync(host);
+        var therapist = await JobSeed.TherapistAsync(host, clinicPercent: 40m);
+        var booking = await host.Get<IAppointmentService>().CreateAsync(At(client, therapist, 10));
+        var payments = host.Get<IPaymentService>();
+        var receipt = await payments.CreateAsync(new Payment
+        {
+            ClientId = client.Id, TherapistId = therapist.Id, AppointmentId = booking.Id, Amount = 300_000m, FinalAmount = 300_000m,
+            PaymentType = "deposit", PaymentMethod = "cash", Status = "completed", PaymentDate = ClinicClock.Now
+        });
+        var sessions = host.Get<ISessionService>();
+        Task<Session> Held() => sessions.CreateAsync(new Session
+        {
+            ClientId = client.Id, TherapistId = therapist.Id, AppointmentId = booking.Id, SessionDate = Day, Fee = 500_000m, Status = "completed"
+        });
+        var first = await Held();
+        var second = await Held();
+
+        Assert.True(await sessions.DeleteAsync(first.Id, true));
+        Assert.NotNull(await sessions.GetByIdAsync(second.Id));
+        Assert.Contains(await payments.GetByClientAsync(client.Id), p => p.Id == receipt.Id && !p.IsDeleted);
+    }
+
+    [Fact]
     public async Task Client_and_room_clashes_are_refused_and_a_bad_booking_is_rejected()
     {
         using var host = new ServiceHost();
