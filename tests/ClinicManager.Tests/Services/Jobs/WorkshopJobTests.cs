@@ -51,6 +51,25 @@ public class WorkshopJobTests
     }
 
     [Fact]
+    public async Task A_certificate_issued_after_a_numbered_participant_is_removed_takes_a_new_number()
+    {
+        using var host = new ServiceHost();
+        await JobSeed.SignInAdminAsync(host);
+        var workshops = host.Get<IWorkshopService>();
+        var workshop = await workshops.CreateWorkshopAsync(new Workshop { Title = "ذهن‌آگاهی", StartDate = ClinicClock.Today, Fee = 1_000_000m });
+        Task<WorkshopParticipant> Register(string name, string phone) =>
+            workshops.RegisterParticipantAsync(new WorkshopParticipant { WorkshopId = workshop.Id, FullName = name, Phone = phone });
+        var first = await Register("نرگس موسوی", "09121112233");
+        var second = await Register("رضا نوری", "09124445566");
+        var third = await Register("مینا کریمی", "09127778899");
+        await workshops.IssueCertificateAsync(first.Id);
+        var held = (await workshops.IssueCertificateAsync(second.Id)).CertificateNumber;
+        Assert.True(await workshops.RemoveParticipantAsync(first.Id));
+
+        Assert.NotEqual(held, (await workshops.IssueCertificateAsync(third.Id)).CertificateNumber);
+    }
+
+    [Fact]
     public async Task Installment_plan_and_receipt_from_the_clinic_server_are_projected_onto_the_participant_and_close_direct_payment()
     {
         var server = new InstallmentServer();
