@@ -34,4 +34,19 @@ public sealed class SettingsJobTests
         Assert.Equal("09122220000", Assert.Single(await users.GetAllAsync()).Username);
         Assert.Equal(room.Id, (await rooms.GetActiveAsync()).Single().Id);
     }
+
+    [Fact]
+    public async Task A_username_typed_with_persian_digits_is_stored_as_the_login_and_kept_unique()
+    {
+        using var host = new ServiceHost();
+        var users = host.Get<IUserService>();
+        await JobSeed.SignInAdminAsync(host);
+        var desk = await users.CreateAsync(new User { Username = "09122220000", Mobile = "09122220000", Email = "", FirstName = "نام", LastName = "پذیرش", Role = "Secretary", ClinicId = 1 }, "Desk#2026a");
+
+        desk.Username = "۰۹۱۲۲۲۲۰۰۰۱";
+        await users.UpdateAsync(desk);
+        Assert.Equal(desk.Id, (await users.GetByUsernameAsync("09122220001"))!.Id);
+        desk.Username = "۰۹۱۲۱۱۱۰۰۰۰";
+        await Assert.ThrowsAsync<InvalidOperationException>(() => users.UpdateAsync(desk));
+    }
 }
