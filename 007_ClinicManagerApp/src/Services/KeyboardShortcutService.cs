@@ -93,6 +93,7 @@ public class KeyboardShortcutService
     {
         // Registering a gesture that is already present replaces its action, and the last
         // registration wins.
+        Unregister(gesture);
         _shortcuts[gesture] = action;
     }
 
