@@ -95,8 +95,8 @@ public partial class PaymentGatewayViewModel : ViewModelBase
 
     private async Task LoadClientsAsync()
     {
-        // Only the first 100 clients are fetched, so the picker never lists more than that.
-        var clients = await _clientService.GetAllAsync(0, 100);
+        // Every client is fetched, so the picker lists them all.
+        var clients = await _clientService.GetAllAsync(0, int.MaxValue);
         Clients = new ObservableCollection<ClientItem>(
             clients.Select(c => new ClientItem(c.Id, c.FullName, c.Phone ?? "")));
     }

@@ -69,9 +69,8 @@ namespace ClinicManager.App.Views.Payments
             {
                 if (_clientService != null)
                 {
-                    // Only the first 100 clients are loaded, and the search box filters only that
-                    // list.
-                    _allClients = await _clientService.GetAllAsync(limit: 100);
+                    // Every client is loaded, and the search box filters that list.
+                    _allClients = await _clientService.GetAllAsync(limit: int.MaxValue);
                 }
 
                 await LoadHistoryAsync();

@@ -213,8 +213,8 @@ namespace ClinicManager.App.Views.PsychTests
         {
             try
             {
-                // Only the first 100 clients are read, and searching filters only within those.
-                List<Client> clients = await _clients.GetAllAsync(0, 100);
+                // Every client is read, and searching filters within those.
+                List<Client> clients = await _clients.GetAllAsync(0, int.MaxValue);
                 _allClients = clients.ToList();
             }
             catch (Exception)
@@ -386,7 +386,7 @@ namespace ClinicManager.App.Views.PsychTests
             if (_allClients.Count > 0) return _allClients;
             try
             {
-                List<Client> clients = await _clients.GetAllAsync(0, 100);
+                List<Client> clients = await _clients.GetAllAsync(0, int.MaxValue);
                 _allClients = clients.ToList();
             }
             catch (Exception)
