@@ -358,10 +358,12 @@ public class SessionService : ISessionService
         var appointmentId = await db.Sessions.Where(s => s.Id == sessionId)
             .Select(s => s.AppointmentId)
             .FirstOrDefaultAsync();
-        // Appointment-linked payments count only when they aren't tied to a session.
+        // Appointment-linked payments count only when they aren't tied to a session and no other
+        // live session keeps the appointment, as the delete voids them only then.
         var payments = await db.Payments
             .Where(p => !p.IsDeleted && (p.SessionId == sessionId
-                                          || (appointmentId != null && p.AppointmentId == appointmentId && p.SessionId == null)))
+                                          || (appointmentId != null && p.AppointmentId == appointmentId && p.SessionId == null
+                                              && !db.Sessions.Any(s => s.AppointmentId == appointmentId && s.Id != sessionId && !s.IsDeleted))))
             .ToListAsync();
         // Refunds carry their own SessionId/PaymentId, so find them by those links too.
         var paymentIds = payments.Select(p => p.Id).ToList();

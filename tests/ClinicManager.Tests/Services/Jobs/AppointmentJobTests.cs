@@ -100,6 +100,7 @@ public sealed class AppointmentJobTests
         var first = await Held();
         var second = await Held();
 
+        Assert.False((await sessions.GetLinkedMoneyAsync(first.Id)).Any);
         Assert.True(await sessions.DeleteAsync(first.Id, true));
         Assert.NotNull(await sessions.GetByIdAsync(second.Id));
         Assert.Contains(await payments.GetByClientAsync(client.Id), p => p.Id == receipt.Id && !p.IsDeleted);
