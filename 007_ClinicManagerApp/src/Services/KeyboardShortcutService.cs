@@ -93,6 +93,7 @@ public class KeyboardShortcutService
     {
         // Registering a gesture that is already present replaces its action, and the last
         // registration wins.
+        Unregister(gesture);
         _shortcuts[gesture] = action;
     }
 
@@ -101,7 +102,11 @@ public class KeyboardShortcutService
     /// </summary>
     public void Unregister(KeyGesture gesture)
     {
-        _shortcuts.Remove(gesture);
+        var matches = _shortcuts.Keys
+            .Where(g => g.Key == gesture.Key && g.Modifiers == gesture.Modifiers)
+            .ToList();
+        foreach (var existing in matches)
+            _shortcuts.Remove(existing);
     }
 
     /// <summary>
