@@ -244,7 +244,7 @@ public partial class AppointmentService : IAppointmentService
             && IsFreeStatus(existing.Status) && !IsFreeStatus(appointment.Status);
         // When date, times, therapist, room and client are all unchanged, both overlap checks are
         // skipped, because the booking already holds its own slot.
-        var unchangedSchedulerShell = existing is not null
+        var slotUnchanged = existing is not null
             && !reactivatingFreeSlot
             && existing.AppointmentDate == appointment.AppointmentDate
             && existing.StartTime == appointment.StartTime
@@ -253,7 +253,7 @@ public partial class AppointmentService : IAppointmentService
             && existing.RoomId == appointment.RoomId
             && existing.ClientId == appointment.ClientId;
 
-        if (!unchangedSchedulerShell)
+        if (!slotUnchanged)
         {
             // The local database check runs first. The server check runs only after it passes.
             var conflictResult = await CheckConflictDetailsAsync(

@@ -16,13 +16,13 @@ namespace ClinicManager.Services;
 // appointment and payment rows.
 public sealed class PackagePlanService
 {
-    private readonly Microsoft.EntityFrameworkCore.IDbContextFactory<ClinicDbContext> _db;
-    private readonly IOfflineFirstService _sync;
+    private readonly Microsoft.EntityFrameworkCore.IDbContextFactory<ClinicDbContext> _dbFactory;
+    private readonly IOfflineFirstService _offlineFirst;
     private readonly IAuthService _auth;
     public PackagePlanService(Microsoft.EntityFrameworkCore.IDbContextFactory<ClinicDbContext> factory,
         IOfflineFirstService offline, IAuthService auth)
     {
-        _db = factory; _sync = offline; _auth = auth;
+        _dbFactory = factory; _offlineFirst = offline; _auth = auth;
     }
     private User Guard(bool management = false)
     {
@@ -35,9 +35,9 @@ public sealed class PackagePlanService
     public Task<List<SessionPackagePlan>> PlansAsync(bool activeOnly = false)
     {
         Guard();
-        return _sync.RunDbGuardedAsync(async () =>
+        return _offlineFirst.RunDbGuardedAsync(async () =>
         {
-            await using var db = _db.CreateDbContext();
+            await using var db = _dbFactory.CreateDbContext();
             return await db.SessionPackagePlans.Where(p => !p.IsDeleted && (!activeOnly || p.IsActive))
                 .OrderBy(p => p.SortOrder).ThenBy(p => p.Id).ToListAsync();
         });
@@ -45,9 +45,9 @@ public sealed class PackagePlanService
     public Task<(List<Client> Clients, List<Therapist> Therapists, List<Room> Rooms)> OptionsAsync()
     {
         Guard();
-        return _sync.RunDbGuardedAsync(async () =>
+        return _offlineFirst.RunDbGuardedAsync(async () =>
         {
-            await using var db = _db.CreateDbContext();
+            await using var db = _dbFactory.CreateDbContext();
             return (await db.Clients.Where(c => !c.IsDeleted).OrderBy(c => c.LastName).ToListAsync(),
                 await db.Therapists.Include(t => t.Commissions).Where(t => !t.IsDeleted && t.IsActive).ToListAsync(),
                 await db.Rooms.Where(r => !r.IsDeleted && r.IsActive).ToListAsync());
@@ -56,9 +56,9 @@ public sealed class PackagePlanService
     public Task<List<SessionPackage>> SoldAsync(int? clientId = null)
     {
         Guard();
-        return _sync.RunDbGuardedAsync(async () =>
+        return _offlineFirst.RunDbGuardedAsync(async () =>
         {
-            await using var db = _db.CreateDbContext();
+            await using var db = _dbFactory.CreateDbContext();
             var packages = await db.SessionPackages.Include(p => p.Client).Include(p => p.Therapist)
                 .Where(p => !p.IsDeleted && (clientId == null || p.ClientId == clientId))
                 .OrderByDescending(p => p.CreatedAt).ToListAsync();
@@ -69,9 +69,9 @@ public sealed class PackagePlanService
     public Task<PackageSaleDetails> DetailsAsync(int id)
     {
         Guard();
-        return _sync.RunDbGuardedAsync(async () =>
+        return _offlineFirst.RunDbGuardedAsync(async () =>
         {
-            await using var db = _db.CreateDbContext();
+            await using var db = _dbFactory.CreateDbContext();
             var package = await db.SessionPackages.Include(p => p.Client).Include(p => p.Therapist)
                 .SingleOrDefaultAsync(p => p.Id == id && !p.IsDeleted) ?? throw new InvalidOperationException("پکیج یافت نشد");
             // PRO-4086: ordered by the snapshotted package_seq only.
@@ -118,7 +118,7 @@ public sealed class PackagePlanService
         var actor = Guard();
         if (refundMethod is not ("cash" or "card" or "pos" or "transfer"))
             throw new InvalidOperationException("روش عودت نامعتبر است");
-        await _sync.RunInTransactionAsync(async () =>
+        await _offlineFirst.RunInTransactionAsync(async () =>
         {
             var details = await DetailsAsync(id);
             if (!details.Package.IsPerSession)
@@ -152,7 +152,7 @@ public sealed class PackagePlanService
                 var choice = choices.Single(c => c.AppointmentId == row.Appointment.Id);
                 await appointments.CancelAsync(row.Appointment.Id, "لغو پکیج");
                 if (choice.RefundAmount == 0) continue;
-                await using var db = _db.CreateDbContext();
+                await using var db = _dbFactory.CreateDbContext();
                 var rowSessionIds = await db.Sessions.Where(s => s.AppointmentId == row.Appointment.Id
                     && s.ClientId == details.Package.ClientId)
                     .Select(s => s.Id).ToListAsync();
@@ -194,9 +194,9 @@ public sealed class PackagePlanService
     {
         var actor = Guard();
         if (total < 0 || total != decimal.Truncate(total)) throw new InvalidOperationException("مبلغ عودت نامعتبر است");
-        await _sync.RunInTransactionAsync(async () =>
+        await _offlineFirst.RunInTransactionAsync(async () =>
         {
-            await using var db = _db.CreateDbContext();
+            await using var db = _dbFactory.CreateDbContext();
             var appointment = await db.Appointments.SingleAsync(a => a.Id == appointmentId && !a.IsDeleted);
             if (!await db.SessionPackages.AnyAsync(p => p.Id == appointment.SessionPackageId
                 && p.ClientId == appointment.ClientId && p.SaleKind == "per_session"))
@@ -255,39 +255,39 @@ public sealed class PackagePlanService
     {
         Guard();
         if (notes?.Length > 2000) throw new InvalidOperationException("یادداشت باید حداکثر ۲۰۰۰ نویسه باشد");
-        await _sync.RunInTransactionAsync(async () =>
+        await _offlineFirst.RunInTransactionAsync(async () =>
         {
-            await using var db = _db.CreateDbContext();
+            await using var db = _dbFactory.CreateDbContext();
             var package = await db.SessionPackages.SingleOrDefaultAsync(p => p.Id == id && !p.IsDeleted)
                 ?? throw new InvalidOperationException("پکیج یافت نشد");
             if (package.Version != expectedVersion)
                 throw new InvalidOperationException("اطلاعات عوض شده؛ صفحه را تازه کنید");
             package.Notes = notes;
-            await _sync.SaveAndQueueAsync(package, OperationType.Update);
+            await _offlineFirst.SaveAndQueueAsync(package, OperationType.Update);
         });
     }
     public async Task DeleteSaleAsync(int id, int expectedVersion)
     {
         Guard(true);
-        await _sync.RunInTransactionAsync(async () =>
+        await _offlineFirst.RunInTransactionAsync(async () =>
         {
-            await using var db = _db.CreateDbContext();
+            await using var db = _dbFactory.CreateDbContext();
             var package = await db.SessionPackages.SingleOrDefaultAsync(p => p.Id == id && !p.IsDeleted)
                 ?? throw new InvalidOperationException("پکیج یافت نشد");
             if (package.Version != expectedVersion)
                 throw new InvalidOperationException("اطلاعات عوض شده؛ صفحه را تازه کنید");
             // Version is checked here first, and the delete itself is handed to
             // SessionPackageService inside the same transaction.
-            await new SessionPackageService(_db, _sync).DeleteAsync(id);
+            await new SessionPackageService(_dbFactory, _offlineFirst).DeleteAsync(id);
         });
     }
     public async Task<SessionPackagePlan> SavePlanAsync(SessionPackagePlan plan)
     {
         Guard(true);
-        await _sync.RunInTransactionAsync(async () =>
+        await _offlineFirst.RunInTransactionAsync(async () =>
         {
             plan.Validate();
-            await using var db = _db.CreateDbContext();
+            await using var db = _dbFactory.CreateDbContext();
             // There is a single clinic row; SingleAsync throws if that does not hold.
             var clinicId = await db.Clinics.Select(c => c.Id).SingleAsync();
             // Plan names are unique per clinic among non-deleted plans, the plan itself excluded.
@@ -309,7 +309,7 @@ public sealed class PackagePlanService
             }
             else plan.SeedKey = null;
             plan.ClinicId = clinicId;
-            await _sync.SaveAndQueueAsync(plan,
+            await _offlineFirst.SaveAndQueueAsync(plan,
                 plan.Id == 0 ? OperationType.Create : OperationType.Update);
         });
         return plan;
@@ -317,15 +317,15 @@ public sealed class PackagePlanService
     public async Task DeletePlanAsync(int id, int expectedVersion)
     {
         Guard(true);
-        await _sync.RunInTransactionAsync(async () =>
+        await _offlineFirst.RunInTransactionAsync(async () =>
         {
-            await using var db = _db.CreateDbContext();
+            await using var db = _dbFactory.CreateDbContext();
             var plan = await db.SessionPackagePlans.SingleOrDefaultAsync(p => p.Id == id && !p.IsDeleted)
                 ?? throw new InvalidOperationException("قالب پکیج یافت نشد");
             if (plan.Version != expectedVersion)
                 throw new InvalidOperationException("اطلاعات عوض شده؛ صفحه را تازه کنید");
             plan.IsDeleted = true;
-            await _sync.SaveAndQueueAsync(plan, OperationType.Delete);
+            await _offlineFirst.SaveAndQueueAsync(plan, OperationType.Delete);
         });
     }
     // PRO-3973: server-side per-session quote. Applies the plan discount to each row's fee.
@@ -333,9 +333,9 @@ public sealed class PackagePlanService
         IReadOnlyList<PackageSaleRow> rows)
     {
         Guard();
-        return _sync.RunDbGuardedAsync(async () =>
+        return _offlineFirst.RunDbGuardedAsync(async () =>
         {
-            await using var db = _db.CreateDbContext();
+            await using var db = _dbFactory.CreateDbContext();
             return await QuoteInsideAsync(db, planId, planVersion, clientId, rows);
         });
     }
@@ -446,9 +446,9 @@ public sealed class PackagePlanService
         // reference, is treated as a different sale.
         var fingerprint = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(request))));
         SessionPackage? result = null;
-        await _sync.RunInTransactionAsync(async () =>
+        await _offlineFirst.RunInTransactionAsync(async () =>
         {
-            await using var db = _db.CreateDbContext();
+            await using var db = _dbFactory.CreateDbContext();
             // OperationId is stored as the package LocalId, making SellAsync idempotent: a
             // repeated call returns the already saved package instead of inserting a second one.
             var existing = await db.SessionPackages.SingleOrDefaultAsync(p => p.LocalId == request.OperationId);
@@ -514,7 +514,7 @@ public sealed class PackagePlanService
             }
             // Package, appointments and payments go out as one batch, so the sync queue sees the
             // whole sale or none of it.
-            await _sync.SaveAndQueueBatchAsync(writes, true);
+            await _offlineFirst.SaveAndQueueBatchAsync(writes, true);
         });
         return result!;
     }

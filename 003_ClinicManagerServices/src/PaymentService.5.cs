@@ -30,7 +30,7 @@ public partial class PaymentService : IPaymentService
         var linkedSessionIds = payments.Where(p => p.SessionId.HasValue).Select(p => p.SessionId!.Value).Distinct().ToList();
         // This maps each payment-linked session id to that session's ClientId, and it is handed to
         // the calculator as such.
-        var sessionTherapist = linkedSessionIds.Count > 0
+        var clientOfSession = linkedSessionIds.Count > 0
             ? await db.Sessions.Where(s => linkedSessionIds.Contains(s.Id) && !s.IsDeleted)
                 .ToDictionaryAsync(s => s.Id, s => s.ClientId)
             : new Dictionary<int, int>();
@@ -74,7 +74,7 @@ public partial class PaymentService : IPaymentService
                 sessionsByClient[clientId],
                 linkedAppointments,
                 paymentsByClient[clientId],
-                sessionPackages, packageIdByPayment, sessionTherapist);
+                sessionPackages, packageIdByPayment, clientOfSession);
             foreach (var d in debts)
                 d.TherapistName = therapistNames.GetValueOrDefault(sessionTherapistIds[d.SessionId]) ?? "";
             // Fully paid test charges are left out; only those with a positive Remaining are kept.

@@ -18,7 +18,7 @@ namespace ClinicManager.Api
     {
         // ============== Renmeren Template SMS ==============
 
-        private async Task<SmsResult> _PostRenmerenTemplateAsync(string endpoint, object body, string mobile)
+        private async Task<SmsResult> PostRenmerenTemplateAsync(string endpoint, object body, string mobile)
         {
             SetAuthHeader();
             try
@@ -39,16 +39,16 @@ namespace ClinicManager.Api
         }
 
         public Task<SmsResult> SendRenmerenWelcomeAsync(string mobile, string name, string? clinicName = null)
-            => _PostRenmerenTemplateAsync("send-welcome", new { mobile, name, clinic_name = clinicName }, mobile);
+            => PostRenmerenTemplateAsync("send-welcome", new { mobile, name, clinic_name = clinicName }, mobile);
 
         public Task<SmsResult> SendRenmerenBirthdayAsync(string mobile, string name)
-            => _PostRenmerenTemplateAsync("send-birthday", new { mobile, name }, mobile);
+            => PostRenmerenTemplateAsync("send-birthday", new { mobile, name }, mobile);
 
         public Task<SmsResult> SendRenmerenReminderAsync(string mobile, string name, string date, string time, string therapist)
-            => _PostRenmerenTemplateAsync("send-reminder", new { mobile, name, date, time, therapist }, mobile);
+            => PostRenmerenTemplateAsync("send-reminder", new { mobile, name, date, time, therapist }, mobile);
 
         public Task<SmsResult> SendRenmerenSurveyAsync(string mobile, string name, string surveyLink)
-            => _PostRenmerenTemplateAsync("send-survey", new { mobile, name, survey_link = surveyLink }, mobile);
+            => PostRenmerenTemplateAsync("send-survey", new { mobile, name, survey_link = surveyLink }, mobile);
 
         public async Task<SmsStatsSummary?> GetSmsStatsAsync(int days = 30)
         {
