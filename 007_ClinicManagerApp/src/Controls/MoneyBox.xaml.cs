@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using ClinicManager.Core.Helpers;
 using ClinicManager.Core.Money;
-using ToDecimal = System.Decimal;
 
 namespace ClinicManager.App.Controls;
 
@@ -15,7 +14,7 @@ namespace ClinicManager.App.Controls;
 /// extra digit is the difference between tens and hundreds of <c>تومان</c>, and nobody compares
 /// two blocks of digits by eye.
 ///
-/// The stored amount is a <see cref="ToDecimal"/>; the display shows it cut to whole units, in
+/// The stored amount is a <see cref="decimal"/>; the display shows it cut to whole units, in
 /// Latin or Persian digits. The value is always read out of the box again as digits, never out
 /// of the display.
 ///
@@ -25,8 +24,8 @@ namespace ClinicManager.App.Controls;
 public partial class MoneyBox : UserControl
 {
     public static readonly DependencyProperty AmountProperty =
-        DependencyProperty.Register(nameof(Amount), typeof(ToDecimal), typeof(MoneyBox),
-            new FrameworkPropertyMetadata(ToDecimal.Zero,
+        DependencyProperty.Register(nameof(Amount), typeof(decimal), typeof(MoneyBox),
+            new FrameworkPropertyMetadata(decimal.Zero,
                 FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
                 OnAmountChanged));
 
@@ -46,16 +45,16 @@ public partial class MoneyBox : UserControl
     }
 
     /// <summary>The figure as taken.</summary>
-    public ToDecimal Amount
+    public decimal Amount
     {
-        get => (ToDecimal)GetValue(AmountProperty);
+        get => (decimal)GetValue(AmountProperty);
         set => SetValue(AmountProperty, value);
     }
 
     /// <summary>
     /// The most this field will accept from typing. <c>0</c> leaves the field uncapped.
     /// </summary>
-    public ToDecimal Maximum { get; set; }
+    public decimal Maximum { get; set; }
 
     /// <summary>
     /// Zero is a complete answer on several panels — writing nothing off, or leaving nothing left
@@ -90,11 +89,11 @@ public partial class MoneyBox : UserControl
         }
     }
 
-    private string FormatAmount(ToDecimal amount)
+    private string FormatAmount(decimal amount)
     {
         // Truncate before formatting, because N0 rounds on its own. For 1234.9, truncating gives
         // "1,234" rather than "1,235".
-        string s = ToDecimal.Truncate(amount).ToString("N0", CultureInfo.InvariantCulture);
+        string s = decimal.Truncate(amount).ToString("N0", CultureInfo.InvariantCulture);
         return UsePersianDigits ? JalaliDate.ToPersianDigits(s) : s;
     }
 
@@ -134,7 +133,7 @@ public partial class MoneyBox : UserControl
     {
         get => (double)Amount;
         // NaN and negatives become 0. A double beyond decimal's range makes the cast throw.
-        set => Amount = double.IsNaN(value) || value < 0 ? 0m : (ToDecimal)value;
+        set => Amount = double.IsNaN(value) || value < 0 ? 0m : (decimal)value;
     }
 
     public void Clear() => Amount = 0m;
@@ -177,7 +176,7 @@ public partial class MoneyBox : UserControl
     /// Put a figure in the box without raising <see cref="AmountChanged"/> — the caller decides
     /// whether what it sets is acceptable, so it is not checked against <see cref="Maximum"/>.
     /// </summary>
-    public void SetAmountSilently(ToDecimal value)
+    public void SetAmountSilently(decimal value)
     {
         _suppress = true;
         try
@@ -306,7 +305,7 @@ public partial class MoneyBox : UserControl
 
         // On an unreadable entry, the text is rebuilt from the last accepted Amount. Amount itself
         // is left untouched and no event is raised.
-        if (!TomanText.TryParseEntry(Entry.Text, out ToDecimal value, out string reason))
+        if (!TomanText.TryParseEntry(Entry.Text, out decimal value, out string reason))
         {
             _suppress = true;
             try

@@ -11,9 +11,6 @@ using ClinicManager.Core.Models;
 using Microsoft.Extensions.DependencyInjection;
 using HandyControl.Controls;
 using MessageBox = HandyControl.Controls.MessageBox;
-using MsgBtn = System.Windows.MessageBoxButton;
-using MsgImg = System.Windows.MessageBoxImage;
-using MsgRes = System.Windows.MessageBoxResult;
 
 namespace ClinicManager.App.ViewModels
 {

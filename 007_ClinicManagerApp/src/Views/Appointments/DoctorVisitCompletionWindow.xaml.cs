@@ -1,8 +1,6 @@
 using ClinicManager.Core.Enums;
 using System.Windows;
 using System.Windows.Controls;
-using Data = ClinicManager.Data;
-using Core = ClinicManager.Core.Models;
 
 namespace ClinicManager.App.Views.Appointments
 {

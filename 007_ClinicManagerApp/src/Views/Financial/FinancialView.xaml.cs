@@ -12,7 +12,7 @@ using ClinicManager.Core.Helpers;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
 using ClinicManager.Services;
-using PCButton = System.Windows.Controls.Button;
+using WpfButton = System.Windows.Controls.Button;
 
 namespace ClinicManager.App.Views.Financial;
 
@@ -358,7 +358,7 @@ public partial class FinancialView : Page, IRefreshableView
         if (_expenses == null) return;
         // Only rows built from clinic expenses carry a Source in their Tag, and salary rows have
         // their delete button collapsed.
-        if ((sender as PCButton)?.Tag is not ClinicExpense expense) return;
+        if ((sender as WpfButton)?.Tag is not ClinicExpense expense) return;
         if (MessageDialog.ShowConfirmResult("این هزینه حذف شود؟", "حذف هزینه") != MessageBoxResult.Yes)
             return;
         await _expenses.DeleteAsync(expense);

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using MessageHelper = ClinicManager.App.Services.ToastService;
 using ClinicManager.App.Controls;
 using ClinicManager.App.Helpers;
 using ClinicManager.Core.Interfaces;
@@ -755,7 +754,7 @@ namespace ClinicManager.App.Views.Payments
             if (conflictDates.Count > 0)
             {
                 var conflictList = string.Join("\n  ", conflictDates);
-                MessageHelper.Warning(
+                ClinicManager.App.Services.ToastService.Warning(
                     $"⚠️ {conflictDates.Count} جلسه با جلسه‌های دیگر تداخل دارد:\n  {conflictList}\n\n" +
                     "همه جلسات ثبت شدند. برای رفع تداخل، از تقویم استفاده کنید.");
             }
