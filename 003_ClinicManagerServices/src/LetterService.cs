@@ -726,8 +726,7 @@ public class LetterService : ILetterService
         foreach (var (key, value) in variables)
             result = System.Text.RegularExpressions.Regex.Replace(
                 result, @"\{\{" + System.Text.RegularExpressions.Regex.Escape(key) + @"\}\}", value);
-        result = System.Text.RegularExpressions.Regex.Replace(result, @"\{\{\s*\w+\s*\}\}", TemplateBlank);
-        return result;
+        return System.Text.RegularExpressions.Regex.Replace(result, @"\{\{\s*\w+\s*\}\}", TemplateBlank);
     }
 
     // ==================== ATTACHMENTS ====================

@@ -418,7 +418,7 @@ public sealed class PackagePlanService
                 AppointmentDate = s.SessionDate.Date,
                 StartTime = s.ActualStartTime?.TimeOfDay ?? TimeSpan.Zero,
                 EndTime = s.ActualEndTime?.TimeOfDay ?? (s.ActualStartTime?.TimeOfDay ?? TimeSpan.Zero)
-                    .Add(TimeSpan.FromMinutes(s.DurationMinutes <= 0 ? 45 : s.DurationMinutes)) }));
+                    .Add(TimeSpan.FromMinutes(s.DurationMinutes <= 0 ? SessionDurations.Fallback : s.DurationMinutes)) }));
         var quoteRows = appointments.Select((a, index) => new PackageQuoteRow(index, a,
             a.CustomFee!.Value, a.DiscountAmount, a.CustomFee.Value - a.DiscountAmount,
             Conflicts(a, existing.Concat(appointments.Where(b => !ReferenceEquals(a, b)))))).ToList();

@@ -140,8 +140,7 @@ public partial class PaymentService : IPaymentService
         }
 
         // Sort by highest debt
-        result = result.OrderByDescending(d => d.TotalDebt).ToList();
-        return result;
+        return result.OrderByDescending(d => d.TotalDebt).ToList();
     }
 
     /// <summary>هزینه مؤثر مجموعه جلسات، با نوبت‌ها و بسته‌های مربوطه از پایگاه داده.</summary>

@@ -194,11 +194,11 @@ public class PerformanceService : IPerformanceService, IDisposable
         status.Health = CalculateHealth(status);
 
         // Build warnings
-        if (status.Memory.UsagePercentage >= 80)
+        if (status.Memory.UsagePercentage >= MemoryWarningThreshold)
         {
             status.Warnings.Add($"مصرف حافظه بالا: {status.Memory.UsagePercentage:F1}%");
         }
-        if (status.Disk.UsagePercentage >= 90)
+        if (status.Disk.UsagePercentage >= DiskWarningThreshold)
         {
             status.Warnings.Add($"فضای دیسک کم: {status.Disk.FreeSpaceFormatted} باقی‌مانده");
         }
@@ -559,7 +559,7 @@ public class PerformanceService : IPerformanceService, IDisposable
         return new TestResult
         {
             Name = "Memory Test",
-            Passed = memInfo.UsagePercentage < 80,
+            Passed = memInfo.UsagePercentage < MemoryWarningThreshold,
             Duration = sw.Elapsed,
             Message = $"مصرف حافظه: {memInfo.UsagePercentage:F1}%"
         };
@@ -577,7 +577,7 @@ public class PerformanceService : IPerformanceService, IDisposable
         return new TestResult
         {
             Name = "Disk Test",
-            Passed = diskInfo.UsagePercentage < 90,
+            Passed = diskInfo.UsagePercentage < DiskWarningThreshold,
             Duration = sw.Elapsed,
             Message = $"فضای آزاد: {diskInfo.FreeSpaceFormatted}"
         };
@@ -666,9 +666,9 @@ public class PerformanceService : IPerformanceService, IDisposable
         };
 
         // Analyze issues
-        if (status.Memory.UsagePercentage >= 80)
+        if (status.Memory.UsagePercentage >= MemoryWarningThreshold)
             report.Issues.Add("مصرف حافظه بالاست");
-        if (status.Disk.UsagePercentage >= 90)
+        if (status.Disk.UsagePercentage >= DiskWarningThreshold)
             report.Issues.Add("فضای دیسک کم است");
         if (!status.Network.IsOnline)
             report.Issues.Add("اتصال به اینترنت برقرار نیست");
@@ -676,9 +676,9 @@ public class PerformanceService : IPerformanceService, IDisposable
             report.Issues.Add("دیتابیس نیاز به بهینه‌سازی دارد");
 
         // Recommendations
-        if (status.Memory.UsagePercentage >= 80)
+        if (status.Memory.UsagePercentage >= MemoryWarningThreshold)
             report.Recommendations.Add("برنامه‌های غیرضروری را ببندید یا حافظه را بهینه‌سازی کنید");
-        if (status.Disk.UsagePercentage >= 90)
+        if (status.Disk.UsagePercentage >= DiskWarningThreshold)
             report.Recommendations.Add("فایل‌های غیرضروری را حذف کنید");
         if (status.Database.NeedsOptimization)
             report.Recommendations.Add("دیتابیس را بهینه‌سازی کنید");

@@ -38,7 +38,7 @@ public static class UnpaidAppointmentEvaluator
             ? t.DefaultSessionDurationMinutes
             : AppSettings.DefaultSessionDurationMinutes > 0
                 ? AppSettings.DefaultSessionDurationMinutes
-                : 45;
+                : ClinicManager.Core.Scheduling.SessionDurations.Fallback;
 
     /// <summary>
     /// الإجمالي والخصم لحجز، دون غرامات لأن الغرامة في الجلسة المرتبطة.

@@ -77,7 +77,7 @@ public static class PersianTypography
             new RoutedEventHandler((s, _) =>
             {
                 DependencyObject window = (DependencyObject)s;
-                FrameworkElement element = (FrameworkElement)(object)window;
+                FrameworkElement element = (FrameworkElement)window;
                 // Deferred at Loaded priority so the window's templates and children exist before
                 // the sweep; the IsLoaded check skips windows closed in the meantime.
                 element.Dispatcher.BeginInvoke(new System.Action(() =>

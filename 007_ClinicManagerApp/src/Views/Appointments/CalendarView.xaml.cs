@@ -67,12 +67,12 @@ namespace ClinicManager.App.Views.Appointments
         private HashSet<int> _unpaidAppointmentIds = new HashSet<int>();
 
         // Hour window shown by the grids, recomputed from the loaded appointments.
-        private int _gridStartHour = 8;
+        private int _gridStartHour = CalendarLayout.DefaultStartHour;
         /// <summary>
         /// Inclusive last hour column, so the grid has (end − start + 1) hour columns: 8 to 21
         /// gives 14 columns.
         /// </summary>
-        private int _gridEndHour = 21;
+        private int _gridEndHour = CalendarLayout.DefaultEndHour;
 
         /// <summary>Recomputes the grid hour window from the loaded appointments.</summary>
         private void RecomputeHourWindow(System.Collections.Generic.IEnumerable<Appointment> appointments)
