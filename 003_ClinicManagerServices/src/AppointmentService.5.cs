@@ -12,7 +12,7 @@ namespace ClinicManager.Services
     public partial class AppointmentService : IAppointmentService
     {
         /// <summary>
-        /// W5 defense-in-depth: when online, ask the server if this slot
+        /// Defense-in-depth: when online, ask the server if this slot
         /// conflicts with an existing appointment. Entity references are
         /// passed as GUIDs — the API no longer accepts client int Ids.
         /// Advisory + non-blocking: any timeout/network failure returns null
@@ -86,7 +86,7 @@ namespace ClinicManager.Services
             {
                 // The filter lets a caller-requested cancellation propagate, while a timeout from
                 // the 3-second cap (caller token still live) lands here and falls through to null.
-                _logger?.LogInformation(ex, "W5 server conflict pre-check skipped (offline/timeout)");
+                _logger?.LogInformation(ex, "Server conflict pre-check skipped (offline/timeout)");
             }
 
             return null;

@@ -12,7 +12,7 @@ using System.Text.Json;
 
 namespace ClinicManager.Services;
 
-// PRO-4054: product packages. Per-session packages expand into ordinary
+// Product packages. Per-session packages expand into ordinary
 // appointment and payment rows.
 public sealed class PackagePlanService
 {
@@ -74,7 +74,7 @@ public sealed class PackagePlanService
             await using var db = _dbFactory.CreateDbContext();
             var package = await db.SessionPackages.Include(p => p.Client).Include(p => p.Therapist)
                 .SingleOrDefaultAsync(p => p.Id == id && !p.IsDeleted) ?? throw new InvalidOperationException("پکیج یافت نشد");
-            // PRO-4086: ordered by the snapshotted package_seq only.
+            // Ordered by the snapshotted package_seq only.
             var rows = await db.Appointments.Include(a => a.Therapist)
                 .Where(a => a.SessionPackageId == id).OrderBy(a => a.PackageSeq).ToListAsync();
             var ids = rows.Select(a => a.Id).ToList();
@@ -188,7 +188,7 @@ public sealed class PackagePlanService
             }
         });
     }
-    // PRO-4252: a per-session cancellation materializes a completed session refund.
+    // A per-session cancellation materializes a completed session refund.
     // This edits its final amount, or creates one when none exists.
     public async Task SetRowRefundAsync(int appointmentId, decimal total, string reason, IRefundService refunds)
     {
@@ -328,7 +328,7 @@ public sealed class PackagePlanService
             await _offlineFirst.SaveAndQueueAsync(plan, OperationType.Delete);
         });
     }
-    // PRO-3973: server-side per-session quote. Applies the plan discount to each row's fee.
+    // Server-side per-session quote. Applies the plan discount to each row's fee.
     public Task<PackageSaleQuote> QuoteAsync(int planId, int planVersion, int clientId,
         IReadOnlyList<PackageSaleRow> rows)
     {

@@ -339,7 +339,7 @@ public partial class PaymentService : IPaymentService
 
         _logger?.LogError(
             "Commission rate unavailable for therapist {TherapistId} (role={Role}, rowsOnDevice={OnDevice}) " +
-            "— refusing to fabricate a 30/70 split (W-4)",
+            "— refusing to fabricate a 30/70 split",
             therapist.Id, role ?? "(system)", haveCommissionRows);
 
         // The exception is returned, not thrown; the caller decides when to throw it, and the

@@ -313,7 +313,7 @@ namespace ClinicManager.Services
             // ApplyServiceCatalog silently rewrites the default fee/duration,
             // so this pricing write is a management capability.
             RoleGuard.Require(_currentUser, RoleAccess.CanManageTherapists, "ویرایش درمانگر");
-            // Orphan guard (feedback-1-2026-07-11-001): same rule as user edits —
+            // Orphan guard: same rule as user edits —
             // a Therapist-role username/mobile must resolve to the edited
             // therapist's own login account or the user can sign in with their
             // own mobile and land on another therapist's dashboard.

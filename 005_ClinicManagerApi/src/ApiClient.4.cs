@@ -195,7 +195,7 @@ namespace ClinicManager.Api
         /// <summary>
         /// Classification of the last failed sync attempt (null after a
         /// success). Falls back to an "HTTP {code}: {body}" description of
-        /// an unclassified failure (#233 detail, #157 reuse).
+        /// an unclassified failure.
         /// </summary>
         public HttpStatusCode? LastSyncFailureStatus { get; private set; }
 
@@ -203,8 +203,8 @@ namespace ClinicManager.Api
 
         /// <summary>
         /// Enables the sync client to identify this installation and report
-        /// its queue depth to the server (desynced-install detection — part
-        /// of #167). Safe to skip; plain calls stay header-free.
+        /// its queue depth to the server (desynced-install detection). Safe
+        /// to skip; plain calls stay header-free.
         /// </summary>
         public void ConfigureSyncTelemetry(Guid installationId, Func<int> queuePending)
         {
@@ -213,7 +213,7 @@ namespace ClinicManager.Api
         }
 
         /// <summary>
-        /// Builds a sync POST with per-endpoint handling (#167): payloads
+        /// Builds a sync POST with per-endpoint handling: payloads
         /// over <see cref="SyncGzipThresholdBytes"/> are gzipped under
         /// server-accepted pins, and installation/queue headers power the
         /// server-side desync detector.
@@ -297,7 +297,7 @@ namespace ClinicManager.Api
 
         /// <summary>
         /// Detailed description of a failed response ("HTTP 422: …") so a
-        /// rejected payload is identifiable (#233).
+        /// rejected payload is identifiable.
         /// </summary>
         internal static async Task<string> DescribeFailureAsync(HttpResponseMessage response)
         {
@@ -465,7 +465,7 @@ namespace ClinicManager.Api
 
     /// <summary>
     /// Pulls server-wins repairs that responsible coworkers already settled
-    /// for items this device is holding (issue #247).
+    /// for items this device is holding.
     /// </summary>
     public async Task<List<EntityChange>> GetSettledConflictsAsync(
         IReadOnlyCollection<(string EntityType, Guid LocalId)> items)

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 namespace ClinicManager.Api;
 
 /// <summary>
-/// Phase 2 — in-clinic assignment (CreateInClinicTestPayloadSchema). The central API supplies the
+/// In-clinic assignment (CreateInClinicTestPayloadSchema). The central API supplies the
 /// immediate-payment Y/N + POS/cash line itself; the manager never sends a financial record.
 /// </summary>
 public sealed class InClinicTestRequestDto

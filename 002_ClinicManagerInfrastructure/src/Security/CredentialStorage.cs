@@ -37,7 +37,7 @@ namespace ClinicManager.Infrastructure.Security
         /// Initializes the credential store rooted at the given ClinicManager
         /// root (the dir that holds the app's files). When supplied, the secure
         /// folder lives at <c>&lt;root&gt;\secure</c>; otherwise the
-        /// LocalApplicationData path is used (DATA-01).
+        /// LocalApplicationData path is used.
         /// </summary>
         public CredentialStorage(string? clinicManagerRootOverride)
         {

@@ -29,7 +29,7 @@ namespace ClinicManager.Infrastructure.Security
         /// Initializes a DPAPI key manager. When <paramref name="keysDirectoryOverride"/>
         /// is supplied, the master key/IV are persisted under that absolute
         /// directory (typically the validated secure root) instead of
-        /// <c>%LOCALAPPDATA%\ClinicManager\keys</c> (DATA-01). Otherwise the
+        /// <c>%LOCALAPPDATA%\ClinicManager\keys</c>. Otherwise the
         /// LocalApplicationData default is used.
         /// </summary>
         public DpapiKeyManager(string? keysDirectoryOverride)

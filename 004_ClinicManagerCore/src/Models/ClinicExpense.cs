@@ -9,7 +9,7 @@ public class ClinicExpense : ISyncable
 {
     public int Id { get; set; }
 
-    /// <summary>Issue #108: tenant owner.</summary>
+    /// <summary>Tenant owner.</summary>
     public int ClinicId { get; set; }
 
     /// <summary>

@@ -12,7 +12,7 @@ public class ClinicalService : ISyncable
 {
     public int Id { get; set; }
 
-    /// <summary>Issue #108: tenant owner.</summary>
+    /// <summary>Tenant owner.</summary>
     public int ClinicId { get; set; }
 
     public string Name { get; set; } = string.Empty;

@@ -14,7 +14,7 @@ public class DailyCashClose : ISyncable
 {
     public int Id { get; set; }
 
-    /// <summary>Issue #108: tenant owner.</summary>
+    /// <summary>Tenant owner.</summary>
     public int ClinicId { get; set; }
 
     /// <summary>

@@ -24,7 +24,7 @@ public class LetterNumberSequence : ISyncable
     public DateTime CreatedAt { get; set; } = ClinicClock.Now;
     public DateTime UpdatedAt { get; set; } = ClinicClock.Now;
 
-    // Phase 2: نیاز به شناسه محلی و وضعیت همگام‌سازی
+    // شناسه محلی و وضعیت همگام‌سازی
     public Guid LocalId { get; set; } = Guid.NewGuid();
     public SyncStatus SyncStatus { get; set; } = SyncStatus.Pending;
     public int Version { get; set; } = 1;

@@ -30,7 +30,7 @@ namespace ClinicManager.App.Views.Letters
         private IDisposable? _eventSubscription;
         private Visibility _canCreateLetter = Visibility.Collapsed;
 
-        // Internal letters (phase 17)
+        // Internal letters
         private bool _internalShowSent;
 
         private bool _internalLoaded;
@@ -229,7 +229,7 @@ namespace ClinicManager.App.Views.Letters
             new LetterTemplateManagerDialog(_letterService) { Owner = Window.GetWindow(this) }.ShowDialog();
         }
 
-        // ==================== نامه داخلی (Phase 17) ====================
+        // ==================== نامه داخلی ====================
 
         private void BtnInternalSend_Click(object sender, RoutedEventArgs e)
         {

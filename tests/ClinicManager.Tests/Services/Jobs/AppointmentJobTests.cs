@@ -5,7 +5,7 @@ using ClinicManager.Services;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 5: booking through AppointmentService as NewAppointmentDialog calls it
+/// <summary>Booking through AppointmentService as NewAppointmentDialog calls it
 /// (CheckConflictDetailAsync, then CreateAsync), free slots from the therapist's own programme, a booking
 /// completed as AppointmentDetailDialog completes it.</summary>
 public sealed class AppointmentJobTests

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 16: campaigns and landing leads, as CampaignsView and CampaignLeadActions drive them.</summary>
+/// <summary>Campaigns and landing leads, as CampaignsView and CampaignLeadActions drive them.</summary>
 public class CampaignJobTests
 {
     [Fact]

@@ -4,7 +4,7 @@ using ClinicManager.Data;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 4: clients, through ClientService as ClientFormDialog and ClientsView call it.</summary>
+/// <summary>Clients, through ClientService as ClientFormDialog and ClientsView call it.</summary>
 public sealed class ClientJobTests
 {
     [Fact]

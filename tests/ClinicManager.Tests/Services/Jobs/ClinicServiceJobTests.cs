@@ -2,7 +2,7 @@ using ClinicManager.Core.Interfaces;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 15: the clinic services catalogue through ClinicalServiceService as
+/// <summary>The clinic services catalogue through ClinicalServiceService as
 /// ServiceFormDialog and ServicesView call it.</summary>
 public sealed class ClinicServiceJobTests
 {

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 9: finance, as FinancialView, its share-report panel and the expense form drive it.</summary>
+/// <summary>Finance, as FinancialView, its share-report panel and the expense form drive it.</summary>
 public class FinanceJobTests
 {
     [Fact]

@@ -10,7 +10,7 @@ using ClinicManager.Services;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 17: letters, as LettersView, LetterEditorDialog and LetterDetailDialog drive them.</summary>
+/// <summary>Letters, as LettersView, LetterEditorDialog and LetterDetailDialog drive them.</summary>
 public class LetterJobTests
 {
     [Fact]

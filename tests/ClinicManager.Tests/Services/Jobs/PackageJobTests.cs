@@ -5,7 +5,7 @@ using ClinicManager.Services;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 8: session packages, as PackagePlanDialog, PackageSaleDialog, PackageCancelDialog, SessionPackageDialog and the visit's completion drive them.</summary>
+/// <summary>Session packages, as PackagePlanDialog, PackageSaleDialog, PackageCancelDialog, SessionPackageDialog and the visit's completion drive them.</summary>
 public class PackageJobTests
 {
     [Fact]

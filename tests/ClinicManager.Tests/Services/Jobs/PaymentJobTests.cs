@@ -5,7 +5,7 @@ using ClinicManager.Services;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 7: payments and debtors, as PaymentView, AdvancedPaymentDialog and the cancellation dialog drive them.</summary>
+/// <summary>Payments and debtors, as PaymentView, AdvancedPaymentDialog and the cancellation dialog drive them.</summary>
 public class PaymentJobTests
 {
     [Fact]

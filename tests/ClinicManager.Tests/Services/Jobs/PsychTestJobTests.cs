@@ -9,7 +9,7 @@ using ClinicManager.Services;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 13: psychological tests, server-backed, through PsychTestService and
+/// <summary>Psychological tests, server-backed, through PsychTestService and
 /// PsychTestBillingService as PsychTestAssignDialog and RecordInClinicTestDialog call them; the
 /// charge comes back with the sync and is billed into the client's debt.</summary>
 public sealed class PsychTestJobTests

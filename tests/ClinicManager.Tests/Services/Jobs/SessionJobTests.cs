@@ -5,7 +5,7 @@ using ClinicManager.Services;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 6: sessions through SessionService, SessionExtraChargeService and RefundService as
+/// <summary>Sessions through SessionService, SessionExtraChargeService and RefundService as
 /// SessionViewModel and SessionCancellationDialog call them; the debt is the one PaymentService
 /// gives the debtor list.</summary>
 public sealed class SessionJobTests

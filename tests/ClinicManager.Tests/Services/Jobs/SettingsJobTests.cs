@@ -3,7 +3,7 @@ using ClinicManager.Core.Models;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 19: users, roles and rooms through UserService and RoomService as UserFormDialog
+/// <summary>Users, roles and rooms through UserService and RoomService as UserFormDialog
 /// and RoomSetupView call them, signed in through AuthService as LoginWindow does (offline: the
 /// clinic's server is unreachable).</summary>
 public sealed class SettingsJobTests

@@ -4,7 +4,7 @@ using ClinicManager.Core.Models;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 11: personnel through StaffService as StaffFormDialog, LeaveRequestDialog and
+/// <summary>Personnel through StaffService as StaffFormDialog, LeaveRequestDialog and
 /// PersonnelView call it.</summary>
 public sealed class StaffJobTests
 {

@@ -4,7 +4,7 @@ using ClinicManager.Core.Time;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 10: therapists through TherapistService as TherapistFormDialog,
+/// <summary>Therapists through TherapistService as TherapistFormDialog,
 /// TherapistAvailabilityDialog, TherapistsViewModel's settlements and ProfessionalProfileDialog call it.</summary>
 public sealed class TherapistJobTests
 {

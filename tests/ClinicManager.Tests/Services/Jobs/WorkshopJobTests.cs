@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
-/// <summary>Job 14: workshops, as WorkshopsView, WorkshopDetailDialog, the participant form, attendance and certificate views drive them.</summary>
+/// <summary>Workshops, as WorkshopsView, WorkshopDetailDialog, the participant form, attendance and certificate views drive them.</summary>
 public class WorkshopJobTests
 {
     [Fact]
