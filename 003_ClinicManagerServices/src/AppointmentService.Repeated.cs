@@ -15,9 +15,9 @@ using System.Text.Json;
 namespace ClinicManager.Services;
 
 // A second copy of members AppointmentService already builds elsewhere: the server pre-check
-// (AppointmentService.5.cs), the local slot check (AppointmentService.6.cs), the session status
-// change (AppointmentService.4.cs), and a form of the linked writes its callers do not call
-// (AppointmentService.2.cs builds the one they call). Kept in the repository, left out of the build.
+// (AppointmentService.ServerConflict.cs), the local slot check (AppointmentService.ConflictDetails.cs), the session status
+// change (AppointmentService.SessionStatus.cs), and a form of the linked writes its callers do not call
+// (AppointmentService.Update.cs builds the one they call). Kept in the repository, left out of the build.
 public partial class AppointmentService : IAppointmentService
 {
     /// <summary>
