@@ -9,7 +9,7 @@ using ClinicManager.Core.Sync;
 namespace ClinicManager.Api
 {
     /// <summary>
-    /// HTTP transport for the clinic-assistant API.
+    /// SMS history, logs and templates; the response types of the API follow the class.
     /// </summary>
     public partial class ApiClient : IClinicAssistantApiClient, IApiClient, IDisposable
     {
