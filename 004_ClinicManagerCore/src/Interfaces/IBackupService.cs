@@ -1,48 +1,57 @@
 namespace ClinicManager.Core.Interfaces;
 
 /// <summary>
-/// Result of backup operation
+/// Creates, restores, lists and validates backups, and runs scheduled automatic backups.
 /// </summary>
-public class BackupResult
+public interface IBackupService
 {
-    public bool Success { get; set; }
-    public string? BackupPath { get; set; }
-    /// <summary>
-    /// Null when no file was produced.
-    /// </summary>
-    public long? FileSize { get; set; }
-    public DateTime? CreatedAt { get; set; }
-    public string? Error { get; set; }
-    public int ItemsBackedUp { get; set; }
-}
+    bool IsBackupInProgress { get; }
 
-/// <summary>
-/// Result of restore operation
-/// </summary>
-public class RestoreResult
-{
-    public bool Success { get; set; }
-    public DateTime? RestoredAt { get; set; }
-    public string? Error { get; set; }
-    public int ItemsRestored { get; set; }
-    /// <summary>
-    /// Set when the restored data only takes effect after the app restarts.
-    /// </summary>
-    public bool RequiresRestart { get; set; }
-}
+    bool IsRestoreInProgress { get; }
 
-/// <summary>
-/// Backup file information
-/// </summary>
-public class BackupInfo
-{
-    public string FilePath { get; set; } = string.Empty;
-    public string FileName { get; set; } = string.Empty;
-    public long FileSize { get; set; }
-    public DateTime CreatedAt { get; set; }
-    public string? Version { get; set; }
     /// <summary>
-    /// Whether the file passed validation; entries can be listed even when invalid.
+    /// A null destination lets the implementation choose the path, and GetDefaultBackupPath exposes
+    /// that default. Progress is reported as an int.
     /// </summary>
-    public bool IsValid { get; set; }
+    Task<BackupResult> CreateBackupAsync(
+        string? destinationPath = null,
+        IProgress<int>? progress = null);
+
+    /// <summary>
+    /// Restore reports progress through both the callback and OnRestoreProgress.
+    /// </summary>
+    Task<RestoreResult> RestoreBackupAsync(
+        string backupPath,
+        IProgress<int>? progress = null);
+
+    Task<List<BackupInfo>> GetBackupsAsync();
+
+    Task<bool> DeleteBackupAsync(string backupPath);
+
+    /// <summary>
+    /// Null interval or maxBackups leaves that setting to the implementation.
+    /// </summary>
+    void SetAutoBackup(
+        bool enabled,
+        TimeSpan? interval = null,
+        int? maxBackups = null);
+
+    bool IsAutoBackupEnabled { get; }
+
+    Task<bool> ValidateBackupAsync(string backupPath);
+
+    string GetDefaultBackupPath();
+
+    /// <summary>
+    /// This applies a restore that was deferred to startup. It returns whether a restore ran.
+    /// </summary>
+    Task<bool> ApplyPendingRestoreOnStartupAsync();
+
+    event EventHandler<int>? OnBackupProgress;
+
+    event EventHandler<int>? OnRestoreProgress;
+
+    event EventHandler<BackupResult>? OnBackupCompleted;
+
+    event EventHandler<RestoreResult>? OnRestoreCompleted;
 }

@@ -3,23 +3,36 @@ using ClinicManager.Core.Models;
 namespace ClinicManager.Core.Interfaces;
 
 /// <summary>
-/// Clinic may be null, so callers should check Success before reading it.
+/// Clinic profile, working days, holidays and hours.
 /// </summary>
-public class ClinicSaveResult
+public interface IClinicService
 {
-    public bool Success { get; set; }
-    public string? Message { get; set; }
-    public Clinic? Clinic { get; set; }
-}
+    Task<Clinic?> GetClinicAsync();
 
-/// <summary>
-/// Break times are optional and may both be null when a day has no break.
-/// </summary>
-public class WorkingHours
-{
-    public TimeSpan StartTime { get; set; }
-    public TimeSpan EndTime { get; set; }
-    public TimeSpan? BreakStartTime { get; set; }
-    public TimeSpan? BreakEndTime { get; set; }
-    public bool IsWorkingDay { get; set; }
+    /// <summary>
+    /// By default a save is also queued for sync. Pass false to save locally only.
+    /// </summary>
+    Task<ClinicSaveResult> SaveClinicAsync(Clinic clinic, bool queueForSync = true);
+
+    Task<bool> IsClinicSetupCompleteAsync();
+
+    Task<List<WorkingDay>> GetWorkingDaysAsync();
+
+    Task<bool> SaveWorkingDaysAsync(List<WorkingDay> workingDays);
+
+    Task<List<Holiday>> GetHolidaysAsync();
+
+    Task<bool> AddHolidayAsync(Holiday holiday);
+
+    Task<bool> RemoveHolidayAsync(int holidayId);
+
+    Task<bool> IsHolidayAsync(DateTime date);
+
+    /// <summary>
+    /// A day is a working day only when it is configured as one and is not a holiday, as the
+    /// implementation decides.
+    /// </summary>
+    Task<bool> IsWorkingDayAsync(DateTime date);
+
+    Task<WorkingHours> GetWorkingHoursAsync(DateTime date);
 }
