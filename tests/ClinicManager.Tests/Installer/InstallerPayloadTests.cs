@@ -16,7 +16,7 @@ public class InstallerPayloadTests
         var testOutput = new DirectoryInfo(AppContext.BaseDirectory);
         var repo = testOutput;
         while (!File.Exists(Path.Combine(repo.FullName, "ClinicManager.sln"))) repo = repo.Parent!;
-        var installer = Path.Combine(repo.FullName, "006_ClinicManagerInstaller", "bin", testOutput.Parent!.Name,
+        var installer = Path.Combine(repo.FullName, "ClinicManager.Installer", "bin", testOutput.Parent!.Name,
             "net10.0-windows", "ClinicManager.Installer.dll");
         Assert.True(File.Exists(installer), installer + " is missing: build ClinicManager.sln first");
 
