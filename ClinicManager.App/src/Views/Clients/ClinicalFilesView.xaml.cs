@@ -21,7 +21,6 @@ public partial class ClinicalFilesView : Page
     private readonly IClientService _clientService;
     private readonly IAuthService _authService;
     private readonly ISessionService _sessionService;
-    private const int InitialPageSize = 100;
 
     private List<ClinicalFileRow> _allRows = new();
     private bool _scopedToOwnClients;
@@ -72,15 +71,8 @@ public partial class ClinicalFilesView : Page
             }
             else
             {
-                // The administrator list is fetched page by page, InitialPageSize clients at a time,
-                // until a short page shows the end, so the count and the search cover every client.
-                clients = new List<Client>();
-                for (var page = 0; ; page++)
-                {
-                    var batch = await _clientService.GetAllAsync(page * InitialPageSize, InitialPageSize);
-                    clients.AddRange(batch);
-                    if (batch.Count < InitialPageSize) break;
-                }
+                // The administrator list holds every client, so the count and the search cover them all.
+                clients = await _clientService.GetAllAsync(0, int.MaxValue);
             }
 
             // Last session date per client. Pulled once for the whole roster and
