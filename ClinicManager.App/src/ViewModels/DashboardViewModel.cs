@@ -123,9 +123,6 @@ public partial class DashboardViewModel : ViewModelBase
         TodayRevenue = await _paymentService.GetTotalByDateRangeAsync(today, today);
         WeekRevenue = await _paymentService.GetTotalByDateRangeAsync(weekStart, today);
         MonthRevenue = await _paymentService.GetTotalByDateRangeAsync(monthStart, today);
-
-        var pendingPayments = await _paymentService.GetPendingPaymentsAsync();
-        PendingPaymentsCount = pendingPayments.Count;
     }
 
     private async Task LoadAdminTasksAsync()
@@ -160,15 +157,15 @@ public partial class DashboardViewModel : ViewModelBase
             });
         }
 
-        // LoadRevenueAsync runs alongside this method in LoadDataAsync, so the pending count is
-        // fetched here rather than read from PendingPaymentsCount.
-        var pendingPayments = await _paymentService.GetPendingPaymentsAsync();
-        if (pendingPayments.Count > 0)
+        // The pending count is fetched here, not by LoadRevenueAsync, which runs alongside this
+        // method in LoadDataAsync, so the check never reads a count that is not yet stored.
+        PendingPaymentsCount = (await _paymentService.GetPendingPaymentsAsync()).Count;
+        if (PendingPaymentsCount > 0)
         {
             AdminTasks.Add(new AdminTask
             {
                 Title = "پرداخت‌های معوقه",
-                Description = $"{ToPersianNumber(pendingPayments.Count)} پرداخت در انتظار تأیید",
+                Description = $"{ToPersianNumber(PendingPaymentsCount)} پرداخت در انتظار تأیید",
                 Icon = "💰",
                 NavigateTo = "Debtors",
                 Priority = AdminTaskPriority.Medium
