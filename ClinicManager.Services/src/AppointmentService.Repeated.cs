@@ -59,7 +59,7 @@ public partial class AppointmentService : IAppointmentService
         // Only the message is returned. A null or blank result means no conflict, and UpdateAsync
         // treats any non-blank text as a rejection.
         return (await CheckTimeSlotConflictDetailedAsync(
-            therapistId, roomId, clientId, date, startTime, endTime, excludeAppointmentId)).Conflict;
+            therapistId, roomId, clientId, date, startTime, endTime, excludeAppointmentId)).ConflictMessage;
     }
 
     /// <summary>

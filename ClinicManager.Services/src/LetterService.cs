@@ -471,6 +471,8 @@ public class LetterService : ILetterService
 
     public async Task<Letter> RejectLetterAsync(int letterId, int rejectedById, string rejectorName, string reason)
     {
+        // رد نامه هم مانند تایید تصمیم مدیریتی است
+        RoleGuard.Require(_currentUser, RoleAccess.CanApproveLetter, "رد نامه");
         return await _writeGate.RunAsync(async () =>
         {
             using var db = _dbFactory.CreateDbContext();

@@ -179,6 +179,7 @@ public class StaffService : IStaffService
 
     public async Task<List<Staff>> SearchAsync(string query)
     {
+        RoleGuard.Require(_currentUser, RoleAccess.CanViewPersonnel, "مشاهده پرونده پرسنل");
         if (string.IsNullOrWhiteSpace(query))
             return await GetAllAsync();
 
@@ -576,7 +577,7 @@ public class StaffService : IStaffService
                 staff.LastSyncedAt = ClinicClock.Now;
                 db.Staff.Add(staff);
             }
-            else if (staff.Version > existing.Version || existing.SyncStatus != SyncStatus.Synced)
+            else if (staff.Version > existing.Version && existing.SyncStatus == SyncStatus.Synced)
             {
                 existing.FirstName = staff.FirstName;
                 existing.LastName = staff.LastName;

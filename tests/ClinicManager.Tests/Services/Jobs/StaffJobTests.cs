@@ -1,6 +1,10 @@
 using System.Globalization;
+using System.Net;
+using System.Text;
 using ClinicManager.Core.Interfaces;
 using ClinicManager.Core.Models;
+using ClinicManager.Core.Sync;
+using ClinicManager.Services;
 
 namespace ClinicManager.Tests.Services.Jobs;
 
@@ -42,5 +46,43 @@ public sealed class StaffJobTests
         Assert.NotNull(today.ClockOut);
         var summary = await staffService.GetAttendanceSummaryAsync(staff.Id, pc.GetYear(DateTime.Today), pc.GetMonth(DateTime.Today));
         Assert.Equal(1, summary.PresentDays);
+    }
+
+    [Fact]
+    public async Task A_staff_edit_made_offline_outlives_the_servers_older_list_and_reception_may_not_search_staff()
+    {
+        var server = new StaffServer();
+        using var host = new ServiceHost(server);
+        var staffService = host.Get<IStaffService>();
+        var staff = await staffService.CreateAsync(new Staff { FirstName = "زهرا", LastName = "کریمی", Mobile = "09141112233", Role = "Secretary", IsActive = true });
+        staff.LastName = "کریمی‌نژاد";
+        await staffService.UpdateAsync(staff);
+
+        server.Body = $"[{{\"id\":{staff.Id},\"first_name\":\"زهرا\",\"last_name\":\"کریمی\",\"mobile\":\"09141112233\",\"role\":\"Secretary\",\"is_active\":true,\"version\":1}}]";
+        await host.Get<OfflineFirstSaveService>().RefreshConnectionAsync();
+        await staffService.GetActiveAsync();
+        var local = await staffService.GetByIdAsync(staff.Id);
+        Assert.Equal(("کریمی‌نژاد", SyncStatus.Pending), (local!.LastName, local.SyncStatus));
+
+        await JobSeed.SignInAdminAsync(host);
+        await host.Get<IUserService>().CreateAsync(new User { Username = "09122220000", Mobile = "09122220000", Email = "", FirstName = "نام", LastName = "پذیرش", Role = "Secretary", ClinicId = 1 }, "Desk#2026a");
+        var auth = host.Get<IAuthService>();
+        auth.Logout();
+        Assert.True((await auth.LoginAsync("09122220000", "Desk#2026a")).Success);
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => staffService.SearchAsync("زهرا"));
+    }
+
+    /// <summary>The clinic's server: health and the staff list; anything else is not found.</summary>
+    private sealed class StaffServer : HttpMessageHandler
+    {
+        public string Body { get; set; } = "[]";
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var path = request.RequestUri!.AbsolutePath;
+            if (path.EndsWith("/health") || path.EndsWith("/staff"))
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(Body, Encoding.UTF8, "application/json") });
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound));
+        }
     }
 }
