@@ -184,13 +184,13 @@ namespace ClinicManager.App.Views.Shared
         }
 
         /// <summary>
-        /// Shows the error and then clears all digits. ClearCode also sets ErrorMessage to empty,
-        /// so the message passed here does not survive the call.
+        /// Clears all digits and then shows the error. ClearCode also sets ErrorMessage to empty,
+        /// so the message is set after it.
         /// </summary>
         public void ShowError(string message)
         {
-            ErrorMessage = message;
             ClearCode();
+            ErrorMessage = message;
         }
 
         public void SetLoading(bool loading)

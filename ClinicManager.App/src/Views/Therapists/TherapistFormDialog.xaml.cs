@@ -23,6 +23,8 @@ namespace ClinicManager.App.Views.Therapists
         private readonly IFileService _fileService;
         private readonly Therapist? _therapist;
         private readonly bool _isEditMode;
+        // The therapist created by a save whose later steps failed; a retry goes on with it.
+        private Therapist? _createdTherapist;
         private ObservableCollection<TherapistDocument> _documents = new();
         private string? _selectedProfileImagePath;
         private bool _advancedExpanded;
@@ -745,7 +747,7 @@ namespace ClinicManager.App.Views.Therapists
                     // After CreateAsync the returned instance carries the database Id. The image
                     // folder and the commission row both depend on that Id, so they must come
                     // after this call.
-                    var savedTherapist = await _therapistService.CreateAsync(newTherapist);
+                    var savedTherapist = _createdTherapist ??= await _therapistService.CreateAsync(newTherapist);
 
                     // بعد از create، savedTherapist.Id مقدار DB را دارد.
                     if (!string.IsNullOrEmpty(_selectedProfileImagePath))
@@ -773,6 +775,7 @@ namespace ClinicManager.App.Views.Therapists
                     var therapistPassword = string.IsNullOrWhiteSpace(typedPassword) ? "123456789" : typedPassword;
                     await _userService.SyncTherapistUserAsync(savedTherapist, plainPassword: therapistPassword);
                     therapist = savedTherapist;
+                    _createdTherapist = null;
                 }
 
                 ResultTherapist = therapist;

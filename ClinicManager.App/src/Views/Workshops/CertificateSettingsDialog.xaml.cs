@@ -197,8 +197,6 @@ public partial class CertificateSettingsDialog : Window
             $"حداکثر {ToPersianDigits(MaxSignatories.ToString())} جایگاه در پایین گواهی جا می‌شود.";
 
         CertificateLanguage = CertificateLanguages.Normalize(workshop.CertificateLanguage);
-        if (CertificateLanguage == "en")
-            CertificateLanguage = "fa_en"; // نوع قدیمی 'en' = همان گواهی دوزبانه
         // A language that matches no combo item leaves the selection from the XAML, which is
         // SelectedIndex 0.
         foreach (var item in CmbLanguage.Items.OfType<ComboBoxItem>())
