@@ -17,6 +17,18 @@ internal static class JobSeed
         Assert.True(result.Success, result.Message);
     }
 
+    /// <summary>A reception account, made by the signed-in manager, then signed in in the manager's place.</summary>
+    public static async Task SignInReceptionAsync(ServiceHost host)
+    {
+        await host.Get<IUserService>().CreateAsync(new User
+        {
+            Username = "09122220000", Mobile = "09122220000", Email = "", FirstName = "نام", LastName = "پذیرش", Role = "Secretary", ClinicId = 1
+        }, "Desk#2026a");
+        var auth = host.Get<IAuthService>();
+        auth.Logout();
+        Assert.True((await auth.LoginAsync("09122220000", "Desk#2026a")).Success);
+    }
+
     /// <summary>The clinic's own row, as ClinicSetupView saves it at the first start.</summary>
     public static async Task ClinicAsync(ServiceHost host) =>
         Assert.True((await host.Get<IClinicService>().SaveClinicAsync(new Clinic { Name = "کلینیک آرامش", Address = "تهران", Phone = "02112345678" })).Success);

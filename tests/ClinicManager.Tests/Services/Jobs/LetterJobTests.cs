@@ -65,10 +65,7 @@ public class LetterJobTests
         var letters = host.Get<ILetterService>();
         var letter = await letters.CreateLetterAsync(new Letter { Title = "گواهی حضور", Body = "متن", LetterType = LetterType.Report, Date = ClinicClock.Today });
         await letters.SubmitForApprovalAsync(letter.Id);
-        await host.Get<IUserService>().CreateAsync(new User { Username = "09122220000", Mobile = "09122220000", Email = "", FirstName = "نام", LastName = "پذیرش", Role = "Secretary", ClinicId = 1 }, "Desk#2026a");
-        var auth = host.Get<IAuthService>();
-        auth.Logout();
-        Assert.True((await auth.LoginAsync("09122220000", "Desk#2026a")).Success);
+        await JobSeed.SignInReceptionAsync(host);
 
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => letters.RejectLetterAsync(letter.Id, 2, "پذیرش", "ناقص"));
         Assert.Equal(LetterStatus.PendingApproval, (await letters.GetLetterWithDetailsAsync(letter.Id))!.Status);

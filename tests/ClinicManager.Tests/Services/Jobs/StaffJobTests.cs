@@ -65,10 +65,7 @@ public sealed class StaffJobTests
         Assert.Equal(("کریمی‌نژاد", SyncStatus.Pending), (local!.LastName, local.SyncStatus));
 
         await JobSeed.SignInAdminAsync(host);
-        await host.Get<IUserService>().CreateAsync(new User { Username = "09122220000", Mobile = "09122220000", Email = "", FirstName = "نام", LastName = "پذیرش", Role = "Secretary", ClinicId = 1 }, "Desk#2026a");
-        var auth = host.Get<IAuthService>();
-        auth.Logout();
-        Assert.True((await auth.LoginAsync("09122220000", "Desk#2026a")).Success);
+        await JobSeed.SignInReceptionAsync(host);
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => staffService.SearchAsync("زهرا"));
     }
 
